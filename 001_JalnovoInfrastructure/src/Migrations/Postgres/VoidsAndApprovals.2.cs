@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Jalnovo.Infrastructure.Migrations.Postgres
+{
+    /// <inheritdoc />
+    public partial class VoidsAndApprovals : Migration
+    {
+    }
+}
