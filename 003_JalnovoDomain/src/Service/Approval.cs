@@ -16,7 +16,9 @@ public enum ApprovalKind
     Return,
 
     /// <summary>Something on a settled ticket is corrected.</summary>
-    Amend
+    Amend,
+
+    Gift, PriceChange, Reprint, Move, Merge
 }
 
 /// <summary>
@@ -32,6 +34,9 @@ public enum ApprovalStatus
 
     /// <summary>Rejected by a manager.</summary>
     Rejected,
+
+    /// <summary>Withdrawn by whoever asked.</summary>
+    Cancelled,
 
     /// <summary>Nobody answered before their time ran out.</summary>
     Expired

@@ -1,5 +1,4 @@
 using Jalnovo.Domain.Common;
-using Jalnovo.Domain.Sales;
 
 namespace Jalnovo.Domain.Service;
 

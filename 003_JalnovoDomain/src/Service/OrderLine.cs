@@ -15,7 +15,9 @@ public enum OrderLineStatus
     /// <summary>The waiter has brought it out: the meal or the drink.</summary>
     Served,
     /// <summary>Cancelled before it was served.</summary>
-    Cancelled
+    Cancelled,
+    /// <summary>Taken off after it was sent, through a void.</summary>
+    Voided
 }
 
 /// <summary>A line on a ticket. A <b>split</b> moves a slice of a line onto a <i>new</i> line, and
@@ -95,6 +97,7 @@ public partial class OrderLine : Entity, ITrainingData
     /// </summary>
     public Guid? VoidedByUserId { get; set; }
     public string VoidReason { get; set; }
+    public bool IsVoided => VoidedAt != null;
 
     // ----
 

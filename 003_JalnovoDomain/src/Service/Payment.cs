@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Jalnovo.Domain.Common;
-using Jalnovo.Domain.Finance;
 
 namespace Jalnovo.Domain.Service;
 
@@ -47,7 +46,7 @@ public partial class Payment : Entity, ITrainingData
     public Guid? ShiftId { get; set; }
 
     public DateTimeOffset TakenAt { get; set; }
-    public PaymentStatus Status { get; set; } = PaymentStatus.Received;
+    public PaymentStatus Status { get; set; } = PaymentStatus.Pending;
 
     /// <summary>Kept, rather than deleting, so the removal stays on record.</summary>
     public DateTimeOffset? RemovedAt { get; set; }

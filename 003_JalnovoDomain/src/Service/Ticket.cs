@@ -1,6 +1,5 @@
 using Jalnovo.Domain.Common;
 using Jalnovo.Domain.Money;
-using Jalnovo.Domain.Orders;
 
 namespace Jalnovo.Domain.Service;
 
