@@ -26,9 +26,6 @@ public enum TextStyle
     Small = 16,
 }
 
-/// <summary>A finished receipt: the bytes for the printer and a text copy of the page.</summary>
-public sealed record PrintDocument(byte[] EscPos, string Text);
-
 /// <summary>
 /// Builds a receipt as both ESC/POS bytes and a text preview of the same page.
 /// </summary>

@@ -105,8 +105,8 @@ public sealed class PermissionService(Abstractions.IJalnovoDb db, TimeProvider c
     {
         var roleValue = await CheckRole(user.RoleId, permissionKey, ct);
         // Allow needs no token, so no grant is read or spent and ApprovedByUserId stays null.
-        if (roleValue == Domain.People.PermissionValue.Allow) return new(permissionKey, null);
-        if (roleValue == Domain.People.PermissionValue.Deny) throw new PermissionDeniedException(permissionKey);
+        if (roleValue == Domain.People.PermissionValue.Allowed) return new(permissionKey, null);
+        if (roleValue == Domain.People.PermissionValue.NotAllowed) throw new PermissionDeniedException(permissionKey);
         // An Approval row with no token tells the caller to go and get one, not that the action is
         // refused outright.
         if (string.IsNullOrWhiteSpace(approvalToken)) throw new ApprovalRequiredException(permissionKey);
@@ -129,7 +129,7 @@ public sealed class PermissionService(Abstractions.IJalnovoDb db, TimeProvider c
         var approver = await db.Users.AsNoTracking().FirstOrDefaultAsync(u => u.Id == grant.ApprovedByUserId, ct);
         // The grant was issued earlier, so the approver's role or Active flag may have changed
         // since; only a plain Allow today lets the token count.
-        if (approver is null || !approver.Active || await CheckRole(approver.RoleId, permissionKey, ct) != Domain.People.PermissionValue.Allow)
+        if (approver is null || !approver.Active || await CheckRole(approver.RoleId, permissionKey, ct) != Domain.People.PermissionValue.Allowed)
             throw new ApprovalRequiredException(permissionKey, "The person who approved this can no longer approve it.");
 
         // One statement spends it — if two terminals race on the same token, only one UPDATE matches UsedAt == null.
@@ -167,7 +167,7 @@ public sealed class PermissionService(Abstractions.IJalnovoDb db, TimeProvider c
         var approver = await db.Users.AsNoTracking().FirstOrDefaultAsync(u => u.Id == grant.ApprovedByUserId, ct);
         // The approver must hold a plain Allow on permissionKey now, not just when the token was
         // issued.
-        if (approver is null || !approver.Active || await CheckRole(approver.RoleId, permissionKey, ct) != Domain.People.PermissionValue.Allow)
+        if (approver is null || !approver.Active || await CheckRole(approver.RoleId, permissionKey, ct) != Domain.People.PermissionValue.Allowed)
             throw new ApprovalRequiredException(permissionKey, "The person who signed off can no longer do so.");
 
         // Race guard, same as Require.
@@ -196,10 +196,10 @@ public sealed class PermissionService(Abstractions.IJalnovoDb db, TimeProvider c
             .Select(p => (Domain.People.PermissionValue?)p.Value)
             .FirstOrDefaultAsync(ct);
         // An Approval row on a key that can't be approved counts as denied.
-        if (value == Domain.People.PermissionValue.Approval && NotApprovable.Contains(permissionKey))
-            return Domain.People.PermissionValue.Deny;
+        if (value == Domain.People.PermissionValue.NeedsApproval && NotApprovable.Contains(permissionKey))
+            return Domain.People.PermissionValue.NotAllowed;
         // A role with no row for this key is denied, so newly added keys start denied for every
         // existing role.
-        return value ?? Domain.People.PermissionValue.Deny;
+        return value ?? Domain.People.PermissionValue.NotAllowed;
     }
 }

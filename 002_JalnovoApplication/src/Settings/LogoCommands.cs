@@ -141,7 +141,7 @@ public sealed class LogoCommands
                                     CancellationToken ct, string? actor = null)
     {
         _audit.Write(new AuditRecord("settings.logo_changed", "Setting", "business.logo",
-            new { LogoFileId = old }, new { LogoFileId = logo }, approvedBy, ActorUserId: actor));
+            new { LogoFileId = old }, new { LogoFileId = logo }, approvedBy, Actor: actor));
         // Saved before the cache refresh and the event, so the refresh and the workstations read
         // the new file ids.
         await _db.SaveChangesAsync(ct);

@@ -55,7 +55,7 @@ public sealed class ReceiptPreview(IJalnovoDb db, ICurrentSession session, IPerm
         BusinessInfo info = new(values.String("business.name"), values.String("business.address"), values.String("business.phone"), values.String("business.receiptFooter"));
         IReadOnlyList<SlipLine> lines = Slips.SampleLines(values.Decimal("business.vatRate"));
         // A shown void draws its own slash line and lifts out of the subtotal, or the preview would lie.
-        IReadOnlyList<SlipLine> receiptLines = print.ShowVoidsOnReceipt ? [.. lines, new(1, "Guiness", VatRate: values.Decimal("business.vatRate"), Price: 300, Void: true)] : lines;
+        IReadOnlyList<SlipLine> receiptLines = print.ShowVoidsOnReceipt ? [.. lines, new(1, "Guiness", VatRate: values.Decimal("business.vatRate"), UnitPrice: 300, IsVoid: true)] : lines;
         // The total comes from the unvoided lines only, so the sample void never changes what is
         // paid.
         RoundedTotal total = CashRounding.Apply(lines.Sum(l => l.Amount), values.Enum<RoundingRule>("money.rounding"));
@@ -64,7 +64,7 @@ public sealed class ReceiptPreview(IJalnovoDb db, ICurrentSession session, IPerm
         // a multiple stays as it is.
         decimal tendered = Math.Ceiling(total.Rounded / 500m) * 500m;
         ReceiptPayment payment = new("Cash", total.Rounded, tendered, tendered - total.Rounded, null, "edna");
-        return (Slips.Bill(new(info, 1, 1042, false, TableName: "Table 7", OpenedByName: "edna", Device: "Counter A", at, lines), style),
-            Slips.Receipt(new(info, 2041, 1042, false, TableName: "Table 7", OpenedByName: "edna", ClosedByName: "CAROL", Device: "Counter A", at, receiptLines, null, total.Difference, [payment], false, PaymentSettings.From(values).RecordBroughtBy), style));
+        return (Slips.Bill(new(info, 1, 1042, false, Where: "Table 7", Waiter: "edna", Terminal: "Counter A", at, lines), style),
+            Slips.Receipt(new(info, 2041, 1042, false, Where: "Table 7", Waiter: "edna", Cashier: "CAROL", Terminal: "Counter A", at, receiptLines, null, total.Difference, [payment], false, PaymentSettings.From(values).RecordBroughtBy), style));
     }
 }

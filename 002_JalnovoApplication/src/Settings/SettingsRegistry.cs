@@ -122,7 +122,7 @@ public static class SettingsRegistry
             Label: "Logo",
             Help: "PNG or JPG. Printed in black and white on receipts.",
             Min: null, Max: null, Allowed: null,
-            Editable: true, MaxLength: 0, Required: false, SortOrder: null, false),
+            ReloadsTerminals: true, MaxLength: 0, Required: false, Rule: null, false),
 
         new(Key: BusinessAddress, Type: SettingType.String, Default: "", Section: Sections.Business,
             Label: "Address",
@@ -165,7 +165,7 @@ public static class SettingsRegistry
             Label: "One Print button",
             Help: "Prints the full bill, then only new items to the counter. Off: separate Send and Print bill.",
             Min: null, Max: null, Allowed: Enum.GetNames<PrintMode>(),
-            Editable: true, MaxLength: 0, Required: false, SortOrder: 1),
+            Editable: true, MaxLength: 0, Required: false, Rule: 1),
 
         // New: who approves from their own counter. Off = every void is the supervisor's PIN.
         // A bool, not an enum: "off" is not a third approver style.
@@ -174,37 +174,37 @@ public static class SettingsRegistry
             Help: "Requests appear on the supervisor's terminal. Who needs approval is set in Permissions. Off: "
                 + "only the supervisor's PIN on the spot.",
             Min: null, Max: null, Allowed: null,
-            Editable: true, MaxLength: 0, Required: false, SortOrder: 2),
+            Editable: true, MaxLength: 0, Required: false, Rule: 2),
 
         new(Key: PaymentsRecordBroughtBy, Type: SettingType.Bool, Default: true, Section: Sections.Rules,
             Label: "Record who brought the cash",
             Help: "Cashier picks the waiter when settling cash. Off: the waiter who opened the ticket.",
-            Min: null, Max: null, Allowed: null, Editable: true, MaxLength: 0, Required: false, SortOrder: 3),
+            Min: null, Max: null, Allowed: null, Editable: true, MaxLength: 0, Required: false, Rule: 3),
 
         new(Key: PrintShowVoidsOnReceipt, Type: SettingType.Bool, Default: false, Section: Sections.Rules,
             Label: "Show voided items on the receipt",
             Help: "Off: the receipt lists all ordered items except voids.",
-            Min: null, Max: null, Allowed: null, Editable: true, MaxLength: 0, Required: false, SortOrder: 4),
+            Min: null, Max: null, Allowed: null, Editable: true, MaxLength: 0, Required: false, Rule: 4),
 
         new(Key: TicketsCloseVoidedWithoutReceipt, Type: SettingType.Bool, Default: true, Section: Sections.Rules,
             Label: "Close a fully voided ticket without a receipt",
             Help: "Avoids printing empty receipts.",
-            Min: null, Max: null, Allowed: null, Editable: true, MaxLength: 0, Required: false, SortOrder: 5),
+            Min: null, Max: null, Allowed: null, Editable: true, MaxLength: 0, Required: false, Rule: 5),
 
         new(Key: StockReturnOnVoidIfNotServed, Type: SettingType.Bool, Default: true, Section: Sections.Rules,
             Label: "Return stock on void if not yet served",
             Help: "Supervisor ticks \"not served\" when approving. Off: every void counts as poured.",
-            Min: null, Max: null, Allowed: null, Editable: true, MaxLength: 0, Required: false, SortOrder: 6),
+            Min: null, Max: null, Allowed: null, Editable: true, MaxLength: 0, Required: false, Rule: 6),
 
         new(Key: PaymentsMpesaCodeRequired, Type: SettingType.Bool, Default: true, Section: Sections.Rules,
             Label: "M-Pesa code required",
             Help: "Cashier must type the code from the SMS. Off: the code is optional.",
-            Min: null, Max: null, Allowed: null, Editable: true, MaxLength: 0, Required: false, SortOrder: 7),
+            Min: null, Max: null, Allowed: null, Editable: true, MaxLength: 0, Required: false, Rule: 7),
 
         new(Key: PosIdleLogoutEnabled, Type: SettingType.Bool, Default: true, Section: Sections.Rules,
             Label: "Log out after {minutes} minutes idle",
             Help: "Each terminal returns to the PIN screen.",
-            Min: null, Max: null, Allowed: null, Editable: true, MaxLength: 0, Required: false, SortOrder: 8),
+            Min: null, Max: null, Allowed: null, Editable: true, MaxLength: 0, Required: false, Rule: 8),
 
         new(Key: PosIdleLogoutMinutes, Type: SettingType.Int, Default: 10, Section: Sections.Pos,
             Label: "Idle logout (minutes)",
