@@ -77,7 +77,7 @@ public static class DependencyInjection
         services.AddScoped<TerminalUpdateFeed>();
         // TryAdd keeps any LicenceOptions the host registered earlier; only when none exists are
         // licence checks left switched on.
-        services.TryAddSingleton(new LicenceOptions(DisableChecks: false));
+        services.TryAddSingleton(new LicenceOptions(AcceptTestKey: false));
 
         // TryAdd leaves an earlier DevelopmentHost registration in place; otherwise the host is
         // treated as not in development.

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using Jalnovo.Api.Auth;
-using Jalnovo.Application.App;
 using Jalnovo.Application.Auth;
 using Jalnovo.Application.Security;
 using Jalnovo.Application.Settings;
@@ -68,9 +67,9 @@ public static class AuthEndpoints
             var permissions = PermissionKeys.All.ToDictionary(k => k, k =>
             {
                 // A key with no stored row for this role counts as Deny.
-                var value = cells.GetValueOrDefault(k, PermissionValue.Deny);
-                return value == PermissionValue.Allow && !PermissionCatalog.IsApprovable(k)
-                    ? PermissionValue.Deny
+                var value = cells.GetValueOrDefault(k, PermissionValue.NotAllowed);
+                return value == PermissionValue.Allowed && !PermissionCatalog.IsApprovable(k)
+                    ? PermissionValue.NotAllowed
                     : value;
             });
 

@@ -50,10 +50,10 @@ public static class StockEndpoints
         g.MapGet("/from-menu", async (StockFromMenu helper, CancellationToken ct) =>
             await helper.Suggestions(ct));
 
-        // The new stock item's id is wrapped in an object, so clients read it as a field and not
-        // as a bare value.
+        // The number of stock items created is wrapped in an object, so clients read it as a field
+        // and not as a bare value.
         g.MapPost("/from-menu", async (CreateFromMenuRequest r, StockFromMenu helper, CancellationToken ct) =>
-            new { stockItemId = await helper.Create(r, ct) });
+            new { created = await helper.Create(r, ct) });
 
         // Both date bounds are optional query values, so either end of the movement history can be
         // left open.

@@ -20,10 +20,10 @@ public sealed class AdminApprovals(IPermissionService permissions)
     /// someone else. Throws when they may not do it at all.</summary>
     public async Task<bool> PostsNow(SessionUser user, string key, CancellationToken ct)
     {
-        // Only On and WhenApproved let the action proceed. Every other value is refused below.
+        // Only Allowed and NeedsApproval let the action proceed. Every other value is refused below.
         var debt = await permissions.Check(user, key, ct);
-        // WhenApproved returns false: the document is allowed but waits for an approver.
-        if (debt is PermissionValue.On or PermissionValue.WhenApproved) return debt == PermissionValue.On;
+        // NeedsApproval returns false: the document is allowed but waits for an approver.
+        if (debt is PermissionValue.Allowed or PermissionValue.NeedsApproval) return debt == PermissionValue.Allowed;
 
         throw new PermissionDeniedException(key);
     }
@@ -32,9 +32,9 @@ public sealed class AdminApprovals(IPermissionService permissions)
     /// who created the document.</summary>
     public async Task RequireApprover(SessionUser user, string key, Guid creatorId, CancellationToken ct)
     {
-        // WhenApproved is not enough to approve. Only On is, so an approval never itself needs
+        // NeedsApproval is not enough to approve. Only Allowed is, so an approval never itself needs
         // approval.
-        if (await permissions.Check(user, key, ct) != PermissionValue.On) throw new PermissionDeniedException(key);
+        if (await permissions.Check(user, key, ct) != PermissionValue.Allowed) throw new PermissionDeniedException(key);
 
         // The permission is checked before ownership, so someone lacking the right gets a
         // permission error even on their own document.

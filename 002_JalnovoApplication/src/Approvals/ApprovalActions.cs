@@ -61,7 +61,7 @@ public sealed class ApprovalActions(
     /// others are about one, the request's own ticket.
     /// </remarks>
     public static List<Guid> TicketIds(ApprovalKind kind, Guid ticketId, string payloadJson) =>
-        kind == ApprovalKind.MergeTickets
+        kind == ApprovalKind.Merge
             ? MergeTickets.Ids(Payload<MergeTicketsRequest>(payloadJson))
             : [ticketId];
 
@@ -80,17 +80,17 @@ public sealed class ApprovalActions(
         // at execution is refused before anyone approves it.
         switch (kind)
         {
-            case ApprovalKind.VoidLine:
+            case ApprovalKind.Void:
             {
                 var ticket = await Ticket(ticketId, ct);
                 return TicketActions.CheckVoid(ticket, Line(lineId), Payload<VoidLineRequest>(payloadJson));
             }
-            case ApprovalKind.GiftLine:
+            case ApprovalKind.Gift:
             {
                 var ticket = await Ticket(ticketId, ct);
                 return TicketActions.CheckGift(ticket, Line(lineId), Payload<GiftLineRequest>(payloadJson));
             }
-            case ApprovalKind.ChangePrice:
+            case ApprovalKind.PriceChange:
             {
                 var ticket = await Ticket(ticketId, ct);
                 return TicketActions.CheckPriceChange(ticket, Line(lineId), Payload<ChangePriceRequest>(payloadJson));
@@ -112,13 +112,13 @@ public sealed class ApprovalActions(
                 var reason = ActionReasons.FreeText(request.Reason, required: false);
                 return new ActionSummary("Reprint bill", ticket.Total, string.IsNullOrEmpty(reason) ? null : reason);
             }
-            case ApprovalKind.MoveTicket:
+            case ApprovalKind.Move:
             {
                 var ticket = await move.Load(ticketId, ct);
                 var table = await move.Check(ticket, Payload<MoveTicketRequest>(payloadJson), terminalId, ct);
                 return new ActionSummary($"Move to {Label(table.Name)}", ticket.Total);
             }
-            case ApprovalKind.MergeTickets:
+            case ApprovalKind.Merge:
             {
                 var request = Payload<MergeTicketsRequest>(payloadJson);
                 // The request is filed against the kept ticket; a payload naming another ticket as
@@ -147,19 +147,19 @@ public sealed class ApprovalActions(
         var json = request.PayloadJson;
         switch (request.Kind)
         {
-            case ApprovalKind.VoidLine:
+            case ApprovalKind.Void:
             {
                 var ticket = await Ticket(request.TicketId, ct);
                 await actions.Void(ticket, Line(request.OrderLineId), Payload<VoidLineRequest>(json), actor, ct);
                 return new([ticket], []);
             }
-            case ApprovalKind.GiftLine:
+            case ApprovalKind.Gift:
             {
                 var ticket = await Ticket(request.TicketId, ct);
                 await actions.Gift(ticket, Line(request.OrderLineId), Payload<GiftLineRequest>(json), actor, ct);
                 return new([ticket], []);
             }
-            case ApprovalKind.ChangePrice:
+            case ApprovalKind.PriceChange:
             {
                 var ticket = await Ticket(request.TicketId, ct);
                 await actions.ChangePrice(ticket, Line(request.OrderLineId), Payload<ChangePriceRequest>(json), actor, ct);
@@ -178,7 +178,7 @@ public sealed class ApprovalActions(
                 await prints.Reprint(ticket, actor.TerminalId, actor.ApprovedById, ct);
                 return new([ticket], []);
             }
-            case ApprovalKind.MoveTicket:
+            case ApprovalKind.Move:
             {
                 var ticket = await move.Load(request.TicketId, ct);
                 // The move is checked again after approval, since the table or ticket may have
@@ -189,7 +189,7 @@ public sealed class ApprovalActions(
                 // when Apply returns no table.
                 return new([ticket], [], from?.Id);
             }
-            case ApprovalKind.MergeTickets:
+            case ApprovalKind.Merge:
             {
                 var payload = Payload<MergeTicketsRequest>(json);
                 var found = await merge.Load(MergeTickets.Ids(payload), ct);

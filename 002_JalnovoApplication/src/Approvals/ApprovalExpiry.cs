@@ -36,7 +36,7 @@ public static class ApprovalExpiry
         // Tracked on purpose: Expire mutates these entities, and the caller's save persists the
         // change. Requests already decided are left untouched.
         var requests = await db.ApprovalRequests
-            .Where(r => ticketIds.Contains(r.TicketId) && r.Status == ApprovalStatus.Requested)
+            .Where(r => ticketIds.Contains(r.TicketId) && r.Status == ApprovalStatus.Pending)
             .ToListAsync(ct);
 
         return requests.Select(r => Expire(r, note, now)).ToList();

@@ -62,7 +62,7 @@ internal static class ApprovalList
                 r.IsPending && !mine && allowed[r.Kind],
                 r.DecidedByUserId is Guid d ? users.GetValueOrDefault(d, "?") : null,
                 r.DecidedAt, r.DecisionNote,
-                r.Kind == ApprovalKind.VoidLine ? ApprovalActions.Payload<VoidLineRequest>(r.PayloadJson).WasPoured : null);
+                r.Kind == ApprovalKind.Void ? ApprovalActions.Payload<VoidLineRequest>(r.PayloadJson).WasPoured : null);
         }).ToList();
     }
 }

@@ -1,6 +1,3 @@
-using Jalnovo.Domain.Cellar.Entities;
-using Jalnovo.Domain.Entities;
-using Jalnovo.Domain.Enums;
 
 namespace Jalnovo.Application.Approvals;
 

@@ -64,7 +64,7 @@ public sealed class Approvers(
         {
             // Permission is checked as that user would hold it, built from their role rather than
             // the caller's.
-            var who = new SessionUser(user.Id, user.Name, user.RoleId, user.Role.Name);
+            var who = new SessionUser(user.Id, user.Name, user.RoleId, user.Role.Name, null, "");
             if (await permissions.Check(who, ApprovalKinds.Permission(kind), ct) != PermissionValue.Allowed)
                 continue;
 

@@ -37,7 +37,7 @@ public sealed class CancelRequest(IJalnovoDb db, ICurrentSession session, IPermi
         // The loaded copy is untracked and still reads Pending, so it is patched by hand before
         // building the event payload.
         request.Status = ApprovalStatus.Cancelled;
-        await ApprovalExpiry.Publish(events, ApprovalExpiry.Resolved(request, user.Name), ct);
+        await ApprovalExpiry.Publish(events, [ApprovalExpiry.Resolved(request, user.Name)], ct);
         await Decidable.TicketChanged(db, ticketEvents, request.TicketId, ct);
         // The reply is reloaded rather than built from the patched copy, so it reflects the row as
         // stored.

@@ -55,11 +55,11 @@ public sealed class CreateApprovalRequest(
         var permission = ApprovalKinds.Permission(dto.Kind);
         switch (await permissions.Check(user, permission, ct))
         {
-            case PermissionValue.Denied:
+            case PermissionValue.NotAllowed:
                 throw new PermissionDeniedException(permission);
-            // Override means the user already holds the permission, so a request would be
+            // Allowed means the user already holds the permission, so a request would be
             // pointless and is refused.
-            case PermissionValue.Override:
+            case PermissionValue.Allowed:
                 throw new ConflictException("You can do this yourself; no approval is needed.", "approval_not_needed");
         }
 
@@ -95,7 +95,7 @@ public sealed class CreateApprovalRequest(
         }
 
         // Move-to-table names its destination in the payload; that table has to be free now.
-        if (dto.Kind == ApprovalKind.MoveToTable
+        if (dto.Kind == ApprovalKind.Move
             && ApprovalActions.Payload<MoveTicketRequest>(payloadJson) is { } move
             && await db.Tables.AsNoTracking().FirstOrDefaultAsync(t => t.Id == move.ToTableId, ct) is { } destination)
         {

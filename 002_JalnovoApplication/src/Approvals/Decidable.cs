@@ -20,7 +20,7 @@ internal static class Decidable
         // cannot decide their own request.
         if (request.RequestedByUserId == approver.UserId)
             throw new ForbiddenException("You can't approve your own request. Ask a supervisor.", "own_request");
-        if (await permissions.Check(approver, ApprovalKinds.Permission(request.Kind), ct) != PermissionValue.Allow)
+        if (await permissions.Check(approver, ApprovalKinds.Permission(request.Kind), ct) != PermissionValue.Allowed)
             throw new PermissionDeniedException(ApprovalKinds.Permission(request.Kind));
         // Checked here for a clear message only; Decide re-checks pending atomically.
         if (!request.IsPending)

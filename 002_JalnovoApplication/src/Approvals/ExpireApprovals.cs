@@ -4,7 +4,6 @@ using Jalnovo.Application.Auditing;
 using Jalnovo.Application.Events;
 using Jalnovo.Application.Settings;
 using Jalnovo.Domain.Service;
-using Jalnovo.Domain.Service.Ticketing;
 
 namespace Jalnovo.Application.Approvals;
 
@@ -45,7 +44,7 @@ public sealed class ExpireApprovals
         var cutoff = now - settings.ApprovalExpiry;
 
         var overdue = await _db.ApprovalRequests
-            .Where(r => r.Status == ApprovalRequestStatus.Pending)
+            .Where(r => r.Status == ApprovalStatus.Pending)
             .Where(r => r.RequestedAt <= cutoff ||
                         !_db.Tickets.Any(k => k.Id == r.TicketId && k.Status == TicketStatus.Open))
             .ToListAsync(ct);
@@ -69,10 +68,10 @@ public sealed class ExpireApprovals
             // Audit entries are only queued here and are saved with the expiries.
             _audit.Write(new AuditRecord(
                 Action: "approval.expired",
-                Entity: nameof(ApprovalRequest),
+                EntityType: nameof(ApprovalRequest),
                 EntityId: request.Id.ToString(),
-                Before: null,
-                After: new { request.Summary, Reason = reason },
+                OldValue: null,
+                NewValue: new { request.Summary, Reason = reason },
                 TerminalId: request.TerminalId,
                 UserId: request.RequestedByUserId));
         }

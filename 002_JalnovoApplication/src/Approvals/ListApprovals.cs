@@ -4,6 +4,7 @@ using Jalnovo.Application.Day;
 using Jalnovo.Application.Security;
 using Jalnovo.Application.Tickets;
 using Jalnovo.Domain.Common;
+using Jalnovo.Domain.People;
 using Jalnovo.Domain.Service;
 
 namespace Jalnovo.Application.Approvals;

@@ -35,7 +35,7 @@ public sealed class RejectRequest(IJalnovoDb db, ICurrentSession session, IPermi
         // from it.
         request.Status = ApprovalStatus.Rejected;
         request.DecisionNote = note;
-        await ApprovalExpiry.Publish(events, ApprovalExpiry.Resolved(request, approver.Name), ct);
+        await ApprovalExpiry.Publish(events, [ApprovalExpiry.Resolved(request, approver.Name)], ct);
         await Decidable.TicketChanged(db, ticketEvents, request.TicketId, ct);
         return (await ApprovalList.Load(db, [id], approver, permissions, ct)).Single();
     }

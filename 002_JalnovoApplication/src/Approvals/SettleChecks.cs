@@ -18,11 +18,11 @@ public static class SettleChecks
     /// </summary>
     public static async Task EnsureNoPendingRequests(IJalnovoDb db, Guid ticketId, CancellationToken ct)
     {
-        // Only requests still Requested block settlement, oldest first, so the message names the
+        // Only requests still Pending block settlement, oldest first, so the message names the
         // one waiting longest. The approver name is looked up per row and comes back null when no
         // preferred approver is set.
         var pending = await db.ApprovalRequests.AsNoTracking()
-            .Where(r => r.TicketId == ticketId && r.Status == ApprovalStatus.Requested)
+            .Where(r => r.TicketId == ticketId && r.Status == ApprovalStatus.Pending)
             .OrderBy(r => r.RequestedAt)
             .Select(r => new { r.Kind, r.Summary, To = db.Users
                 .Where(u => u.Id == r.PreferredApproverId).Select(u => u.Name).FirstOrDefault() })

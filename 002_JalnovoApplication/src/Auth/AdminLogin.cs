@@ -46,7 +46,7 @@ public sealed class AdminLogin
         if (user is null || user.PasswordHash is null || !user.Role.CanUseAdminSite)
         {
             _audit.Write(new AuditRecord(
-                "auth.admin_failed", After: new { user = name, ip }));
+                "auth.admin_failed", NewValue: new { user = name, ip }));
             // The failed-attempt audit is saved before the throw, or it would be lost with the
             // request.
             await _db.SaveChangesAsync(ct);
@@ -70,7 +70,7 @@ public sealed class AdminLogin
         _audit.Write(new AuditRecord("auth.admin_login", nameof(User), user.Id.ToString(), null, null, null, user.Id));
         await _db.SaveChangesAsync(ct);
 
-        return new SessionUser(user.Id, user.Name, user.RoleId, user.Role.Name);
+        return new SessionUser(user.Id, user.Name, user.RoleId, user.Role.Name, null, "");
     }
 
     // Counts the miss; if that locks the keys the caller gets the lock,

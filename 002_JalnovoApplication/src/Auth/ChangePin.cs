@@ -53,7 +53,7 @@ public sealed class ChangePin
         // The audit always records forced as going from true to false, even when the flag was
         // already clear.
         _audit.Write(new AuditRecord("auth.pin_changed", nameof(User), user.Id.ToString(),
-            Before: new { forced = true }, After: new { forced = false }));
+            OldValue: new { forced = true }, NewValue: new { forced = false }));
 
         // A failed save other than a concurrency clash is reported as the PIN being taken, which
         // relies on a unique constraint on the stored PIN; concurrency errors pass through

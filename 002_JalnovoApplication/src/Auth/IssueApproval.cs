@@ -90,12 +90,11 @@ public sealed class IssueApproval(
 
         // The audit record names both sides: the approver as UserId, and the asker (or null) in
         // New.
-        audit.Write(new AuditRecord
+        audit.Write(new AuditRecord("auth.approval_issued")
         {
-            Action = "auth.approval_issued",
-            Entity = "ApprovalGrant",
+            EntityType = "ApprovalGrant",
             EntityId = grant.Id.ToString(),
-            New = new { grant.PermissionKey, asker = session.User?.UserId },
+            NewValue = new { grant.PermissionKey, asker = session.User?.UserId },
             UserId = approver.Id,
             TerminalId = terminal.TerminalId,
         });

@@ -26,10 +26,9 @@ public sealed class Logout(
             await locks.ForSession(id, ct);
         }
 
-        audit.Write(new AuditRecord
+        audit.Write(new AuditRecord("auth.logout")
         {
-            Action = "auth.logout",
-            Entity = "User",
+            EntityType = "User",
             EntityId = u.UserId.ToString(),
         });
 

@@ -51,10 +51,9 @@ public sealed class PinAuthenticator(
         }
 
         db.PinFailures.Add(new PinFailure { TerminalId = terminalId, At = now });
-        audit.Write(new AuditRecord
+        audit.Write(new AuditRecord("auth.pin_failed")
         {
-            Action = "auth.pin_failed",
-            Entity = "Terminal",
+            EntityType = "Terminal",
             EntityId = terminalId.ToString(),
             TerminalId = terminalId,
         });
@@ -74,12 +73,11 @@ public sealed class PinAuthenticator(
         {
             terminal.PinLockedUntil = now + LoginLockout.LockFor;
 
-            audit.Write(new AuditRecord
+            audit.Write(new AuditRecord("auth.terminal_locked")
             {
-                Action = "auth.terminal_locked",
-                Entity = "Terminal",
+                EntityType = "Terminal",
                 EntityId = terminalId.ToString(),
-                New = new { terminal.PinLockedUntil, attempts = recent.Count },
+                NewValue = new { terminal.PinLockedUntil, attempts = recent.Count },
                 TerminalId = terminalId,
             });
 

@@ -45,7 +45,7 @@ public sealed class MaintenanceGate
 
 public sealed class BackupAdmin(
     Abstractions.IJalnovoDb db, ICurrentSession session, IPermissionService permissions,
-    IBackupEngine engine, IAuditLog audit, Events.IPosEvents events, TimeProvider clock)
+    IBackupEngine engine, IAuditLog audit, Events.IPosEvents events, MaintenanceGate gate, TimeProvider clock)
 {
     public const string RestoringMessage = "Server is restoring a backup";
 
@@ -150,6 +150,9 @@ public sealed class BackupAdmin(
                 $"This backup is from '{contents.Business}', not '{shop}'. " +
                 $"Type '{contents.Business}' to restore it anyway.", "backup_other_business");
 
+        // Until the restore is recorded every other request is held off with the maintenance
+        // message, and a second restore is refused.
+        using var maintenance = gate.Begin(RestoringMessage);
         // Say it before the swap, while the tills can still be told.
         await events.Publish("server.restoring", new { }, ct);
 
@@ -173,8 +176,9 @@ public sealed class BackupAdmin(
                 new { contents.Business, contents.CreatedAt, contents.Version, RestoredBy = requester.Name }),
         });
         await db.SaveChangesAsync(ct);
-        // Sent only after the audit entry is saved, so tills reconnect to a database that already
-        // records the restore.
+        maintenance.Dispose();
+        // Sent only after the audit entry is saved and the gate is open again, so tills reconnect
+        // to a database that already records the restore.
         await events.Publish("server.restored", new { }, ct);
     }
 

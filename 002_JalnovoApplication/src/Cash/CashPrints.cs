@@ -27,6 +27,6 @@ public sealed class CashPrints(IJalnovoDb db, PrintQueue queue)
         // The builder gets a converter into the business's local time rather than a fixed zone.
         var doc = build(SlipStyle.For(printer, null, s.Currency), s.Name,
             at => BusinessClock.ToLocal(at, zone));
-        return queue.Enqueue(printer, PrintJobKind.Report, doc);
+        return queue.Enqueue(printer, PrintJobKind.CashUp, doc);
     }
 }

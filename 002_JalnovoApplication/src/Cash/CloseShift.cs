@@ -76,7 +76,7 @@ public sealed class CloseShift
             // This check runs only when the shift belongs to someone else. A cashier closing their
             // own shift skips it.
             var have = await _permissions.Check(me, "day.open_close", ct);
-            if (have != PermissionValue.Allow)
+            if (have != PermissionValue.Allowed)
                 throw new ForbiddenException("This is another cashier's shift.", "not_your_shift");
         }
 
@@ -91,8 +91,8 @@ public sealed class CloseShift
         // pending tender on this shift blocks the close, whoever is closing.
         var unsettled = await _db.Payments.AsNoTracking()
             .Where(p => p.ShiftId == shift.Id
-                     && p.Status == PaymentStatus.Accepted
-                     && p.Type == PaymentType.Tender)
+                     && p.Status == PaymentStatus.Pending
+                     && p.Type == PaymentType.Cash)
             .Select(p => _db.Tickets.Where(k => k.Id == p.TicketId).Select(k => k.Number).First())
             .Distinct()
             .ToListAsync(ct);
@@ -161,9 +161,9 @@ public sealed class CloseShift
             Action: "shift.closed",
             EntityType: nameof(CashierShift),
             EntityId: shift.Id.ToString(),
-            Before: new { Status = ShiftStatus.Open.ToString() },
-            After: new { Status = ShiftStatus.Closed.ToString(), Counted = counted, Expected = expected, Difference = difference, PrintJobId = print?.Id },
-            SupervisedBy: signedOffBy));
+            OldValue: new { Status = ShiftStatus.Open.ToString() },
+            NewValue: new { Status = ShiftStatus.Closed.ToString(), Counted = counted, Expected = expected, Difference = difference, PrintJobId = print?.Id },
+            ApprovedByUserId: signedOffBy));
 
         // Saving and committing come last, so a failure anywhere before this point leaves the
         // transaction uncommitted and the shift update with it.

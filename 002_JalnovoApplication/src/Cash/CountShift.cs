@@ -89,8 +89,8 @@ public sealed class CountShift
         this.audit.Write(new AuditRecord(
             "shift.counted",
             nameof(CashierShift), shift.Id.ToString(),
-            Before: null,
-            After: new { counted, expected, difference = shift.Difference, blindCount = settings.BlindCount }));
+            OldValue: null,
+            NewValue: new { counted, expected, difference = shift.Difference, blindCount = settings.BlindCount }));
 
         await this.db.SaveChangesAsync(ct);
 

@@ -32,7 +32,7 @@ public sealed class DrawerMovements(
 
     /// <summary>Move cash out into the safe, as the shift runs.</summary>
     public Task<ShiftDto> Drop(Guid shiftId, DrawerMovementRequest r, CancellationToken ct)
-        => Move(shiftId, DrawerMovementKind.CashDrop, r, ct);
+        => Move(shiftId, DrawerMovementKind.Drop, r, ct);
 
     private async Task<ShiftDto> Move(Guid shiftId, DrawerMovementKind kind, DrawerMovementRequest r, CancellationToken ct)
     {

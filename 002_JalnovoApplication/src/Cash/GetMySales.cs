@@ -57,7 +57,7 @@ public sealed class GetMySales(IJalnovoDb db, ICurrentSession session, IPermissi
         var lines = await _db.OrderLines
             .AsNoTracking()
             .Where(l => l.AddedByUserId == userId
-                     && l.Status != OrderLineStatus.Deleted
+                     && l.Status != OrderLineStatus.Cancelled
                      && _db.Tickets.Any(k => k.Id == l.TicketId && k.WorkPeriodId == day.Id))
             .Select(l => new
             {
@@ -80,7 +80,7 @@ public sealed class GetMySales(IJalnovoDb db, ICurrentSession session, IPermissi
             {
                 // A line counts as voided if either its status says so or a void time is set;
                 // voided lines show their full gross with no discount taken off.
-                var voided = l.Status == OrderLineStatus.Void || l.VoidedAt is not null;
+                var voided = l.Status == OrderLineStatus.Voided || l.VoidedAt is not null;
                 return new MySalesLineDto(
                     l.TicketId, l.Number, l.AddedAt,
                     l.Name, l.Options, l.Quantity,
@@ -93,7 +93,7 @@ public sealed class GetMySales(IJalnovoDb db, ICurrentSession session, IPermissi
 
         // The total comes from SalesQuery.Lines, not from the lines shown above, so voided lines
         // listed in the feed never add to the sales figure.
-        var lineAmounts = await SalesQuery.Lines(_db, day.Id, true)
+        var lineAmounts = await SalesQuery.Lines(_db, [day.Id], true)
             .Where(l => l.AddedByUserId == userId)
             .Select(l => new { l.TicketId, Amount = l.Gross - l.Discount })
             .ToListAsync(ct);
@@ -103,7 +103,7 @@ public sealed class GetMySales(IJalnovoDb db, ICurrentSession session, IPermissi
             .AsNoTracking()
             .Where(p => p.BroughtByUserId == userId
                      && p.WorkPeriodId == day.Id
-                     && p.Status != PaymentStatus.Gone)
+                     && p.Status != PaymentStatus.Removed)
             .Select(p => new { p.Type, p.Amount })
             .ToListAsync(ct);
 
@@ -113,8 +113,8 @@ public sealed class GetMySales(IJalnovoDb db, ICurrentSession session, IPermissi
             lineAmounts.Sum(l => l.Amount),
             taken.Select(l => l.TicketId).Distinct().Count(),
             paymentsRaw.Where(p => p.Type == PaymentType.Cash).Sum(p => p.Amount),
-            paymentsRaw.Where(p => p.Type == PaymentType.Pos).Sum(p => p.Amount),
-            paymentsRaw.Where(p => p.Type == PaymentType.Wallet).Sum(p => p.Amount),
+            paymentsRaw.Where(p => p.Type == PaymentType.Mpesa).Sum(p => p.Amount),
+            paymentsRaw.Where(p => p.Type == PaymentType.Card).Sum(p => p.Amount),
             openBills,
             taken);
     }

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Jalnovo.Application.Abstractions;
 using Jalnovo.Application.Auditing;
-using Jalnovo.Application.Cash.Models;
 using Jalnovo.Application.Common;
 using Jalnovo.Application.Day;
 using Jalnovo.Application.Ledger;

@@ -1,4 +1,4 @@
-using Jalnovo.Domain.Entities;
+using Jalnovo.Application.Money;
 
 namespace Jalnovo.Application.Cash;
 
@@ -31,8 +31,8 @@ public sealed record ShiftDto(
     decimal CountCoins,
     decimal? Counted,
     decimal? Difference,
-    string Note,
-    string SignedOffBy,
+    string? Note,
+    string? SignedOffBy,
     int Receipts,
     long? FirstReceipt,
     long? LastReceipt,

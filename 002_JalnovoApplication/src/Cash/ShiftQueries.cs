@@ -85,7 +85,7 @@ public sealed class ShiftQueries
 
         // Someone else's shift is readable only with the day open/close permission.
         if (shift.CashierUserId != user.UserId
-            && await this.permissions.Check(user, "day.open_close", ct) != PermissionValue.Include)
+            && await this.permissions.Check(user, "day.open_close", ct) != PermissionValue.Allowed)
         {
             throw new Security.PermissionDeniedException("day.open_close");
         }

@@ -1,8 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Jalnovo.Application.Abstractions;
+using Jalnovo.Application.Money;
 using Jalnovo.Application.Settings;
 using Jalnovo.Domain.Cash;
-using Jalnovo.Domain.People;
 using Jalnovo.Domain.Service;
 
 namespace Jalnovo.Application.Cash;
@@ -24,7 +24,7 @@ public sealed class ShiftReader
             && s.Status == ShiftStatus.Open, ct);
 
     /// <summary>
-    /// Totals one shift in memory from two queries. Refunded payments are left out of every payment
+    /// Totals one shift in memory from two queries. Removed payments are left out of every payment
     /// figure.
     /// </summary>
     public async Task<ShiftFigures> Figures(Guid shiftId, CancellationToken ct)
@@ -32,7 +32,7 @@ public sealed class ShiftReader
         // The missing-code flag is worked out in the query and applies only to mobile-money
         // payments with no code stored.
         var payments = await db.Payments.AsNoTracking()
-            .Where(p => p.ShiftId == shiftId && p.Status != TicketStatus.Refunded)
+            .Where(p => p.ShiftId == shiftId && p.Status != PaymentStatus.Removed)
             .Select(p => new { p.Type, p.Amount, NoCode = p.Type == PaymentType.Mpesa && p.MpesaCode == null })
             .ToListAsync(ct);
 
@@ -42,92 +42,94 @@ public sealed class ShiftReader
             .ToListAsync(ct);
 
         // The mobile-money and card figures are counts of payments, and the matching amount
-        // figures are sums. Cash-out rows with no category are grouped under "Other", so two
+        // figures are sums. Pay-outs with no category are grouped under "Other", so two
         // uncategorised 50 rows and one 30 row give a single "Other" line of 130.
         return new ShiftFigures(
-            Cash: payments.Where(p => p.Type == PaymentType.Cash).Sum(p => p.Amount),
-            PaidIn: movements.Where(m => m.Kind == DrawerMovementKind.In).Sum(m => m.Amount),
-            CashOut: movements.Where(m => m.Kind == DrawerMovementKind.Out).Sum(m => m.Amount),
-            Mpesa: payments.Count(p => p.Type == PaymentType.Mpesa),
-            MpesaAmount: payments.Where(p => p.Type == PaymentType.Mpesa).Sum(p => p.Amount),
-            Card: payments.Count(p => p.Type == PaymentType.Card),
-            CardAmount: payments.Where(p => p.Type == PaymentType.Card).Sum(p => p.Amount),
-            CashOutLines: movements.Where(m => m.Kind == DrawerMovementKind.Out)
+            CashSettled: payments.Where(p => p.Type == PaymentType.Cash).Sum(p => p.Amount),
+            PayOuts: movements.Where(m => m.Kind == DrawerMovementKind.PayOut).Sum(m => m.Amount),
+            Drops: movements.Where(m => m.Kind == DrawerMovementKind.Drop).Sum(m => m.Amount),
+            MpesaCount: payments.Count(p => p.Type == PaymentType.Mpesa),
+            MpesaTotal: payments.Where(p => p.Type == PaymentType.Mpesa).Sum(p => p.Amount),
+            CardCount: payments.Count(p => p.Type == PaymentType.Card),
+            CardTotal: payments.Where(p => p.Type == PaymentType.Card).Sum(p => p.Amount),
+            PayOutsByCategory: movements.Where(m => m.Kind == DrawerMovementKind.PayOut)
                 .GroupBy(m => m.CategoryName ?? "Other")
-                .Select(g => (Category: g.Key, Amount: g.Sum(m => m.Amount)))
+                .Select(g => (Reference: g.Key, Amount: g.Sum(m => m.Amount)))
                 .ToList(),
-            NoCodeCount: payments.Count(p => p.NoCode),
-            NoCodeAmount: payments.Where(p => p.NoCode).Sum(p => p.Amount));
+            MpesaNoCodeCount: payments.Count(p => p.NoCode),
+            MpesaNoCodeTotal: payments.Where(p => p.NoCode).Sum(p => p.Amount));
     }
 
-    /// <summary>Projects a shift for display: the viewer's own target (opening + their own paid
-    /// rows), the waiters brought over, and — once closed — the counted and over/short figures.</summary>
+    /// <summary>Projects a shift for display and for the cash-up slip: its figures, the count as submitted,
+    /// the receipts it settled, the waiters who brought cash and the drawer movements. Expected is the figure
+    /// frozen at the count, else the drawer as it stands; Counted and Difference stay null until the count.</summary>
     public async Task<ShiftDto> View(CashierShift shift, Guid viewer, CancellationToken ct)
     {
         var s = shift.Id;
 
         var figures = await Figures(s, ct);
-        var myExpected = figures.MyTarget(shift.Opening, viewer);
-        // Drawer cash is the opening float plus cash takings and paid-in money, minus cash taken
-        // out. For example, 1000 + 5000 + 200 - 700 = 5500. Mobile-money and card takings never
-        // reach the drawer, so they are left out.
-        var cashInHand = shift.Opening + figures.Cash + figures.PaidIn - figures.CashOut;
+        var settings = await CashSettings.Load(db, ct);
+        var count = CashCount.Parse(shift.CountJson);
 
-        var currency = (await db.GetSettingsAsync<CashSettings>(ct)).Currency;
-
-        // Display labels only: people the views show need a readable "took it" name.
+        // The pay-out choices: active categories only.
         var categories = await db.ExpenseCategories.AsNoTracking()
-            .Where(c => c.IsActive)
-            .OrderBy(c => c.Name)
-            .Select(c => new ExpenseCategoryDto(c.Id, c.Name))
+            .Where(c => c.Active)
+            .OrderBy(c => c.SortOrder).ThenBy(c => c.Name)
+            .Select(c => new ExpenseCategoryDto(c.Id, c.Name, c.Active,
+                db.DrawerMovements.Any(m => m.CategoryId == c.Id), c.RowVersion))
             .ToListAsync(ct);
 
-        // Names are needed for the cashier, every waiter who brought a payment and everyone who
-        // moved drawer cash. Repeated ids are dropped by Names.
-        var names = await Names(
-            new[] { shift.CashierUserId }
-                .Concat(await db.Payments.AsNoTracking().Where(p => p.ShiftId == s).Select(p => p.BroughtByUserId).ToListAsync(ct))
-                .Concat(await db.DrawerMovements.AsNoTracking().Where(m => m.ShiftId == s).Select(m => m.ByUserId).ToListAsync(ct)),
-            ct);
-
-        // Casting to a nullable value makes a shift with no drawer movements give null rather than
-        // the default DateTimeOffset.
-        var latest = await db.DrawerMovements.AsNoTracking()
+        // Names are needed for the cashier, the supervisor who signed off and everyone who moved
+        // drawer cash. Repeated ids are dropped by Names.
+        var moves = await db.DrawerMovements.AsNoTracking()
             .Where(m => m.ShiftId == s)
-            .OrderByDescending(m => m.At)
-            .Select(m => (DateTimeOffset?)m.At)
-            .FirstOrDefaultAsync(ct);
+            .OrderBy(m => m.At)
+            .ToListAsync(ct);
+        var names = await Names(
+            new[] { shift.CashierUserId, shift.SignedOffByUserId ?? shift.CashierUserId }
+                .Concat(moves.Select(m => m.ByUserId)),
+            ct);
+        var terminal = await db.Terminals.AsNoTracking().Where(t => t.Id == shift.TerminalId)
+            .Select(t => t.Name).FirstOrDefaultAsync(ct);
 
-        // Both manual and automatic closing count as closed, and the next flag marks the automatic
-        // case.
+        // The receipts this shift settled, for the "No. first-last" line.
+        var receipts = await db.Tickets.AsNoTracking()
+            .Where(k => k.SettledShiftId == s && k.ReceiptNumber != null)
+            .Select(k => k.ReceiptNumber!.Value)
+            .ToListAsync(ct);
+
         return new ShiftDto(
             shift.Id,
-            shift.TerminalId,
+            shift.Status.ToString(),
+            shift.CashierUserId,
             names.GetValueOrDefault(shift.CashierUserId, "?"),
+            shift.TerminalId,
+            terminal ?? "?",
             shift.OpenedAt,
             shift.ClosedAt,
-            shift.Status is ShiftStatus.Closed or ShiftStatus.ClosedAuto,
-            shift.Status == ShiftStatus.ClosedAuto,
-            shift.Opening,
-            figures.PaidIn,
-            figures.CashOut,
-            cashInHand,
-            myExpected,
+            shift.OpeningFloat,
+            figures.CashSettled,
+            figures.PayOuts,
+            figures.Drops,
+            shift.Expected ?? figures.Expected(shift.OpeningFloat),
+            figures.MpesaCount,
+            figures.MpesaTotal,
+            figures.CardCount,
+            figures.CardTotal,
+            settings.BlindCount,
+            shift.CountedAt is not null,
+            count.Notes ?? new Dictionary<string, int>(),
+            count.Coins ?? 0,
             shift.Counted,
-            shift.Counted - myExpected,
-            LastCashAt: latest,
-            CloseNote: shift.CloseNote,
-            Currency: currency,
-            ExpenseCategories: categories,
-            Movements: (await db.DrawerMovements.AsNoTracking()
-                    .Where(m => m.ShiftId == s)
-                    .OrderBy(m => m.At)
-                    .Select(m => new
-                    {
-                        m.Id, m.Kind, m.Amount, m.CategoryName, m.Note, m.ByUserId, m.At,
-                    })
-                    .ToListAsync(ct))
-                .Select(m => new DrawerMovementDto(
+            shift.Difference,
+            shift.Note,
+            shift.SignedOffByUserId is { } by ? names.GetValueOrDefault(by, "?") : null,
+            receipts.Count,
+            receipts.Count == 0 ? null : receipts.Min(),
+            receipts.Count == 0 ? null : receipts.Max(),
+            settings.Denominations,
+            await Waiters(shift, ct),
+            moves.Select(m => new DrawerMovementDto(
                     m.Id,
                     m.Kind.ToString(),
                     m.Amount,
@@ -135,15 +137,18 @@ public sealed class ShiftReader
                     m.Note,
                     names.GetValueOrDefault(m.ByUserId, "?"),
                     m.At))
-                .ToList());
+                .ToList(),
+            categories,
+            figures.MpesaNoCodeCount,
+            figures.MpesaNoCodeTotal);
     }
 
     /// <summary>The per-waiter list of a shift, read from the stored payments.</summary>
     public async Task<IReadOnlyList<WaiterCashDto>> Waiters(CashierShift shift, CancellationToken ct)
     {
-        // Only cash payments that were not refunded count as money handed over.
+        // Only cash payments that were not removed count as money handed over.
         var brought = await db.Payments.AsNoTracking()
-            .Where(p => p.ShiftId == shift.Id && p.Status != TicketStatus.Refunded
+            .Where(p => p.ShiftId == shift.Id && p.Status != PaymentStatus.Removed
                 && p.Type == PaymentType.Cash)
             .Select(p => new
             {

@@ -1,6 +1,4 @@
 using Jalnovo.Application.Common;
-using Jalnovo.Domain.Enums;
-using Jalnovo.Domain.Operations;
 
 namespace Jalnovo.Application.Day;
 

@@ -53,7 +53,7 @@ public sealed class CloseEmptyTicket(IJalnovoDb db, ICurrentSession session, IPe
 
         var now = clock.GetUtcNow();
 
-        ticket.Status = TicketStatus.Voided;
+        ticket.Status = TicketStatus.Cancelled;
         ticket.ClearLock();
         ticket.Touch(now);
 
@@ -63,8 +63,8 @@ public sealed class CloseEmptyTicket(IJalnovoDb db, ICurrentSession session, IPe
             db, [ticket.Id], "The ticket is no longer open.", now, ct);
 
         audit.Write(new AuditRecord("ticket.closed_empty", nameof(Ticket), ticket.Id.ToString(),
-            Before: new { ticket.Number, Status = nameof(TicketStatus.Open) },
-            After: new { Status = nameof(TicketStatus.Voided) },
+            OldValue: new { ticket.Number, Status = nameof(TicketStatus.Open) },
+            NewValue: new { Status = nameof(TicketStatus.Cancelled) },
             ApprovedByUserId: grant.ApprovedByUserId));
 
         await db.SaveChangesAsync(ct);

@@ -32,10 +32,10 @@ public sealed class DaySummaries
             .ToListAsync(ct);
 
         int ticketCount = await _db.Tickets.AsNoTracking()
-            .CountAsync(k => k.WorkPeriodId == workPeriodId && k.Status == TicketStatus.Paid, ct);
+            .CountAsync(k => k.WorkPeriodId == workPeriodId && k.Status == TicketStatus.Settled, ct);
 
         var payments = await _db.Payments.AsNoTracking()
-            .Where(p => p.WorkPeriodId == workPeriodId && p.Status == PaymentStatus.Posted)
+            .Where(p => p.WorkPeriodId == workPeriodId && p.Status == PaymentStatus.Final)
             .Select(p => new { p.Type, p.Amount })
             .ToListAsync(ct);
 
@@ -70,7 +70,7 @@ public sealed class DaySummaries
             .ToListAsync(ct);
 
         var moves = await _db.DrawerMovements.AsNoTracking()
-            .Where(m => m.WorkPeriodId == workPeriodId && m.Kind == DrawerMovementKind.CashOut)
+            .Where(m => m.WorkPeriodId == workPeriodId && m.Kind == DrawerMovementKind.PayOut)
             .Select(m => m.Amount)
             .ToListAsync(ct);
 
@@ -87,7 +87,7 @@ public sealed class DaySummaries
         // Payment types appear in enum order, each with its count and total of posted payments
         // only.
         var payTotals = payments.GroupBy(p => p.Type).OrderBy(g => g.Key)
-            .Select(g => new PaymentTotalDto(g.Key == PaymentType.MPesa ? "M-Pesa" : g.Key.ToString(), g.Count(), g.Sum(p => p.Amount))).ToList();
+            .Select(g => new PaymentTotalDto(g.Key == PaymentType.Mpesa ? "M-Pesa" : g.Key.ToString(), g.Count(), g.Sum(p => p.Amount))).ToList();
 
         DailySummaryDto? breakdown = null;
         // The money breakdown is only built when the period resolves to a business date; otherwise

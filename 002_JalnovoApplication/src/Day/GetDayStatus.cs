@@ -37,7 +37,7 @@ public sealed class GetDayStatus
     public async Task<DayStatusDto> Execute(CancellationToken ct)
     {
         var user = session.RequireUser();
-        if (await permissions.Check(user, "day.open_close", ct) != PermissionValue.Allow)
+        if (await permissions.Check(user, "day.open_close", ct) != PermissionValue.Allowed)
             throw new PermissionDeniedException("day.open_close");
 
         // Read without tracking, and only the first open period is taken.

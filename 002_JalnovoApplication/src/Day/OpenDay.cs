@@ -71,7 +71,7 @@ public sealed class OpenDay
         // leaves no "day.opened" entry behind.
         _audit.Write(new AuditRecord(
             "day.opened", "WorkPeriod", period.Id.ToString(),
-            After: new { period.OpenedAt },
+            NewValue: new { period.OpenedAt },
             ApprovedByUserId: grant.ApprovedByUserId));
 
         // Two tills can both pass the check above; the second save then fails on the unique index

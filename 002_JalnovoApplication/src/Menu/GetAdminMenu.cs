@@ -84,8 +84,8 @@ public sealed class GetAdminMenu
                         // back APART: an item's own assignments and its category's own are
                         // different associations, and the editor must be able to tell them
                         // apart.
-                        GroupIds: itemGroups,
-                        CategoryGroupIds: categoryGroups,
+                        OwnGroupIds: itemGroups,
+                        InheritedGroupIds: categoryGroups,
                         RowVersion: i.RowVersion,
                         VatExempt: i.VatExempt,
                         ImageFileId: i.ImageFileId);
@@ -109,7 +109,7 @@ public sealed class GetAdminMenu
 
             CanEdit: canEdit,
             CanEditPrices: canEditPrices,
-            VatRate: settings?.VatRate ?? 16,
+            BusinessVatRate: settings?.VatRate ?? 16,
             Currency: settings?.Currency ?? "KES");
     }
 }

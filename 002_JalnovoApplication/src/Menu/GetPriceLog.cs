@@ -8,7 +8,7 @@ namespace Jalnovo.Application.Menu;
 
 /// <summary>The price change log, newest first, with its ids resolved to names.</summary>
 /// <remarks>
-/// Only <c>Kind == Price</c> rows; other kinds of log entries are left out of this trail.
+/// Only <c>Kind == Menu</c> rows; other kinds of log entries are left out of this trail.
 /// </remarks>
 public sealed class GetPriceLog
 {
@@ -31,7 +31,7 @@ public sealed class GetPriceLog
 
         // take is clamped to 1..500, so 0 or a negative yields one row and 10000 yields 500.
         var rows = await _db.PriceChangeLogs.AsNoTracking()
-            .Where(l => l.Kind == ArchiveEntityKind.Price)
+            .Where(l => l.Kind == PriceChangeKind.Menu)
             .Where(l => itemId == null || l.MenuItemId == itemId)
             .OrderByDescending(l => l.At)
             .Take(Math.Clamp(take, 1, 500))
@@ -59,7 +59,7 @@ public sealed class GetPriceLog
             NewPrice: l.NewPrice,
             ChangedBy: users.GetValueOrDefault(l.ChangedByUserId, "?"),
             ApprovedBy: l.ApprovedByUserId is { } a ? users.GetValueOrDefault(a) : null,
-            Source: l.TerminalId is { } t ? terminals.GetValueOrDefault(t, "?") : "Admin site",
-            Origin: l.Source)).ToList();
+            Where: l.TerminalId is { } t ? terminals.GetValueOrDefault(t, "?") : "Admin site",
+            Source: l.Source)).ToList();
     }
 }

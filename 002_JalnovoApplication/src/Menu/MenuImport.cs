@@ -493,7 +493,7 @@ public sealed class MenuImport(IJalnovoDb db, MenuAccess access, IAuditLog audit
         // Counts come from the plan. Skipped is the number of error rows, which Apply only reaches
         // when skipping is allowed.
         audit.Write(new AuditRecord("menu.imported",
-            Detail: new
+            NewValue: new
             {
                 Summary = $"Import: {result.New} new, {result.Updated} updated, {result.PriceChanges} prices changed"
                     + (result.Deactivated > 0 ? $", {result.Deactivated} deactivated" : "")

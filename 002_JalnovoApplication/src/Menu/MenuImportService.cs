@@ -5,8 +5,6 @@ namespace Jalnovo.Application.Menu;
 
 using Microsoft.EntityFrameworkCore;
 
-using Jalnovo.Domain.Entities;
-using Jalnovo.Domain.Interfaces;
 
 /// <summary>
 /// One row's outcome, for the preview.
@@ -23,7 +21,7 @@ public sealed record ImportRow(
     string Name,
     string Category,
     IReadOnlyList<ImportChange> Changes,
-    string? Error);
+    string? Error = null);
 
 /// <summary>
 /// One column's difference between the sheet and the menu.
@@ -32,7 +30,7 @@ public sealed record ImportRow(
 /// <param name="Old">What the menu has now.</param>
 /// <param name="New">What the sheet says.</param>
 /// <param name="IsPrice">True when the column is the price.</param>
-public sealed record ImportChange(string Field, string Old, string New, bool IsPrice);
+public sealed record ImportChange(string Field, string? Old, string New, bool IsPrice = false);
 
 /// <summary>
 /// The preview: what the sheet says, what that means, before anything

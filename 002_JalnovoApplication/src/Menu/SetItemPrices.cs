@@ -86,6 +86,6 @@ public sealed class SetItemPrices(IJalnovoDb db, MenuAccess access, IAuditLog au
         if (price == 0 && !allowZero)
             throw new DomainException("A price of 0 makes the item free. Confirm to save it.", "price_zero");
         // For example, 1.50 passes, while 1.005 rounds to 1.00 (or 1.01) and is rejected.
-        if (price is { } p && decimal.Round(p, 2) != p) throw new DomainException("Prices are in whole cents.", "price_negative");
+        if (price is { } p && decimal.Round(p, 2) != p) throw new DomainException("Prices are in whole cents.", "price_cents");
     }
 }

@@ -52,7 +52,7 @@ public sealed class Accounts
         // account is listed once; known.Add also drops a code a second time if it repeats across
         // groups.
         foreach (var group in Groups.Append(
-            ("Other", accounts.Select(a => a.Code)
+            (Group: "Other", Codes: accounts.Select(a => a.Code)
                 .Where(c => Groups.All(g => !g.Codes.Contains(c))).ToArray())))
         {
             // Credit-side groups are negated so a credit balance reads positive, e.g. sales with
@@ -151,8 +151,8 @@ public sealed class Accounts
     private async Task Require(CancellationToken ct)
     {
         var user = session.RequireUser();
-        // Any permission level other than None is enough to read balances and statements.
-        if (await permissions.Check(user, "cash.book", ct) == PermissionValue.None)
+        // Any permission level other than NotAllowed is enough to read balances and statements.
+        if (await permissions.Check(user, "cash.book", ct) == PermissionValue.NotAllowed)
             throw new PermissionDeniedException("cash.book");
     }
 }

@@ -21,7 +21,7 @@ public sealed class CashBook(
         var user = session.RequireUser();
         await access.RequireView(user, ct);
 
-        var canRecord = await permissions.Check(user, "cash.book", ct) != PermissionValue.None;
+        var canRecord = await permissions.Check(user, "cash.book", ct) != PermissionValue.NotAllowed;
 
         return new CashBookDto(date,
             await Tiles(db, date, ct),
@@ -242,7 +242,7 @@ public sealed class CashBook(
         else if (all)
         {
             // No money moved: show the equity or revenue side, else the first debit.
-            var net = e.Lines.FirstOrDefault(l => l.Account.Type is AccountType.Equity or AccountType.Revenue)
+            var net = e.Lines.FirstOrDefault(l => l.Account.Type is AccountType.Equity or AccountType.Income)
                 ?? e.Lines.First(l => l.Debit > 0);
             var value = net.Debit - net.Credit;
             yield return Row(text, net.Account.Name, value < 0 ? -value : null, value > 0 ? value : null);

@@ -62,12 +62,12 @@ public sealed class CashBookPrint(
     public async Task<byte[]> Pdf(DateOnly date, CancellationToken ct)
     {
         await access.RequireView(session.RequireUser(), ct);
-        var summary = await Summaries.For(db, date, withStockLoss: true, ct);
+        var summary = await Summaries.For(db, date, includeLate: true, ct);
         var tiles = await CashBook.Tiles(db, date, ct);
         var name = (await SettingsRegistry.Load(db, ct)).String("business.name");
 
         var pdf = new SimplePdf();
-        pdf.Text(50, 60, $"Daily summary · {date:dddd d MMMM yyyy}", 18, strong: true);
+        pdf.Text(50, 60, $"Daily summary · {date:dddd d MMMM yyyy}", 18, bold: true);
         pdf.Text(50, 80, name, 11);
         float y = 115;
         foreach (var (label, amount, strong) in Lines(summary))
@@ -75,13 +75,13 @@ public sealed class CashBookPrint(
             pdf.Text(50, y, label, 11, strong);
             // Right-aligns the amount by subtracting its measured width from the right margin, so
             // figures line up on their last digit.
-            pdf.Text(SimplePdf.PageWidth - 50 - SimplePdf.Width(amount, 11), y, amount, 11, strong);
+            pdf.Text(pdf.PaperWidth - 50 - SimplePdf.Measure(amount, 11, strong), y, amount, 11, strong);
             // Strong lines get a hairline rule just below the text to mark subtotals.
-            if (strong) pdf.Line(50, y + 6, SimplePdf.PageWidth - 50, y + 6, 0.25f);
+            if (strong) pdf.Line(50, y + 6, pdf.PaperWidth - 50, y + 6, 0.25f);
             y += 20;
         }
         y += 15;
-        pdf.Text(50, y, "At the end of the day", 12, strong: true);
+        pdf.Text(50, y, "At the end of the day", 12, bold: true);
         y += 20;
         foreach (var (label, amount) in new (string, decimal)[]
         {
@@ -90,7 +90,7 @@ public sealed class CashBookPrint(
         })
         {
             pdf.Text(50, y, label, 11);
-            pdf.Text(SimplePdf.PageWidth - 50 - SimplePdf.Width(Amount(amount), 11), y, Amount(amount), 11);
+            pdf.Text(pdf.PaperWidth - 50 - SimplePdf.Measure(Amount(amount), 11), y, Amount(amount), 11);
             y += 20;
         }
         y += 10;
@@ -111,7 +111,7 @@ public sealed class CashBookPrint(
         var printer = await db.Printers.AsNoTracking()
             .FirstOrDefaultAsync(p => p.Id == r.PrinterId && p.Active, ct)
             ?? throw new DomainException("Choose a printer that is switched on.");
-        var summary = await Summaries.For(db, date, withStockLoss: true, ct);
+        var summary = await Summaries.For(db, date, includeLate: true, ct);
         var name = (await SettingsRegistry.Load(db, ct)).String("business.name");
 
         var builder = new ReceiptBuilder(printer.Columns, printer.CutAfterSlip)

@@ -80,7 +80,7 @@ public sealed class ExpenseCategories(
 
         // Before is left null here, so the audit entry records only the new values.
         audit.Write(new AuditRecord("money.category_changed", nameof(ExpenseCategory), category.Id.ToString(),
-            Before: null, After: new { name, r.Active }));
+            OldValue: null, NewValue: new { name, r.Active }));
 
         // The audit entry is written before saving, so it is part of the same save as the change.
         await db.SaveChangesAsync(ct);
@@ -103,7 +103,7 @@ public sealed class ExpenseCategories(
 
         db.ExpenseCategories.Remove(category);
         audit.Write(new AuditRecord("money.category_changed", nameof(ExpenseCategory), id.ToString(),
-            Before: new { category.Name }, After: null));
+            OldValue: new { category.Name }, NewValue: null));
 
         await db.SaveChangesAsync(ct);
         return await List(ct);
@@ -112,8 +112,8 @@ public sealed class ExpenseCategories(
     private async Task Require(CancellationToken ct)
     {
         var user = session.RequireUser();
-        // Only Edit passes. A read-only grant is refused the same as no grant.
-        if (await permissions.Check(user, "cash.book", ct) != PermissionValue.Edit)
+        // Only Allowed passes. A read-only grant is refused the same as no grant.
+        if (await permissions.Check(user, "cash.book", ct) != PermissionValue.Allowed)
             throw new PermissionDeniedException("cash.book");
     }
 

@@ -9,15 +9,7 @@ public sealed record ExpenseRequest(
     string? Reference,
     string? Note,
     Guid? AttachmentFileId,
-    DateOnly? Date)
-{
-    /// <summary>The body without the receipt photo, for clients that omit it.</summary>
-    public ExpenseRequest(Guid CategoryId, decimal Amount, Domain.Money.MoneyAccount PaidFrom,
-        string? Payee, string? Reference, string? Note, DateOnly? Date)
-        : this(CategoryId, Amount, PaidFrom, Payee, Reference, Note, null, Date)
-    {
-    }
-}
+    DateOnly? Date);
 
 /// <summary>Paying a supplier - and which deliveries the payment is for.</summary>
 public sealed record SupplierPaymentRequest(

@@ -123,7 +123,7 @@ public sealed class MoneyActions(
 
         return await Record(new MoneyDocument
         {
-            Kind = MoneyDocumentKind.Transfer,
+            Kind = MoneyDocumentKind.MoveMoney,
             Amount = Amount(r.Amount),
             Fee = fee,
             From = r.From,
@@ -136,7 +136,7 @@ public sealed class MoneyActions(
     public Task<MoneyDocumentDto> OwnerMoney(OwnerMoneyRequest r, CancellationToken ct) =>
         Record(new MoneyDocument
         {
-            Kind = r.TookOut ? MoneyDocumentKind.OwnerDraw : MoneyDocumentKind.OwnerInput,
+            Kind = r.TookOut ? MoneyDocumentKind.OwnerDrawing : MoneyDocumentKind.OwnerCapital,
             Amount = Amount(r.Amount),
             From = r.TookOut ? r.Account : null,
             To = r.TookOut ? null : r.Account,
@@ -255,7 +255,7 @@ public sealed class MoneyActions(
         }
 
         audit.Write(new AuditRecord("money.approved", nameof(MoneyDocument), id.ToString(),
-            After: new { Kind = document.Kind.ToString() }, ActorUserId: user.UserId));
+            NewValue: new { Kind = document.Kind.ToString() }, UserId: user.UserId));
 
         // Changes are saved inside the transaction and committed before the event is published, so
         // listeners read the state after the commit.
@@ -291,7 +291,7 @@ public sealed class MoneyActions(
         // A note given on rejection replaces any earlier note, and a blank note clears it.
         document.RejectNote = Note(r.Note);
         audit.Write(new AuditRecord("money.rejected", nameof(MoneyDocument), id.ToString(),
-            After: new { document.RejectNote }, ActorUserId: user.UserId));
+            NewValue: new { document.RejectNote }, UserId: user.UserId));
 
         await db.SaveChangesAsync(ct);
         await events.Publish(Event, new { }, ct);
@@ -332,7 +332,7 @@ public sealed class MoneyActions(
         if (postNow) await PostReversal(document, user.UserId, ct);
 
         audit.Write(new AuditRecord("money.reversed", nameof(MoneyDocument), id.ToString(),
-            After: new { Reason = reason, Requested = !postNow }));
+            NewValue: new { Reason = reason, Requested = !postNow }));
 
         await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
@@ -378,7 +378,7 @@ public sealed class MoneyActions(
     {
         MoneyDocumentKind.Expense => (d.Note ?? (d.CategoryId is { } category ? categories.GetValueOrDefault(category) : null) ?? d.Payee ?? "Expense") + " (expense)",
         MoneyDocumentKind.SupplierPayment => "Paid " + (suppliers.GetValueOrDefault(d.SupplierId ?? Guid.Empty) ?? "supplier"),
-        MoneyDocumentKind.Transfer => (d.From, d.To) switch
+        MoneyDocumentKind.MoveMoney => (d.From, d.To) switch
         {
             (MoneyAccount.Safe, MoneyAccount.Bank) => "Banked cash",
             (MoneyAccount.Mpesa, MoneyAccount.Bank) => "M-Pesa to bank",
@@ -386,8 +386,8 @@ public sealed class MoneyActions(
             (MoneyAccount.Mpesa, MoneyAccount.Safe) => "M-Pesa to the safe",
             _ => "Moved money · " + AccountName(d.From!.Value) + " to " + AccountName(d.To!.Value)
         },
-        MoneyDocumentKind.OwnerDraw => "Owner took money",
-        MoneyDocumentKind.OwnerInput => "Owner put money in",
+        MoneyDocumentKind.OwnerDrawing => "Owner took money",
+        MoneyDocumentKind.OwnerCapital => "Owner put money in",
         MoneyDocumentKind.OtherIncome => "Other income · " + d.Note,
         _ => "Opening balances"
     };
@@ -421,13 +421,13 @@ public sealed class MoneyActions(
         await using var tx = await db.Database.BeginTransactionAsync(ct);
 
         db.MoneyDocuments.Add(document);
-        // The audit entry records whether the document was left pending. The actor is the
-        // approver, which is null on the normal path.
+        // The audit entry records whether the document was left pending, and the approver,
+        // which is null on the normal path.
         audit.Write(new AuditRecord("money.recorded", nameof(MoneyDocument), document.Id.ToString(),
-            After: new { Kind = document.Kind.ToString(), document.BusinessDate, document.Amount, document.Fee,
+            NewValue: new { Kind = document.Kind.ToString(), document.BusinessDate, document.Amount, document.Fee,
                 From = document.From?.ToString(), To = document.To?.ToString(), document.CategoryId,
                 document.SupplierId, document.Payee, document.Reference, document.Note, Pending = !postNow },
-            ActorUserId: approvedBy));
+            ApprovedByUserId: approvedBy));
 
         if (postNow)
         {
@@ -497,7 +497,7 @@ public sealed class MoneyActions(
                 lines.Add(JournalLineDraft.Cr(AccountCode(d.From!.Value), d.Amount, "Paid supplier"));
                 break;
 
-            case MoneyDocumentKind.Transfer:
+            case MoneyDocumentKind.MoveMoney:
                 // The fee rides on the same entry as the transfer it was charged for.
                 lines.Add(JournalLineDraft.Dr(AccountCode(d.To!.Value), d.Amount, "Moved in"));
                 lines.Add(JournalLineDraft.Cr(AccountCode(d.From!.Value), d.Amount, "Moved out"));
@@ -511,12 +511,12 @@ public sealed class MoneyActions(
                 }
                 break;
 
-            case MoneyDocumentKind.OwnerDraw:
+            case MoneyDocumentKind.OwnerDrawing:
                 lines.Add(JournalLineDraft.Dr("OWNERS_DRAWINGS", d.Amount, "Owner took money"));
                 lines.Add(JournalLineDraft.Cr(AccountCode(d.From!.Value), d.Amount, "Owner took money"));
                 break;
 
-            case MoneyDocumentKind.OwnerInput:
+            case MoneyDocumentKind.OwnerCapital:
                 lines.Add(JournalLineDraft.Dr(AccountCode(d.To!.Value), d.Amount, "Owner put money in"));
                 lines.Add(JournalLineDraft.Cr("OWNERS_CAPITAL", d.Amount, "Owner put money in"));
                 break;

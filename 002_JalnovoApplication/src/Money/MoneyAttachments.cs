@@ -25,8 +25,8 @@ public sealed class MoneyAttachments(
     public async Task<AttachmentDto> Upload(FileUpload upload, CancellationToken ct)
     {
         var user = session.RequireUser();
-        // Any level above None may upload, unlike the category changes, which need Edit.
-        if (await permissions.Check(user, "cash.expense", ct) == PermissionValue.None)
+        // Any level above NotAllowed may upload, unlike the category changes, which need Allowed.
+        if (await permissions.Check(user, "cash.expense", ct) == PermissionValue.NotAllowed)
             throw new PermissionDeniedException("cash.expense");
 
         // This check uses the reported length to refuse an oversized upload before reading it.

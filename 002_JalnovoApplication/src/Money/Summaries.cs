@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Jalnovo.Application.Abstractions;
-using Jalnovo.Domain.Catalog;
 using Jalnovo.Domain.Ledger;
 using Jalnovo.Domain.Service;
 using Jalnovo.Domain.Stock;
@@ -147,7 +146,7 @@ public static class Summaries
         return await db.OrderLines.AsNoTracking()
             .Join(db.Tickets.Where(k => periods.Contains(k.WorkPeriodId)),
                   l => l.TicketId, k => k.Id, (l, k) => l)
-            .Where(l => l.Status == TicketStatus.Active
+            .Where(l => l.Status != OrderLineStatus.Cancelled && l.VoidedAt == null
                      && l.MenuItemId != null && !withRecipe.Contains(l.MenuItemId!.Value))
             .Select(l => l.Name)
             .Distinct()

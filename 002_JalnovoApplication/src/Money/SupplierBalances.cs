@@ -22,18 +22,18 @@ public static class SupplierBalances
         // delivery.
         var owed = await db.Deliveries.AsNoTracking()
             .Where(d =>
-                d.Payment == Payment.Credit
-                && d.Status == StockDocumentStatus.Confirmed
-                && (d.ReversalStatus == null || d.ReversalStatus != StockDocumentStatus.Confirmed))
+                d.Payment == DeliveryPayment.OnCredit
+                && d.Status == StockDocumentStatus.Posted
+                && (d.ReversalStatus == null || d.ReversalStatus != StockDocumentStatus.Posted))
             .GroupBy(d => d.SupplierId)
             .Select(g => new { g.Key, Total = g.Sum(d => d.Total) })
             .ToDictionaryAsync(x => x.Key, x => x.Total, ct);
 
         var docs = await db.MoneyDocuments.AsNoTracking()
             .Where(d =>
-                (d.Kind == MoneyDocumentKind.Bill || d.Kind == MoneyDocumentKind.OpeningBalance)
-                && d.Status == MoneyDocumentStatus.Confirmed
-                && (d.ReversalStatus == null || d.ReversalStatus != MoneyDocumentStatus.Confirmed))
+                (d.Kind == MoneyDocumentKind.SupplierPayment || d.Kind == MoneyDocumentKind.OpeningBalances)
+                && d.Status == MoneyDocumentStatus.Posted
+                && (d.ReversalStatus == null || d.ReversalStatus != MoneyDocumentStatus.Posted))
             .ToListAsync(ct);
 
         // Suppliers with no credit deliveries enter the dictionary here, so their balance can go
@@ -42,7 +42,7 @@ public static class SupplierBalances
         foreach (var d in docs)
         {
             // A bill reduces what is owed; opening balance lines add to it.
-            if (d.Kind == MoneyDocumentKind.Bill && d.SupplierId is { } billSupplier)
+            if (d.Kind == MoneyDocumentKind.SupplierPayment && d.SupplierId is { } billSupplier)
                 owed[billSupplier] = owed.GetValueOrDefault(billSupplier) - d.Amount;
             // Lines without a supplier are skipped. One document can move several suppliers'
             // balances.

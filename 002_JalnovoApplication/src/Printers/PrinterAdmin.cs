@@ -96,7 +96,7 @@ public sealed class PrinterAdmin
                         "development_only");
                 return "";
 
-            case PrinterConnection.Via:
+            case PrinterConnection.ViaTerminal:
                 // A missing terminal id and an id with no matching terminal both give the same
                 // error.
                 if (owningTerminalId is not { } tid || !await _db.Terminals.AnyAsync(t => t.Id == tid, ct))
@@ -105,7 +105,7 @@ public sealed class PrinterAdmin
                     throw new DomainException("Choose the printer's name on that terminal.", "address_required");
                 return typed;
 
-            case PrinterConnection.Lan:
+            case PrinterConnection.Network9100:
             {
                 // Accepts a bare IP (port 9100 implied) or IP:port.
                 var host = typed;
@@ -127,7 +127,7 @@ public sealed class PrinterAdmin
                 return $"{host}:{port}";
             }
 
-            case PrinterConnection.Windows:
+            case PrinterConnection.WindowsShare:
                 // Needs two leading backslashes, a server of at least one character, a further
                 // backslash and a share name after it. "\\A\B" is five characters and passes,
                 // while "\\A\" is refused.
@@ -142,10 +142,3 @@ public sealed class PrinterAdmin
     }
 }
 
-public sealed record PrinterRow(Guid Id, string Name, PrinterConnection ConnectionMode, string Address,
-    Guid? OwningTerminalId, string? OwningTerminalName, string ConnectionText, int PaperWidthMm,
-    bool CutAfterSlip, bool OpenDrawerOnReceipt, bool Active, PrinterStatus Status, string? LastError,
-    DateTime? LastPrintedAt, int FailedJobs, IReadOnlyList<PrinterUse> UsedBy, string DispenseTemplate, uint RowVersion);
-
-/// <summary>One terminal, and what it uses a printer for.</summary>
-public sealed record PrinterUse(string TerminalName, IReadOnlyList<string> Roles);

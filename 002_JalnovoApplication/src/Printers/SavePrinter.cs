@@ -106,7 +106,7 @@ public sealed class SavePrinter(
         // Only a USB printer belongs to a terminal; for any other mode the owning terminal is
         // cleared, whatever the request sent.
         printer.OwningTerminalId =
-            request.ConnectionMode == PrinterConnection.Usb
+            request.ConnectionMode == PrinterConnection.ViaTerminal
                 ? request.OwningTerminalId
                 : null;
         printer.PaperWidthMm = request.PaperWidthMm;

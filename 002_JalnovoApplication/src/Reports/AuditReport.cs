@@ -9,7 +9,7 @@ public sealed class AuditReport : ReportBase
     public override ReportDefinition Definition { get; } = new(
         "audit", "Audit log", "permissions.manage",
         ["user", "action", "entity", "search"],
-        UsesPeriod: true, SupportsPdf: false);
+        UsesPeriod: true);
 
     public const int MaxRows = 5000;
 

@@ -10,7 +10,7 @@ namespace Jalnovo.Application.Reports;
 public sealed class DailySummaryReport : ReportBase
 {
     public override ReportDefinition Definition { get; } = new(
-        "daily-summary", "Daily summary", "reports.all", [], HasDate: true, HasTiming: true);
+        "daily-summary", "Daily summary", "reports.all", []);
 
     public override async Task<ReportResult> Run(ReportContext c, CancellationToken ct)
     {
@@ -19,7 +19,7 @@ public sealed class DailySummaryReport : ReportBase
         {
             var d = await Summaries.For(c.Db, c.Period.From, true, ct);
 
-            var figures = new ReportTable(Columns:
+            var figures = new ReportTable(null, Columns:
             [
                 new("line", "Line", ColumnType.Text),
                 new("amount", "Amount", ColumnType.Money)
@@ -36,7 +36,7 @@ public sealed class DailySummaryReport : ReportBase
         for (var date = c.Period.From; date <= c.Period.To; date = date.AddDays(1))
             rows.Add(await Summaries.For(c.Db, date, true, ct));
 
-        var table = new ReportTable(Columns:
+        var table = new ReportTable(null, Columns:
         [
             new("date", "Date", ColumnType.Date),
             new("sales", "Sales (incl. VAT)", ColumnType.Money),
@@ -51,7 +51,7 @@ public sealed class DailySummaryReport : ReportBase
             new("result", "Net", ColumnType.Money)
         ],
             Groups: [new(null, [.. rows.Select(d => Row(d.Date, [d]))])],
-            Total: Row("Total", rows));
+            Totals: Row("Total", rows));
 
         return await Result(c, [table], ct,
             NoRecipe(rows.SelectMany(r => r.NoRecipeItems).Distinct().Count()));

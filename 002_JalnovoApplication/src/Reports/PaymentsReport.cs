@@ -18,7 +18,7 @@ public sealed class PaymentsReport : ReportBase
         // ---- payments taken in the period, joined to their ticket for its number ----
         var payments = await c.Db.Payments.AsNoTracking()
             .Join(c.Db.Tickets.AsNoTracking(), p => p.TicketId, k => k.Id, (p, k) => new { p, k })
-            .Where(x => ids.Contains(x.p.WorkPeriodId) && x.p.Status == PaymentStatus.Taken)
+            .Where(x => ids.Contains(x.p.WorkPeriodId) && x.p.Status != PaymentStatus.Removed)
             .Select(x => new { x.p.Type, x.p.Amount, x.p.MpesaCode, x.p.TakenByUserId, x.p.BroughtByUserId, x.p.ShiftId, x.p.TakenAt, TicketId = x.k.Id, x.k.Number })
             .ToListAsync(ct);
         // The cashier and waiter filters run in memory after the query. Both feed the shift sums
@@ -53,7 +53,7 @@ public sealed class PaymentsReport : ReportBase
             .Select(k => new
             {
                 k.Id, k.Number, k.OpenedByUserId, k.OpenedAt, Table = k.Table != null ? k.Table.Name : k.CustomerName,
-                Total = k.Lines.Where(l => l.Status != OrderLineStatus.Sent && l.Status != OrderLineStatus.ReadyToCollect && l.VoidedAt == null).Sum(l => l.Gross - l.Discount)
+                Total = k.Lines.Where(l => l.Status != OrderLineStatus.Cancelled && l.Status != OrderLineStatus.Voided && l.VoidedAt == null).Sum(l => l.Gross - l.Discount)
             })
             .OrderBy(k => k.Number)
             .ToListAsync(ct);
@@ -63,14 +63,14 @@ public sealed class PaymentsReport : ReportBase
         {
             var cash = ByType(s.Id, PaymentType.Cash);
             var drops = Moves(s.Id, DrawerMovementKind.Drop);
-            var pays = Moves(s.Id, DrawerMovementKind.Payout);
+            var pays = Moves(s.Id, DrawerMovementKind.PayOut);
             // A shift's stored Expected wins, so closed shifts keep the figure they were signed
             // off against. Otherwise it is worked out from cash only, since M-Pesa and card never
             // enter the drawer. Example: float 5,000 + cash 12,000 − drops 8,000 − pay-outs 500 =
             // 8,500.
             var expected = s.Expected ?? (s.OpeningFloat + cash - drops - pays);
             return ReportRow.Of(c.UserName(s.CashierUserId) + " · " + c.TerminalName(s.TerminalId), s.OpenedAt, s.OpeningFloat,
-                cash, ByType(s.Id, PaymentType.MPesa), ByType(s.Id, PaymentType.Card), pays, drops,
+                cash, ByType(s.Id, PaymentType.Mpesa), ByType(s.Id, PaymentType.Card), pays, drops,
                 expected, s.Counted, s.Difference, s.IsOpen ? "Open" : c.UserName(s.SignedOffByUserId));
         }).ToList();
 
@@ -87,9 +87,9 @@ public sealed class PaymentsReport : ReportBase
                 new ReportColumn("difference", "Difference", ColumnType.Money), new ReportColumn("signed", "Signed off by", ColumnType.Text)
             },
             new[] { new ReportGroup(null, shiftRows) },
-            total: ReportRow.Of("Total", null, shifts.Sum(s => s.OpeningFloat), shifts.Sum(s => ByType(s.Id, PaymentType.Cash)),
-                shifts.Sum(s => ByType(s.Id, PaymentType.MPesa)), shifts.Sum(s => ByType(s.Id, PaymentType.Card)),
-                shifts.Sum(s => Moves(s.Id, DrawerMovementKind.Payout)), shifts.Sum(s => Moves(s.Id, DrawerMovementKind.Drop)),
+            Totals: ReportRow.Of("Total", null, shifts.Sum(s => s.OpeningFloat), shifts.Sum(s => ByType(s.Id, PaymentType.Cash)),
+                shifts.Sum(s => ByType(s.Id, PaymentType.Mpesa)), shifts.Sum(s => ByType(s.Id, PaymentType.Card)),
+                shifts.Sum(s => Moves(s.Id, DrawerMovementKind.PayOut)), shifts.Sum(s => Moves(s.Id, DrawerMovementKind.Drop)),
                 null, null, shifts.Sum(s => s.Difference ?? 0), null));
 
         // ---- per-waiter ----
@@ -106,12 +106,12 @@ public sealed class PaymentsReport : ReportBase
             },
             new[] { new ReportGroup(null, waiters.Select(w =>
                 ReportRow.Of(c.UserName(w), typed.Where(p => p.BroughtByUserId == w && p.Type == PaymentType.Cash).Sum(p => p.Amount),
-                    typed.Where(p => p.BroughtByUserId == w && p.Type == PaymentType.MPesa).Sum(p => p.Amount),
+                    typed.Where(p => p.BroughtByUserId == w && p.Type == PaymentType.Mpesa).Sum(p => p.Amount),
                     typed.Where(p => p.BroughtByUserId == w && p.Type == PaymentType.Card).Sum(p => p.Amount),
                     typed.Where(p => p.BroughtByUserId == w).Sum(p => p.Amount),
                     openBills.Count(b => b.OpenedByUserId == w), openBills.Where(b => b.OpenedByUserId == w).Sum(b => b.Total))).ToList()) },
-            total: ReportRow.Of("Total", typed.Where(p => p.Type == PaymentType.Cash).Sum(p => p.Amount),
-                typed.Where(p => p.Type == PaymentType.MPesa).Sum(p => p.Amount),
+            Totals: ReportRow.Of("Total", typed.Where(p => p.Type == PaymentType.Cash).Sum(p => p.Amount),
+                typed.Where(p => p.Type == PaymentType.Mpesa).Sum(p => p.Amount),
                 typed.Where(p => p.Type == PaymentType.Card).Sum(p => p.Amount),
                 typed.Sum(p => p.Amount), openBills.Count, openBills.Sum(b => b.Total)));
 
@@ -125,11 +125,11 @@ public sealed class PaymentsReport : ReportBase
 
         // ---- M-Pesa codes received (every mpesa payment) ----
         // Grouped by whether a code was recorded for the payment.
-        if (f.PaymentType is null or PaymentType.MPesa)
+        if (f.PaymentType is null or PaymentType.Mpesa)
         {
             // Inside this branch the type filter is either absent or M-Pesa, so payments gives the
             // same rows typed would.
-            var mpesa = payments.Where(p => p.Type == PaymentType.MPesa).OrderBy(p => p.TakenAt).ToList();
+            var mpesa = payments.Where(p => p.Type == PaymentType.Mpesa).OrderBy(p => p.TakenAt).ToList();
             var codes = mpesa
                 .Select(p => new ReportRow(new object?[]
                 {

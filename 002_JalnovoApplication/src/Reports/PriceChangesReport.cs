@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Jalnovo.Application.Db;
+using Jalnovo.Domain.Menu;
 
 namespace Jalnovo.Application.Reports;
 
@@ -32,31 +32,32 @@ public sealed class PriceChangesReport : ReportBase
         // and the result has no tables.
         if (f.Kind is null || f.Kind == "Menu")
         {
-            var history = await c.Db.ProductListPriceHistory().AsNoTracking()
-                .WhereChangedAt(f, c.Period.Start, c.Period.End)
-                .WhereUser(f.UserId)
-                .OrderByDescending(h => h.ChangedAt)
+            var history = await c.Db.PriceChangeLogs.AsNoTracking()
+                .Where(h => h.Kind == PriceChangeKind.Menu && h.PriceListId != null
+                    && h.At >= c.Period.Start && h.At < c.Period.End
+                    && (f.UserId == null || h.ChangedByUserId == f.UserId))
+                .OrderByDescending(h => h.At)
                 .Select(h => new
                 {
-                    At = h.ChangedAt,
+                    h.At,
                     h.OldPrice,
                     h.NewPrice,
                     h.ChangedByUserId,
                     h.Source,
-                    Item = h.ProductName,
-                    List = h.ListName
+                    Item = c.Db.MenuItems.Where(m => m.Id == h.MenuItemId).Select(m => m.Name).FirstOrDefault(),
+                    List = c.Db.PriceLists.Where(l => l.Id == h.PriceListId).Select(l => l.Name).FirstOrDefault()
                 })
                 .ToListAsync(ct);
 
-            tables.Add(new ReportTable("Prices set", "each time a price on a list is edited",
+            tables.Add(new ReportTable("Prices set",
             [
-                new("Item", field: ReportFieldKey.MenuItem),
-                new("List", ReportColumnGroup.Identity),
-                new("Previous"), new("New"),
-                new("Changed by", field: ReportFieldKey.ChangedBy),
-                new("How", ReportColumnGroup.Audit),
-                new("At")
-            ], history
+                new("item", "Item"),
+                new("list", "List"),
+                new("previous", "Previous", ColumnType.Money), new("new", "New", ColumnType.Money),
+                new("changedBy", "Changed by"),
+                new("how", "How"),
+                new("at", "At", ColumnType.DateTime)
+            ], [new ReportGroup(null, history
                 .Select(m => ReportRow.Of(
                     m.Item ?? "(deleted)",
                     m.List,
@@ -65,46 +66,49 @@ public sealed class PriceChangesReport : ReportBase
                     c.UserName(m.ChangedByUserId),
                     m.Source == "import" ? "Import" : "Admin site",
                     m.At))
-                .ToList(), limit: ReportRunner.AllNumbers));
+                .ToList())], Footer: ["Each time a price on a list is edited."]));
         }
 
         if (f.Kind is null || f.Kind == "Ticket")
         {
             var ids = c.Period.PeriodIds;
-            var lines = await c.Db.TicketLinePriceHistory().AsNoTracking()
-                .Where(h => ids.Contains(h.TicketLine.Ticket.WorkPeriodId))
-                .WhereUser(f.UserId)
-                .Select(h => new
-                {
-                    At = h.ChangedAt,
-                    Id = h.TicketLineId,
-                    Number = h.TicketLine.Ticket.TicketNumber,
-                    h.Name,
-                    h.TicketLine.Quantity,
-                    h.OldPrice,
-                    h.NewPrice,
-                    h.ChangedByUserId,
-                    h.ApprovedByUserId
-                })
+            var lines = await (
+                    from h in c.Db.PriceChangeLogs.AsNoTracking()
+                    join l in c.Db.OrderLines.AsNoTracking() on h.OrderLineId equals (Guid?)l.Id
+                    join k in c.Db.Tickets.AsNoTracking() on l.TicketId equals k.Id
+                    where h.Kind == PriceChangeKind.Ticket && ids.Contains(k.WorkPeriodId)
+                          && (f.UserId == null || h.ChangedByUserId == f.UserId)
+                    select new
+                    {
+                        h.At,
+                        TicketId = k.Id,
+                        k.Number,
+                        l.Name,
+                        l.Quantity,
+                        h.OldPrice,
+                        h.NewPrice,
+                        h.ChangedByUserId,
+                        h.ApprovedByUserId
+                    })
                 .ToListAsync(ct);
 
-            tables.Add(new ReportTable("Altered in the till", "price lines entered at the register",
+            tables.Add(new ReportTable("Altered in the till",
             [
-                new("Ticket", ReportColumnGroup.Identity),
-                new("Item", field: ReportFieldKey.MenuItem),
-                new("Old"), new("New"),
-                new("Qty", ReportColumnGroup.Measure),
-                new("Change"),
-                new("Done by", field: ReportFieldKey.ChangedBy),
-                new("Approved by", field: ReportFieldKey.ApprovedBy),
-                new("At")
-            ], lines
+                new("ticket", "Ticket", ColumnType.Ticket),
+                new("item", "Item"),
+                new("old", "Old", ColumnType.Money), new("new", "New", ColumnType.Money),
+                new("qty", "Qty", ColumnType.Quantity),
+                new("change", "Change", ColumnType.Money),
+                new("doneBy", "Done by"),
+                new("approvedBy", "Approved by"),
+                new("at", "At", ColumnType.DateTime)
+            ], [new ReportGroup(null, lines
                 .OrderBy(p => change(p.OldPrice, p.NewPrice, p.Quantity))
                 .Select(p => new ReportRow([p.Number, p.Name, p.OldPrice, p.NewPrice, p.Quantity,
                     change(p.OldPrice, p.NewPrice, p.Quantity),
                     c.UserName(p.ChangedByUserId), c.UserName(p.ApprovedByUserId), p.At],
-                    p.Id, false))
-                .ToList(), limit: ReportRunner.AllNumbers));
+                    p.TicketId, false))
+                .ToList())], Footer: ["Price lines entered at the register."]));
         }
 
         return await Result(c, tables, ct);

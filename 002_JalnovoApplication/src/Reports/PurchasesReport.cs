@@ -13,12 +13,10 @@ namespace Jalnovo.Application.Reports;
 public sealed class PurchasesReport : ReportBase
 {
     public override ReportDefinition Definition { get; } = new(
-        Id: "purchases",
-        Name: "Purchases",
+        Key: "purchases",
+        Title: "Purchases",
         Permission: "reports.all",
-        Filters: ["supplier", "location"],
-        HasSummary: true,
-        QuickFilter: false);
+        Filters: ["supplier", "location"]);
 
     /// <summary>One signed movement on the supplier-payables account.</summary>
     public sealed record PayablesMove(
@@ -100,11 +98,12 @@ public sealed class PurchasesReport : ReportBase
                     d.Total,
                     Payment(d.Payment),
                     d.ReversalStatus == StockDocumentStatus.Posted ? "Reversed" : null)).ToList(),
-                Explanation: path,
-                ValueSum: lines.Where(d => d.ReversalStatus != StockDocumentStatus.Posted).Sum(d => d.Total));
+                Footer: path,
+                Total: lines.Where(d => d.ReversalStatus != StockDocumentStatus.Posted).Sum(d => d.Total));
         }).ToList();
 
         var table = new ReportTable(
+            Title: null,
             Columns:
             [
                 new("date", "Date", ColumnType.Date),
@@ -115,17 +114,17 @@ public sealed class PurchasesReport : ReportBase
                 new("reversed", "Reversed", ColumnType.Text),
             ],
             Groups: groups,
-            Total: ReportRow.Of("Total", null, null, deliveries
+            Totals: ReportRow.Of("Total", null, null, deliveries
                 .Where(d => d.ReversalStatus != StockDocumentStatus.Posted).Sum(d => d.Total), null, null),
-            Notes: ["Owed to suppliers at the end: KSh " + ReportFormat.Money(endTotal)]);
+            Footer: ["Owed to suppliers at the end: KSh " + ReportFormat.Money(endTotal)]);
 
         return await Result(c, [table], ct);
     }
 
     private static string Payment(DeliveryPayment payment) => payment switch
     {
-        DeliveryPayment.Credit => "On credit",
-        DeliveryPayment.MpesaPaybill => "M-Pesa",
+        DeliveryPayment.OnCredit => "On credit",
+        DeliveryPayment.Mpesa => "M-Pesa",
         _ => payment.ToString(),
     };
 
@@ -152,7 +151,7 @@ public sealed class PurchasesReport : ReportBase
             .ToDictionaryAsync(d => d.Id, d => new { d.SupplierId, d.InvoiceNumber }, ct);
         var payments = await c.Db.MoneyDocuments.AsNoTracking()
             .Where(d => d.Kind == MoneyDocumentKind.SupplierPayment
-                || d.Kind == MoneyDocumentKind.OpeningBalance)
+                || d.Kind == MoneyDocumentKind.OpeningBalances)
             .ToDictionaryAsync(d => d.Id, ct);
 
         var moves = new List<PayablesMove>();

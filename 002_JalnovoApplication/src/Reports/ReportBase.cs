@@ -1,7 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Jalnovo.Application.Db;
-using Jalnovo.Domain.Auth;
-using Jalnovo.Domain.Geography;
 using Jalnovo.Domain.Service;
 
 namespace Jalnovo.Application.Reports;
@@ -74,7 +71,7 @@ public abstract class ReportBase : IReport
         // These names are looked up one at a time; if the row is gone, the label is followed by
         // nothing.
         if (uses.Contains(ReportFilterKeys.Location) && f.LocationId is { } location)
-            text.Add("Location: " + await c.Db.Locations.AsNoTracking()
+            text.Add("Location: " + await c.Db.StockLocations.AsNoTracking()
                 .Where(l => l.Id == location).Select(l => l.Name).FirstOrDefaultAsync(ct));
         if (uses.Contains(ReportFilterKeys.Category) && f.CategoryId is { } category)
             text.Add("Category: " + await c.Db.Categories.AsNoTracking()
@@ -90,7 +87,7 @@ public abstract class ReportBase : IReport
                 .Where(r => r.Id == role).Select(r => r.Name).FirstOrDefaultAsync(ct));
 
         said(ReportFilterKeys.PaymentType, f.PaymentType != null,
-            () => "Payment: " + (f.PaymentType == PaymentType.MPesaPaybill ? "M-Pesa" : f.PaymentType.ToString()));
+            () => "Payment: " + (f.PaymentType == PaymentType.Mpesa ? "M-Pesa" : f.PaymentType.ToString()));
         said(ReportFilterKeys.Kind, f.Kind is not null, () => "Kind: " + f.Kind);
 
         said(ReportFilterKeys.Status, f.Status is not null, () => $"Status: {f.Status}");
@@ -114,8 +111,7 @@ public abstract class ReportBase : IReport
         said(ReportFilterKeys.Entity, f.Entity is not null, () => "Entity: " + f.Entity);
         said(ReportFilterKeys.Search, !string.IsNullOrWhiteSpace(f.Search), () => "Search: \"" + f.Search + "\"");
 
-        // Any value that is set shows the same words, whatever it holds.
-        said(ReportFilterKeys.Reorder, f.Reorder is not null, () => "Only below the reorder level");
+        said(ReportFilterKeys.Reorder, f.OnlyBelowReorder, () => "Only below the reorder level");
 
         return text;
     }

@@ -11,9 +11,10 @@ public sealed record ReportColumn(
     ColumnType Type = ColumnType.Text)
 {
     /// <summary>
-    /// Number, Currency, DateTime and Percent columns align right. Text and any other type align
-    /// left, both in the UI and in the Excel export.
+    /// Numbers (Number, Currency, Money, Quantity, Integer, Percent) and DateTime columns align
+    /// right. Text and any other type align left, both in the UI and in the Excel export.
     /// </summary>
-    public bool RightAligned => Type is ColumnType.Number or ColumnType.Currency
+    public bool RightAligned => Type is ColumnType.Number or ColumnType.Currency or ColumnType.Money
+                                             or ColumnType.Quantity or ColumnType.Integer
                                              or ColumnType.DateTime or ColumnType.Percent;
 }

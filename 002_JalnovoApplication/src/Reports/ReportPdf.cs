@@ -217,7 +217,7 @@ public static class ReportPdf
                 return width + 2 * Pad + 2f;
             }).ToArray();
 
-            var fixedColumns = table.Columns.Select(c => c.Type != ReportColumnKind.Text).ToArray();
+            var fixedColumns = table.Columns.Select(c => c.Type != ColumnType.Text).ToArray();
             var wanted = widths.Sum();
 
             if (wanted <= Usable)

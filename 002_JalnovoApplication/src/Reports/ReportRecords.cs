@@ -1,4 +1,3 @@
-using Jalnovo.Domain.Entities;
 
 namespace Jalnovo.Application.Reports;
 /// <summary>

@@ -71,7 +71,7 @@ public sealed class ReportService(
         {
             // Only an explicit Allow counts; any other permission value drops the report from the
             // list rather than failing the whole call.
-            if (await permissions.Check(user, report.Definition.Permission, ct) == PermissionValue.Allow)
+            if (await permissions.Check(user, report.Definition.Permission, ct) == PermissionValue.Allowed)
                 result.Add(report.Definition);
         }
         return result;
@@ -140,7 +140,7 @@ public sealed class ReportService(
         var stockLocationNames = locations.ToDictionary(l => l.Id, l => l.Name);
         // COUNTS: There are few counts, so the options carry them rather than a second round trip.
         var counts = await db.StockCounts.AsNoTracking()
-            .Where(k => k.Status == StockCountStatus.Finalised && !k.IsOpening)
+            .Where(k => k.Status == StockCountStatus.Approved && !k.IsOpening)
             .OrderByDescending(k => k.AsAt)
             .Take(50)
             .Select(k => new { k.Id, k.AsAt, k.LocationId })
@@ -235,7 +235,7 @@ public sealed class ReportService(
             result, context.Business, context.Zone, printer.Columns, printer.CutAfterSlip);
         // Enqueue only stages the job; nothing reaches the printer until SaveChangesAsync below
         // persists it.
-        queue.Enqueue(printer, PrintJobKind.Report, slip, reference: result.Title);
+        queue.Enqueue(printer, PrintJobKind.Report, slip, label: result.Title);
         await db.SaveChangesAsync(ct);
     }
 
@@ -263,7 +263,7 @@ public sealed class ReportService(
         var result = await report.Run(context, ct);
         var slip = ReportSlip.Build(
             result, context.Business, context.Zone, printer.Columns, printer.CutAfterSlip);
-        queue.Enqueue(printer, PrintJobKind.Report, slip, reference: result.Title);
+        queue.Enqueue(printer, PrintJobKind.Report, slip, label: result.Title);
         await db.SaveChangesAsync(ct);
     }
     /// <summary>
@@ -286,7 +286,7 @@ public sealed class ReportService(
         var user = session.RequireUser();
         // Any result other than Allow is denied, and the exception names the report's own
         // permission.
-        if (await permissions.Check(user, report.Definition.Permission, ct) != PermissionValue.Allow)
+        if (await permissions.Check(user, report.Definition.Permission, ct) != PermissionValue.Allowed)
             throw new PermissionDeniedException(report.Definition.Permission);
         return report;
     }
@@ -299,8 +299,8 @@ public sealed class ReportService(
     {
         var user = session.RequireUser();
         var allowed =
-            await permissions.Check(user, "reports.all", ct) == PermissionValue.Allow
-            || await permissions.Check(user, "permissions.manage", ct) == PermissionValue.Allow;
+            await permissions.Check(user, "reports.all", ct) == PermissionValue.Allowed
+            || await permissions.Check(user, "permissions.manage", ct) == PermissionValue.Allowed;
         // The denial always names reports.all, even though permissions.manage would also have been
         // accepted.
         if (!allowed)

@@ -2,8 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Jalnovo.Application.Abstractions;
 using Jalnovo.Domain.Menu;
 using Jalnovo.Domain.Money;
-using Jalnovo.Domain.Operations;
-using Jalnovo.Domain.Sales;
 
 namespace Jalnovo.Application.Reports;
 

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Jalnovo.Domain.Entities;
 
 namespace Jalnovo.Application.Reports;
 
@@ -84,12 +83,11 @@ public sealed class SalesByUserReport : ReportBase
     }
 
     public override ReportDefinition Definition { get; } = new(
-        Slug:    "sales-by-user",
-        Name:    "Sales by user",
-        Perm:    "reports.all",
-        Filters: ["user", "terminal", "creditTo", "includeOpen"],
-        Totals:  true,
-        Print:   true);
+        Key:        "sales-by-user",
+        Title:      "Sales by user",
+        Permission: "reports.all",
+        Filters:    ["user", "terminal", "creditTo", "includeOpen"],
+        Receipt:    true);
 
     /// <summary>The line's description joined as one cell — item (options), marked when it's a gift.</summary>
     public static string Item(SaleLine l) =>

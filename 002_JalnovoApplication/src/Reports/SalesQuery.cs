@@ -10,16 +10,15 @@ namespace Jalnovo.Application.Reports;
 /// filter and the refund-line filter consistent everywhere.</summary>
 public static class SalesQuery
 {
-    // Posted sales in the supplied periods. Refunds (negative NEW lines of a refund
-    // ticket) are excluded; voided lines/tickets don't count.
+    // Posted sales in the supplied periods. Cancelled and voided lines don't count.
     public static IQueryable<SaleLine> Lines(
         IJalnovoDb db, IReadOnlyCollection<Guid> periodIds, bool includeOpen = false) =>
         from l in db.OrderLines.AsNoTracking()
         join k in db.Tickets.AsNoTracking() on l.TicketId equals k.Id
         where periodIds.Contains(k.WorkPeriodId)
-              && (k.Status == TicketStatus.Closed
+              && (k.Status == TicketStatus.Settled
                   || (includeOpen && k.Status == TicketStatus.Open))
-              && l.Status != OrderLineStatus.Refunded
+              && l.Status != OrderLineStatus.Cancelled
               && l.Status != OrderLineStatus.Voided
               && l.VoidedAt == null
         select new SaleLine
@@ -60,12 +59,9 @@ public static class SalesQuery
     {
         // Only closed tickets count here, even when Lines is called with includeOpen. Open tickets
         // have no rounding total yet.
-        var r = await db.Tickets.AsNoTracking()
-            .Where(k => periodIds.Contains(k.WorkPeriodId) && k.Status == TicketStatus.Closed)
+        return await db.Tickets.AsNoTracking()
+            .Where(k => periodIds.Contains(k.WorkPeriodId) && k.Status == TicketStatus.Settled)
             .SumAsync(k => k.RoundingAmount, ct);
-        // The sum is nullable. An empty period set, or tickets that all have a null
-        // RoundingAmount, give null, and that reads as zero.
-        return r.GetValueOrDefault();
     }
 
     /// <summary>Per-line stock cost: the period's STOCK-OUT movements (the FEFO lot

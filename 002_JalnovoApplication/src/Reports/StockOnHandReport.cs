@@ -14,7 +14,7 @@ public sealed class StockOnHandReport : ReportBase
 {
     public override ReportDefinition Definition { get; } =
         new("stock-on-hand", "Stock on hand", "reports.all",
-            ["asAt", "location", "stockCategory", "onlyBelowReorder"], runnable: false, pdf: false);
+            ["asAt", "location", "stockCategory", "onlyBelowReorder"], UsesPeriod: false);
 
     public override async Task<ReportResult> Run(ReportContext c, CancellationToken ct)
     {
@@ -82,7 +82,7 @@ public sealed class StockOnHandReport : ReportBase
                     .Select(r => new ReportRow([r.Item.Name, r.Location, r.Item.Describe(r.OnHand),
                         r.OnHand, r.Item.BaseUnitName, r.Average, r.Value, r.Reorder, r.Status])).ToList(),
                 ReportRow.Of(Category(g.Key) + " value", null, null, null, null, null, g.Sum(r => r.Value), null, null),
-                Money: g.Sum(r => r.Value)))
+                Total: g.Sum(r => r.Value)))
             .ToList();
 
         var table = new ReportTable(null,
@@ -129,7 +129,7 @@ public sealed class StockOnHandReport : ReportBase
                 StockMovementKind.Opening when m.Quantity > 0 => m.UnitCost,
                 StockMovementKind.Delivery
                     => StockBook.AverageAfterDelivery(at, cost, m.Quantity, m.UnitCost),
-                StockMovementKind.DeliveryReversed
+                StockMovementKind.DeliveryReversal
                     => StockBook.AverageAfterReversal(at, cost, -m.Quantity, m.UnitCost),
                 _ => cost,
             };
@@ -145,7 +145,7 @@ public sealed class StockOnHandReport : ReportBase
     /// </summary>
     public static string Category(StockCategory category) => category switch
     {
-        StockCategory.SoftDrink => "Soft drinks",
+        StockCategory.SoftDrinks => "Soft drinks",
         _ => category.ToString(),
     };
 }

@@ -168,7 +168,7 @@ public sealed class StockVarianceReport : ReportBase
                         s.Diff,
                         s.Value))
                     .ToList(),
-                Subtotal: g.Sum(s => s.Value)))
+                Total: g.Sum(s => s.Value)))
             .ToList();
 
         // Shortfalls (counting found fewer than the book had) and overs (more) are given separately in the footer, beside the

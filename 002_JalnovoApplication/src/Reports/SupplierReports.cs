@@ -13,7 +13,7 @@ public sealed class SupplierStatementReport : ReportBase
     /// <inheritdoc/>
     public override ReportDefinition Definition { get; } = new(
         "supplier-statement", "Supplier statement", "reports.all",
-        new[] { "supplier" }, entityBound: true);
+        new[] { "supplier" });
 
     /// <inheritdoc/>
     public override async Task<ReportResult> Run(ReportContext c, CancellationToken ct)

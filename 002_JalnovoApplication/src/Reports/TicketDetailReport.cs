@@ -1,13 +1,9 @@
 using Microsoft.EntityFrameworkCore;
 using Jalnovo.Application.Abstractions;
-using Jalnovo.Application.Audit;
 using Jalnovo.Application.Common;
-using Jalnovo.Application.Ledgers.Queries;
-using Jalnovo.Application.Local;
 using Jalnovo.Application.Money;
 using Jalnovo.Application.Security;
 using Jalnovo.Application.Settings;
-using Jalnovo.Application.Stock.Queries;
 using Jalnovo.Application.Tickets;
 using Jalnovo.Domain.Audit;
 using Jalnovo.Domain.Cash;
@@ -54,10 +50,10 @@ public sealed class TicketDetailReport(IJalnovoDb db, ICurrentSession session, I
         var period = await db.WorkPeriods.AsNoTracking().FirstAsync(p => p.Id == ticket.WorkPeriodId, ct);
 
         var lineIds = lines.Select(l => l.Id).ToList();
-        // Only LineAmend changes are kept, and only those for this ticket's lines. They are sorted
+        // Only ticket-line changes are kept, and only those for this ticket's lines. They are sorted
         // by time so each line's list reads in order.
         var priceChanges = await db.PriceChangeLogs.AsNoTracking()
-            .Where(p => p.Kind == PriceChangeKind.LineAmend && p.OrderLineId != null && lineIds.Contains(p.OrderLineId.Value))
+            .Where(p => p.Kind == PriceChangeKind.Ticket && p.OrderLineId != null && lineIds.Contains(p.OrderLineId.Value))
             .OrderBy(p => p.At).ToListAsync(ct);
 
         // Voids and gifts are matched by ticket or by line, so entries recorded against only one
@@ -102,8 +98,8 @@ public sealed class TicketDetailReport(IJalnovoDb db, ICurrentSession session, I
         // reference as the code. The shift shows as the cashier and terminal, or null when there
         // is no shift.
         var paymentDtos = payments.Select(p => new TicketPaymentDto(p.Id,
-            p.Type == PaymentType.MobileMoney ? "M-Pesa" : p.Type.ToString(), p.Amount, p.Tendered, p.Change,
-            p.Type == PaymentType.MobileMoney ? p.MpesaCode : p.CardReference, User(p.TakenByUserId), User(p.BroughtByUserId),
+            p.Type == PaymentType.Mpesa ? "M-Pesa" : p.Type.ToString(), p.Amount, p.Tendered, p.Change,
+            p.Type == PaymentType.Mpesa ? p.MpesaCode : p.CardReference, User(p.TakenByUserId), User(p.BroughtByUserId),
             p.ShiftId.HasValue ? shifts.GetValueOrDefault(p.ShiftId.Value) : null, p.TakenAt, p.Status.ToString(),
             UserOrNull(p.RemovedByUserId), p.RemovedAt)).ToList();
 
@@ -173,8 +169,8 @@ public sealed class TicketDetailReport(IJalnovoDb db, ICurrentSession session, I
         timeline.AddRange(jobs.Select(j => new TimelineEventDto(j.CreatedAt, "Print", $"{j.Label ?? j.Kind.ToString()} on {j.Name} · {j.Status}", UserOrNull(j.CreatedByUserId), j.Id.ToString())));
         timeline.AddRange(approvals.Select(r => new TimelineEventDto(r.RequestedAt, "Request", "Asked: " + r.Summary, User(r.RequestedByUserId), r.Id.ToString())));
         timeline.AddRange(approvals.Where(r => r.DecidedAt is not null).Select(r => new TimelineEventDto(r.DecidedAt!.Value, "Request", $"{r.Status}: {r.Summary}{(r.DecisionNote is null ? "" : " · " + r.DecisionNote)}", UserOrNull(r.DecidedByUserId), r.Id.ToString())));
-        timeline.AddRange(payments.Select(p => new TimelineEventDto(p.TakenAt, "Payment", (p.Type == PaymentType.MobileMoney ? "M-Pesa" : p.Type.ToString()) + " KSh " + ReportFormat.Money(p.Amount) + (p.MpesaCode is null ? "" : " · " + p.MpesaCode), User(p.TakenByUserId), p.Id.ToString())));
-        timeline.AddRange(payments.Where(p => p.RemovedAt is not null).Select(p => new TimelineEventDto(p.RemovedAt!.Value, "Payment", "Removed " + (p.Type == PaymentType.MobileMoney ? "M-Pesa" : p.Type.ToString()) + " KSh " + ReportFormat.Money(p.Amount), UserOrNull(p.RemovedByUserId), p.Id.ToString())));
+        timeline.AddRange(payments.Select(p => new TimelineEventDto(p.TakenAt, "Payment", (p.Type == PaymentType.Mpesa ? "M-Pesa" : p.Type.ToString()) + " KSh " + ReportFormat.Money(p.Amount) + (p.MpesaCode is null ? "" : " · " + p.MpesaCode), User(p.TakenByUserId), p.Id.ToString())));
+        timeline.AddRange(payments.Where(p => p.RemovedAt is not null).Select(p => new TimelineEventDto(p.RemovedAt!.Value, "Payment", "Removed " + (p.Type == PaymentType.Mpesa ? "M-Pesa" : p.Type.ToString()) + " KSh " + ReportFormat.Money(p.Amount), UserOrNull(p.RemovedByUserId), p.Id.ToString())));
         // A merge audit entry lists every ticket currently merged into this one, not only the
         // tickets from that single merge.
         timeline.AddRange(au.Select(a => new TimelineEventDto(a.At, a.Action == "ticket.moved" ? "Moved" : "Merged", a.Action == "ticket.moved" ? "Moved to another table" : "Tickets merged in: " + string.Join(", ", mergedIn.Select(k => "#" + k.Number)), User(a.UserId), null)));
@@ -285,7 +281,7 @@ public sealed class TicketDetailReport(IJalnovoDb db, ICurrentSession session, I
         OrderLineStatus.Cancelled => "Cancelled",
         _ when l.IsVoided => "Voided",
         _ when l.IsGift => "Gift",
-        OrderLineStatus.Open => "New",
+        OrderLineStatus.New => "New",
         _ => "Printed"
     };
 
@@ -299,7 +295,7 @@ public sealed class TicketDetailReport(IJalnovoDb db, ICurrentSession session, I
     /// </summary>
     public static async Task RequireReports(ICurrentSession session, IPermissionService permissions, CancellationToken ct)
     {
-        if (await permissions.Check(session.RequireUser(), "reports.all", ct) != PermissionValue.Allow)
+        if (await permissions.Check(session.RequireUser(), "reports.all", ct) != PermissionValue.Allowed)
         {
             throw new PermissionDeniedException("reports.all");
         }

@@ -15,8 +15,7 @@ public sealed class TicketsReport : ReportBase
 {
     public override ReportDefinition Definition { get; } = new(
         "tickets", "Tickets and receipts", "reports.all",
-        new[] { "status", "user", "table", "amount", "flags", "includeOpen" },
-        TotalsByDefault: true);
+        new[] { "status", "user", "table", "amount", "flags", "includeOpen" });
 
     public override async Task<ReportResult> Run(ReportContext c, CancellationToken ct)
     {
@@ -52,23 +51,23 @@ public sealed class TicketsReport : ReportBase
         if (f.MinAmount is { } mn) rows = rows.Where(k => k.Total >= mn).ToList();
         if (f.MaxAmount is { } mx) rows = rows.Where(k => k.Total <= mx).ToList();
 
-        // Payments are read once for all the periods and matched per ticket in memory; failed
+        // Payments are read once for all the periods and matched per ticket in memory; removed
         // payments never show, and Distinct keeps one entry per ticket and type.
         var payments = await c.Db.Payments.AsNoTracking()
             .Join(c.Db.Tickets.AsNoTracking(), p => p.TicketId, k => k.Id, (p, k) => new { p, k })
-            .Where(x => ids.Contains(x.k.WorkPeriodId) && x.p.Status != PaymentStatus.Failed)
+            .Where(x => ids.Contains(x.k.WorkPeriodId) && x.p.Status != PaymentStatus.Removed)
             .Select(x => new { x.p.TicketId, x.p.Type })
             .Distinct()
             .ToListAsync(ct);
 
-        // The last argument marks voided and refunded tickets so those rows can be shown apart.
+        // The last argument marks voided (cancelled) tickets so those rows can be shown apart.
         var visible = rows.Select(k => new ReportRow(
             new object?[]
             {
                 k.Number, k.ReceiptNumber, k.Table, c.UserName(k.OpenedByUserId), k.OpenedAt, k.SettledAt, k.Total, k.Discount,
-                string.Join(", ", payments.Where(t => t.TicketId == k.Id).Select(t => t.Type).Distinct().OrderBy(t => t).Select(t => t == PaymentType.MobileMoney ? "M-Pesa" : t.ToString())),
+                string.Join(", ", payments.Where(t => t.TicketId == k.Id).Select(t => t.Type).Distinct().OrderBy(t => t).Select(t => t == PaymentType.Mpesa ? "M-Pesa" : t.ToString())),
                 k.Status.ToString(), k.Prints, k.Reprints,
-            }, k.Id, k.Status is TicketStatus.Voided or TicketStatus.Refunded)).ToList();
+            }, k.Id, k.Status is TicketStatus.Cancelled)).ToList();
 
         // Only open and settled tickets feed the money totals, so voided or refunded tickets still
         // list as rows but never add to Total or Discount; the print counts below still cover

@@ -51,9 +51,9 @@ public sealed class UsersReport : ReportBase
         // by someone other than the requester count. A null approver or self-approval is dropped,
         // so a manager voiding their own line adds nothing to their count.
         var approvals = voids.Select(v => (Requested: v.RequestedByUserId, Approved: (Guid?)v.ApprovedByUserId))
-            .Concat(gifts.Select(g => (g.RequestedByUserId, (Guid?)g.ApprovedByUserId)))
-            .Concat(discounts.Select(d => (d.RequestedByUserId, (Guid?)d.ApprovedByUserId)))
-            .Concat(changes.Select(p => (p.RequestedByUserId, p.ApprovedByUserId)))
+            .Concat(gifts.Select(g => (Requested: g.RequestedByUserId, Approved: (Guid?)g.ApprovedByUserId)))
+            .Concat(discounts.Select(d => (Requested: d.RequestedByUserId, Approved: (Guid?)d.ApprovedByUserId)))
+            .Concat(changes.Select(p => (Requested: p.RequestedByUserId, Approved: p.ApprovedByUserId)))
             .Where(a => a.Approved != null && a.Approved != a.Requested)
             .GroupBy(a => a.Approved!.Value).ToDictionary(g => g.Key, g => g.Count());
         var rows = users.Select(u =>
@@ -79,7 +79,7 @@ public sealed class UsersReport : ReportBase
             new ReportColumn("items", "Items added", ColumnType.Quantity), new ReportColumn("voids", "Voids asked for", ColumnType.Integer),
             new ReportColumn("approvals", "Approvals given", ColumnType.Integer)
         }, Groups: rows.GroupBy(r => r.Role).Select(g => new ReportGroup(g.Key.Length == 0 ? "No role" : g.Key,
-            g.Select(r => new ReportRow(new object[] { r.Name, r.Role, r.Terminals, r.First, r.Last, r.Tickets, r.Items, r.Voids, r.Approvals }, Mute: !r.Active)).ToList())).ToList());
+            g.Select(r => new ReportRow(new object[] { r.Name, r.Role, r.Terminals, r.First, r.Last, r.Tickets, r.Items, r.Voids, r.Approvals }, Muted: !r.Active)).ToList())).ToList());
         return await Result(c, new[] { table }, ct);
     }
 }

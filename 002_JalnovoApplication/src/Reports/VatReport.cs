@@ -7,7 +7,7 @@ namespace Jalnovo.Application.Reports;
 public sealed class VatReport : ReportBase
 {
     public override ReportDefinition Definition { get; } = new(
-        "vat", "VAT summary", "reports.all", Array.Empty<string>(), Filterable: true, RunOnCeiling: false);
+        "vat", "VAT summary", "reports.all", Array.Empty<string>());
 
     public override async Task<ReportResult> Run(ReportContext c, CancellationToken ct)
     {

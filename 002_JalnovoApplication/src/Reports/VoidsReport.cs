@@ -1,8 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using Jalnovo.Application.Contracts;
-using Jalnovo.Application.Contracts.Reporting;
-using Jalnovo.Domain.Audit;
+using Jalnovo.Domain.Menu;
 using Jalnovo.Domain.Service;
 
 namespace Jalnovo.Application.Reports;
@@ -24,13 +22,11 @@ public sealed class VoidsReport : ReportBase
         new[] { "Void", "Gift", "Discount", "Price change", "Reprint", "Move", "Merge" };
 
     public override ReportDefinition Definition { get; } = new(
-        Slug: "voids",
+        Key: "voids",
         Title: "Voids, gifts and approvals",
         Permission: "reports.all",
         Filters: new[] { "kind", "requester", "approver" },
-        SupportsTicketDrill: true,
-        CanExport: false,
-        FilterOptions: Kinds);
+        Kinds: Kinds);
 
     /// <summary>
     /// One shape for everything that needed a manager's say-so, whatever table it started in.
@@ -54,13 +50,13 @@ public sealed class VoidsReport : ReportBase
         var f = c.Filters;
 
         // The tickets of the period, with the numbers the rows show.
-        var inPeriod = c.Data.Query<Ticket>()
-            .Where(t => t.ClosedAt >= f.FromUtc && t.ClosedAt < f.ToUtc)
+        var inPeriod = c.Db.Tickets
+            .Where(t => t.SettledAt >= c.Period.Start && t.SettledAt < c.Period.End)
             .Select(t => t.Id);
         // Two steps: the period's closed tickets become a number lookup, and their ids bound every
         // log query below; an event on a ticket still open, or closed outside the period, never
         // appears.
-        var tickets = await c.Data.Query<Ticket>()
+        var tickets = await c.Db.Tickets.AsNoTracking()
             .Where(t => inPeriod.Contains(t.Id))
             .ToDictionaryAsync(k => k.Id, k => k.Number, ct);
         // Copied to a list so the log queries can send the ids as a plain collection; an empty
@@ -69,14 +65,14 @@ public sealed class VoidsReport : ReportBase
 
         // Each log is read in full, then mapped in memory, because Join and the Event record
         // cannot be translated into SQL.
-        var voids = (await c.Data.Query<VoidLog>()
+        var voids = (await c.Db.VoidLogs.AsNoTracking()
                 .Where(v => ids.Contains(v.TicketId))
                 .ToListAsync(ct))
             .Select(v => new Event(v.At, "Void", v.TicketId, v.ItemName, v.Quantity, v.Amount,
                 Join(v.Reason, v.Note), v.RequestedByUserId, v.ApprovedByUserId, v.TerminalId, v.WasPoured))
             .ToList();
 
-        var gifts = (await c.Data.Query<GiftLog>()
+        var gifts = (await c.Db.GiftLogs.AsNoTracking()
                 .Where(g => ids.Contains(g.TicketId))
                 .ToListAsync(ct))
             .Select(g => new Event(g.At, "Gift", g.TicketId, g.ItemName, g.Quantity, g.Amount,
@@ -85,7 +81,7 @@ public sealed class VoidsReport : ReportBase
 
         // Discounts take the whole bill rather than one line — the event looks the same as a void
         // to everything downstream, which is the point of one shared list.
-        var discounts = (await c.Data.Query<DiscountLog>()
+        var discounts = (await c.Db.DiscountLogs.AsNoTracking()
                 .Where(d => ids.Contains(d.TicketId))
                 .ToListAsync(ct))
             .Select(d => new Event(d.At, "Discount", d.TicketId,
@@ -96,21 +92,21 @@ public sealed class VoidsReport : ReportBase
             .ToList();
 
         // A price change carries its own numbers: the amount is what the line gained or lost.
-        var changed = (await c.Data.Query<AuditEntry>()
-                .Where(a => a.Action == AuditEvents.PriceChanged && a.TicketId != null
+        var changed = (await c.Db.PriceChangeLogs.AsNoTracking()
+                .Where(a => a.Kind == PriceChangeKind.Ticket && a.TicketId != null
                     && inPeriod.Contains(a.TicketId.Value))
-                .Select(a => new
+                .Join(c.Db.OrderLines.AsNoTracking(), a => a.OrderLineId, l => (Guid?)l.Id, (a, l) => new
                 {
                     a.At,
                     a.TicketId,
-                    a.Name,
-                    a.Quantity,
+                    l.Name,
+                    l.Quantity,
                     a.OldPrice,
                     a.NewPrice,
                     a.Reason,
-                    ChangedByUserId = a.UserId,
+                    a.ChangedByUserId,
                     a.ApprovedByUserId,
-                    TerminalId = a.Terminal,
+                    a.TerminalId,
                 })
                 .ToListAsync(ct))
             .Select(p => new Event(p.At, "Price change", p.TicketId!.Value,
@@ -146,29 +142,34 @@ public sealed class VoidsReport : ReportBase
             c.TerminalName(e.Terminal), e.Poured is null ? null : e.Poured.Value ? "Poured" : "Not poured",
         }, e.TicketId)).ToList();
 
-        var table = new ReportTable(
-            new[] { TableView.Col.When, "Kind", TableView.Col.Ticket, "Item", "Quantity", "Amount",
-                "Reason", "Asked by", "Approved by", "Terminal", "Bar stock" },
-            rows, new[] { 5 });
+        var table = new ReportTable("Events",
+            [
+                new("when", "When", ColumnType.DateTime), new("kind", "Kind"), new("ticket", "Ticket", ColumnType.Ticket),
+                new("item", "Item"), new("quantity", "Quantity", ColumnType.Quantity), new("amount", "Amount", ColumnType.Money),
+                new("reason", "Reason"), new("askedBy", "Asked by"), new("approvedBy", "Approved by"),
+                new("terminal", "Terminal"), new("barStock", "Bar stock"),
+            ],
+            [new ReportGroup(null, rows)],
+            ReportRow.Of("Total", null, null, null, null, events.Sum(e => e.Amount ?? 0m), null, null, null, null, null));
 
         // Kinds follow the order of the Kinds list, not counts; a kind missing from that list gets
         // index -1 and sorts first.
-        var byKind = new ReportTable(
-            new[] { "Kind", "Count", "Amount" },
-            events.GroupBy(e => e.Kind).OrderBy(g => Array.IndexOf(Kinds.ToArray(), g.Key))
-                .Select(g => ReportRow.Of(g.Key, g.Count(), g.Sum(e => e.Amount ?? 0m))).ToList());
+        var byKind = new ReportTable("By kind",
+            [new("kind", "Kind"), new("count", "Count", ColumnType.Integer), new("amount", "Amount", ColumnType.Money)],
+            [new ReportGroup(null, events.GroupBy(e => e.Kind).OrderBy(g => Array.IndexOf(Kinds.ToArray(), g.Key))
+                .Select(g => ReportRow.Of(g.Key, g.Count(), g.Sum(e => e.Amount ?? 0m))).ToList())]);
 
         // Only actual approvals count here — the PIN holder, never the person logged in when the
         // event was saved.
-        var byUser = new ReportTable(
-            new[] { "Who", "Approvals", "Amount behind them" },
-            events.Where(e => e.ApprovedBy.HasValue).GroupBy(e => e.ApprovedBy!.Value)
+        var byUser = new ReportTable("By approver",
+            [new("who", "Who"), new("approvals", "Approvals", ColumnType.Integer), new("amount", "Amount behind them", ColumnType.Money)],
+            [new ReportGroup(null, events.Where(e => e.ApprovedBy.HasValue).GroupBy(e => e.ApprovedBy!.Value)
                 .OrderByDescending(g => g.Count()).ThenBy(g => c.UserName(g.Key))
-                .Select(g => ReportRow.Of(c.UserName(g.Key), g.Count(), g.Sum(e => e.Amount ?? 0m))).ToList());
+                .Select(g => ReportRow.Of(c.UserName(g.Key), g.Count(), g.Sum(e => e.Amount ?? 0m))).ToList())]);
 
         // Approval requests, whatever became of them, with who decided and what was said.
-        var requests = (await c.Data.Query<ApprovalRequest>()
-                .Where(r => r.RequestedAt >= f.FromUtc && r.RequestedAt < f.ToUtc)
+        var requests = (await c.Db.ApprovalRequests.AsNoTracking()
+                .Where(r => r.RequestedAt >= c.Period.Start && r.RequestedAt < c.Period.End)
                 .OrderByDescending(r => r.RequestedAt)
                 .ToListAsync(ct))
             .Where(r => string.IsNullOrEmpty(f.Kind) || KindName(r.Kind) == f.Kind)
@@ -183,17 +184,19 @@ public sealed class VoidsReport : ReportBase
             .ToList();
         // Requests are filtered in memory with the same three filters, so kind, requester and
         // approver mean the same thing in both tables.
-        var requestsTable = new ReportTable(
-            new[] { TableView.Col.When, "Kind", TableView.Col.Ticket, "What", "Amount", "Asked by",
-                TableView.Col.Status, "Decided by", "Said" },
-            requests, new[] { 4 });
+        var requestsTable = new ReportTable("Approval requests",
+            [
+                new("when", "When", ColumnType.DateTime), new("kind", "Kind"), new("ticket", "Ticket", ColumnType.Ticket),
+                new("what", "What"), new("amount", "Amount", ColumnType.Money), new("askedBy", "Asked by"),
+                new("status", "Status"), new("decidedBy", "Decided by"), new("said", "Said"),
+            ],
+            [new ReportGroup(null, requests)],
+            ReportRow.Of("Total", null, null, null, requests.Sum(r => r.Cells[4] as decimal? ?? 0m), null, null, null, null));
 
         // The count adds events and requests, so one request that later became an event counts
         // twice; the amount total covers events only, with a missing amount taken as zero.
-        return new ReportResult(Definition, f,
-            new Totals(events.Count + requests.Count, events.Sum(e => e.Amount ?? 0m)),
-            new[] { new TableSection("By kind", byKind), new TableSection("By approver", byUser) },
-            requestsTable: requestsTable, rows: table, drillIntoTickets: true);
+        return await Result(c, [table, byKind, byUser, requestsTable], ct,
+            $"{events.Count + requests.Count} events and requests · KSh {ReportFormat.Money(events.Sum(e => e.Amount ?? 0m))}");
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ public sealed class PermissionGrid
             r => (IReadOnlyDictionary<string, PermissionValue>)PermissionKeys.All.ToDictionary(
                 k => k,
                 k => cells.FirstOrDefault(c => c.RoleId == r.Id && c.PermissionKey == k)?.Value
-                     ?? PermissionValue.Inherited));
+                     ?? PermissionValue.NotAllowed));
 
         return new PermissionsGridDto(
             Version(roles, grid),
@@ -106,7 +106,7 @@ public sealed class PermissionGrid
         }
 
         foreach (var info in PermissionCatalog.All.Where(p => p.Approvable))
-            if (grid.Values.Any(r => r.GetValueOrDefault(info.Key) == PermissionValue.Assisted)
+            if (grid.Values.Any(r => r.GetValueOrDefault(info.Key) == PermissionValue.NeedsApproval)
                 && !grid.Values.Any(r => r.GetValueOrDefault(info.Key) == PermissionValue.Allowed))
                 problems[info.Key] = $"Nobody can approve \"{info.Label}\". Allow it for at least one role.";
 

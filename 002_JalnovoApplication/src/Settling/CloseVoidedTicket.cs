@@ -15,7 +15,7 @@ namespace Jalnovo.Application.Settling;
 /// Closes a ticket that's been fully voided without taking any money for it — the path for a
 /// customer who ordered, changed their mind, and walked away having paid nothing. Nothing was
 /// sold, so there's no ledger entry, no receipt number and no print; the ticket is simply
-/// <see cref="TicketStatus.ClosedVoided"/> and out of the way.
+/// <see cref="TicketStatus.Cancelled"/> and out of the way.
 ///
 /// Gated on the same settle permission as taking the money, because it ends the ticket the same
 /// way — but it has its own setting, so a till can switch closing voided tickets off without
@@ -77,7 +77,7 @@ public sealed class CloseVoidedTicket(
             var now = clock.GetUtcNow();
             // No receipt number, settled fields or ledger posting are set, so this ticket never
             // shows up in sales.
-            ticket.Status = TicketStatus.ClosedVoided;
+            ticket.Status = TicketStatus.Cancelled;
             ticket.ClearLock();
             ticket.Touch(now);
 
@@ -87,14 +87,14 @@ public sealed class CloseVoidedTicket(
                 db, [ticket.Id], "The ticket is no longer open.", now, ct);
 
             audit.Write(new AuditRecord("ticket.closed_voided", "Ticket", ticket.Id.ToString(),
-                Before: new
+                OldValue: new
                 {
                     ticket.Number,
-                    Status = TicketStatus.Final.ToString()
+                    Status = TicketStatus.Open.ToString()
                 },
-                After: new
+                NewValue: new
                 {
-                    Status = nameof(TicketStatus.ClosedVoided),
+                    Status = nameof(TicketStatus.Cancelled),
                     Lines = ticket.Lines.Count
                 },
                 ApprovedByUserId: grant.ApprovedByUserId));

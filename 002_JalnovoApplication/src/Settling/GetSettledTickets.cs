@@ -20,7 +20,7 @@ public sealed class GetSettledTickets(IJalnovoDb db, ICurrentSession session, IP
     public async Task<IReadOnlyList<SettledTicketDto>> Execute(CancellationToken ct)
     {
         var actor = session.RequireUser();
-        if (await permissions.Check(actor, "ticket.settle", ct) != PermissionValue.Allow)
+        if (await permissions.Check(actor, "ticket.settle", ct) != PermissionValue.Allowed)
         {
             throw new PermissionDeniedException("ticket.settle");
         }
@@ -53,7 +53,7 @@ public sealed class GetSettledTickets(IJalnovoDb db, ICurrentSession session, IP
             .OrderByDescending(k => k.ReceiptNumber)
             .Select(k => new SettledTicketDto(
                 k.Id, k.ReceiptNumber ?? 0, k.Number, TicketPrints.Where(k), k.AmountDue,
-                k.Payments.Where(p => p.Status == PaymentStatus.Collected).Select(p => p.Type.ToString()).Distinct().ToList(),
+                k.Payments.Where(p => p.Status == PaymentStatus.Final).Select(p => p.Type.ToString()).Distinct().ToList(),
                 k.SettledByUserId is { } by ? cashiers.GetValueOrDefault(by, "?") : "?",
                 k.SettledAt ?? k.LastActivityAt))
             .ToList();

@@ -143,8 +143,8 @@ public sealed class PaymentCommands(
         await permissions.Require(edit.User, "ticket.settle", approval.ApprovalToken, ct);
         Payment payment = edit.Ticket.Payments.FirstOrDefault(p => p.Id == paymentId)
             ?? throw new NotFoundException("That payment is not on this ticket.");
-        // Only Recorded payments can be removed. Any other status counts as final.
-        if (payment.Status != PaymentStatus.Recorded)
+        // Only Pending payments can be removed. Any other status counts as final.
+        if (payment.Status != PaymentStatus.Pending)
             throw new DomainException("This payment is final and can't be removed.", "payment_final");
 
         DateTimeOffset now = clock.GetUtcNow();

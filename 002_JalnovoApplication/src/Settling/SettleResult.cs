@@ -9,4 +9,4 @@ public sealed record SettleResult(
     long ReceiptNumber,
     decimal Total,
     decimal Change,
-    bool LogOut);
+    bool LogOut = false);

@@ -74,7 +74,7 @@ public sealed class SettleTicket(
 
             // Pending lines have not gone out to print yet, so settling now would charge for items
             // the kitchen or bar never saw.
-            var unprinted = ticket.Lines.Count(l => l.Status == OrderLineStatus.Pending);
+            var unprinted = ticket.Lines.Count(l => l.Status == OrderLineStatus.New);
             if (unprinted > 0)
             {
                 throw new ConflictException(
@@ -124,7 +124,7 @@ public sealed class SettleTicket(
             var payments = ticket.Payments.Where(p => p.Counts).OrderBy(p => p.TakenAt).ToList();
             foreach (var payment in payments)
             {
-                payment.Status = PaymentStatus.Settled;
+                payment.Status = PaymentStatus.Final;
             }
 
             // One entry for the whole sale, not one per payment. A ticket split three ways should
@@ -139,19 +139,19 @@ public sealed class SettleTicket(
 
             // The receipt is printed while the transaction is still open, so it reads the settled
             // status and the receipt number just set.
-            var receipt = await prints.Receipt(ticket, edit.TerminalId, reprint: false, ct);
+            var receipt = await prints.Receipt(ticket, edit.TerminalId, copy: false, ct);
 
             var expired = await ApprovalExpiry.ForTickets(
                 db, [ticket.Id], "The ticket is no longer open.", now, ct);
 
             var change = payments.Sum(p => p.Change ?? 0m);
             audit.Write(new AuditRecord("ticket.settled", "Ticket", ticket.Id.ToString(),
-                Before: new
+                OldValue: new
                 {
                     ticket.Number,
-                    Status = TicketStatus.Final.ToString()
+                    Status = TicketStatus.Open.ToString()
                 },
-                After: new
+                NewValue: new
                 {
                     Status = nameof(TicketStatus.Settled),
                     ticket.ReceiptNumber,
@@ -178,7 +178,7 @@ public sealed class SettleTicket(
             return new SettleResult(
                 TicketId: ticket.Id,
                 ReceiptNumber: ticket.ReceiptNumber!.Value,
-                AmountDue: ticket.AmountDue,
+                Total: ticket.AmountDue,
                 Change: change);
         }
         finally

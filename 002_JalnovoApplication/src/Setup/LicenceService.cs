@@ -73,33 +73,33 @@ public sealed class LicenceService(
         var used = await TerminalsInUse(ct);
         var daysLeft = LicencePolicy.DaysLeft(licence, now);
 
-        // Only Trial, ExpiringSoon, GracePeriod and ReadOnly produce a message; every other status
+        // Only Trial, ExpiresSoon, Grace and Expired produce a message; every other status
         // leaves it null.
         var message = status switch
         {
             LicenceStatus.Trial => $"Trial: {daysLeft} days left · Enter licence key",
-            LicenceStatus.ExpiringSoon => $"Your licence ends in {daysLeft} days. Enter a new key to keep everything working.",
-            LicenceStatus.GracePeriod => $"Your licence has ended. In {Math.Max(0, (int)Math.Ceiling((licence!.ExpiresAt!.Value + LicencePolicy.Grace - now).TotalDays))} days the Menu, Stock, Reports and Settings pages and pairing will wait for a new key. Selling never stops.",
-            LicenceStatus.ReadOnly => "Your licence has ended. Enter a new key to use the Menu, Stock, Reports and Settings pages and to pair terminals. Selling, printing and settling still work.",
+            LicenceStatus.ExpiresSoon => $"Your licence ends in {daysLeft} days. Enter a new key to keep everything working.",
+            LicenceStatus.Grace => $"Your licence has ended. In {Math.Max(0, (int)Math.Ceiling((licence!.ExpiresAt!.Value + LicencePolicy.Grace - now).TotalDays))} days the Menu, Stock, Reports and Settings pages and pairing will wait for a new key. Selling never stops.",
+            LicenceStatus.Expired => "Your licence has ended. Enter a new key to use the Menu, Stock, Reports and Settings pages and to pair terminals. Selling, printing and settling still work.",
             _ => null,
         };
 
-        // A limit of 0 means unlimited, so OverTerminalLimit stays false however many terminals
+        // A limit of 0 means unlimited, so OverLimit stays false however many terminals
         // are paired.
         var limit = TerminalLimit(licence);
         return new LicenceStatusDto(
             Status: status.ToString(),
             IsTrial: licence?.IsTrial ?? false,
             Edition: licence?.Edition,
-            BusinessName: licence?.BusinessName,
+            Business: licence?.BusinessName,
             LicenceId: licence?.LicenceId,
-            MaxTerminals: limit,
-            TerminalsInUse: used,
+            TerminalLimit: limit,
+            TerminalsUsed: used,
             ExpiresAt: licence?.ExpiresAt,
             DaysLeft: daysLeft,
             SupportUntil: licence?.SupportUntil,
-            OverTerminalLimit: limit > 0 && used > limit,
-            Message: message);
+            OverLimit: limit > 0 && used > limit,
+            Banner: message);
     }
 
     // -------------------------------------------------------------- Mutations
@@ -130,7 +130,7 @@ public sealed class LicenceService(
         // licence row is created.
         var before = await Current(ct);
 
-        var licence = before ?? new Licence();
+        var licence = before ?? new Licence { Key = "", BusinessName = "", Edition = "" };
         if (before is null) db.Licences.Add(licence);
 
         // The key is trimmed before storing so pasted whitespace is not kept.
@@ -150,14 +150,14 @@ public sealed class LicenceService(
         // Before is captured from the row as it was loaded, ahead of the save, so the audit shows
         // the old terms against the new ones.
         audit.Write(new AuditRecord("licence.entered", "Licence", p.Id,
-            Before: before is null ? null
+            OldValue: before is null ? null
                 : new { before.LicenceId, before.Edition, before.TerminalLimit, before.ExpiresAt, before.IsTrial },
-            After: new
+            NewValue: new
             {
                 LicenceId = p.Id, Edition = p.Edition, MaxTerminals = p.MaxTerminals,
                 ExpiresAt = p.Expires, SupportUntil = p.SupportUntil,
             },
-            Source: asSetup ? "setup" : null));
+            Actor: asSetup ? "setup" : null));
         // The event is published only after the save, so listeners that re-read the licence see
         // the new row.
         await db.SaveChangesAsync(ct);
@@ -187,6 +187,7 @@ public sealed class LicenceService(
         db.Licences.Add(new Licence
         {
             IsTrial = true,
+            Key = "",
             Edition = "Trial",
             BusinessName = shop.String("business.name"),
             TerminalLimit = 2,
@@ -198,7 +199,7 @@ public sealed class LicenceService(
 
         audit.Write(new AuditRecord("licence.trial_started", "Licence", null, null,
             new { Days = 30, MaxTerminals = 2 },
-            Source: asSetup ? "setup" : null));
+            Actor: asSetup ? "setup" : null));
         await db.SaveChangesAsync(ct);
         await events.Publish("licence.changed", new { state = "trial" }, ct);
         return await Status(ct);
@@ -207,7 +208,7 @@ public sealed class LicenceService(
     // -------------------------------------------------------------- Gating
 
     /// <summary>
-    /// Refuse a <b>feature</b> while the licence is ReadOnly. The message names the cost in
+    /// Refuse a <b>feature</b> while the licence is Expired. The message names the cost in
     /// money-free words: who waits, not what it costs.
     /// </summary>
     public async Task Require(LicensedFeature feature, CancellationToken ct)
@@ -215,16 +216,16 @@ public sealed class LicenceService(
         // Status is judged by Now, which also records a forward clock move while gating.
         var licence = await Current(ct);
         var now = await Now(ct);
-        // Only ReadOnly blocks; Trial, ExpiringSoon and GracePeriod all let the feature through.
-        if (LicencePolicy.Status(licence, now) != LicenceStatus.ReadOnly) return;
+        // Only Expired blocks; Trial, ExpiresSoon and Grace all let the feature through.
+        if (LicencePolicy.Status(licence, now) != LicenceStatus.Expired) return;
 
         // Any feature value not listed here is reported as Settings.
         var what = feature switch
         {
             LicensedFeature.Pairing => "Pairing new terminals",
-            LicensedFeature.MenuAdmin => "The Menu page",
-            LicensedFeature.StockAdmin => "The Stock pages",
-            LicensedFeature.Reports => "Reports",
+            LicensedFeature.Menu => "The Menu page",
+            LicensedFeature.Inventory => "The Stock pages",
+            LicensedFeature.Analytics => "Reports",
             _ => "Settings",
         };
         // ForbiddenException carries the code licence_expired so callers can tell a lapsed licence

@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using Jalnovo.Application.Services;
-using Jalnovo.Domain.Entities;
 
 namespace Jalnovo.Application.Setup;
 

@@ -7,6 +7,7 @@ using Jalnovo.Application.Staff;
 using Jalnovo.Domain.Common;
 using Jalnovo.Domain.People;
 using Jalnovo.Domain.Setup;
+using Microsoft.EntityFrameworkCore;
 
 namespace Jalnovo.Application.Setup;
 
@@ -64,10 +65,10 @@ public sealed class SetupPeople(IJalnovoDb db, SetupFlow flow, StaffAccess staff
         if (existing is null) db.Users.Add(user);
 
         audit.Write(new AuditRecord(existing is null ? "staff.created" : "staff.updated", "User",
-            user.Id.ToString(), null, StaffAccess.AuditView(user, adminRole.Name), Source: "setup"));
+            user.Id.ToString(), null, StaffAccess.AuditView(user, adminRole.Name), Actor: "setup"));
         await db.SaveChangesAsync(ct);
         await flow.Mark("admin", SetupStepStatus.Done, $"Owner: {name} ({userName})", ct);
-        return new SessionUser(user.Id, user.Name, adminRole.Id, adminRole.Name);
+        return new SessionUser(user.Id, user.Name, adminRole.Id, adminRole.Name, null, "");
     }
 
     /// <summary>The printable sheet with each person's first PIN, returned as a PDF for the browser to print.</summary>
@@ -85,7 +86,7 @@ public sealed class SetupPeople(IJalnovoDb db, SetupFlow flow, StaffAccess staff
             // person; ValidName below may replace this message for the same field.
             if (!seen.Add((people[i].Name ?? "").Trim()))
                 errors[$"people.{i}.name"] = "This name is in the list twice.";
-            try { await staff.ValidName(people[i].Name, ct: ct); }
+            try { await staff.ValidName(people[i].Name, null, ct); }
             catch (DomainException e) { errors[$"people.{i}.name"] = e.Message; }
 
             if (!StaffRoles.Contains((people[i].Role ?? "").ToLowerInvariant()))
@@ -110,7 +111,7 @@ public sealed class SetupPeople(IJalnovoDb db, SetupFlow flow, StaffAccess staff
         var created = new List<NewStaffPin>();
         foreach (var (name, role, externalRef) in people)
         {
-            var pin = await pins.Generate(ct: ct);
+            var pin = await pins.Generate(null, ct);
             var user = new User
             {
                 Name = name, NormalizedName = User.Normalize(name), RoleId = role.Id,
@@ -119,7 +120,7 @@ public sealed class SetupPeople(IJalnovoDb db, SetupFlow flow, StaffAccess staff
             pins.Apply(user, pin);
             db.Users.Add(user);
             audit.Write(new AuditRecord("staff.created", "User", user.Id.ToString(),
-                null, StaffAccess.AuditView(user, role.Name), Source: "setup"));
+                null, StaffAccess.AuditView(user, role.Name), Actor: "setup"));
             // Saves once per person, so pins.Generate for the next person runs against rows
             // already stored; if a later save fails, the earlier people stay created.
             await db.SaveChangesAsync(ct);

@@ -48,9 +48,9 @@ public sealed class SetupSummary(IJalnovoDb db, LicenceService licences)
         int items = await db.StockItems.CountAsync(ct);
         // Drafts and opening counts that are not committed are left out.
         int counts = await db.StockCounts.CountAsync(c => c.IsOpening
-            && c.Status == Domain.Stock.StockCountStatus.Committed, ct);
+            && c.Status == Domain.Stock.StockCountStatus.Approved, ct);
         bool posted = await db.MoneyDocuments.AnyAsync(d =>
-            d.Kind == Domain.Money.MoneyDocumentKind.OpeningBalance
+            d.Kind == Domain.Money.MoneyDocumentKind.OpeningBalances
             && d.Status == Domain.Money.MoneyDocumentStatus.Posted, ct);
 
         LicenceStatusDto licence = await licences.Status(ct);

@@ -2,7 +2,6 @@ using Jalnovo.Application.Abstractions;
 using Jalnovo.Application.Auditing;
 using Jalnovo.Application.Auth;
 using Jalnovo.Application.Common;
-using Jalnovo.Application.Operations;
 using Jalnovo.Application.Security;
 using Jalnovo.Domain.Common;
 using Jalnovo.Domain.People;
@@ -48,7 +47,7 @@ public sealed class CreateStaff
         await _pins.Check(pin, null, ct);
 
         // A new person always starts needing to change the PIN they were given.
-        var user = new User { Name = name, RoleId = role.Id, Role = role, MustChangePin = true };
+        var user = new User { Name = name, NormalizedName = User.Normalize(name), RoleId = role.Id, Role = role, MustChangePin = true };
         _pins.Apply(user, pin);
 
         if (role.CanUseAdminSite)

@@ -4,7 +4,6 @@ using Jalnovo.Application.Auditing;
 using Jalnovo.Application.Auth;
 using Jalnovo.Application.Common;
 using Jalnovo.Application.Events;
-using Jalnovo.Application.Operations;
 using Jalnovo.Domain.People;
 
 namespace Jalnovo.Application.Staff;
@@ -55,9 +54,9 @@ public sealed class ResetStaffPin
         // A reset PIN is the one they were given, not one they chose.
         user.MustChangePin = true;
 
-        // This entry records generated as true even when the admin typed the PIN.
+        // Whether the PIN was generated or typed by the admin; the PIN itself never goes in.
         _audit.Write(StaffAccess.Audit(
-            "staff.pin_reset", user, null, new { generated = true }, actor));
+            "staff.pin_reset", user, null, new { generated = request.Generate }, actor));
 
         // Sessions end and the event goes out only after the save succeeds, so a failed save
         // leaves them signed in.

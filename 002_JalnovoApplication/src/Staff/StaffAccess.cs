@@ -47,7 +47,7 @@ public sealed class StaffAccess
     {
         // A tier is derived, never stored (see StaffRules.TierOf).
         var managing = await _db.RolePermissions.AsNoTracking()
-            .Where(p => p.PermissionKey == "staff.manage" && p.Value != PermissionValue.Deny)
+            .Where(p => p.PermissionKey == "staff.manage" && p.Value != PermissionValue.NotAllowed)
             .Select(p => p.RoleId).ToListAsync(ct);
 
         // A role with no staff.manage row, or only a Deny row, is passed false to TierOf.
@@ -71,8 +71,8 @@ public sealed class StaffAccess
         if (!StaffRules.CanManage(actor.Tier, target))
         {
             // A supervisor is not told that anyone above standard staff exists.
-            if (actor.Tier == StaffTier.Supervisor &&
-                target != StaffTier.Standard && user.Id != actor.User.UserId)
+            if (actor.Tier == StaffTier.Manager &&
+                target != StaffTier.Staff && user.Id != actor.User.UserId)
                 throw new NotFoundException("Staff member not found.");
             throw new ForbiddenException(
                 "You can only manage waiters and cashiers.", "staff_not_manageable");

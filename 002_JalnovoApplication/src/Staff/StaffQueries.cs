@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Jalnovo.Application.Abstractions;
 using Jalnovo.Application.Common;
-using Jalnovo.Application.Operations;
 using Jalnovo.Domain.People;
 
 namespace Jalnovo.Application.Staff;

@@ -1,7 +1,6 @@
 using Jalnovo.Application.Abstractions;
 using Jalnovo.Application.Auditing;
 using Jalnovo.Application.Common;
-using Jalnovo.Application.Operations;
 using Jalnovo.Application.Security;
 using Jalnovo.Domain.Common;
 using Jalnovo.Domain.People;
@@ -56,6 +55,8 @@ public sealed class UpdateStaff
         }
 
         user.Name = await _access.ValidName(request.Name, user.Id, ct);
+        // ValidName checks uniqueness against the normalised name, so it moves with the name.
+        user.NormalizedName = User.Normalize(user.Name);
 
         var adminPasswordSet = false;
 

@@ -94,13 +94,14 @@ public sealed class AwaitingApproval(
                 d.Total,
                 "Pending",
                 users.GetValueOrDefault(reversing ? d.ReversalRequestedByUserId ?? d.CreatedByUserId : d.CreatedByUserId, "?"),
-                ReversalReason: reversing ? d.ReversalReason : null,
-                Permission: reversing ? "stock.adjust" : "stock.receive"));
+                ApprovedBy: null,
+                Note: reversing ? d.ReversalReason : null,
+                ApproveKey: reversing ? "stock.adjust" : "stock.receive"));
         }
 
         // Counted sessions waiting for approval need `stock.adjust`.
         foreach (var c in await db.StockCounts.AsNoTracking()
-            .Where(c => c.Status == StockCountStatus.Pending)
+            .Where(c => c.Status == StockCountStatus.Submitted)
             .ToListAsync(ct))
         {
             // SubmittedAt falls back to AsAt, so a count with no submission time still gets a
@@ -114,7 +115,9 @@ public sealed class AwaitingApproval(
                 c.VarianceValue,
                 "Pending",
                 users.GetValueOrDefault(c.CountedByUserId, "?"),
-                Permission: "stock.adjust"));
+                ApprovedBy: null,
+                Note: null,
+                ApproveKey: "stock.adjust"));
         }
 
         // Stock and money rows are merged before this one sort, so the two sides interleave by
@@ -143,16 +146,16 @@ public sealed class AwaitingApproval(
     }
 
     /// <summary>
-    /// The pending money documents: queued documents (`Status = Queued`) and
-    /// reversal requests on posted ones (`ReversalStatus = Queued`). Both are
+    /// The pending money documents: queued documents (`Status = Pending`) and
+    /// reversal requests on posted ones (`ReversalStatus = Pending`). Both are
     /// mapped to the same row shape this queue renders. A reversal needs
     /// `cash.book`; a queued document needs the permission for its kind.
     /// </summary>
     private async Task<IEnumerable<StockActivityDto>> MoneyPending(CancellationToken ct)
     {
         var docs = await db.MoneyDocuments.AsNoTracking()
-            .Where(d => d.Status == MoneyDocumentStatus.Queued
-                     || d.ReversalStatus == MoneyDocumentStatus.Queued)
+            .Where(d => d.Status == MoneyDocumentStatus.Pending
+                     || d.ReversalStatus == MoneyDocumentStatus.Pending)
             .ToListAsync(ct);
 
         // These lookups are loaded separately from the ones in Execute, so a user with both
@@ -183,8 +186,9 @@ public sealed class AwaitingApproval(
                 users.GetValueOrDefault(reversing
                     ? d.ReversalRequestedByUserId ?? d.CreatedByUserId
                     : d.CreatedByUserId, "?"),
-                ReversalReason: reversing ? d.ReversalReason : d.Note,
-                Permission: reversing ? "cash.book" : MoneyActions.KeyFor(d.Kind));
+                ApprovedBy: null,
+                Note: reversing ? d.ReversalReason : d.Note,
+                ApproveKey: reversing ? "cash.book" : MoneyActions.KeyFor(d.Kind));
         });
     }
 }

@@ -234,7 +234,7 @@ public sealed class DeliveryCommands(
             // average; the difference to the new average is collected here and booked once,
             // rounded, after all lines.
             correction += StockBook.CostOfSalesCorrection(before, oldAverage, item.AverageCost);
-            await book.Move(item.Id, delivery.LocationId, line.BaseQuantity, line.BaseUnitCost, StockMovementKind.Receipt, LedgerSource, delivery.Id, userId, day?.Id, ct);
+            await book.Move(item.Id, delivery.LocationId, line.BaseQuantity, line.BaseUnitCost, StockMovementKind.Delivery, LedgerSource, delivery.Id, userId, day?.Id, ct);
         }
         delivery.Status = StockDocumentStatus.Posted;
         delivery.ApprovedByUserId = approvedBy;
@@ -276,7 +276,7 @@ public sealed class DeliveryCommands(
             var item = items[line.StockItemId];
             var before = await book.TotalOnHand(item.Id, ct);
             item.AverageCost = StockBook.AverageAfterReversal(before, item.AverageCost, line.BaseQuantity, line.BaseUnitCost);
-            await book.Move(item.Id, delivery.LocationId, -line.BaseQuantity, line.BaseUnitCost, StockMovementKind.Reversal, LedgerSource, delivery.Id, userId, day?.Id, ct);
+            await book.Move(item.Id, delivery.LocationId, -line.BaseQuantity, line.BaseUnitCost, StockMovementKind.DeliveryReversal, LedgerSource, delivery.Id, userId, day?.Id, ct);
         }
         delivery.ReversalStatus = StockDocumentStatus.Posted;
         // When the requester posts it directly, no separate approver is recorded.
@@ -304,7 +304,7 @@ public sealed class DeliveryCommands(
     /// </summary>
     public static string PaidFrom(DeliveryPayment payment) => payment switch
     {
-        DeliveryPayment.Supplied => "SUPPLIER_PAYABLES",
+        DeliveryPayment.OnCredit => "SUPPLIER_PAYABLES",
         DeliveryPayment.Cash => "SAFE",
         DeliveryPayment.Mpesa => "MPESA",
         _ => "BANK",

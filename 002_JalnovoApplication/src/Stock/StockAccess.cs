@@ -20,9 +20,8 @@ public sealed class StockAccess(IPermissionService permissions, AdminApprovals a
     {
         foreach (var key in Keys)
         {
-            // Any value other than Unset counts, so an explicit refusal on one key still lets the
-            // user past this gate.
-            if (await _permissions.Check(user, key, ct) != PermissionValue.Unset) return;
+            // Any value other than NotAllowed counts.
+            if (await _permissions.Check(user, key, ct) != PermissionValue.NotAllowed) return;
         }
         // The refusal always names the first key, whichever ones were checked.
         throw new PermissionDeniedException("stock.receive");

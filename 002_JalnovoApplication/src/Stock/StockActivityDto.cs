@@ -1,10 +1,5 @@
 using System;
 using Jalnovo.Licensing;
-using Jalnovo.Domain.Models;
-using Jalnovo.Domain.Interfaces;
-using Jalnovo.Domain.Enums;
-using Jalnovo.Domain.Models.Plugins;
-using Jalnovo.Domain.Models.Licensing;
 using System.Linq.Expressions;
 using System.Collections.Concurrent;
 using System.ComponentModel.DataAnnotations;

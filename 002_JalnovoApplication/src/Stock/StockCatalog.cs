@@ -53,15 +53,15 @@ public sealed class StockCatalog
             var reorder = inScope.Any(l => l.ReorderLevel != null) ? inScope.Sum(l => l.ReorderLevel ?? 0) : (decimal?)null;
             return new StockItemRow(i.Id, i.Name, i.Category.ToString(), i.BaseUnitName, Packs(i), i.Active,
                 onHand, i.Describe(onHand), reorder, i.AverageCost, MoneyMath.Round(onHand * i.AverageCost, 2),
-                low: reorder != null && onHand < reorder, negative: inScope.Any(l => l.OnHand < 0), moved: moved.Contains(i.Id),
-                levels: levels.Where(l => l.StockItemId == i.Id).Select(l => new StockLevelDto(l.LocationId, l.OnHand, i.Describe(l.OnHand), l.ReorderLevel)).ToList(),
+                BelowReorder: reorder != null && onHand < reorder, Negative: inScope.Any(l => l.OnHand < 0), HasMovements: moved.Contains(i.Id),
+                Levels: levels.Where(l => l.StockItemId == i.Id).Select(l => new StockLevelDto(l.LocationId, l.OnHand, i.Describe(l.OnHand), l.ReorderLevel)).ToList(),
                 i.RowVersion);
         }).ToList();
 
         var locationDtos = locations.Select(l => new StockLocationDto(l.Id, l.Name, l.Active)).ToList();
         // The total value counts active items only, and sums values already rounded per row.
         return new StockOverviewDto(locationDtos, rows, await NoRecipe(ct), rows.Where(r => r.Active).Sum(r => r.Value),
-            await permissions.Check(user, "menu.edit", ct) == Domain.People.PermissionValue.Write);
+            await permissions.Check(user, "menu.edit", ct) == Domain.People.PermissionValue.Allowed);
     }
 
     /// <summary>Active plate items with no recipe, as the Overview's warning lists them.</summary>

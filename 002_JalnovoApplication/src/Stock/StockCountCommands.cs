@@ -55,9 +55,9 @@ public sealed class StockCountCommands(
 
         var location = await db.StockLocations.AsNoTracking().FirstOrDefaultAsync(l => l.Id == r.LocationId && l.Active, ct)
                        ?? throw new DomainException("Choose the location to count.");
-        // Only one Draft or Pending count may exist per location at a time.
+        // Only one Draft or Submitted count may exist per location at a time.
         if (await db.StockCounts.AnyAsync(c => c.LocationId == r.LocationId
-                                               && (c.Status == StockCountStatus.Draft || c.Status == StockCountStatus.Pending), ct))
+                                               && (c.Status == StockCountStatus.Draft || c.Status == StockCountStatus.Submitted), ct))
             throw new ConflictException(location.Name + " has a count in progress. Finish or approve it first.", "count_open");
 
         // An opening count is allowed only before the location has any approved count.
@@ -182,7 +182,7 @@ public sealed class StockCountCommands(
             ? null
             : MoneyMath.Round(count.Lines.Sum(l => l.Difference!.Value * costs[l.StockItemId]), 2);
 
-        count.Status = StockCountStatus.Pending;
+        count.Status = StockCountStatus.Submitted;
         count.SubmittedAt = clock.GetUtcNow();
         // The submitter becomes the counter of record. That is the user the self-approval rules
         // compare against, not whoever started the draft.
@@ -200,12 +200,12 @@ public sealed class StockCountCommands(
     {
         var user = session.RequireUser();
         // Locking, movements, the journal and the status change all share one transaction. The
-        // commit comes only after SaveChanges, so a failure anywhere leaves the count Pending and
+        // commit comes only after SaveChanges, so a failure anywhere leaves the count Submitted and
         // the stock untouched.
         await using var tx = await db.Database.BeginTransactionAsync(ct);
 
         var count = await Load(id, ct);
-        if (count.Status != StockCountStatus.Pending)
+        if (count.Status != StockCountStatus.Submitted)
             throw new ConflictException("This count isn't waiting for approval.", "not_pending");
 
         // The first count can be approved by the person who took it — on an installation whose only user
@@ -251,7 +251,7 @@ public sealed class StockCountCommands(
             // just replaced by the typed cost above. The returned value carries the sign of the
             // difference: positive for a surplus, negative for a shortfall.
             var moved = await book.Move(item.Id, count.LocationId, difference, item.AverageCost,
-                count.IsOpening ? StockMovementKind.Opening : StockMovementKind.Count,
+                count.IsOpening ? StockMovementKind.Opening : StockMovementKind.CountAdjust,
                 "Count", count.Id, user.UserId, day?.Id, ct);
             // The shortfall is negated so that both totals stay positive. For example, moves of
             // +4.00 and −10.50 give overs 4.00 and shorts 10.50.
@@ -273,7 +273,7 @@ public sealed class StockCountCommands(
         if (lines.Count > 0)
             await ledger.Post(new JournalEntryDraft(clock.GetUtcNow(),
                 (count.IsOpening ? "Opening stock" : "Stock count") + " · " + location,
-                LedgerSource, count.Id.ToString(), lines, day?.Id, OriginDate: await BusinessDates.Today(db, clock, ct)), ct);
+                LedgerSource, count.Id.ToString(), lines, day?.Id, BusinessDate: await BusinessDates.Today(db, clock, ct)), ct);
 
         // The stored variance is net, with a gain positive. For example, overs 4.00 and shorts
         // 10.50 give −6.50. An opening count stores none.
@@ -283,7 +283,7 @@ public sealed class StockCountCommands(
         count.ApprovedAt = clock.GetUtcNow();
         audit.Write(new AuditRecord("stock.count", LedgerSource, count.Id.ToString(),
             new { Status = "Submitted" }, new { Status = "Approved", count.VarianceValue }, user.UserId,
-            SignIn: bySetup ? "setup" : null));
+            Actor: bySetup ? "setup" : null));
         await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         await StockEvents.Publish(events, "counts", ct);
@@ -294,7 +294,7 @@ public sealed class StockCountCommands(
     {
         var user = session.RequireUser();
         var count = await Load(id, ct);
-        if (count.Status != StockCountStatus.Pending)
+        if (count.Status != StockCountStatus.Submitted)
             throw new ConflictException("This count isn't waiting for approval.", "not_pending");
         await access.RequireApprover(user, "stock.adjust", count.CountedByUserId, ct);
         // A rejected count returns to Draft, so the counter can edit it and submit it again.
@@ -367,9 +367,9 @@ public sealed class StockCountCommands(
 
         // This only drives what the screen offers. It does not allow the setup self-approval that
         // Approve accepts, and Approve checks permissions again itself.
-        var canApprove = count.Status == StockCountStatus.Pending
+        var canApprove = count.Status == StockCountStatus.Submitted
                          && count.CountedByUserId != user.UserId
-                         && await access.Check(user, "stock.adjust", ct) == PermissionValue.Yes;
+                         && await access.Check(user, "stock.adjust", ct) == PermissionValue.Allowed;
 
         return new CountDto(count.Id, count.LocationId, location, count.Kind.ToString(), count.IsOpening,
             count.Status.ToString(), count.AsAt,
@@ -415,7 +415,7 @@ public sealed class StockCountCommands(
                 pdf.Text(x + 46, y, c, 9);
                 // The next box starts after this unit's label plus a gap, so long pack names push
                 // later boxes to the right.
-                x += 46 + SimplePdf.Width(c, 9) + 14;
+                x += 46 + SimplePdf.Measure(c, 9) + 14;
             }
             pdf.Line(40, y + 9, 555.28f, y + 9, 0.25f);
             y += 28;
@@ -433,7 +433,7 @@ public sealed class StockCountCommands(
         var tz = BusinessTimeZone.Find((await SettingsRegistry.Load(db, ct)).String("business.timeZone"));
         queue.Enqueue(printer, PrintJobKind.Receipt,
             StockSlips.CountSheet(location, BusinessClock.ToLocal(asAt, tz), items,
-                new SlipStyle(printer.Columns, printer.CutAfterSlip, CurrencyFormat: "KES")));
+                new SlipStyle(printer.Columns, printer.CutAfterSlip, Currency: "KES")));
         await db.SaveChangesAsync(ct);
     }
 
@@ -475,8 +475,8 @@ public sealed class StockCountCommands(
     /// entries nobody was counting.</summary>
     private async Task RequireCounter(SessionUser user, CancellationToken ct)
     {
-        // Only an explicit No blocks counting. Any other permission value lets the user count.
-        if (await access.Check(user, "stock.count", ct) == PermissionValue.No)
+        // Only NotAllowed blocks counting. Any other permission value lets the user count.
+        if (await access.Check(user, "stock.count", ct) == PermissionValue.NotAllowed)
             throw new PermissionDeniedException("stock.count");
     }
 

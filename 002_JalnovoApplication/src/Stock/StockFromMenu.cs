@@ -84,7 +84,7 @@ public sealed class StockFromMenu
             // Checked again here because a recipe may have been saved between the suggestions and
             // the confirm.
             if (await _db.RecipeLines.AnyAsync(x => x.MenuItemId == s.MenuItemId, ct)) continue; // a recipe already handles it
-            var name = MenuAccess.ValidName(s.StockItemName, 2, 80, "The stock item name");
+            var name = MenuAccess.ValidName(s.StockItemName, 2, 80, "stock item");
             if (!Enum.TryParse<StockCategory>(s.StockCategory, out var category)) category = StockCategory.Other;
             if (!Enum.TryParse<StockUnit>(s.BaseUnit, out var unit)) unit = StockUnit.Bottle;
             // An explicit existing id wins; otherwise a name match reuses an item created earlier
@@ -130,9 +130,9 @@ public sealed class StockFromMenu
         // Substring tests on the joined names: a category named "Beers" marks every item in it as
         // beer, and order decides ties, so a "Rum & Coke" reads as soda.
         if (new[] { "beer", "lager", "cider", "stout", "guinness", "guiness", "tusker", "pilsner", "smooth" }.Any(n.Contains)) return StockCategory.Beer;
-        if (new[] { "soda", "soft", "water", "juice", "energy", "coke", "fanta", "sprite" }.Any(n.Contains)) return StockCategory.Soda;
+        if (new[] { "soda", "soft", "water", "juice", "energy", "coke", "fanta", "sprite" }.Any(n.Contains)) return StockCategory.SoftDrinks;
         // A size such as "750ml" or "750 ml" in the name is taken as a spirit bottle.
-        if (new[] { "spirit", "whisky", "whiskey", "vodka", "gin", "rum", "brandy", "liqueur" }.Any(n.Contains) || Regex.IsMatch(n, @"\d+\s?ml")) return StockCategory.Spirit;
+        if (new[] { "spirit", "whisky", "whiskey", "vodka", "gin", "rum", "brandy", "liqueur" }.Any(n.Contains) || Regex.IsMatch(n, @"\d+\s?ml")) return StockCategory.Spirits;
         return null;
     }
 
@@ -142,8 +142,8 @@ public sealed class StockFromMenu
     private static (string? Pack, decimal? Factor) Pack(StockCategory? kind, string name) => kind switch
     {
         StockCategory.Beer => IsCan(name) ? ("tray", 24) : ("crate", 25),
-        StockCategory.Soda => ("crate", 24),
-        StockCategory.Spirit => ("carton", 12),
+        StockCategory.SoftDrinks => ("crate", 24),
+        StockCategory.Spirits => ("carton", 12),
         _ => (null, null),
     };
 }

@@ -85,7 +85,7 @@ public sealed class StockItemCommands(
                 item.Name, Category = item.Category.ToString(), Unit = item.BaseUnit.ToString(), item.Packs, item.Active,
                 r.ReorderLevels,
             },
-            approvedBy: grant.ApprovedByUserId));
+            ApprovedByUserId: grant.ApprovedByUserId));
 
         // Writes the audit record; the item and levels were already saved above.
         await db.SaveChangesAsync(ct);
@@ -105,8 +105,8 @@ public sealed class StockItemCommands(
                 throw new DomainException("Each pack needs a name, e.g. crate.", "pack_invalid");
             if (p.Factor <= 1)
                 throw new DomainException($"A {pname} must hold more than one {StockItem.UnitName(baseUnit)}.", "pack_invalid");
-            // Kilograms and litres may have a pack named after the unit itself.
-            if (pname == StockItem.UnitName(baseUnit) && baseUnit is not (StockUnit.Kilogram or StockUnit.Litre))
+            // Weights and volumes (g, ml) may have a pack named after the unit itself.
+            if (pname == StockItem.UnitName(baseUnit) && baseUnit is not (StockUnit.G or StockUnit.Ml))
                 throw new DomainException($"\"{pname}\" is the base unit already.", "pack_invalid");
             if (cleaned.Any(x => x.Name == pname))
                 throw new DomainException($"There are two packs called {pname}.", "pack_invalid");

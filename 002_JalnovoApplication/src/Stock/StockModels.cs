@@ -10,7 +10,6 @@ using Jalnovo.Application.Menu;
 using Jalnovo.Application.Security;
 using Jalnovo.Domain.Common;
 using Jalnovo.Domain.Devices;
-using Jalnovo.Domain.Menus;
 using Jalnovo.Domain.Stock;
 
 /// <summary>Stock locations, for shops that keep more than one counting place.</summary>
@@ -63,7 +62,7 @@ public sealed class StockLocations
         StockLocation location;
         SessionUser c = _session.RequireUser();
         await _permissions.Require(c, "stock.adjust", null, ct);
-        string name = MenuAccess.ValidName(r.Name, 2, 60, "The location name");
+        string name = MenuAccess.ValidName(r.Name, 2, 60, "location");
         // The name must be unique across locations; the id check excludes the location being
         // renamed, and for a new location (null id) every existing name counts.
         if (await _db.StockLocations.AnyAsync(l => l.Name == name && l.Id != id, ct))

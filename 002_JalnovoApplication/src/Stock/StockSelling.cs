@@ -60,7 +60,7 @@ public sealed class StockSelling(IJalnovoDb db, StockBook book, ILedgerPostingSe
             // line of 3 moves -0.15.
             var moved = await book.Move(ingredient.StockItemId, location, quantity: -ingredient.BaseQuantity * line.Quantity,
                 unitCost: costs[ingredient.StockItemId], StockMovementKind.Sale, referenceType: SaleReference, referenceId: line.Id,
-                userId, workPeriodId, ct, lineQuantity: line.Quantity, time: now);
+                userId, workPeriodId, ct, lineQuantity: line.Quantity, at: now);
             // Moved value comes back negative for a draw, so subtracting it keeps the running cost
             // of sales positive.
             value -= moved.Value;
@@ -69,7 +69,7 @@ public sealed class StockSelling(IJalnovoDb db, StockBook book, ILedgerPostingSe
         var amount = MoneyMath.Round(value, 2);
         // A round that rounds to zero cost, such as free-cost ingredients, posts no journal entry.
         if (amount <= 0m) return;
-        await ledger.Post(new JournalEntryDraft(now, Description: $"Cost of sales · #{ticket.Number} round {printRound}", Source: SaleSource,
+        await ledger.Post(new JournalEntryDraft(now, Memo: $"Cost of sales · #{ticket.Number} round {printRound}", SourceType: SaleSource,
             SourceId: $"{ticket.Id}:{printRound}", Lines:
         [
             JournalLineDraft.Dr("COST_OF_SALES", amount),
@@ -102,8 +102,8 @@ public sealed class StockSelling(IJalnovoDb db, StockBook book, ILedgerPostingSe
             value += undone * sale.UnitCost;
             // A poured measure is gone, so its stock stays out and only the ledger side changes.
             if (!poured)
-                await book.Move(sale.StockItemId, sale.LocationId, quantity: undone, unitCost: sale.UnitCost, StockMovementKind.Void,
-                    referenceType: SaleReference, referenceId: part.Id, userId, workPeriodId, ct, time: now);
+                await book.Move(sale.StockItemId, sale.LocationId, quantity: undone, unitCost: sale.UnitCost, StockMovementKind.VoidReturn,
+                    referenceType: SaleReference, referenceId: part.Id, userId, workPeriodId, ct, at: now);
         }
         var amount = MoneyMath.Round(value, 2);
         // Nothing to reverse in value means no entry, matching a sale that posted nothing.
@@ -113,8 +113,8 @@ public sealed class StockSelling(IJalnovoDb db, StockBook book, ILedgerPostingSe
         // cost of sales is credited either way.
         var debit = poured ? "STOCK_LOSS" : "STOCK";
         await ledger.Post(new JournalEntryDraft(now,
-            Description: poured ? $"Voided pour · #{ticket.Number} · {part.Name}" : $"Void returned to stock · #{ticket.Number} · {part.Name}",
-            Source: VoidSource, SourceId: part.Id.ToString(), Lines:
+            Memo: poured ? $"Voided pour · #{ticket.Number} · {part.Name}" : $"Void returned to stock · #{ticket.Number} · {part.Name}",
+            SourceType: VoidSource, SourceId: part.Id.ToString(), Lines:
         [
             JournalLineDraft.Dr(debit, amount),
             JournalLineDraft.Cr("COST_OF_SALES", amount)

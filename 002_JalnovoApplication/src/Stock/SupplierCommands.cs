@@ -43,8 +43,8 @@ public sealed class SupplierCommands
     public async Task<SupplierDto> Save(Guid? id, SaveSupplierRequest r, CancellationToken ct)
     {
         var user = _session.RequireUser();
-        // Any permission level other than None is enough to save.
-        if (await _access.Check(user, "stock.receive", ct) == PermissionValue.None)
+        // Any permission level other than NotAllowed is enough to save.
+        if (await _access.Check(user, "stock.receive", ct) == PermissionValue.NotAllowed)
             throw new PermissionDeniedException("stock.receive");
 
         var name = (r.Name ?? "").Trim();

@@ -182,7 +182,7 @@ public sealed class WasteAndTransferCommands(IJalnovoDb db, ICurrentSession sess
 
         audit.Write(new AuditRecord("stock.approved", "StockDocument", id.ToString(),
             new { status = "Pending" },
-            new { status = "Posted" }, cashierId: user.UserId));
+            new { status = "Posted" }, UserId: user.UserId));
         // The status check and the posting run inside one transaction. A second approval of the
         // same id sees the status already posted and fails with not_pending.
         await db.SaveChangesAsync(ct);
@@ -218,7 +218,7 @@ public sealed class WasteAndTransferCommands(IJalnovoDb db, ICurrentSession sess
         else throw new NotFoundException("Not found.");
 
         audit.Write(new AuditRecord("stock.rejected", "StockDocument", id.ToString(), null, new { note },
-            cashierId: user.UserId));
+            UserId: user.UserId));
         await db.SaveChangesAsync(ct);
         await StockEvents.Publish(events, "activity", ct);
         return (await Activity(null, null, null, ct, [id])).Single();
@@ -253,7 +253,7 @@ public sealed class WasteAndTransferCommands(IJalnovoDb db, ICurrentSession sess
         // file posts nothing rather than a zero line.
         if (waste.Cost > 0)
             await ledger.Post(new JournalEntryDraft(
-                HappenedAt: clock.GetUtcNow(),
+                Date: clock.GetUtcNow(),
                 Memo: "Waste · " + waste.Reason,
                 SourceType: WasteSource,
                 SourceId: waste.Id.ToString(),
@@ -305,9 +305,9 @@ public sealed class WasteAndTransferCommands(IJalnovoDb db, ICurrentSession sess
 
         PrintDocument doc = StockSlips.Transfer(locations[transfer.FromLocationId], locations[transfer.ToLocationId],
             await businessClock.Now(ct), by,
-            transfer.Lines.Select(l => (items[l.StockItemId].Name, $"{l.Quantity:0.##} {l.Unit}")).ToList(),
+            transfer.Lines.Select(l => ($"{l.Quantity:0.##} {l.Unit}", items[l.StockItemId].Name)).ToList(),
             transfer.Status == StockDocumentStatus.Pending, new SlipStyle(printer.Columns, printer.CutAfterSlip));
-        queue.Enqueue(printer, Jalnovo.Domain.Printing.PrintJobKind.Requisition, doc);
+        queue.Enqueue(printer, Jalnovo.Domain.Printing.PrintJobKind.Stock, doc);
     }
 
     /// <summary>

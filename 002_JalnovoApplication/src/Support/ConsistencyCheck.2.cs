@@ -6,9 +6,6 @@ using Jalnovo.Domain.Service;
 
 namespace Jalnovo.Application.Support;
 
-/// <summary>One mismatch, named so the Administrator can say where it lies.</summary>
-public sealed record ConsistencyProblem(string Area, string Detail);
-
 /// <summary>The picture the records paint — books in balance, settled tickets matching, stock as the movements say.</summary>
 public sealed class ConsistencyCheck
 {
@@ -62,7 +59,7 @@ public sealed class ConsistencyCheck
 
         // — sales: a ticket settled means its payments cover it, its one sale entry, and a receipt number.
         var tickets = await _db.Tickets.AsNoTracking().Include(t => t.Lines).Include(t => t.Payments)
-            .Where(t => t.Status == TicketStatus.Completed).ToListAsync(ct);
+            .Where(t => t.Status == TicketStatus.Settled).ToListAsync(ct);
         // Only live sale entries count: one that reverses another, or has itself been reversed, is
         // left out, so a reversed pair never adds to a ticket's count. A null source id is grouped
         // under the empty key.

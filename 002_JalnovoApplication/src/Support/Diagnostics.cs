@@ -46,7 +46,7 @@ public sealed class Diagnostics
     {
         // The permission check runs before any query, so a caller without settings.manage reads
         // nothing and leaves no audit entry.
-        await this.permissions.Require(this.session.RequireUser(), "settings.manage", cancellationToken: ct);
+        await this.permissions.Require(this.session.RequireUser(), "settings.manage", ct: ct);
         // One timestamp serves both the report header and the backup health check so they agree.
         var now = this.clock.GetUtcNow();
         var business = await this.db.BusinessSettings.AsNoTracking()

@@ -20,7 +20,7 @@ public sealed class SaveArea(IJalnovoDb db, TableAdmin admin, IAuditLog audit, T
         // A null id creates a new area. Stale-version and duplicate checks then compare against
         // the fresh entity's own Id.
         var area = id is null
-            ? new Area()
+            ? new Area { Name = name }
             : await db.Areas.FirstOrDefaultAsync(a => a.Id == id, ct) ?? throw new NotFoundException("Area not found.");
         if (id is not null && area.RowVersion != request.RowVersion)
             throw new ConflictException("This area was changed by someone else. Reload and try again.", "stale");

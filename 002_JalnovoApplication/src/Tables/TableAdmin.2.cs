@@ -36,7 +36,7 @@ public sealed class SaveTable(
         }
 
         DiningTable table = id is null
-            ? new DiningTable()
+            ? new DiningTable { Name = name }
             : await db.Tables.FirstOrDefaultAsync(t => t.Id == id, ct)
                 ?? throw new NotFoundException("Table not found.");
 

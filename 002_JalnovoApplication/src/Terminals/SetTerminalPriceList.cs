@@ -53,7 +53,7 @@ public sealed class SetTerminalPriceList
         // rather than after it.
         _audit.Write(new AuditRecord("terminal.price_list", "Terminal", terminal.Id.ToString(),
             new { priceListId = before }, new { priceListId = request.PriceListId },
-            AuthorizedByUserId: grant.ApprovedByUserId));
+            ApprovedByUserId: grant.ApprovedByUserId));
 
         await _db.SaveChangesAsync(ct);
         // Listeners are told only after the save succeeds; a failed save throws first and nothing

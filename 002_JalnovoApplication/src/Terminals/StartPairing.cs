@@ -23,8 +23,10 @@ public sealed class StartPairing
     {
         var now = _clock.GetUtcNow();
 
-        // Sweep expired pairings so codes recycle.
-        await _db.TerminalPairings.Where(p => p.ExpiresAt < now).ExecuteDeleteAsync(ct);
+        // Sweep expired pairings so codes recycle. An approved pairing the device hasn't claimed
+        // yet stays: ClaimPairing still hands its token over after expiry.
+        await _db.TerminalPairings.Where(p => p.ExpiresAt < now && (p.TerminalId == null || p.ClaimedAt != null))
+            .ExecuteDeleteAsync(ct);
 
         string code;
         // Retries until the six-digit code is unused by any remaining pairing.

@@ -5,4 +5,4 @@ namespace Jalnovo.Application.Tickets;
 /// <param name="Amount">The amount involved; null when none is known.</param>
 /// <param name="Reason">The reason recorded on the line, empty when none was given.</param>
 /// <param name="LineId">The affected line; null for whole-ticket actions.</param>
-public sealed record ActionSummary(string Text, decimal? Amount, string Reason, Guid? LineId);
+public sealed record ActionSummary(string Text, decimal? Amount, string? Reason = null, Guid? LineId = null);

@@ -64,7 +64,7 @@ public sealed class ChangeLine(
             ?? throw new NotFoundException("That line is not on this ticket.");
         return line.Status switch
         {
-            OrderLineStatus.Active => line,
+            OrderLineStatus.New => line,
             OrderLineStatus.Printed => throw new DomainException($"{line.Name} is already printed. Printed items are changed with a void."),
             _ => throw new DomainException($"{line.Name} was already taken off."),
         };

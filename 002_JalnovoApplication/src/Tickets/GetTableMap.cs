@@ -58,7 +58,7 @@ public sealed class GetTableMap
                     .Where(k => k.TableId == t.Id && k.Status == TicketStatus.Open)
                     .Select(k => new TicketRow(k.Id, k.Number, k.TableId, k.CustomerName, k.OpenedByUserId,
                         _db.Users.Where(u => u.Id == k.OpenedByUserId).Select(u => u.Name).FirstOrDefault(),
-                        k.Lines.Where(l => l.VoidedAt == null && l.Status != OrderLineStatus.Served && l.Status != OrderLineStatus.Void)
+                        k.Lines.Where(l => l.VoidedAt == null && l.Status != OrderLineStatus.Voided && l.Status != OrderLineStatus.Cancelled)
                             .Select(l => l.Gross - l.Discount).ToList(),
                         k.OpenedAt, k.LastActivityAt,
                         k.OpenedByUserId == me.UserId || k.Lines.Any(l => l.AddedByUserId == me.UserId),
@@ -66,8 +66,8 @@ public sealed class GetTableMap
                         _db.UserSessions.Any(s => s.Id == k.LockSessionId && s.EndedAt == null),
                         _db.Terminals.Where(x => x.Id == k.LockTerminalId).Select(x => x.Name).FirstOrDefault(),
                         _db.Users.Where(u => u.Id == k.LockUserId).Select(u => u.Name).FirstOrDefault(),
-                        k.Lines.Count(l => l.Status == OrderLineStatus.Pending),
-                        k.Payments.Where(p => p.Status == PaymentStatus.Approved).Select(p => p.Amount).ToList()))
+                        k.Lines.Count(l => l.Status == OrderLineStatus.New),
+                        k.Payments.Where(p => p.Status == PaymentStatus.Pending).Select(p => p.Amount).ToList()))
                     .ToList(),
             })
             .ToListAsync(ct);

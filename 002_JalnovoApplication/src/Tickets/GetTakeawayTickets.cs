@@ -51,8 +51,8 @@ public sealed class GetTakeawayTickets
                 _db.UserSessions.Any(s => s.Id == k.LockSessionId && s.EndedAt == null),
                 _db.Terminals.Where(x => x.Id == k.LockTerminalId).Select(x => x.Name).FirstOrDefault(),
                 _db.Users.Where(u => u.Id == k.LockUserId).Select(u => u.Name).FirstOrDefault(),
-                k.Lines.Count(l => l.Status == OrderLineStatus.Open),
-                k.Payments.Where(p => p.Status == PaymentStatus.Confirmed).Select(p => p.Amount).ToList()))
+                k.Lines.Count(l => l.Status == OrderLineStatus.New),
+                k.Payments.Where(p => p.Status == PaymentStatus.Pending).Select(p => p.Amount).ToList()))
             .ToListAsync(ct);
 
         // Hiding is applied after the DTO is built, so the current user's own tickets always stay

@@ -50,7 +50,7 @@ public sealed class MergeTickets(
             await EnsureAllowed(user, found, ct);
 
             // 4. No approval request may be pending.
-            await PendingRequests.EnsureNone(db, request.IntoTicketId, approvalType: ApprovalKind.TicketMerge, ct: ct);
+            await PendingRequests.EnsureNone(db, request.IntoTicketId, null, ApprovalKind.Merge, null, ct);
 
             // 5. The special permission.
             var grant = await permissions.Require(user, "ticket.merge", approval.ApprovalToken, ct);
@@ -138,7 +138,7 @@ public sealed class MergeTickets(
 
         // A ticket with its own discount scope is refused here rather than having that scope
         // carried into the kept ticket.
-        var scoped = found.FirstOrDefault(k => k.DiscountScopeId != null);
+        var scoped = found.FirstOrDefault(k => k.Id != oldest.Id && k.DiscountKind != null);
         if (scoped is not null)
             throw new DomainException($"#{scoped.Number} has its own discount. Remove it first, then merge.");
 

@@ -4,7 +4,6 @@ using Jalnovo.Application.Auditing;
 using Jalnovo.Application.Common;
 using Jalnovo.Application.Security;
 using Jalnovo.Domain.Common;
-using Jalnovo.Domain.Events;
 using Jalnovo.Domain.Service;
 
 namespace Jalnovo.Application.Tickets;
@@ -49,7 +48,7 @@ public sealed class MoveTicket(
         await EnsureAllowed(user, ticket, to, ct);
         // A move is refused while a change-table approval request is still pending for this
         // ticket.
-        await PendingRequests.EnsureNone(_db, ticket.Id, approvalKind: ApprovalKind.ChangeTable, ct: ct);
+        await PendingRequests.EnsureNone(_db, ticket.Id, null, ApprovalKind.Move, null, ct);
 
         // The permission check comes after all state checks, so an invalid move fails before any
         // approval is used. The approver's id is written to the audit record.

@@ -21,7 +21,7 @@ public static class PendingRequests
         // AsNoTracking because the rows are only read to decide whether to refuse. The first match
         // is enough, since only one summary is shown.
         var pending = await db.ApprovalRequests.AsNoTracking()
-            .Where(r => r.TicketId == ticketId && r.Status == ApprovalRequestStatus.Pending && r.Id != except)
+            .Where(r => r.TicketId == ticketId && r.Status == ApprovalStatus.Pending && r.Id != except)
             .Where(r => lineId != null ? r.OrderLineId == lineId : (r.OrderLineId == null && r.Kind == kind && lineId == null))
             .Select(r => new { r.Kind, r.Summary })
             .FirstOrDefaultAsync(ct);
@@ -42,7 +42,7 @@ public static class PendingRequests
         // Unlike EnsureNone, the kind is not considered and no request is excepted: any pending
         // request on the line blocks.
         var pending = await db.ApprovalRequests.AsNoTracking()
-            .Where(r => r.TicketId == ticketId && r.OrderLineId == lineId && r.Status == ApprovalRequestStatus.Pending)
+            .Where(r => r.TicketId == ticketId && r.OrderLineId == lineId && r.Status == ApprovalStatus.Pending)
             .Select(r => r.Summary)
             .FirstOrDefaultAsync(ct);
 

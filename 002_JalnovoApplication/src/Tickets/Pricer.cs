@@ -6,10 +6,6 @@ using Jalnovo.Domain.Menu;
 
 namespace Jalnovo.Application.Tickets;
 
-/// <summary>One line's pricing — everything the caller needs to build the order line.</summary>
-public sealed record PricedItem(Guid MenuItemId, string Name, string ShortName, decimal UnitPrice,
-    decimal VatRate, string? Modifiers, string? ModifierIds, bool VatExempt);
-
 /// <summary>
 /// Prices a menu item for a tendering terminal. SERVER-SIDE and AUTHORITATIVE, like a till's —
 /// a client may send an option id and nothing else about pricing; it can't set its own price,
@@ -31,8 +27,8 @@ public sealed class Pricer(IJalnovoDb db, Guid listId, Guid defaultListId,
         // An inactive item is refused with the same message as a missing one.
         if (!item.Active) throw new DomainException("That item is no longer on the menu.");
 
-        var price = item.PriceOn(listId)
-            ?? item.PriceOn(defaultListId)  // this terminal's list, then the default
+        var price = MenuRules.PriceOn(item, listId)
+            ?? MenuRules.PriceOn(item, defaultListId)  // this terminal's list, then the default
             ?? throw new DomainException($"{item.Name} has no price on this terminal's price list.");
 
         var (direct, groupIds) = MenuRules.GroupsOf(item, assignments);

@@ -148,7 +148,7 @@ public sealed class PrintTicket(
             ticket.BilledRound = ticket.PrintRound;
             ticket.BillPrintedAt = now;
 
-            jobs.Add(await prints.Bill(ticket, terminal, receipt, isCopy: false, isTakeaway: false, now, ct));
+            jobs.Add(await prints.Bill(ticket, terminal, receipt, reprint: false, corrected: false, now, ct));
         }
 
         if (dispensePrinter is not null)
@@ -160,7 +160,7 @@ public sealed class PrintTicket(
 
         audit.Write(new AuditRecord(
             "ticket.printed", "Ticket", ticket.Id.ToString(),
-            After: new
+            NewValue: new
             {
                 ticket.Number,
                 receipt = receipt is null ? null : (int?)ticket.BillNumber,
@@ -169,7 +169,7 @@ public sealed class PrintTicket(
                 ticket.Total,
                 jobs = jobs.Select(j => new { j.Id, Kind = j.Kind.ToString() })
             },
-            ApprovalUserId: grant.ApprovedByUserId));
+            ApprovedByUserId: grant.ApprovedByUserId));
 
         await db.SaveChangesAsync(ct);
         await edit.Transaction.CommitAsync(ct);

@@ -82,6 +82,8 @@ public sealed class StartTicket(
 
         var dto = new Ticket
         {
+            // Drawn last, below.
+            Number = 0,
             TableId = table?.Id,
             CustomerName = string.IsNullOrEmpty(customer) ? null : customer,
             OpenedByUserId = user.UserId,

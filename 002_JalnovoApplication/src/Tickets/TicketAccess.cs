@@ -17,7 +17,7 @@ public sealed class TicketAccess(IJalnovoDb db, IPermissionService permissions)
 {
     /// <summary>May this person see tickets that are not their own?</summary>
     public async Task<bool> AnyTicket(SessionUser user, CancellationToken ct) =>
-        await permissions.Check(user, "ticket.others", ct) == PermissionValue.Allow;
+        await permissions.Check(user, "ticket.others", ct) == PermissionValue.Allowed;
 
     /// <summary>
     /// Should tickets the person cannot touch be left off their listing at

@@ -19,22 +19,22 @@ public sealed class TicketActionCommands(
 {
     public Task<TicketDetailDto> Void(Guid ticketId, Guid lineId, VoidLineRequest r,
         CancellationToken ct) =>
-        Run(ticketId, lineId, ApprovalKind.VoidLine,
+        Run(ticketId, lineId, ApprovalKind.Void,
             (ticket, actor) => actions.Void(ticket, lineId, r, actor, ct), ct);
 
     public Task<TicketDetailDto> Gift(Guid ticketId, Guid lineId, GiftLineRequest r,
         CancellationToken ct) =>
-        Run(ticketId, lineId, ApprovalKind.GiftLine,
+        Run(ticketId, lineId, ApprovalKind.Gift,
             (ticket, actor) => actions.Gift(ticket, lineId, r, actor, ct), ct);
 
     public Task<TicketDetailDto> ChangePrice(Guid ticketId, Guid lineId,
         ChangePriceRequest r, CancellationToken ct) =>
-        Run(ticketId, lineId, ApprovalKind.ChangePrice,
+        Run(ticketId, lineId, ApprovalKind.PriceChange,
             (ticket, actor) => actions.ChangePrice(ticket, lineId, r, actor, ct), ct);
 
     public Task<TicketDetailDto> Discount(Guid ticketId, DiscountRequest r,
         CancellationToken ct) =>
-        Run(ticketId, null, ApprovalKind.DiscountTicket,
+        Run(ticketId, null, ApprovalKind.Discount,
             (ticket, actor) => actions.Discount(ticket, r, actor, ct), ct);
 
     /// <param name="approvalKind">

@@ -39,14 +39,14 @@ public sealed class TicketActions(IJalnovoDb db, TicketPrints prints, StockSelli
 
         // An open line was never sent, so it is refused with a pointer to Remove instead of being
         // voided.
-        if (line.Status == OrderLineStatus.Open)
+        if (line.Status == OrderLineStatus.New)
         {
             throw new DomainException(line.Name + " isn't printed yet: take it off with Remove instead.", code: "not_voidable");
         }
 
-        // This also refuses a line that no longer counts or has moved past Sent, so the same units
+        // This also refuses a line that no longer counts or has moved past Printed, so the same units
         // cannot be voided twice.
-        if (!line.Counts || line.Status != OrderLineStatus.Sent)
+        if (!line.Counts || line.Status != OrderLineStatus.Printed)
         {
             throw new DomainException(line.Name + " was already taken off.", code: "not_voidable");
         }
@@ -263,7 +263,7 @@ public sealed class TicketActions(IJalnovoDb db, TicketPrints prints, StockSelli
 
         // A fixed amount may equal the chargeable total but not exceed it, so the total never goes
         // below zero from a discount.
-        if (r.Kind == DiscountKind.FixedAmount && r.Value > chargeable)
+        if (r.Kind == DiscountKind.Amount && r.Value > chargeable)
         {
             throw new DomainException($"The discount can't be more than the total of {Money(chargeable):#,##0.##}.");
         }
@@ -380,7 +380,7 @@ public sealed class TicketActions(IJalnovoDb db, TicketPrints prints, StockSelli
         // The change is logged with the old and the new price.
         db.PriceChangeLogs.Add(new PriceChangeLog
         {
-            Kind = PriceChangeKind.Price,
+            Kind = PriceChangeKind.Ticket,
             Source = "ticket",
             MenuItemId = part.MenuItemId,
             TicketId = ticket.Id,

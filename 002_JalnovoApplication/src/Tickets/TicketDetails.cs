@@ -42,8 +42,8 @@ public static class TicketDetails
         CancellationToken ct,
         Guid? viewer = null)
     {
-        // Lines that made the bill — a Removed request never did.
-        var lines = ticket.Lines.Where(l => l.Status != OrderLineStatus.Removed).ToList();
+        // Lines that made the bill — a cancelled line never did.
+        var lines = ticket.Lines.Where(l => l.Status != OrderLineStatus.Cancelled).ToList();
         // The opener is included even if they added no line, so the header can name them from the
         // same lookup.
         var userIds = lines.Select(l => l.AddedByUserId).Append(ticket.OpenedByUserId).Distinct().ToList();
@@ -75,7 +75,7 @@ public static class TicketDetails
         // Who you are waiting on — asked here, not watched for, so the pane
         // can never show a card it failed to flip.
         var pending = await db.ApprovalRequests.AsNoTracking()
-            .Where(r => r.TicketId == ticket.Id && r.Status == ApprovalRequestStatus.Pending)
+            .Where(r => r.TicketId == ticket.Id && r.Status == ApprovalStatus.Pending)
             .OrderBy(r => r.RequestedAt)
             .Select(r => new
             {
@@ -99,7 +99,7 @@ public static class TicketDetails
         // each, and what is still to take. Mixed-tender (cash + M-Pesa + card)
         // sums naturally.
         var payments = await db.Payments.AsNoTracking()
-            .Where(p => p.TicketId == ticket.Id && p.Status != PaymentStatus.Voided)
+            .Where(p => p.TicketId == ticket.Id && p.Status != PaymentStatus.Removed)
             .Select(p => new PaymentDto(
                 p.Id,
                 p.Type.ToString(),
@@ -121,7 +121,7 @@ public static class TicketDetails
         // What the tab actually totals. A settled bill is recorded already rounded,
         // and rounding again is not idempotent, so a TAKEN tab reports the figure it
         // was settled on. An open tab rounds on the spot, for display.
-        var settledAmount = ticket.Status == TicketStatus.Taken
+        var settledAmount = ticket.Status == TicketStatus.Settled
             ? ticket.RoundingAmount
             : CashRounding.Apply(ticket.Total, await MoneySettings.Rounding(db, ct)).Difference;
 

@@ -1,4 +1,3 @@
-using Jalnovo.Domain.Enums;
 
 namespace Jalnovo.Application.Tickets;
 
@@ -15,7 +14,7 @@ public sealed record TicketSummaryDto(
     DateTimeOffset OpenedAt,
     DateTimeOffset LastActivityAt,
     bool Mine,
-    LockDto? Lock,
+    LockDto? Lock = null,
     int NewLines = 0,
     decimal Paid = 0m,
     decimal? Left = null,

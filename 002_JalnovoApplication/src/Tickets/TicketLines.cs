@@ -21,7 +21,7 @@ public static class TicketLines
         // Only an active line counts, so a printed or cancelled line is never topped up. OptionIds
         // is compared as a string, so the same options in another order make a new line.
         var existing = note == null
-            ? ticket.Lines.FirstOrDefault(l => l.Status == OrderLineStatus.Active
+            ? ticket.Lines.FirstOrDefault(l => l.Status == OrderLineStatus.New
                 && l.MenuItemId == item.MenuItemId
                 && l.OptionIds == item.OptionIds
                 && l.UnitPrice == item.UnitPrice

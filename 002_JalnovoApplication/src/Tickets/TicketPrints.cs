@@ -137,8 +137,8 @@ public sealed class TicketPrints(
 
         return queue.Enqueue(
             printer,
-            PrintJobKind.VoidSlip,
-            Slips.Void(slip, SlipStyle.For(printer, null, "KES", showVatBreakdown: true)),
+            PrintJobKind.Void,
+            Slips.Void(slip, SlipStyle.For(printer, null, "KES") with { VatAmounts = true }),
             ticket.Id,
             "VOID · " + voided.Name);
     }
@@ -160,7 +160,7 @@ public sealed class TicketPrints(
             : null;
         // Only payments actually taken appear, oldest first. A receipt for a ticket with none
         // simply lists no payments.
-        var payments = ticket.Payments.Where(p => p.Status == PaymentStatus.Taken).OrderBy(p => p.TakenAt).ToList();
+        var payments = ticket.Payments.Where(p => p.Status == PaymentStatus.Final).OrderBy(p => p.TakenAt).ToList();
 
         // A guest who brought their own cheque can tell the till only at the end (page 71).
         var names = new Dictionary<Guid, string>();
@@ -182,11 +182,11 @@ public sealed class TicketPrints(
         foreach (var p in payments)
         {
             receiptPayments.Add(new ReceiptPayment(
-                p.Type == PaymentType.MpesaStk ? "M-Pesa" : p.Type.ToString(),
+                p.Type == PaymentType.Mpesa ? "M-Pesa" : p.Type.ToString(),
                 p.Amount,
                 p.Tendered,
                 p.Change,
-                p.Type == PaymentType.MpesaStk ? p.MpesaCode : p.CardReference,
+                p.Type == PaymentType.Mpesa ? p.MpesaCode : p.CardReference,
                 await PersonCalled(p.BroughtByUserId)));
         }
 
@@ -206,7 +206,7 @@ public sealed class TicketPrints(
                 ticket.RoundingAmount,
                 receiptPayments,
                 OpenDrawer: !copy && printer.OpenDrawerOnReceipt && payments.Any(p => p.Type == PaymentType.Cash),
-                RecordBroughtBy: PaymentSettings.From(values).RecordBroughtBy),
+                ShowBroughtBy: PaymentSettings.From(values).RecordBroughtBy),
             SlipStyle.For(printer, logo, business.Currency, settings));
 
         return queue.Enqueue(
@@ -329,7 +329,7 @@ public sealed class TicketPrints(
     /// </summary>
     public static string? DiscountLabel(Ticket ticket) =>
         ticket.DiscountKind is { } kind
-            ? kind == DiscountKind.Percentage
+            ? kind == DiscountKind.Percent
                 ? $"Discount {ticket.DiscountValue:0.##}%" + (ticket.DiscountReason is { } r ? $" ({r})" : "")
                 : "Discount" + (ticket.DiscountReason is { } a ? $" ({a})" : "")
             : null;

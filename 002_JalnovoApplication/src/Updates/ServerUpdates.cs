@@ -67,6 +67,27 @@ public sealed class ServerUpdates
         return new SystemInfo(Current, _installer.Platform, "0.1.0", _installer.CantInstall());
     }
 
+    /// <summary>What the feed offers against this server, and whether it could be installed now.
+    /// A feed that can't be reached or read is reported in Error rather than thrown.</summary>
+    public async Task<UpdateCheck> Check(CancellationToken ct)
+    {
+        await Require(ct);
+        var cant = _installer.CantInstall();
+        var dayOpen = await _db.WorkPeriods.AnyAsync(w => w.IsOpen, ct);
+        try
+        {
+            var feed = await _source.Fetch(ct);
+            // The same test as Apply: strictly newer, with an asset for this platform.
+            var available = SemVer.Compare(feed.Version, Current) > 0 && feed.Server.ContainsKey(_installer.Platform);
+            return new UpdateCheck(Current, feed.Version, available, feed.Notes, cant is null, cant, dayOpen, null);
+        }
+        catch (Exception e) when (!ct.IsCancellationRequested
+            && e is HttpRequestException or InvalidOperationException or OperationCanceledException or JsonException or UriFormatException)
+        {
+            return new UpdateCheck(Current, null, false, null, cant is null, cant, dayOpen, "The update feed couldn't be read: " + e.Message);
+        }
+    }
+
     public async Task Apply(ApplyUpdateRequest request, CancellationToken ct)
     {
         await Require(ct);

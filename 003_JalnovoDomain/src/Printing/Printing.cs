@@ -5,5 +5,5 @@ namespace Jalnovo.Domain.Printing;
 /// <summary>
 /// The document type a print job produces.
 /// </summary>
-public enum PrintJobKind { Bill, Dispense, Void, Receipt, CashUp, Stock, Test }
+public enum PrintJobKind { Bill, Dispense, Void, Receipt, CashUp, Stock, Test, Report }
 public enum PrintJobStatus { Queued, Sent, Failed, Discarded }

@@ -12,12 +12,6 @@ public enum ApprovalKind
     /// <summary>A discount. <see cref="ApprovalRequest.Amount"/> is the value knocked off.</summary>
     Discount,
 
-    /// <summary>A completed sale coming back. <see cref="ApprovalRequest.OrderLineId"/> names the line.</summary>
-    Return,
-
-    /// <summary>Something on a settled ticket is corrected.</summary>
-    Amend,
-
     Gift, PriceChange, Reprint, Move, Merge
 }
 
