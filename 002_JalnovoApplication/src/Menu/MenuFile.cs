@@ -25,7 +25,8 @@ public static class MenuFile
                 .Where(r => r.Any(c => c.Length > 0))
                 .ToList();
         }
-        catch (Exception e) when (e is InvalidDataException or ArgumentException or InvalidOperationException)
+        catch (Exception e) when (e is InvalidDataException or ArgumentException or InvalidOperationException
+                                       or FormatException or System.Xml.XmlException)
         {
             // Only these read failures become this message; any other exception passes through.
             throw new DomainException("That Excel file can't be read. Save it again as .xlsx or CSV.", "import_errors");
