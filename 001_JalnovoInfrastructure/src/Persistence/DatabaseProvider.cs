@@ -8,3 +8,9 @@ public enum DatabaseProvider
     Postgres,
     SqlServer,
 }
+
+/// <summary>The "Database" section. An unset Provider means PostgreSQL.</summary>
+public sealed class DatabaseOptions
+{
+    public DatabaseProvider? Provider { get; set; }
+}

@@ -13,7 +13,7 @@ public static class DefaultPermissions
         Supervisor = "Supervisor", Admin = "Admin";
 
     /// <summary>The value <paramref name="role"/> starts with on <paramref name="key"/> — or
-    /// <see cref="PermissionValue.No"/> if the table has no row for that pair.</summary>
+    /// <see cref="PermissionValue.NotAllowed"/> if the table has no row for that pair.</summary>
     public static PermissionValue For(string role, string key)
     {
         // The first row listing the key wins, so a key repeated in a later row is silently
@@ -29,12 +29,12 @@ public static class DefaultPermissions
                 Cashier => cashier,
                 Supervisor => supervisor,
                 Admin => admin,
-                _ => PermissionValue.No,
+                _ => PermissionValue.NotAllowed,
             };
         }
         // An unlisted key is denied for every role, so a new screen key stays closed until a row
         // is added here.
-        return PermissionValue.No;
+        return PermissionValue.NotAllowed;
     }
 
     /// <summary>Every key mentioned below, flattened. Duplicates are allowed; callers that
@@ -56,27 +56,27 @@ public static class DefaultPermissions
     [
         (["order.add", "order.cancel_unprinted", "ticket.print", "ticket.move", "ticket.merge",
             "reports.own"],
-            PermissionValue.All, PermissionValue.All, PermissionValue.All, PermissionValue.All),
+            PermissionValue.Allowed, PermissionValue.Allowed, PermissionValue.Allowed, PermissionValue.Allowed),
         (["order.void"],
-            PermissionValue.Detail, PermissionValue.Detail, PermissionValue.All, PermissionValue.All),
+            PermissionValue.NeedsApproval, PermissionValue.NeedsApproval, PermissionValue.Allowed, PermissionValue.Allowed),
         (["order.gift", "order.discount"],
-            PermissionValue.No, PermissionValue.Detail, PermissionValue.All, PermissionValue.All),
+            PermissionValue.NotAllowed, PermissionValue.NeedsApproval, PermissionValue.Allowed, PermissionValue.Allowed),
         (["ticket.reprint"],
-            PermissionValue.Detail, PermissionValue.All, PermissionValue.All, PermissionValue.All),
+            PermissionValue.NeedsApproval, PermissionValue.Allowed, PermissionValue.Allowed, PermissionValue.Allowed),
         (["order.change_price", "stock.adjust"],
-            PermissionValue.No, PermissionValue.No, PermissionValue.Detail, PermissionValue.All),
+            PermissionValue.NotAllowed, PermissionValue.NotAllowed, PermissionValue.NeedsApproval, PermissionValue.Allowed),
         (["ticket.settle", "ticket.others"],
-            PermissionValue.No, PermissionValue.All, PermissionValue.All, PermissionValue.All),
+            PermissionValue.NotAllowed, PermissionValue.Allowed, PermissionValue.Allowed, PermissionValue.Allowed),
         (["cash.expense"],
-            PermissionValue.No, PermissionValue.Detail, PermissionValue.All, PermissionValue.All),
+            PermissionValue.NotAllowed, PermissionValue.NeedsApproval, PermissionValue.Allowed, PermissionValue.Allowed),
         (["stock.receive", "stock.waste", "stock.count", "reports.all", "day.open_close",
             "staff.manage"],
-            PermissionValue.No, PermissionValue.No, PermissionValue.All, PermissionValue.All),
+            PermissionValue.NotAllowed, PermissionValue.NotAllowed, PermissionValue.Allowed, PermissionValue.Allowed),
         (["cash.book"],
-            PermissionValue.No, PermissionValue.No, PermissionValue.Detail, PermissionValue.All),
+            PermissionValue.NotAllowed, PermissionValue.NotAllowed, PermissionValue.NeedsApproval, PermissionValue.Allowed),
         (["menu.edit", "menu.edit_prices", "permissions.manage", "devices.manage",
             "settings.manage", "erp.manage"],
-            PermissionValue.No, PermissionValue.No, PermissionValue.No, PermissionValue.All),
+            PermissionValue.NotAllowed, PermissionValue.NotAllowed, PermissionValue.NotAllowed, PermissionValue.Allowed),
     ];
 }
 

@@ -1,10 +1,14 @@
 using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Jalnovo.Infrastructure.Persistence;
 
 #nullable disable
 
 namespace Jalnovo.Infrastructure.Migrations.Postgres
 {
     /// <inheritdoc />
+    [DbContext(typeof(PostgresJalnovoDbContext))]
+    [Migration("20261021131407_VoidsAndApprovals")]
     public partial class VoidsAndApprovals : Migration
     {
     }

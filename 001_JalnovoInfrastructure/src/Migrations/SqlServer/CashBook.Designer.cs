@@ -7,6 +7,8 @@ using Jalnovo.Infrastructure.Persistence;
 
 namespace Jalnovo.Infrastructure.Migrations.SqlServer
 {
+    [DbContext(typeof(SqlServerJalnovoDbContext))]
+    [Migration("20261024184600_CashBook")]
     public partial class CashBook : Migration {
     }
 }

@@ -1,9 +1,13 @@
 using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Jalnovo.Infrastructure.Persistence;
 
 #nullable disable
 
 namespace Jalnovo.Infrastructure.Migrations.SqlServer
 {
+    [DbContext(typeof(SqlServerJalnovoDbContext))]
+    [Migration("20261019120000_InitialCreate")]
     public partial class InitialCreate : Migration
     {
         /// <summary>

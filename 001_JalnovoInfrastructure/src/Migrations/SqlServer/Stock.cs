@@ -4,6 +4,327 @@ namespace Jalnovo.Infrastructure.Migrations.SqlServer;
 
 public partial class Stock : Migration
 {
+    /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.AddColumn<Guid>(
+            name: "SellsFromLocationId",
+            table: "Terminals",
+            type: "uniqueidentifier",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "SplitFromLineId",
+            table: "OrderLines",
+            type: "uniqueidentifier",
+            nullable: true);
+
+        migrationBuilder.CreateTable(
+            name: "Deliveries",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                SupplierId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                InvoiceNumber = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: false),
+                Date = table.Column<DateOnly>(type: "date", nullable: false),
+                LocationId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                Payment = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: false),
+                PaymentReference = table.Column<string>(type: "nvarchar(60)", maxLength: 60, nullable: true),
+                Status = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: false),
+                CreatedByUserId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                CreatedAt = table.Column<DateTimeOffset>(type: "datetimeoffset", nullable: false),
+                ApprovedByUserId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                PostedAt = table.Column<DateTimeOffset>(type: "datetimeoffset", nullable: true),
+                RejectNote = table.Column<string>(type: "nvarchar(300)", maxLength: 300, nullable: true),
+                Total = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                ReversalStatus = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: true),
+                ReversalReason = table.Column<string>(type: "nvarchar(300)", maxLength: 300, nullable: true),
+                ReversalRequestedByUserId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                ReversalRequestedAt = table.Column<DateTimeOffset>(type: "datetimeoffset", nullable: true),
+                ReversalApprovedByUserId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                ReversedAt = table.Column<DateTimeOffset>(type: "datetimeoffset", nullable: true),
+                RowVersion = table.Column<long>(type: "bigint", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_Deliveries", x => x.Id);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "RecipeLines",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                MenuItemId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                StockItemId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                Quantity = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                Unit = table.Column<string>(type: "nvarchar(200)", maxLength: 200, nullable: false),
+                BaseQuantity = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                SortOrder = table.Column<int>(type: "int", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_RecipeLines", x => x.Id);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "StockCounts",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                LocationId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                Kind = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: false),
+                IsOpening = table.Column<bool>(type: "bit", nullable: false),
+                Status = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: false),
+                AsAt = table.Column<DateTimeOffset>(type: "datetimeoffset", nullable: false),
+                CountedByUserId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                SubmittedAt = table.Column<DateTimeOffset>(type: "datetimeoffset", nullable: true),
+                ApprovedByUserId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                ApprovedAt = table.Column<DateTimeOffset>(type: "datetimeoffset", nullable: true),
+                RejectNote = table.Column<string>(type: "nvarchar(300)", maxLength: 300, nullable: true),
+                VarianceValue = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: true),
+                RowVersion = table.Column<long>(type: "bigint", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_StockCounts", x => x.Id);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "StockItems",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                Name = table.Column<string>(type: "nvarchar(80)", maxLength: 80, nullable: false),
+                Category = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: false),
+                BaseUnit = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: false),
+                Packs = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                Active = table.Column<bool>(type: "bit", nullable: false),
+                AverageCost = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                RowVersion = table.Column<long>(type: "bigint", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_StockItems", x => x.Id);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "StockLevels",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                StockItemId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                LocationId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                OnHand = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                ReorderLevel = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_StockLevels", x => x.Id);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "StockLocations",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                Name = table.Column<string>(type: "nvarchar(60)", maxLength: 60, nullable: false),
+                Active = table.Column<bool>(type: "bit", nullable: false),
+                SortOrder = table.Column<int>(type: "int", nullable: false),
+                RowVersion = table.Column<long>(type: "bigint", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_StockLocations", x => x.Id);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "StockMovements",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                StockItemId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                LocationId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                Quantity = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                UnitCost = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                Kind = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: false),
+                ReferenceType = table.Column<string>(type: "nvarchar(200)", maxLength: 200, nullable: false),
+                ReferenceId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                LineQuantity = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: true),
+                UserId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                WorkPeriodId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                At = table.Column<DateTimeOffset>(type: "datetimeoffset", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_StockMovements", x => x.Id);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "StockTransfers",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                FromLocationId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                ToLocationId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                Status = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: false),
+                CreatedByUserId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                CreatedAt = table.Column<DateTimeOffset>(type: "datetimeoffset", nullable: false),
+                ApprovedByUserId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                PostedAt = table.Column<DateTimeOffset>(type: "datetimeoffset", nullable: true),
+                RejectNote = table.Column<string>(type: "nvarchar(max)", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_StockTransfers", x => x.Id);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "Suppliers",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                Name = table.Column<string>(type: "nvarchar(200)", maxLength: 200, nullable: false),
+                Phone = table.Column<string>(type: "nvarchar(200)", maxLength: 200, nullable: false),
+                KraPin = table.Column<string>(type: "nvarchar(200)", maxLength: 200, nullable: false),
+                Notes = table.Column<string>(type: "nvarchar(200)", maxLength: 200, nullable: false),
+                Active = table.Column<bool>(type: "bit", nullable: false),
+                RowVersion = table.Column<long>(type: "bigint", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_Suppliers", x => x.Id);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "WasteRecords",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                LocationId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                StockItemId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                Quantity = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                Unit = table.Column<string>(type: "nvarchar(200)", maxLength: 200, nullable: false),
+                BaseQuantity = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                Reason = table.Column<string>(type: "nvarchar(200)", maxLength: 200, nullable: false),
+                Note = table.Column<string>(type: "nvarchar(200)", maxLength: 200, nullable: true),
+                Status = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: false),
+                CreatedByUserId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                CreatedAt = table.Column<DateTimeOffset>(type: "datetimeoffset", nullable: false),
+                Cost = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                ApprovedByUserId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                PostedAt = table.Column<DateTimeOffset>(type: "datetimeoffset", nullable: true),
+                RejectNote = table.Column<string>(type: "nvarchar(max)", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_WasteRecords", x => x.Id);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "DeliveryLines",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                DeliveryId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                StockItemId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                Unit = table.Column<string>(type: "nvarchar(200)", maxLength: 200, nullable: false),
+                Factor = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                Quantity = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                UnitCost = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                LineTotal = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_DeliveryLines", x => x.Id);
+                table.ForeignKey(
+                    name: "FK_DeliveryLines_Deliveries_DeliveryId",
+                    column: x => x.DeliveryId,
+                    principalTable: "Deliveries",
+                    principalColumn: "Id",
+                    onDelete: ReferentialAction.Cascade);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "StockCountLines",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                CountId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                StockItemId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                Entered = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                Counted = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: true),
+                Expected = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: true),
+                UnitCost = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_StockCountLines", x => x.Id);
+                table.ForeignKey(
+                    name: "FK_StockCountLines_StockCounts_CountId",
+                    column: x => x.CountId,
+                    principalTable: "StockCounts",
+                    principalColumn: "Id",
+                    onDelete: ReferentialAction.Cascade);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "StockTransferLines",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                TransferId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                StockItemId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                Quantity = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false),
+                Unit = table.Column<string>(type: "nvarchar(200)", maxLength: 200, nullable: false),
+                BaseQuantity = table.Column<decimal>(type: "decimal(18,4)", precision: 18, scale: 4, nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_StockTransferLines", x => x.Id);
+                table.ForeignKey(
+                    name: "FK_StockTransferLines_StockTransfers_TransferId",
+                    column: x => x.TransferId,
+                    principalTable: "StockTransfers",
+                    principalColumn: "Id",
+                    onDelete: ReferentialAction.Cascade);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Deliveries_SupplierId_InvoiceNumber",
+            table: "Deliveries",
+            columns: new[] { "SupplierId", "InvoiceNumber" },
+            unique: true,
+            filter: "[Status] <> 'Rejected'");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_DeliveryLines_DeliveryId",
+            table: "DeliveryLines",
+            column: "DeliveryId");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_StockCountLines_CountId",
+            table: "StockCountLines",
+            column: "CountId");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_StockTransferLines_TransferId",
+            table: "StockTransferLines",
+            column: "TransferId");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Terminals_SellsFromLocationId",
+            table: "Terminals",
+            column: "SellsFromLocationId");
+
+        migrationBuilder.AddForeignKey(
+            name: "FK_Terminals_StockLocations_SellsFromLocationId",
+            table: "Terminals",
+            column: "SellsFromLocationId",
+            principalTable: "StockLocations",
+            principalColumn: "Id");
+    }
+
     /// <summary>
     /// Reverts the stock schema in dependency order: foreign keys and child tables go first, so no
     /// table is dropped while another table still references it.

@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
-using Jalnovo.Domain.Enums;
 using Jalnovo.Infrastructure.Persistence;
 
 #pragma warning disable CA1861
