@@ -208,6 +208,7 @@ public abstract class JalnovoDbContext(DbContextOptions options) : DbContext(opt
         b.Entity<StockItem>(e =>
         {
             e.Property(x => x.Name).HasMaxLength(80);
+            e.Property(x => x.Category).HasConversion<int>().Unbounded();   // lists sort by it: stored as its number, in the enum's order
             AsJson(e.Property(x => x.Packs));
         });
         b.Entity<StockLocation>().Property(x => x.Name).HasMaxLength(60);

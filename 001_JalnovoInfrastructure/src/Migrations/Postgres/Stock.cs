@@ -103,7 +103,7 @@ public partial class Stock : Migration
             {
                 Id = table.Column<Guid>(type: "uuid", nullable: false),
                 Name = table.Column<string>(type: "character varying(80)", maxLength: 80, nullable: false),
-                Category = table.Column<string>(type: "character varying(40)", maxLength: 40, nullable: false),
+                Category = table.Column<int>(type: "integer", nullable: false),
                 BaseUnit = table.Column<string>(type: "character varying(40)", maxLength: 40, nullable: false),
                 Packs = table.Column<string>(type: "text", nullable: false),
                 Active = table.Column<bool>(type: "boolean", nullable: false),

@@ -96,7 +96,7 @@ public partial class Stock : Migration
             {
                 Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
                 Name = table.Column<string>(type: "nvarchar(80)", maxLength: 80, nullable: false),
-                Category = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: false),
+                Category = table.Column<int>(type: "int", nullable: false),
                 BaseUnit = table.Column<string>(type: "nvarchar(40)", maxLength: 40, nullable: false),
                 Packs = table.Column<string>(type: "nvarchar(max)", nullable: false),
                 Active = table.Column<bool>(type: "bit", nullable: false),
