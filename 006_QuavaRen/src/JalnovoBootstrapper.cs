@@ -227,6 +227,8 @@ namespace QuavaRen
             // Set before the loop is ended, because Run passes ExitCode to Quit after
             // Application.Run returns.
             ExitCode = status;
+            // The failure text also goes to the engine's log, the only place an unattended run shows it.
+            if (message != null) Log(message);
             // Unattended runs have no form listening, so ending the message loop is the only
             // signal. ExitThread is marshalled to the loop's own thread.
             if (_quiet != null)
