@@ -66,9 +66,10 @@ public static class AuthEndpoints
             // role has no row for.
             var permissions = PermissionKeys.All.ToDictionary(k => k, k =>
             {
-                // A key with no stored row for this role counts as Deny.
+                // A key with no stored row for this role counts as Deny, and so does an approval
+                // row on a key that can't be approved, as PermissionService judges it.
                 var value = cells.GetValueOrDefault(k, PermissionValue.NotAllowed);
-                return value == PermissionValue.Allowed && !PermissionCatalog.IsApprovable(k)
+                return value == PermissionValue.NeedsApproval && !PermissionCatalog.IsApprovable(k)
                     ? PermissionValue.NotAllowed
                     : value;
             });

@@ -1,3 +1,4 @@
+using Jalnovo.Api.Platform;
 using Jalnovo.Application.Staff;
 
 namespace Jalnovo.Api.Endpoints;
