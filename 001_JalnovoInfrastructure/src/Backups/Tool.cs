@@ -46,7 +46,7 @@ internal static class Tool
             // A Win32Exception here usually means the executable wasn't found or couldn't be
             // launched.
             throw new DomainException(
-                $"Couldn't run {Path.GetFileName(file)}: {exc.Message}. Install the PostgreSQL client tools or set Jalnovo:Backups:PgDump.",
+                $"Couldn't run {Path.GetFileName(file)}: {exc.Message}. Install the PostgreSQL client tools or set Jalnovo:Backups:{(Path.GetFileNameWithoutExtension(file) == "pg_dump" ? "PgDump" : "PgRestore")}.",
                 "backup_failed");
         }
 

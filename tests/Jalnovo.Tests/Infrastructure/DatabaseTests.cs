@@ -1,9 +1,22 @@
+using Jalnovo.Application.Abstractions;
+using Jalnovo.Application.Backups;
+using Jalnovo.Application.Events;
+using Jalnovo.Application.Tickets;
+using Jalnovo.Domain.Common;
 using Jalnovo.Domain.Devices;
 using Jalnovo.Domain.People;
 using Jalnovo.Domain.Service;
+using Jalnovo.Infrastructure;
+using Jalnovo.Infrastructure.Backups;
 using Jalnovo.Infrastructure.Persistence;
+using Jalnovo.Infrastructure.Platform;
 using Jalnovo.Infrastructure.Seeding;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting.Internal;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using Npgsql;
 
 namespace Jalnovo.Tests.Infrastructure;
@@ -112,5 +125,64 @@ public sealed class DatabaseTests : IAsyncLifetime
 
         Assert.Equal(first, await Next());
         Assert.Equal(first + 1, await Next());
+    }
+
+    private sealed class Events : IPosEvents
+    {
+        public List<string> Names { get; } = [];
+        public Task Publish(string name, object payload, CancellationToken ct = default) { Names.Add(name); return Task.CompletedTask; }
+    }
+
+    private ServiceProvider Services(IPosEvents? events = null) => new ServiceCollection()
+        .AddScoped<JalnovoDbContext>(_ => Db()).AddScoped<IJalnovoDb>(sp => sp.GetRequiredService<JalnovoDbContext>())
+        .AddSingleton(TimeProvider.System).AddSingleton(events ?? new Events()).AddSingleton<TableMapVersion>()
+        .AddScoped<TicketEvents>().AddScoped<ReleaseTicketLocks>().BuildServiceProvider();
+
+    [Fact]
+    public async Task A_pg_dump_backup_is_inspected_with_its_password_and_restored_over_later_changes()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "jalnovo-" + Guid.NewGuid().ToString("N"));
+        var engine = new BackupEngine(Options.Create(new JalnovoOptions { DataDirectory = "data" }), Options.Create(new DatabaseOptions()),
+            new ConfigurationBuilder().AddInMemoryCollection([new("ConnectionStrings:Jalnovo", connection)]).Build(),
+            new HostingEnvironment { ContentRootPath = folder }, Services().GetRequiredService<IServiceScopeFactory>(), TimeProvider.System);
+        engine.SaveSettings(new SaveBackupSettingsRequest("05:00", null, true, "a long password"));
+        await using (var db = Db()) { db.Printers.Add(new Printer { Name = "Bar" }); await db.SaveChangesAsync(); }
+
+        var path = engine.PathOf((await engine.Run(BackupReason.Manual, default)).Name)!;
+        await using (var db = Db()) { db.Printers.RemoveRange(db.Printers); await db.SaveChangesAsync(); }
+        await Assert.ThrowsAsync<DomainException>(() => engine.Inspect(path, "not the password", default));
+        Assert.True((await engine.Inspect(path, "a long password", default)).Encrypted);
+        await engine.Restore(path, "a long password", default, backupFirst: true);
+
+        await using var check = Db();
+        Assert.Equal("Bar", (await check.Printers.SingleAsync()).Name);
+        Assert.Equal([BackupReason.BeforeRestore, BackupReason.Manual], engine.List().Select(b => b.Reason));
+        Assert.Equal("ok", engine.Health(DateTimeOffset.UtcNow).State);
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public async Task The_lock_sweeper_releases_a_lapsed_ticket_lock_and_keeps_a_live_one()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var session = new UserSession { UserId = Guid.NewGuid(), TerminalId = Guid.NewGuid(), StartedAt = now, LastSeenAt = now, ExpiresAt = now.AddHours(1) };
+        Ticket Locked(long number, DateTimeOffset expires) => new()
+        {
+            Number = number, OpenedByUserId = session.UserId, OpenedAt = now, TerminalId = session.TerminalId, WorkPeriodId = Guid.NewGuid(),
+            LockSessionId = session.Id, LockTerminalId = session.TerminalId, LockUserId = session.UserId, LockExpiresAt = expires,
+        };
+        await using (var db = Db())
+        {
+            db.UserSessions.Add(session);
+            db.Tickets.AddRange(Locked(1, now.AddSeconds(-1)), Locked(2, now.AddMinutes(1)));
+            await db.SaveChangesAsync();
+        }
+        var events = new Events();
+
+        Assert.Equal(1, await new TicketLockSweeper(Services(events).GetRequiredService<IServiceScopeFactory>(), TimeProvider.System,
+            NullLogger<TicketLockSweeper>.Instance).Sweep(default));
+        await using var check = Db();
+        Assert.Equal([2L], await check.Tickets.Where(k => k.LockSessionId != null).Select(k => k.Number).ToListAsync());
+        Assert.Single(events.Names);
     }
 }
