@@ -60,6 +60,41 @@ public sealed class Server : WebApplicationFactory<Jalnovo.Api.Program>
         return wizard;
     }
 
+    /// <summary>Pairs a new terminal as a till and an admin do it; returns the till's client (device token set)
+    /// and the terminal's id.</summary>
+    public async Task<(HttpClient Till, Guid TerminalId)> Pair(HttpClient admin, string name)
+    {
+        var till = CreateClient();
+        var started = await Json(till.PostAsync("/api/terminals/pairing", null));
+        await Ok(admin.PostAsJsonAsync("/api/admin/terminals/pair", new { code = started.GetProperty("code").GetString(), newTerminalName = name }));
+        var claim = await Json(till.PostAsJsonAsync("/api/terminals/pairing/claim",
+            new { pairingId = started.GetProperty("pairingId").GetGuid(), secret = started.GetProperty("secret").GetString() }));
+        till.DefaultRequestHeaders.Add("X-Device-Token", claim.GetProperty("deviceToken").GetString());
+        return (till, claim.GetProperty("terminalId").GetGuid());
+    }
+
+    /// <summary>Adds a person in one of the built-in roles (waiter, cashier, supervisor) with a starting PIN.</summary>
+    public static async Task<Guid> Staff(HttpClient admin, string name, string role, string pin)
+    {
+        var grid = await Json(admin.GetAsync("/api/admin/permissions"));
+        var roleId = grid.GetProperty("roles").EnumerateArray().First(r => r.GetProperty("systemKey").GetString() == role).GetProperty("id").GetGuid();
+        var saved = await Json(admin.PostAsJsonAsync("/api/admin/staff", new { name, roleId, startingPin = pin, adminPassword = "" }));
+        return saved.GetProperty("member").GetProperty("id").GetGuid();
+    }
+
+    /// <summary>Signs in with a PIN on a paired till; returns a client carrying the till's device token and the session.</summary>
+    public async Task<HttpClient> SignIn(HttpClient till, string pin)
+    {
+        var login = await Json(till.PostAsJsonAsync("/api/auth/pin", new { pin }));
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Add("X-Device-Token", till.DefaultRequestHeaders.GetValues("X-Device-Token"));
+        client.DefaultRequestHeaders.Authorization = new("Bearer", login.GetProperty("token").GetString());
+        return client;
+    }
+
+    public static async Task<System.Text.Json.JsonElement> Json(Task<HttpResponseMessage> call) =>
+        await (await Ok(call)).Content.ReadFromJsonAsync<System.Text.Json.JsonElement>();
+
     public static async Task<HttpResponseMessage> Ok(Task<HttpResponseMessage> call)
     {
         var response = await call;
