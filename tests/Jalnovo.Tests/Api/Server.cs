@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.SignalR.Client;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -91,6 +92,16 @@ public sealed class Server : WebApplicationFactory<Jalnovo.Api.Program>
         client.DefaultRequestHeaders.Authorization = new("Bearer", login.GetProperty("token").GetString());
         return client;
     }
+
+    /// <summary>A live-event hub connection as a till (device token) or a signed-in client opens it.</summary>
+    public Microsoft.AspNetCore.SignalR.Client.HubConnection Hub(string? deviceToken = null, string? sessionToken = null) =>
+        new Microsoft.AspNetCore.SignalR.Client.HubConnectionBuilder()
+            .WithUrl(new Uri(ClientOptions.BaseAddress, $"/api/live?device={deviceToken}&access_token={sessionToken}"), o =>
+            {
+                o.HttpMessageHandlerFactory = _ => Server.CreateHandler();
+                o.Transports = Microsoft.AspNetCore.Http.Connections.HttpTransportType.LongPolling;
+            })
+            .Build();
 
     public static async Task<System.Text.Json.JsonElement> Json(Task<HttpResponseMessage> call) =>
         await (await Ok(call)).Content.ReadFromJsonAsync<System.Text.Json.JsonElement>();
