@@ -110,10 +110,10 @@ public sealed class PrinterAdmin
                 // Accepts a bare IP (port 9100 implied) or IP:port.
                 var host = typed;
                 var port = 9100;
-                // The last colon splits off the port. A colon in the first position is not a
-                // split, so ":9100" fails as an empty host.
+                // The last colon splits off the port. A colon in the first position leaves an
+                // empty host, so ":9100" fails.
                 var colon = typed.LastIndexOf(':');
-                if (colon > 0) host = typed[..colon];
+                if (colon >= 0) host = typed[..colon];
 
                 var valid = host.Length > 0 && !host.Contains(' ');
                 if (valid && colon > 0)
