@@ -186,9 +186,10 @@ public sealed class MoneyActions(
             (MoneyAccount.Mpesa, r.Mpesa)
         })
         {
-            // Places left blank or entered as 0 are skipped, so they get no line.
+            // Places left blank or entered as 0 are skipped, so they get no line. A place may start
+            // below 0 (an overdrawn bank); AddSigned posts it the other way round.
             if (amount is not { } a || a == 0) continue;
-            lines.Add(new OpeningLine(account, null, Amount(a)));
+            lines.Add(new OpeningLine(account, null, a < 0 ? -Amount(-a) : Amount(a)));
         }
 
         foreach (var owed in r.Suppliers ?? [])
