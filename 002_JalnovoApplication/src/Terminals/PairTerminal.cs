@@ -77,8 +77,9 @@ public sealed class PairTerminal(
             // none.
             Guid? barId = await db.StockLocations
                 .Where(l => l.Name == "Bar").Select(l => (Guid?)l.Id).FirstOrDefaultAsync(ct);
+            // Added only once the licence checks below pass: they save, and a refused pairing
+            // must leave no terminal behind.
             terminal = new Terminal { Name = name, SellsFromLocationId = barId };
-            db.Terminals.Add(terminal);
         }
 
         // This is read before the revoke below, which may change the paired state.
@@ -105,6 +106,7 @@ public sealed class PairTerminal(
             if (used >= limit)
                 throw new DomainException($"Your licence allows {limit} terminals.", "licence_limit");
         }
+        if (request.TerminalId is null) db.Terminals.Add(terminal);
 
         // Pairing again is admitting a different device. The old one must not keep ringing
         // or stay signed in until it happens to ask for the orders again.
