@@ -33,9 +33,17 @@ public partial class Program
         {
             await using var scope = app.Services.CreateAsyncScope();
             await scope.ServiceProvider.GetRequiredService<JalnovoDbContext>().Database.MigrateAsync();
-            Console.WriteLine("Admin recovery code (valid for one hour): " +
-                await scope.ServiceProvider.GetRequiredService<AdminRecovery>().Issue(default));
-            return 0;
+            try
+            {
+                Console.WriteLine("Admin recovery code (valid for one hour): " +
+                    await scope.ServiceProvider.GetRequiredService<AdminRecovery>().Issue(default));
+                return 0;
+            }
+            catch (ConflictException refused)
+            {
+                Console.Error.WriteLine(refused.Message);
+                return 1;
+            }
         }
         await app.RunAsync();
         return 0;

@@ -107,12 +107,18 @@ public static class SessionAuthentication
                 o.ExpireTimeSpan = TimeSpan.FromHours(12);
                 o.SlidingExpiration = true;
                 // An API answers 401 and 403; it doesn't redirect to a login page.
-                o.Events.OnRedirectToLogin = c => { c.Response.StatusCode = StatusCodes.Status401Unauthorized; return Task.CompletedTask; };
-                o.Events.OnRedirectToAccessDenied = c => { c.Response.StatusCode = StatusCodes.Status403Forbidden; return Task.CompletedTask; };
+                o.Events.OnRedirectToLogin = c => Refuse(c.Response, StatusCodes.Status401Unauthorized, "Please log in.", "unauthenticated");
+                o.Events.OnRedirectToAccessDenied = c => Refuse(c.Response, StatusCodes.Status403Forbidden, "Not allowed.", "forbidden");
                 o.Events.OnValidatePrincipal = ValidateAdmin;
             });
         services.AddAuthorization();
         return services;
+    }
+
+    private static Task Refuse(HttpResponse response, int status, string error, string code)
+    {
+        response.StatusCode = status;
+        return response.WriteAsJsonAsync(new { error, code });
     }
 
     /// <summary>The cookie carries the user's id; each request checks they are still active and still

@@ -74,12 +74,13 @@ public sealed class Server : WebApplicationFactory<Jalnovo.Api.Program>
         return (till, claim.GetProperty("terminalId").GetGuid());
     }
 
-    /// <summary>Adds a person in one of the built-in roles (waiter, cashier, supervisor) with a starting PIN.</summary>
-    public static async Task<Guid> Staff(HttpClient admin, string name, string role, string pin)
+    /// <summary>Adds a person in one of the built-in roles (waiter, cashier, supervisor) with a starting PIN; a role
+    /// that signs in to the admin site (supervisor) needs an admin password of 10 characters or more.</summary>
+    public static async Task<Guid> Staff(HttpClient admin, string name, string role, string pin, string adminPassword = "")
     {
         var grid = await Json(admin.GetAsync("/api/admin/permissions"));
         var roleId = grid.GetProperty("roles").EnumerateArray().First(r => r.GetProperty("systemKey").GetString() == role).GetProperty("id").GetGuid();
-        var saved = await Json(admin.PostAsJsonAsync("/api/admin/staff", new { name, roleId, startingPin = pin, adminPassword = "" }));
+        var saved = await Json(admin.PostAsJsonAsync("/api/admin/staff", new { name, roleId, startingPin = pin, adminPassword }));
         return saved.GetProperty("member").GetProperty("id").GetGuid();
     }
 
