@@ -66,9 +66,18 @@ public static class Idempotency
         var body = context.Response.Body;
         using var buffer = new MemoryStream();
         context.Response.Body = buffer;
+        using var scope = services.GetRequiredService<IServiceScopeFactory>().CreateScope();
+        var store = scope.ServiceProvider.GetRequiredService<JalnovoDbContext>();
+        Task Forget() => store.Set<IdempotencyRecord>().Where(r => r.Id == record.Id).ExecuteDeleteAsync(CancellationToken.None);
         try
         {
             await next();
+        }
+        catch when (!record.Ran)
+        {
+            // A refusal thrown on its way to the error mapping failed like any other reply.
+            await Forget();
+            throw;
         }
         finally
         {
@@ -79,11 +88,9 @@ public static class Idempotency
 
         // A reply that failed leaves nothing to replay: the retry runs the request again, unless its work ran.
         var status = context.Response.StatusCode;
-        using var scope = services.GetRequiredService<IServiceScopeFactory>().CreateScope();
-        var store = scope.ServiceProvider.GetRequiredService<JalnovoDbContext>();
         if (status >= 400 && !record.Ran)
         {
-            await store.Set<IdempotencyRecord>().Where(r => r.Id == record.Id).ExecuteDeleteAsync(CancellationToken.None);
+            await Forget();
             return;
         }
         var text = System.Text.Encoding.UTF8.GetString(buffer.ToArray());
