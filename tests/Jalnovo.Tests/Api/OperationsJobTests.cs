@@ -198,11 +198,11 @@ public sealed class OperationsJobTests
         await Until(async () => (await owner.GetAsync("/api/auth/session")).StatusCode == HttpStatusCode.Unauthorized, clock);
         Assert.Equal("day_closed", await Code(owner.GetAsync("/api/auth/session")));
 
-        // A cashier's locked bill with a discount waiting for a supervisor; a backup due in two minutes; a replayable write.
+        // A cashier's locked bill with a discount waiting for a supervisor; a backup due within three minutes; a replayable write.
         owner = await SignIn(host, till, "2580");
         await Server.Ok(owner.PostAsync("/api/day/open", null));
         var copy = Path.Combine(server.Folder, "copy");
-        await Server.Ok(admin.PutAsJsonAsync("/api/admin/backups/settings", new { time = $"{clock.GetLocalNow().AddMinutes(2):HH:mm}", copyFolder = copy, encrypt = false, password = "" }));
+        await Server.Ok(admin.PutAsJsonAsync("/api/admin/backups/settings", new { time = $"{clock.GetLocalNow().AddMinutes(3):HH:mm}", copyFolder = copy, encrypt = false, password = "" }));
         var cashier = await SignIn(host, till, "4455");
         var ticket = await Sale(admin, cashier, terminal, 1, settle: false);
         await Server.Ok(cashier.PostAsync($"/api/pos/tickets/{ticket}/lock", null));
