@@ -91,8 +91,9 @@ public sealed class DaySummaries
 
         DailySummaryDto? breakdown = null;
         // The money breakdown is only built when the period resolves to a business date; otherwise
-        // it stays null and the rest of the summary is still returned.
-        if (await BusinessDates.OfPeriod(_db, workPeriodId, ct) is { } date)
+        // it stays null and the rest of the summary is still returned. The books hold no training
+        // entries, so a training day has none.
+        if (!_db.TrainingMode && await BusinessDates.OfPeriod(_db, workPeriodId, ct) is { } date)
             breakdown = await Summaries.For(_db, date, false, ct);
 
         return new DaySummaryDto(
