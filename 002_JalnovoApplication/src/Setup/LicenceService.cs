@@ -52,11 +52,11 @@ public sealed class LicenceService(
         var clockNow = clock.GetUtcNow();
         // Only a forward move is stored, so a clock turned back leaves LastSeenAt at the highest
         // instant seen and no write happens; a null LastSeenAt always counts as a move.
+        // Written in one statement that only ever raises it, so requests at the same moment don't clash
+        // over the licence's row version, and the caller's own pending changes aren't saved with it.
         if (licence is not null && (licence.LastSeenAt is null || clockNow > licence.LastSeenAt.Value))
-        {
-            licence.LastSeenAt = clockNow;
-            await db.SaveChangesAsync(ct);
-        }
+            await db.Licences.Where(l => l.Id == licence.Id && (l.LastSeenAt == null || l.LastSeenAt < clockNow))
+                .ExecuteUpdateAsync(s => s.SetProperty(l => l.LastSeenAt, clockNow), ct);
         // The policy is handed the live clock reading as well as the licence, so the instant it
         // judges by is decided there, not here.
         return LicencePolicy.Now(licence, clockNow);

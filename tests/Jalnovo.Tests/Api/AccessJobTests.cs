@@ -152,6 +152,9 @@ public sealed class AccessJobTests
             Assert.Equal((HttpStatusCode.BadRequest, "licence_invalid"), await Fails(admin.PostAsJsonAsync("/api/admin/licence", new { key })));
         Assert.Equal((HttpStatusCode.Forbidden, "permission_denied"), await Fails(waiter.PostAsJsonAsync("/api/admin/licence", new { key = "JALNOVO-AAAAA" })));
         Assert.Equal((HttpStatusCode.BadRequest, "licence_trial_used"), await Fails(admin.PostAsync("/api/admin/licence/trial", null)));
+        // Every licence-gated request records the clock it saw: requests at the same moment must not clash over it.
+        var gated = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => admin.GetAsync("/api/admin/settings")));
+        Assert.All(gated, r => Assert.Equal(HttpStatusCode.OK, r.StatusCode));
     }
 
     [Fact]
