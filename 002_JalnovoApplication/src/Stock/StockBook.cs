@@ -102,7 +102,8 @@ public sealed class StockBook(IJalnovoDb db, IStockDatabase stockDb, TimeProvide
     {
         // Loads every item, location and level id into memory, so the cost grows with items times
         // locations.
-        var items = await _db.StockItems.Select(i => i.Id).ToListAsync(ct);
+        // An item added in this context and not saved yet gets its rows too.
+        var items = (await _db.StockItems.Select(i => i.Id).ToListAsync(ct)).Union(_db.StockItems.Local.Select(i => i.Id)).ToList();
         var locations = await _db.StockLocations.Select(l => l.Id).ToListAsync(ct);
         var have = (await _db.StockLevels.Select(l => new { l.StockItemId, l.LocationId }).ToListAsync(ct))
             .Select(l => (l.StockItemId, l.LocationId))
