@@ -294,7 +294,7 @@ public sealed class MenuStockJobTests
         Assert.StartsWith("SambaPOS import: 0 items, 0 categories, 0 price lists, 0 modifier groups, 0 tables, 0 people", again.GetProperty("summary").GetString());
         Assert.Equal(250m, Named(menu.GetProperty("items"), "Tusker Bottle").GetProperty("prices").GetProperty(Id(Named(menu.GetProperty("priceLists"), "Happy")).ToString()).GetDecimal());
         Assert.Equal(Id(Named(menu.GetProperty("groups"), "Sauce")), chips.GetProperty("inheritedGroupIds")[0].GetGuid());
-        Assert.Equal(["T1", "T2"], (await Server.Json(admin.GetAsync("/api/admin/tables"))).GetRawText().Split('"').Where(t => t is "T1" or "T2").Distinct());
+        Assert.Equal(["T1", "T2"], (await Server.Json(admin.GetAsync("/api/admin/tables"))).GetProperty("tables").EnumerateArray().Select(t => t.GetProperty("name").GetString()));
     }
 
     [Fact]
@@ -330,5 +330,252 @@ public sealed class MenuStockJobTests
         Assert.Equal(happy.GetProperty("menuVersion").GetString(), same.GetProperty("menuVersion").GetString());
         Assert.Equal(3, new[] { before, happy, after }.Select(m => m.GetProperty("menuVersion").GetString()).Distinct().Count());
         Assert.Equal(HttpStatusCode.Unauthorized, (await server.CreateClient().GetAsync("/api/pos/menu")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Stock_locations_items_in_packs_the_overview_items_from_the_menu_and_recipes()
+    {
+        await using var server = new Server();
+        var admin = await server.SetUp();
+        await Items(admin, "Beers", ("Pilsner 500ml", 280m), ("Guinness Can", 300m));
+        var spirits = await Items(admin, "Spirits", ("Smirnoff Tot", 150m));
+        var (bar, store, tusker, cane) = await Stock(admin);
+
+        Assert.Equal("invalid_fields", await Code(admin.PostAsJsonAsync("/api/admin/stock/locations", new { name = "Bar", active = true })));
+        await Server.Ok(admin.PutAsJsonAsync($"/api/admin/stock/locations/{store}", new { name = "Back store", active = true, rowVersion = 0 }));
+        var packs = new[] { new { name = "crate", factor = 24 }, new { name = "six", factor = 6 } };
+        await Server.Ok(admin.PutAsJsonAsync($"/api/admin/stock/items/{tusker}", new { name = "Tusker", category = "Beer", baseUnit = "Bottle", packs, active = true, rowVersion = 0 }));
+        Assert.Equal(HttpStatusCode.Conflict, (await admin.PutAsJsonAsync($"/api/admin/stock/items/{tusker}",
+            new { name = "Tusker", category = "Beer", baseUnit = "Bottle", packs, active = true, rowVersion = 0 })).StatusCode);
+        Assert.Equal("pack_invalid", await Code(admin.PostAsJsonAsync("/api/admin/stock/items",
+            new { name = "Coke", category = "SoftDrinks", baseUnit = "Bottle", packs = new[] { new { name = "Bottle", factor = 24 } }, active = true })));
+
+        var suggestions = await Server.Json(admin.GetAsync("/api/admin/stock/from-menu"));
+        var chosen = suggestions.EnumerateArray().Where(x => x.GetProperty("suggested").GetBoolean()).ToList();
+        var created = await Server.Json(admin.PostAsJsonAsync("/api/admin/stock/from-menu", new { items = chosen }));
+        Assert.Equal("unit_unknown", await Code(admin.PutAsJsonAsync($"/api/admin/stock/recipes/{spirits["Smirnoff Tot"]}",
+            new { lines = new[] { new { stockItemId = cane, quantity = 1m, unit = "keg" } } })));
+        var recipe = await Server.Json(admin.PutAsJsonAsync($"/api/admin/stock/recipes/{spirits["Smirnoff Tot"]}",
+            new { lines = new[] { new { stockItemId = cane, quantity = 25m, unit = "ml" } } }));
+        var recipes = await Server.Json(admin.GetAsync("/api/admin/stock/recipes"));
+        var overview = await Server.Json(admin.GetAsync("/api/admin/stock"));
+        var locations = await Server.Json(admin.GetAsync("/api/admin/stock/locations/all"));
+
+        Assert.Equal(["Guinness Can Beer Can tray×24", "Pilsner 500ml Beer Bottle crate×25", "Smirnoff Tot Spirits Bottle carton×12"], suggestions.EnumerateArray()
+            .Select(x => $"{x.GetProperty("stockItemName")} {x.GetProperty("stockCategory")} {x.GetProperty("baseUnit")} {x.GetProperty("packName")}×{x.GetProperty("packFactor")}"));
+        Assert.Equal(["Guinness Can", "Pilsner 500ml"], chosen.Select(x => x.GetProperty("menuItem").GetString()));   // a tot is not one bottle a sale
+        Assert.Equal(2, created.GetProperty("created").GetInt32());
+        Assert.Equal(("ml", 25m), (recipe.GetProperty("lines")[0].GetProperty("unit").GetString(), Dec(recipe.GetProperty("lines")[0], "quantity")));
+        Assert.All(recipes.EnumerateArray(), r => Assert.True(r.GetProperty("hasRecipe").GetBoolean()));
+        Assert.Empty(overview.GetProperty("noRecipe").EnumerateArray());
+        Assert.Equal(["Guinness Can", "Pilsner 500ml", "Tusker", "Kenya Cane"], overview.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("name").GetString()));
+        var row = Named(overview.GetProperty("items"), "Tusker");
+        Assert.Equal(["six", "crate"], row.GetProperty("packs").EnumerateArray().Select(x => x.GetProperty("name").GetString()));
+        Assert.Equal((48m, "0 bottles", 2), (Dec(row, "reorderLevel"), row.GetProperty("onHandText").GetString(), row.GetProperty("levels").GetArrayLength()));
+        Assert.Equal(48m, Dec(row.GetProperty("levels").EnumerateArray().First(l => Id(l, "locationId") == bar), "reorderLevel"));
+        Assert.Equal(["Bar", "Back store"], locations.EnumerateArray().Select(l => l.GetProperty("name").GetString()));
+        Assert.Empty((await Server.Json(admin.GetAsync($"/api/admin/stock/items/{tusker}/movements"))).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task Waste_and_transfers_post_at_once_or_wait_for_another_head_and_the_ledger_balances()
+    {
+        await using var server = new Server();
+        var admin = await server.SetUp();
+        var (bar, store, tusker, cane) = await Stock(admin);
+        var supplier = await Supplier(admin);
+        await Deliver(admin, supplier, "INV-1", bar, "OnCredit", (tusker, "crate", 2, 2400m));
+        await Deliver(admin, supplier, "INV-2", store, "OnCredit", (cane, "bottle", 2, 900m));
+        var printer = Id(await Server.Json(admin.PostAsJsonAsync("/api/admin/printers", new
+        {
+            name = "Store printer", connectionMode = "Network9100", address = "127.0.0.1:9100", owningTerminalId = (Guid?)null,
+            paperWidthMm = 80, cutAfterSlip = true, openDrawerOnReceipt = false, active = true,
+        })));
+        var supervisor = await Supervisor(server, admin, "stock.waste", "stock.receive");
+
+        var broken = await Server.Json(admin.PostAsJsonAsync("/api/admin/stock/waste", new { stockItemId = tusker, locationId = bar, quantity = 3, unit = "bottle", reason = "broken" }));
+        Assert.Equal("note_required", await Code(admin.PostAsJsonAsync("/api/admin/stock/waste", new { stockItemId = tusker, locationId = bar, quantity = 1, reason = "Other", note = " " })));
+        var spilt = await Server.Json(supervisor.PostAsJsonAsync("/api/admin/stock/waste", new { stockItemId = cane, locationId = store, quantity = 1, unit = "bottle", reason = "Spilt" }));
+        var asked = await Server.Json(supervisor.PostAsJsonAsync("/api/admin/stock/transfers", new
+        {
+            fromLocationId = store, toLocationId = bar, lines = new[] { new { stockItemId = cane, quantity = 1m, unit = "bottle" } },
+        }));
+        var awaiting = await Server.Json(admin.GetAsync("/api/admin/stock/awaiting"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await supervisor.PostAsync($"/api/admin/stock/activity/{Id(spilt)}/approve", null)).StatusCode);
+        var approved = await Server.Json(admin.PostAsync($"/api/admin/stock/activity/{Id(spilt)}/approve", null));
+        var rejected = await Server.Json(admin.PostAsJsonAsync($"/api/admin/stock/activity/{Id(asked)}/reject", new { note = "Not today" }));
+        Assert.Equal("not_pending", await Code(admin.PostAsync($"/api/admin/stock/activity/{Id(asked)}/approve", null), HttpStatusCode.Conflict));
+        var moved = await Server.Json(admin.PostAsJsonAsync("/api/admin/stock/transfers", new
+        {
+            fromLocationId = bar, toLocationId = store, printerId = printer,
+            lines = new[] { new { stockItemId = tusker, quantity = 1m, unit = "crate" }, new { stockItemId = tusker, quantity = 2m, unit = "" } },
+        }));
+        Assert.Equal("Choose two different locations.", (await (await admin.PostAsJsonAsync("/api/admin/stock/transfers",
+            new { fromLocationId = bar, toLocationId = bar, lines = Array.Empty<object>() })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+        var activity = await Server.Json(admin.GetAsync("/api/admin/stock/activity"));
+        var levels = (await Server.Json(admin.GetAsync("/api/admin/stock"))).GetProperty("items").EnumerateArray()
+            .SelectMany(i => i.GetProperty("levels").EnumerateArray().Select(l => $"{i.GetProperty("name")}@{(Id(l, "locationId") == bar ? "Bar" : "Store")} {Amount(l.GetProperty("onHand"))}"));
+        var balances = await Balances(admin);
+
+        Assert.Equal(("Posted", 300m), (broken.GetProperty("status").GetString(), Dec(broken, "value")));
+        Assert.Equal(("Pending", 900m), (spilt.GetProperty("status").GetString(), Dec(spilt, "value")));
+        Assert.Equal([Id(spilt), Id(asked)], awaiting.EnumerateArray().Select(a => Id(a)).Order());
+        Assert.Equal(("Posted", "Akinyi Odhiambo", 900m), (approved.GetProperty("status").GetString(), approved.GetProperty("approvedBy").GetString(), Dec(approved, "value")));
+        Assert.Equal(("Rejected", "Not today"), (rejected.GetProperty("status").GetString(), rejected.GetProperty("note").GetString()));
+        Assert.Equal(("Posted", "Bar → Store"), (moved.GetProperty("status").GetString(), moved.GetProperty("location").GetString()));
+        Assert.Equal(["Transfer Posted", "Transfer Rejected", "Waste Posted", "Waste Posted"], activity.EnumerateArray().Select(a => $"{a.GetProperty("kind")} {a.GetProperty("status")}").Order());
+        Assert.Equal(["Tusker@Bar 19", "Tusker@Store 26", "Kenya Cane@Bar 0", "Kenya Cane@Store 750"], levels);
+        Assert.Equal((1200m, 6600m - 1200m, 6600m), (balances["STOCK_LOSS"], balances["STOCK"], balances["SUPPLIER_PAYABLES"]));
+        var slip = await Printed(server, "Stock");
+        Assert.Matches("1 crate +Tusker", slip);
+        Assert.Matches("2 bottle +Tusker", slip);
+    }
+
+    [Fact]
+    public async Task Deliveries_move_the_average_cost_post_their_journal_owe_the_supplier_and_are_approved_rejected_and_reversed()
+    {
+        await using var server = new Server();
+        var admin = await server.SetUp();
+        var (bar, _, tusker, cane) = await Stock(admin);
+        var supplier = await Supplier(admin);
+        Assert.Equal("name_taken", await Code(admin.PostAsJsonAsync("/api/admin/suppliers", new { name = "KENYA BREWERIES", active = true })));
+        await Server.Ok(admin.PutAsJsonAsync($"/api/admin/suppliers/{supplier}", new { name = "Kenya Breweries Ltd", phone = "0711 222333", kraPin = "p051", notes = "Tuesdays", active = true, rowVersion = 0 }));
+        var supervisor = await Supervisor(server, admin, "stock.receive");
+
+        var first = await Deliver(admin, supplier, "INV-1", bar, "OnCredit", (tusker, "crate", 2, 2400m), (cane, "bottle", 1, 900m));
+        Assert.Equal("invoice_used", await Code(admin.PostAsJsonAsync("/api/admin/deliveries",
+            new { supplierId = supplier, invoiceNumber = "inv-1", locationId = bar, payment = "Cash", lines = new[] { new { stockItemId = tusker, quantity = 1 } } }), HttpStatusCode.Conflict));
+        var second = await Deliver(admin, supplier, "INV-2", bar, "Mpesa", (tusker, "crate", 1, 2640m));
+        var averaged = Dec(Named((await Server.Json(admin.GetAsync("/api/admin/stock"))).GetProperty("items"), "Tusker"), "averageCost");
+        var lastCost = await Server.Json(admin.GetAsync($"/api/admin/deliveries/last-cost?supplierId={supplier}&stockItemId={tusker}&unit=crate"));
+        var waiting = await Deliver(supervisor, supplier, "INV-3", bar, "Cash", (tusker, "bottle", 6, 110m));
+        var refused = await Deliver(supervisor, supplier, "INV-4", bar, "Cash", (tusker, "bottle", 6, 110m));
+        var approved = await Server.Json(admin.PostAsync($"/api/admin/deliveries/{Id(waiting)}/approve", null));
+        var rejected = await Server.Json(admin.PostAsJsonAsync($"/api/admin/deliveries/{Id(refused)}/reject", new { note = "Not ours" }));
+        Assert.Equal("reason_required", await Code(supervisor.PostAsJsonAsync($"/api/admin/deliveries/{Id(second)}/reverse", new { reason = " " })));
+        var asked = await Server.Json(supervisor.PostAsJsonAsync($"/api/admin/deliveries/{Id(second)}/reverse", new { reason = "Billed twice" }));
+        var reversed = await Server.Json(admin.PostAsync($"/api/admin/deliveries/{Id(second)}/reverse/approve", null));
+        var stock = Named((await Server.Json(admin.GetAsync("/api/admin/stock"))).GetProperty("items"), "Tusker");
+        var movements = await Server.Json(admin.GetAsync($"/api/admin/stock/items/{tusker}/movements"));
+        var owed = Dec((await Server.Json(admin.GetAsync("/api/admin/suppliers")))[0], "owed");
+        var balances = await Balances(admin);
+
+        Assert.Equal(("Posted", 5700m), (first.GetProperty("status").GetString(), Dec(first, "total")));
+        Assert.Equal(103.3333m, averaged);                              // (48 × 100 + 24 × 110) / 72
+        Assert.Equal(2640m, Dec(lastCost, "unitCost"));
+        Assert.Equal(("Pending", "Posted", "Akinyi Odhiambo"), (waiting.GetProperty("status").GetString(), approved.GetProperty("status").GetString(), approved.GetProperty("approvedBy").GetString()));
+        Assert.Equal(("Rejected", "Not ours"), (rejected.GetProperty("status").GetString(), rejected.GetProperty("rejectNote").GetString()));
+        Assert.Equal(("Pending", "Posted"), (asked.GetProperty("reversalStatus").GetString(), reversed.GetProperty("reversalStatus").GetString()));
+        Assert.Equal((54m, 101.111m), (Dec(stock, "onHand"), Dec(stock, "averageCost")));     // (78 × 103.8461 − 24 × 110) / 54: INV-2 taken out again
+        Assert.Equal(["DeliveryReversal -24", "Delivery 6", "Delivery 24", "Delivery 48"], movements.EnumerateArray().Select(m => $"{m.GetProperty("kind")} {Amount(m.GetProperty("quantity"))}"));
+        Assert.Equal("Delivery · Kenya Breweries Ltd INV-1", movements[3].GetProperty("reference").GetString());
+        Assert.Equal(5700m, owed);
+        Assert.Equal((5700m + 660m, 5700m, 0m, -660m), (balances["STOCK"], balances["SUPPLIER_PAYABLES"], balances["MPESA"], balances["SAFE"]));
+        Assert.Equal("base_unit_locked", await Code(admin.PutAsJsonAsync($"/api/admin/stock/items/{tusker}", new { name = "Tusker", category = "Beer", baseUnit = "Can", packs = Array.Empty<object>(), active = true })));
+    }
+
+    [Fact]
+    public async Task A_stock_count_is_blind_until_submitted_then_its_variance_is_approved_into_the_books_and_its_sheet_prints()
+    {
+        await using var server = new Server();
+        var admin = await server.SetUp();
+        var (bar, _, tusker, cane) = await Stock(admin);
+        await Deliver(admin, await Supplier(admin), "INV-1", bar, "OnCredit", (tusker, "crate", 2, 2400m), (cane, "bottle", 1, 900m));
+        var printer = Id(await Server.Json(admin.PostAsJsonAsync("/api/admin/printers", new
+        {
+            name = "Office printer", connectionMode = "Network9100", address = "127.0.0.1:9100", owningTerminalId = (Guid?)null,
+            paperWidthMm = 80, cutAfterSlip = true, openDrawerOnReceipt = false, active = true,
+        })));
+        var counter = await Supervisor(server, admin);
+
+        var count = await Server.Json(counter.PostAsJsonAsync("/api/admin/stock-counts", new { locationId = bar, kind = "Full", isOpening = false }));
+        var path = $"/api/admin/stock-counts/{Id(count)}";
+        Assert.Equal("count_open", await Code(admin.PostAsJsonAsync("/api/admin/stock-counts", new { locationId = bar, kind = "Full", isOpening = false }), HttpStatusCode.Conflict));
+        var draft = await Server.Json(counter.PutAsJsonAsync($"{path}/lines", new { lines = new[] { new { stockItemId = tusker, entered = new Dictionary<string, decimal> { ["crate"] = 1, ["bottle"] = 20 } } } }));
+        Assert.Equal("uncounted", await Code(counter.PostAsync($"{path}/submit", null)));
+        await Server.Ok(counter.PutAsJsonAsync($"{path}/lines", new { lines = new[] { new { stockItemId = cane, entered = new Dictionary<string, decimal> { ["bottle"] = 1, ["ml"] = 100 } } } }));
+        var submitted = await Server.Json(counter.PostAsync($"{path}/submit", null));
+        Assert.Equal(HttpStatusCode.Forbidden, (await counter.PostAsync($"{path}/approve", null)).StatusCode);
+        var rejected = await Server.Json(admin.PostAsJsonAsync($"{path}/reject", new { note = "Count the Cane again" }));
+        await Server.Ok(counter.PostAsync($"{path}/submit", null));
+        var approved = await Server.Json(admin.PostAsync($"{path}/approve", null));
+        var list = await Server.Json(admin.GetAsync("/api/admin/stock-counts"));
+        var balances = await Balances(admin);
+        var sheet = await (await Server.Ok(admin.GetAsync($"{path}/sheet.pdf"))).Content.ReadAsByteArrayAsync();
+        await Server.Ok(admin.PostAsJsonAsync($"{path}/print", new { printerId = printer }));
+        Assert.Equal("Choose a printer that is switched on.", (await (await admin.PostAsJsonAsync($"{path}/print", new { printerId = Guid.NewGuid() }))
+            .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+
+        Assert.True(draft.GetProperty("blind").GetBoolean());
+        Assert.Equal(["Tusker 44 -", "Kenya Cane - -"], draft.GetProperty("lines").EnumerateArray().Select(l => $"{l.GetProperty("stockItem")} {Amount(l.GetProperty("counted")).PadLeft(1, '-')} {Amount(l.GetProperty("expected")).PadLeft(1, '-')}"));
+        Assert.Equal(["Tusker 44/48 -400", "Kenya Cane 850/750 120"], submitted.GetProperty("lines").EnumerateArray()
+            .Select(l => $"{l.GetProperty("stockItem")} {Amount(l.GetProperty("counted"))}/{Amount(l.GetProperty("expected"))} {Amount(l.GetProperty("value"))}"));
+        Assert.Equal((-280m, 1), (Dec(submitted, "varianceValue"), submitted.GetProperty("itemsShort").GetInt32()));
+        Assert.Equal(("Draft", true), (rejected.GetProperty("status").GetString(), rejected.GetProperty("blind").GetBoolean()));
+        Assert.Equal(("Approved", -280m), (approved.GetProperty("status").GetString(), Dec(approved, "varianceValue")));
+        Assert.Equal("Approved", list[0].GetProperty("status").GetString());
+        Assert.Equal((280m, 5700m - 280m), (balances["STOCK_LOSS"], balances["STOCK"]));
+        using (var pdf = UglyToad.PdfPig.PdfDocument.Open(sheet))
+            Assert.Matches("Stock count · Bar.*Tusker.*crate.*bottle.*Kenya Cane.*bottle.*ml", string.Join(" ", pdf.GetPages().Select(p => p.Text)));
+        Assert.Matches("STOCK COUNT(.|\\n)*Tusker(.|\\n)*crate ____  bottle ____", await Printed(server, "Receipt"));
+    }
+
+    [Fact]
+    public async Task Sending_a_round_sells_its_recipes_from_the_tills_location_and_a_void_returns_the_stock_or_books_the_pour_as_loss()
+    {
+        await using var server = new Server();
+        var admin = await server.SetUp();
+        var menu = await Items(admin, "Drinks", ("Tusker Lager", 300m), ("Kenya Cane Tot", 150m));
+        var (bar, _, tusker, cane) = await Stock(admin);
+        await Deliver(admin, await Supplier(admin), "INV-1", bar, "OnCredit", (tusker, "crate", 1, 2400m), (cane, "bottle", 1, 750m));
+        await Server.Ok(admin.PutAsJsonAsync($"/api/admin/stock/recipes/{menu["Tusker Lager"]}", new { lines = new[] { new { stockItemId = tusker, quantity = 1m, unit = "" } } }));
+        await Server.Ok(admin.PutAsJsonAsync($"/api/admin/stock/recipes/{menu["Kenya Cane Tot"]}", new { lines = new[] { new { stockItemId = cane, quantity = 25m, unit = "ml" } } }));
+        var printer = Id(await Server.Json(admin.PostAsJsonAsync("/api/admin/printers", new
+        {
+            name = "Bar printer", connectionMode = "Network9100", address = "127.0.0.1:9100", owningTerminalId = (Guid?)null,
+            paperWidthMm = 80, cutAfterSlip = true, openDrawerOnReceipt = false, active = true,
+        })));
+        var (till, terminal) = await server.Pair(admin, "Bar till");
+        var row = Named(await Server.Json(admin.GetAsync("/api/admin/terminals")), "Bar till");
+        await Server.Ok(admin.PutAsJsonAsync($"/api/admin/terminals/{terminal}", new
+        {
+            name = "Bar till", priceListId = (Guid?)null, dispensePrinterId = printer, dispenseHeader = (string?)null, receiptPrinterId = printer,
+            active = true, rowVersion = row.GetProperty("rowVersion").GetInt64(),
+        }));
+        await Server.Ok(admin.PostAsync("/api/day/open", null));
+        var waiter = await server.SignIn(till, "2580");
+        var ticket = await Server.Json(waiter.PostAsJsonAsync("/api/pos/tickets", new
+        {
+            customerName = "Walk-in", lines = new[] { new { menuItemId = menu["Tusker Lager"], quantity = 2m }, new { menuItemId = menu["Kenya Cane Tot"], quantity = 2m } },
+        }));
+        async Task<(string Stock, decimal Sales, decimal Loss)> State()
+        {
+            var items = (await Server.Json(admin.GetAsync("/api/admin/stock"))).GetProperty("items");
+            var books = await Balances(admin);
+            return ($"{Amount(Named(items, "Tusker").GetProperty("onHand"))} {Amount(Named(items, "Kenya Cane").GetProperty("onHand"))}", books["COST_OF_SALES"], books["STOCK_LOSS"]);
+        }
+        var path = $"/api/pos/tickets/{Id(ticket)}";
+        var before = await State();
+        await Server.Ok(waiter.PostAsync($"{path}/send", null));
+        var sold = await State();
+        Assert.Equal("reason_required", await Code(waiter.PostAsJsonAsync($"{path}/lines/{Id(ticket.GetProperty("lines")[0])}/void", new { quantity = 1, reason = "Changed" })));
+        await Server.Ok(waiter.PostAsJsonAsync($"{path}/lines/{Id(ticket.GetProperty("lines")[0])}/void", new { quantity = 1, reason = "Customer changed mind", wasPoured = false }));
+        await Server.Ok(waiter.PostAsJsonAsync($"{path}/lines/{Id(ticket.GetProperty("lines")[1])}/void", new { quantity = 1, reason = "Spilled or broken", wasPoured = true }));
+        var voided = await State();
+        var trail = await Server.Json(admin.GetAsync($"/api/admin/stock/items/{tusker}/movements"));
+
+        Assert.Equal(("24 750", 0m, 0m), before);
+        Assert.Equal(("22 700", 250m, 0m), sold);                       // 2 bottles at 100, 2 tots of 25 ml at 1
+        Assert.Equal(("23 700", 125m, 25m), voided);                    // a bottle back on the shelf; the poured tot is a loss
+        Assert.Equal(["VoidReturn 1 Bar", "Sale -2 Bar"], trail.EnumerateArray().Take(2).Select(m => $"{m.GetProperty("kind")} {Amount(m.GetProperty("quantity"))} {m.GetProperty("location")}"));
+        Assert.Equal($"#{ticket.GetProperty("number")} · Tusker Lager", trail[1].GetProperty("reference").GetString());
+    }
+
+    /// <summary>The text of the first slip of a kind the print queue wrote to the server's output folder.</summary>
+    private static async Task<string> Printed(Server server, string kind)
+    {
+        var folder = Path.Combine(server.Folder, "print-output");
+        for (var i = 0; i < 100 && !(Directory.Exists(folder) && Directory.EnumerateFiles(folder, $"*-{kind}-*").Any()); i++) await Task.Delay(100);
+        return Encoding.Latin1.GetString(File.ReadAllBytes(Directory.EnumerateFiles(folder, $"*-{kind}-*").First()));
     }
 }
