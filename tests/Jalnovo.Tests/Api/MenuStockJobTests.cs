@@ -86,6 +86,12 @@ public sealed class MenuStockJobTests
     private static async Task<Guid> Supplier(HttpClient admin, string name = "Kenya Breweries") =>
         Id(await Server.Json(admin.PostAsJsonAsync("/api/admin/suppliers", new { name, phone = "0711 222333", kraPin = "p051", notes = "", active = true })));
 
+    private static async Task<Guid> Printer(HttpClient admin) => Id(await Server.Json(admin.PostAsJsonAsync("/api/admin/printers", new
+    {
+        name = "Bar printer", connectionMode = "Network9100", address = "127.0.0.1:9100", owningTerminalId = (Guid?)null,
+        paperWidthMm = 80, cutAfterSlip = true, openDrawerOnReceipt = false, active = true,
+    })));
+
     /// <summary>A supervisor signed in to the admin site, whose role needs approval for the given keys.</summary>
     private static async Task<HttpClient> Supervisor(Server server, HttpClient admin, params string[] needsApproval)
     {
@@ -386,11 +392,7 @@ public sealed class MenuStockJobTests
         var supplier = await Supplier(admin);
         await Deliver(admin, supplier, "INV-1", bar, "OnCredit", (tusker, "crate", 2, 2400m));
         await Deliver(admin, supplier, "INV-2", store, "OnCredit", (cane, "bottle", 2, 900m));
-        var printer = Id(await Server.Json(admin.PostAsJsonAsync("/api/admin/printers", new
-        {
-            name = "Store printer", connectionMode = "Network9100", address = "127.0.0.1:9100", owningTerminalId = (Guid?)null,
-            paperWidthMm = 80, cutAfterSlip = true, openDrawerOnReceipt = false, active = true,
-        })));
+        var printer = await Printer(admin);
         var supervisor = await Supervisor(server, admin, "stock.waste", "stock.receive");
 
         var broken = await Server.Json(admin.PostAsJsonAsync("/api/admin/stock/waste", new { stockItemId = tusker, locationId = bar, quantity = 3, unit = "bottle", reason = "broken" }));
@@ -481,11 +483,7 @@ public sealed class MenuStockJobTests
         var admin = await server.SetUp();
         var (bar, _, tusker, cane) = await Stock(admin);
         await Deliver(admin, await Supplier(admin), "INV-1", bar, "OnCredit", (tusker, "crate", 2, 2400m), (cane, "bottle", 1, 900m));
-        var printer = Id(await Server.Json(admin.PostAsJsonAsync("/api/admin/printers", new
-        {
-            name = "Office printer", connectionMode = "Network9100", address = "127.0.0.1:9100", owningTerminalId = (Guid?)null,
-            paperWidthMm = 80, cutAfterSlip = true, openDrawerOnReceipt = false, active = true,
-        })));
+        var printer = await Printer(admin);
         var counter = await Supervisor(server, admin);
 
         var count = await Server.Json(counter.PostAsJsonAsync("/api/admin/stock-counts", new { locationId = bar, kind = "Full", isOpening = false }));
@@ -530,11 +528,7 @@ public sealed class MenuStockJobTests
         await Deliver(admin, await Supplier(admin), "INV-1", bar, "OnCredit", (tusker, "crate", 1, 2400m), (cane, "bottle", 1, 750m));
         await Server.Ok(admin.PutAsJsonAsync($"/api/admin/stock/recipes/{menu["Tusker Lager"]}", new { lines = new[] { new { stockItemId = tusker, quantity = 1m, unit = "" } } }));
         await Server.Ok(admin.PutAsJsonAsync($"/api/admin/stock/recipes/{menu["Kenya Cane Tot"]}", new { lines = new[] { new { stockItemId = cane, quantity = 25m, unit = "ml" } } }));
-        var printer = Id(await Server.Json(admin.PostAsJsonAsync("/api/admin/printers", new
-        {
-            name = "Bar printer", connectionMode = "Network9100", address = "127.0.0.1:9100", owningTerminalId = (Guid?)null,
-            paperWidthMm = 80, cutAfterSlip = true, openDrawerOnReceipt = false, active = true,
-        })));
+        var printer = await Printer(admin);
         var (till, terminal) = await server.Pair(admin, "Bar till");
         var row = Named(await Server.Json(admin.GetAsync("/api/admin/terminals")), "Bar till");
         await Server.Ok(admin.PutAsJsonAsync($"/api/admin/terminals/{terminal}", new
