@@ -19,12 +19,9 @@ public static class TicketEndpoints
         // applies the same requirement.
         var pos = app.MapGroup("/api/pos").WithTags("Tickets").RequireAuthorization();
 
-        // tableIds is a non-nullable query parameter, so Minimal API binding rejects a request
-        // that leaves it out. A value that is present but blank still reaches ParseIds and yields
-        // null. The null-forgiving operator only silences the compiler, so map.Execute can still
-        // receive null.
-        pos.MapGet("/tables", (string tableIds, GetTableMap map, CancellationToken ct) =>
-            map.Execute(ParseIds(tableIds)!, ct));
+        // tableIds is optional: left out or blank, ParseIds yields null and the map has every table.
+        pos.MapGet("/tables", (string? tableIds, GetTableMap map, CancellationToken ct) =>
+            map.Execute(ParseIds(tableIds), ct));
 
         pos.MapGet("/tickets/takeaway", (GetTakeawayTickets list, CancellationToken ct) => list.Execute(ct));
 

@@ -51,6 +51,9 @@ public sealed class ApproveRequest(
             // Only this update decides; false means another decider won since Load.
             if (!await Decidable.Decide(db, request, ApprovalStatus.Approved, approver.UserId, null, now, ct))
                 throw new ConflictException("Someone else has decided this request already.", "already_decided");
+            // The request keeps the approver's answer, where the list reads it back.
+            if (body?.WasPoured is not null && request.Kind == ApprovalKind.Void)
+                await db.ApprovalRequests.Where(r => r.Id == id).ExecuteUpdateAsync(u => u.SetProperty(r => r.PayloadJson, request.PayloadJson), ct);
 
             // The action is done in the requester's name, from their terminal, with this approver on it.
             var requester = await Users.Name(db, request.RequestedByUserId, ct);
