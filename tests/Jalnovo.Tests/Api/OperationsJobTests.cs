@@ -101,7 +101,7 @@ public sealed class OperationsJobTests
         File.WriteAllText(Path.Combine(tills, "terminal.json"), """{"version":"0.9.0","notes":"Till fixes","file":"Till Setup 0.9.0.exe","signature":"c2ln"}""");
         var host = server.WithWebHostBuilder(b => b.UseSetting("Jalnovo:Updates:FeedUrl", url + "feed.json").UseSetting("Jalnovo:Updates:TerminalFolder", tills)
             .ConfigureTestServices(s => s.AddSingleton<IUpdateInstaller>(new Windows(Path.Combine(server.Folder, "downloads")))));
-        var admin = await SetUp(host, server);
+        var admin = await server.SetUp(host: host);
 
         var info = await Server.Json(admin.GetAsync("/api/admin/system"));
         var check = await Server.Json(admin.GetAsync("/api/admin/system/updates"));
@@ -113,7 +113,7 @@ public sealed class OperationsJobTests
         Assert.Equal("update_signature", await Code(Upload(admin, sha, Convert.ToBase64String(new byte[64]), "?force=true&confirm=UPDATE")));
         Assert.Empty(Directory.GetFiles(Path.Combine(server.Folder, "downloads")));
 
-        var owner = await SignIn(host, (await Pair(host, admin, "Bar 1")).Till, "2580");
+        var owner = await server.SignIn((await server.Pair(admin, "Bar 1", host)).Till, "2580", host);
         await Server.Ok(owner.PostAsync("/api/day/open", null));
         Assert.True((await Server.Json(admin.GetAsync("/api/admin/system/updates"))).GetProperty("dayOpen").GetBoolean());
         Assert.Equal("update_day_open", await Code(admin.PostAsJsonAsync("/api/admin/system/updates/apply", new { force = true, confirm = "update" })));
@@ -183,14 +183,14 @@ public sealed class OperationsJobTests
         var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
         await using var server = new Server();
         var host = server.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton<TimeProvider>(clock)));
-        var admin = await SetUp(host, server);
-        var (till, terminal) = await Pair(host, admin, "Bar 1");
+        var admin = await server.SetUp(host: host);
+        var (till, terminal) = await server.Pair(admin, "Bar 1", host);
         await Server.Staff(admin, "Atieno", "cashier", "4455");
         await using var scope = host.Services.CreateAsyncScope();
         var db = scope.ServiceProvider.GetRequiredService<JalnovoDbContext>();
 
         // A day closed while the owner is signed in ends that sitting once the warning has run out.
-        var owner = await SignIn(host, till, "2580");
+        var owner = await server.SignIn(till, "2580", host);
         await Server.Ok(owner.PostAsync("/api/day/open", null));
         await Server.Ok(owner.PostAsync("/api/pos/day/close", null));
         Assert.Equal(HttpStatusCode.OK, (await owner.GetAsync("/api/auth/session")).StatusCode);
@@ -199,11 +199,11 @@ public sealed class OperationsJobTests
         Assert.Equal("day_closed", await Code(owner.GetAsync("/api/auth/session")));
 
         // A cashier's locked bill with a discount waiting for a supervisor; a backup due within three minutes; a replayable write.
-        owner = await SignIn(host, till, "2580");
+        owner = await server.SignIn(till, "2580", host);
         await Server.Ok(owner.PostAsync("/api/day/open", null));
         var copy = Path.Combine(server.Folder, "copy");
         await Server.Ok(admin.PutAsJsonAsync("/api/admin/backups/settings", new { time = $"{clock.GetLocalNow().AddMinutes(3):HH:mm}", copyFolder = copy, encrypt = false, password = "" }));
-        var cashier = await SignIn(host, till, "4455");
+        var cashier = await server.SignIn(till, "4455", host);
         var ticket = await Sale(admin, cashier, terminal, 1, settle: false);
         await Server.Ok(cashier.PostAsync($"/api/pos/tickets/{ticket}/lock", null));
         await Server.Ok(cashier.PostAsJsonAsync("/api/pos/approvals", new { kind = "Discount", ticketId = ticket, payload = new { kind = "Percent", value = 10, reason = "Regular customer" } }));
@@ -365,44 +365,5 @@ public sealed class OperationsJobTests
             await Task.Delay(100);
         }
         Assert.True(await done());
-    }
-
-    // The wizard, pairing and PIN sign-in as Server's helpers run them, for a server started with a replaced service.
-    private static async Task<HttpClient> SetUp(WebApplicationFactory<Program> host, Server server)
-    {
-        var wizard = host.CreateClient();
-        await Server.Ok(wizard.PostAsJsonAsync("/api/setup/unlock", new { token = File.ReadAllText(server.TokenFile).Trim() }));
-        await Server.Ok(wizard.PutAsJsonAsync("/api/setup/business", new
-        {
-            name = "Mama Oliech Bar", type = "Bar", address = "Kisumu", phone = "0700 000000", vatRate = 16, currency = "KES", timeZone = "Africa/Nairobi",
-        }));
-        await Server.Ok(wizard.PostAsJsonAsync("/api/setup/steps/business/done", new { summary = "Mama Oliech Bar" }));
-        await Server.Ok(wizard.PostAsJsonAsync("/api/setup/admin", new
-        {
-            fullName = "Akinyi Odhiambo", userName = "akinyi", password = "tusker-baridi-2026", pin = "2580", pinAgain = "2580",
-        }));
-        await Server.Ok(wizard.PostAsync("/api/setup/licence/trial", null));
-        await Server.Ok(wizard.PostAsync("/api/setup/finish", null));
-        return wizard;
-    }
-
-    private static async Task<(HttpClient Till, Guid TerminalId)> Pair(WebApplicationFactory<Program> host, HttpClient admin, string name)
-    {
-        var till = host.CreateClient();
-        var started = await Server.Json(till.PostAsync("/api/terminals/pairing", null));
-        await Server.Ok(admin.PostAsJsonAsync("/api/admin/terminals/pair", new { code = started.GetProperty("code").GetString(), newTerminalName = name }));
-        var claim = await Server.Json(till.PostAsJsonAsync("/api/terminals/pairing/claim",
-            new { pairingId = started.GetProperty("pairingId").GetGuid(), secret = started.GetProperty("secret").GetString() }));
-        till.DefaultRequestHeaders.Add("X-Device-Token", claim.GetProperty("deviceToken").GetString());
-        return (till, claim.GetProperty("terminalId").GetGuid());
-    }
-
-    private static async Task<HttpClient> SignIn(WebApplicationFactory<Program> host, HttpClient till, string pin)
-    {
-        var login = await Server.Json(till.PostAsJsonAsync("/api/auth/pin", new { pin }));
-        var client = host.CreateClient();
-        client.DefaultRequestHeaders.Add("X-Device-Token", till.DefaultRequestHeaders.GetValues("X-Device-Token"));
-        client.DefaultRequestHeaders.Authorization = new("Bearer", login.GetProperty("token").GetString());
-        return client;
     }
 }

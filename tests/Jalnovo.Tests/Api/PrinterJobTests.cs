@@ -74,46 +74,12 @@ public sealed class PrinterJobTests
             Assert.True(DateTime.UtcNow < end, "timed out");
     }
 
-    /// <summary>The server with Jalnovo:Printing:Transport = Real, taken through setup as Server.SetUp does; returns it
-    /// with the owner's admin-site client.</summary>
+    /// <summary>The server with Jalnovo:Printing:Transport = Real, taken through setup; returns it with the owner's
+    /// admin-site client.</summary>
     private static async Task<(WebApplicationFactory<Jalnovo.Api.Program> Real, HttpClient Admin)> Real(Server server)
     {
         var real = server.WithWebHostBuilder(b => b.UseSetting("Jalnovo:Printing:Transport", "Real"));
-        var admin = real.CreateClient();
-        await Server.Ok(admin.PostAsJsonAsync("/api/setup/unlock", new { token = File.ReadAllText(server.TokenFile).Trim() }));
-        await Server.Ok(admin.PutAsJsonAsync("/api/setup/business", new
-        {
-            name = "Mama Oliech Bar", type = "Bar", address = "Kisumu", phone = "0700 000000", vatRate = 16, currency = "KES", timeZone = "Africa/Nairobi",
-        }));
-        await Server.Ok(admin.PostAsJsonAsync("/api/setup/steps/business/done", new { summary = "Mama Oliech Bar" }));
-        await Server.Ok(admin.PostAsJsonAsync("/api/setup/admin", new
-        {
-            fullName = "Akinyi Odhiambo", userName = "akinyi", password = "tusker-baridi-2026", pin = "2580", pinAgain = "2580",
-        }));
-        await Server.Ok(admin.PostAsync("/api/setup/licence/trial", null));
-        await Server.Ok(admin.PostAsync("/api/setup/finish", null));
-        return (real, admin);
-    }
-
-    /// <summary>Pairs a till on <paramref name="real"/> as Server.Pair does; returns its device token and terminal id.</summary>
-    private static async Task<(string Device, Guid TerminalId)> Pair(WebApplicationFactory<Jalnovo.Api.Program> real, HttpClient admin, string name)
-    {
-        var till = real.CreateClient();
-        var started = await Server.Json(till.PostAsync("/api/terminals/pairing", null));
-        await Server.Ok(admin.PostAsJsonAsync("/api/admin/terminals/pair", new { code = started.GetProperty("code").GetString(), newTerminalName = name }));
-        var claim = await Server.Json(till.PostAsJsonAsync("/api/terminals/pairing/claim",
-            new { pairingId = started.GetProperty("pairingId").GetGuid(), secret = started.GetProperty("secret").GetString() }));
-        return (claim.GetProperty("deviceToken").GetString()!, claim.GetProperty("terminalId").GetGuid());
-    }
-
-    /// <summary>Signs in with a PIN on the till as Server.SignIn does.</summary>
-    private static async Task<HttpClient> SignIn(WebApplicationFactory<Jalnovo.Api.Program> real, string device, string pin)
-    {
-        var client = real.CreateClient();
-        client.DefaultRequestHeaders.Add("X-Device-Token", device);
-        var login = await Server.Json(client.PostAsJsonAsync("/api/auth/pin", new { pin }));
-        client.DefaultRequestHeaders.Authorization = new("Bearer", login.GetProperty("token").GetString());
-        return client;
+        return (real, await server.SetUp(host: real));
     }
 
     /// <summary>A till on the live hub, as stubs/Till: keeps what it is asked to print and the events it gets.</summary>
@@ -196,7 +162,7 @@ public sealed class PrinterJobTests
     {
         await using var server = new Server();
         var (real, admin) = await Real(server);
-        var (device, counter) = await Pair(real, admin, "Counter");
+        var (till, counter) = await server.Pair(admin, "Counter", real);
         await Server.Staff(admin, "Wanjiru", "cashier", "1357");
         using var printer = new NetworkPrinter();
         var kitchen = await Printer(admin, "Kitchen", "Network9100", printer.Address);
@@ -217,13 +183,13 @@ public sealed class PrinterJobTests
                 new { prices = new Dictionary<Guid, decimal?> { [standard] = price }, allowZero = false, rowVersion = item.GetProperty("rowVersion").GetInt64() }));
             items.Add(item.GetProperty("id").GetGuid());
         }
-        var owner = await SignIn(real, device, "2580");
+        var owner = await server.SignIn(till, "2580", real);
         await Server.Ok(owner.PostAsync("/api/day/open", null));
         var ticket = (await Server.Json(owner.PostAsJsonAsync("/api/pos/tickets",
             new { customerName = "Otieno", lines = items.Select(i => new { menuItemId = i, quantity = 2m }) }))).GetProperty("id").GetGuid();
         await Server.Ok(owner.PostAsync($"/api/pos/tickets/{ticket}/send", null));
         await Server.Ok(owner.PostAsync($"/api/pos/tickets/{ticket}/print-bill", null));
-        var cashier = await SignIn(real, device, "1357");
+        var cashier = await server.SignIn(till, "1357", real);
         var shift = (await Server.Json(cashier.PostAsJsonAsync("/api/pos/shifts", new { @float = new { total = 1000m } }))).GetProperty("id").GetGuid();
         await Server.Ok(cashier.PostAsJsonAsync($"/api/pos/shifts/{shift}/count", new { count = new { total = 1000m } }));
         var signOff = await Server.Json(cashier.PostAsJsonAsync("/api/auth/approve", new { pin = "2580", permissionKey = "day.open_close" }));
@@ -246,7 +212,8 @@ public sealed class PrinterJobTests
     {
         await using var server = new Server();
         var (real, admin) = await Real(server);
-        var (device, counter) = await Pair(real, admin, "Counter");
+        var (till, counter) = await server.Pair(admin, "Counter", real);
+        var device = till.DefaultRequestHeaders.GetValues("X-Device-Token").First();
         var usb = await Printer(admin, "Counter USB", "ViaTerminal", "EPSON", counter);
         var office = await Printer(admin, "Office", "WindowsShare", @"\\OFFICE-PC\Slip");
         var tests = new List<Guid>();
@@ -263,12 +230,7 @@ public sealed class PrinterJobTests
         Assert.Equal([("Error", 2), ("Error", 2)], rows.EnumerateArray().Select(p => (p.GetProperty("status").GetString(), p.GetProperty("failedJobs").GetInt32())));
 
         var (printed, events) = (new List<string>(), new List<string>());
-        await using var hub = Till(new HubConnectionBuilder()
-            .WithUrl(new Uri(real.ClientOptions.BaseAddress, $"/api/live?device={device}"), o =>
-            {
-                o.HttpMessageHandlerFactory = _ => real.Server.CreateHandler();
-                o.Transports = Microsoft.AspNetCore.Http.Connections.HttpTransportType.LongPolling;
-            }).Build(), printed, events);
+        await using var hub = Till(server.Hub(device, host: real), printed, events);
         await hub.StartAsync();
         Assert.Equal("Say why this slip is being discarded.", await Refused(admin.PostAsJsonAsync($"/api/admin/print-jobs/{tests[2]}/discard", new { reason = " x " }), HttpStatusCode.BadRequest));
         Assert.Equal("Choose an active printer.", await Refused(admin.PostAsJsonAsync($"/api/admin/print-jobs/{tests[2]}/redirect", new { printerId = Guid.NewGuid() }), HttpStatusCode.BadRequest));

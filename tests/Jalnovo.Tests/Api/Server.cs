@@ -42,10 +42,11 @@ public sealed class Server : WebApplicationFactory<Jalnovo.Api.Program>
     }
 
     /// <summary>Goes through the setup wizard as its owner does, with the 30-day trial, and returns the
-    /// admin site's client signed in as that owner.</summary>
-    public async Task<HttpClient> SetUp(string business = "Mama Oliech Bar")
+    /// admin site's client signed in as that owner. <paramref name="host"/>: this server started with other
+    /// settings or services (WithWebHostBuilder), on the same database and folder.</summary>
+    public async Task<HttpClient> SetUp(string business = "Mama Oliech Bar", WebApplicationFactory<Jalnovo.Api.Program>? host = null)
     {
-        var wizard = CreateClient();
+        var wizard = (host ?? this).CreateClient();
         await Ok(wizard.PostAsJsonAsync("/api/setup/unlock", new { token = File.ReadAllText(TokenFile).Trim() }));
         await Ok(wizard.PutAsJsonAsync("/api/setup/business", new
         {
@@ -63,9 +64,9 @@ public sealed class Server : WebApplicationFactory<Jalnovo.Api.Program>
 
     /// <summary>Pairs a new terminal as a till and an admin do it; returns the till's client (device token set)
     /// and the terminal's id.</summary>
-    public async Task<(HttpClient Till, Guid TerminalId)> Pair(HttpClient admin, string name)
+    public async Task<(HttpClient Till, Guid TerminalId)> Pair(HttpClient admin, string name, WebApplicationFactory<Jalnovo.Api.Program>? host = null)
     {
-        var till = CreateClient();
+        var till = (host ?? this).CreateClient();
         var started = await Json(till.PostAsync("/api/terminals/pairing", null));
         await Ok(admin.PostAsJsonAsync("/api/admin/terminals/pair", new { code = started.GetProperty("code").GetString(), newTerminalName = name }));
         var claim = await Json(till.PostAsJsonAsync("/api/terminals/pairing/claim",
@@ -85,21 +86,21 @@ public sealed class Server : WebApplicationFactory<Jalnovo.Api.Program>
     }
 
     /// <summary>Signs in with a PIN on a paired till; returns a client carrying the till's device token and the session.</summary>
-    public async Task<HttpClient> SignIn(HttpClient till, string pin)
+    public async Task<HttpClient> SignIn(HttpClient till, string pin, WebApplicationFactory<Jalnovo.Api.Program>? host = null)
     {
         var login = await Json(till.PostAsJsonAsync("/api/auth/pin", new { pin }));
-        var client = CreateClient();
+        var client = (host ?? this).CreateClient();
         client.DefaultRequestHeaders.Add("X-Device-Token", till.DefaultRequestHeaders.GetValues("X-Device-Token"));
         client.DefaultRequestHeaders.Authorization = new("Bearer", login.GetProperty("token").GetString());
         return client;
     }
 
     /// <summary>A live-event hub connection as a till (device token) or a signed-in client opens it.</summary>
-    public Microsoft.AspNetCore.SignalR.Client.HubConnection Hub(string? deviceToken = null, string? sessionToken = null) =>
-        new Microsoft.AspNetCore.SignalR.Client.HubConnectionBuilder()
+    public HubConnection Hub(string? deviceToken = null, string? sessionToken = null, WebApplicationFactory<Jalnovo.Api.Program>? host = null) =>
+        new HubConnectionBuilder()
             .WithUrl(new Uri(ClientOptions.BaseAddress, $"/api/live?device={deviceToken}&access_token={sessionToken}"), o =>
             {
-                o.HttpMessageHandlerFactory = _ => Server.CreateHandler();
+                o.HttpMessageHandlerFactory = _ => (host ?? this).Server.CreateHandler();
                 o.Transports = Microsoft.AspNetCore.Http.Connections.HttpTransportType.LongPolling;
             })
             .Build();
