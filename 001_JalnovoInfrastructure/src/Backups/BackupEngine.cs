@@ -18,14 +18,14 @@ using Microsoft.Extensions.Options;
 namespace Jalnovo.Infrastructure.Backups;
 
 /// <summary>
-/// A backup is a zip, jalnovo-yyyyMMdd-HHmmss.jalnovobak in Jalnovo:BackupDirectory, holding a manifest
+/// A backup is a zip, jalnovo-yyyyMMdd-HHmmss.tausibak in Jalnovo:BackupDirectory, holding a manifest
 /// (backup.json) and the provider's own dump. With encryption on, the dump is sealed with AES-256-GCM in
 /// 1 MiB chunks under a key drawn from the password (PBKDF2-SHA256, the salt in the manifest). The settings,
 /// the backup password and what became of the runs are kept in backups.json in the config folder.
 /// </summary>
 public sealed class BackupEngine : IBackupEngine
 {
-    public const string Extension = ".jalnovobak";
+    public const string Extension = ".tausibak";
     private const string ManifestEntry = "backup.json";
     private const int Chunk = 1 << 20;
     private const int NonceAndTag = 12 + 16;

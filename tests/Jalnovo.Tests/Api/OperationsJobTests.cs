@@ -35,6 +35,7 @@ public sealed class OperationsJobTests
         await Server.Ok(admin.PutAsJsonAsync("/api/admin/backups/settings", new { time = "05:00", copyFolder = copy, encrypt = true, password = "nyama-choma-99" }));
         var taken = await Server.Json(admin.PostAsync("/api/admin/backups", null));
         var name = taken.GetProperty("name").GetString()!;
+        Assert.EndsWith(".tausibak", name);     // the extension the installer's restore dialog lists
 
         var list = await Server.Json(admin.GetAsync("/api/admin/backups"));
         Assert.Equal([true, false], list.EnumerateArray().Select(b => b.GetProperty("encrypted").GetBoolean()));
