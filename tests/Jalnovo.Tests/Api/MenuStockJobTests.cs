@@ -552,9 +552,9 @@ public sealed class MenuStockJobTests
         var before = await State();
         await Server.Ok(waiter.PostAsync($"{path}/send", null));
         var sold = await State();
-        Assert.Equal("reason_required", await Code(waiter.PostAsJsonAsync($"{path}/lines/{Id(ticket.GetProperty("lines")[0])}/void", new { quantity = 1, reason = "Changed" })));
-        await Server.Ok(waiter.PostAsJsonAsync($"{path}/lines/{Id(ticket.GetProperty("lines")[0])}/void", new { quantity = 1, reason = "Customer changed mind", wasPoured = false }));
-        await Server.Ok(waiter.PostAsJsonAsync($"{path}/lines/{Id(ticket.GetProperty("lines")[1])}/void", new { quantity = 1, reason = "Spilled or broken", wasPoured = true }));
+        Assert.Equal("reason_required", await Code(waiter.PostAsJsonAsync($"{path}/lines/{Id(Named(ticket.GetProperty("lines"), "Tusker Lager"))}/void", new { quantity = 1, reason = "Changed" })));
+        await Server.Ok(waiter.PostAsJsonAsync($"{path}/lines/{Id(Named(ticket.GetProperty("lines"), "Tusker Lager"))}/void", new { quantity = 1, reason = "Customer changed mind", wasPoured = false }));
+        await Server.Ok(waiter.PostAsJsonAsync($"{path}/lines/{Id(Named(ticket.GetProperty("lines"), "Kenya Cane Tot"))}/void", new { quantity = 1, reason = "Spilled or broken", wasPoured = true }));
         var voided = await State();
         var trail = await Server.Json(admin.GetAsync($"/api/admin/stock/items/{tusker}/movements"));
 
