@@ -156,12 +156,12 @@ public sealed class SqlServerDump : IDatabaseDump
             {
                 // Whatever happens, put it back the way it was found – a dropped restore
                 // that left the database in single-user takes the whole site with it.
-                bool stillThere = await Scalar(conn, "SELECT DB_ID(" + Literal(database) + ")", ct) is not null and not DBNull;
+                bool stillThere = await Scalar(conn, "SELECT DB_ID(" + Literal(database) + ")", CancellationToken.None) is not null and not DBNull;
                 // A restore that failed after dropping the database leaves nothing to set back to
                 // multi-user.
                 if (stillThere)
                 {
-                    await Execute(conn, "ALTER DATABASE " + Quote(database) + " SET MULTI_USER", null, ct);
+                    await Execute(conn, "ALTER DATABASE " + Quote(database) + " SET MULTI_USER", null, CancellationToken.None);
                 }
             }
         }
