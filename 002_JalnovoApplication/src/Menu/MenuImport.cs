@@ -182,7 +182,7 @@ public sealed class MenuImport(IJalnovoDb db, MenuAccess access, IAuditLog audit
                     : $"This name is already in the file under {seenCategory[name.ToUpperInvariant()]}.";
             // The first category read for a name is kept, so later duplicates are reported against
             // that row. It is also kept when the first row fails a later check.
-            if (name.Length > 0) seenCategory.TryAdd(name.ToUpperInvariant(), categoryName);
+            if (name.Length > 0) { seen.Add(name.ToUpperInvariant()); seenCategory.TryAdd(name.ToUpperInvariant(), categoryName); }
 
             existing.TryGetValue(name.ToUpperInvariant(), out var item);
             var categoryKey = categoryName.ToUpperInvariant();

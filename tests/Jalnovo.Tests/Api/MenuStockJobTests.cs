@@ -227,6 +227,7 @@ public sealed class MenuStockJobTests
         var applied = await Server.Json(Import(admin, "apply", csv, "menu.csv", new { skipErrors = true }));
         var export = await (await Server.Ok(admin.GetAsync("/api/admin/menu/export.csv"))).Content.ReadAsByteArrayAsync();
         var again = await Server.Json(Import(admin, "preview", export, "menu.csv"));
+        var kept = await Server.Json(Import(admin, "preview", Encoding.UTF8.GetBytes("Category,Item Name,Price\n,Pilsner,280\nBeers,Tusker,320\n"), "menu.csv", new { deactivateMissing = true }));
 
         Assert.Equal(["Updated", "New", "Error", "Unchanged"], preview.GetProperty("rows").EnumerateArray().Select(r => r.GetProperty("status").GetString()));
         Assert.Equal(["Price: Standard 300→320", "Price: Price 2 →280", "VAT rate Business default→16%"], preview.GetProperty("rows")[0].GetProperty("changes").EnumerateArray()
@@ -239,6 +240,7 @@ public sealed class MenuStockJobTests
         Assert.Equal((1, 1, 1), (applied.GetProperty("new").GetInt32(), applied.GetProperty("updated").GetInt32(), applied.GetProperty("skipped").GetInt32()));
         Assert.Equal(3, again.GetProperty("unchanged").GetInt32());
         Assert.Equal(again.GetProperty("rows").GetArrayLength(), again.GetProperty("unchanged").GetInt32());
+        Assert.Equal(["Kenya Cane"], kept.GetProperty("toDeactivate").EnumerateArray().Select(n => n.GetString()));
         Assert.Equal(2, (await Server.Json(Import(admin, "preview", template, "template.csv"))).GetProperty("new").GetInt32());
 
         using var book = new XLWorkbook();
