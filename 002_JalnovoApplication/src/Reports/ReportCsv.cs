@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace Jalnovo.Application.Reports;
@@ -59,9 +60,11 @@ public static class ReportCsv
 
     private static string Quote(string value)
     {
-        // A value that begins with a formula sigil gets a leading single quote so the
-        // spreadsheet reads it as text.
-        if (value.Length > 0 && "=+@".Contains(value[0])) value = "'" + value;
+        // A value that begins with a formula sigil, other than a plain negative number, gets a
+        // leading single quote so the spreadsheet reads it as text.
+        if (value.Length > 0 && ("=+@".Contains(value[0]) || (value[0] == '-'
+            && !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out _))))
+            value = "'" + value;
         // Values holding a comma, a quote or a line break are wrapped in quotes, with inner quotes
         // doubled. For example, a"b becomes "a""b".
         return value.IndexOfAny(new[] { ',', '"', '\n', '\r' }) < 0
