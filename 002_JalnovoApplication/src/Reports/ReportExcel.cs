@@ -200,7 +200,7 @@ public static class ReportFormat
     {
         null                  => "",
         string s              => s,
-        decimal d             => d.ToString("0.##", Invariant),
+        decimal d             => d.ToString("0.############################", Invariant),
         int i                 => i.ToString(Invariant),
         long l                => l.ToString(Invariant),
         DateOnly d            => d.ToString("yyyy-MM-dd", Invariant),

@@ -46,6 +46,7 @@ public class ReportRuleTests
             "Drinks,\"'=HYPERLINK(\"\"http://x\"\")\",2,500,12.5",
             "Drinks,\"Tusker, large\",1.5,1250.5,",
             "Drinks,'+254 700,-1,-250,", ""), Encoding.UTF8.GetString(csv[3..]));
+        Assert.Equal("1.125", ReportFormat.Raw(1.125m, ColumnType.Quantity, Zone));
     }
 
     [Fact]
