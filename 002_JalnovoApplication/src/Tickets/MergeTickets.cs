@@ -102,6 +102,7 @@ public sealed class MergeTickets(
     {
         var found = await db.Tickets
             .Include(k => k.Lines)
+            .Include(k => k.Payments)
             .Include(k => k.Table)
             .Where(k => ids.Contains(k.Id))
             .ToListAsync(ct);

@@ -235,7 +235,7 @@ public class Ticket : VersionedEntity, ITrainingData
     public void Touch(DateTimeOffset now) => LastActivityAt = now;
 
     /// <summary>Folds <paramref name="others"/> into this ticket. The lines are moved rather than
-    /// copied. Only open tickets on the same table, without a discount of their own, can be merged in.</summary>
+    /// copied, and so are the payments. Only open tickets on the same table, without a discount of their own, can be merged in.</summary>
     public void MergeIn(IReadOnlyList<Ticket> others, DateTimeOffset now)
     {
         if (!IsOpen) throw new DomainException($"#{Number} is not open.");
@@ -261,6 +261,13 @@ public class Ticket : VersionedEntity, ITrainingData
                 other.Lines.Remove(line);
                 line.TicketId = Id;
                 Lines.Add(line);
+            }
+
+            foreach (var payment in other.Payments.ToList())
+            {
+                other.Payments.Remove(payment);
+                payment.TicketId = Id;
+                Payments.Add(payment);
             }
 
             // The merged ticket is kept with no lines, as the record of what it was.

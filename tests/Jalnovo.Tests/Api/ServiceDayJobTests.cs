@@ -309,9 +309,16 @@ public sealed class ServiceDayJobTests
         Assert.Equal(HttpStatusCode.BadRequest, (await Problem(waiter.PostAsJsonAsync("/api/pos/tickets/merge", new { ticketIds = ids, intoTicketId = ids[0] }))).Status);
         await Server.Ok(waiter.PostAsJsonAsync(a + "/move", new { toTableId = f.Tables["T 1"] }));
         Assert.Equal(HttpStatusCode.BadRequest, (await Problem(waiter.PostAsJsonAsync("/api/pos/tickets/merge", new { ticketIds = ids, intoTicketId = ids[1] }))).Status);
+        await Server.Ok(waiter.DeleteAsync($"/api/pos/tickets/{ids[1]}/lock"));
+        var cashier = await server.SignIn(f.Till1, Floor.CashierPin);
+        await Server.Ok(cashier.PostAsJsonAsync("/api/pos/shifts", new { @float = new { total = 0 } }));
+        await Server.Ok(cashier.PostAsync($"/api/pos/tickets/{ids[1]}/lock", null));
+        await Server.Ok(cashier.PostAsJsonAsync($"/api/pos/tickets/{ids[1]}/payments", new { type = "Cash", tendered = 100 }));
+        await Server.Ok(cashier.DeleteAsync($"/api/pos/tickets/{ids[1]}/lock"));
         var merged = await Server.Json(waiter.PostAsJsonAsync("/api/pos/tickets/merge", new { ticketIds = ids, intoTicketId = ids[0] }));
 
         Assert.Equal(750m, merged.GetProperty("total").GetDecimal());
+        Assert.Equal(650m, (await Server.Json(waiter.GetAsync($"/api/pos/tickets/{ids[0]}"))).GetProperty("remaining").GetDecimal());
         Assert.Equal("Merged", (await Server.Json(waiter.GetAsync($"/api/pos/tickets/{ids[1]}"))).GetProperty("status").GetString());
         var tile = (await Server.Json(waiter.GetAsync($"/api/pos/tables?tableIds={f.Tables["T 1"]}"))).GetProperty("tables")[0];
         Assert.Equal([ids[0]], tile.GetProperty("tickets").EnumerateArray().Select(k => k.GetProperty("id").GetGuid()));
