@@ -174,7 +174,7 @@ public sealed class MenuImport(IJalnovoDb db, MenuAccess access, IAuditLog audit
             string? error = null;
 
             if (name.Length == 0) error = "The name is missing.";
-            else if (name.Length is < 2 or > 60) error = $"The name must be {2} to {60} characters.";
+            else if (name.Length is < MenuItem.MinNameLength or > MenuItem.MaxNameLength) error = $"The name must be {MenuItem.MinNameLength} to {MenuItem.MaxNameLength} characters.";
             else if (categoryName.Length is < 2 or > 60) error = "The category is missing.";
             else if (!seen.Add(name.ToUpperInvariant()))
                 error = string.Equals(seenCategory[name.ToUpperInvariant()], categoryName, StringComparison.OrdinalIgnoreCase)
@@ -194,8 +194,8 @@ public sealed class MenuImport(IJalnovoDb db, MenuAccess access, IAuditLog audit
                 var shortText = Field("short_name");
                 if (shortText is { Length: > 0 })
                 {
-                    if (shortText.Length > 18)
-                        error = $"The short name is over {18} characters. Suggested: \"{Jalnovo.Domain.Menu.MenuItem.DefaultShortName(shortText)}\".";
+                    if (shortText.Length > MenuItem.MaxShortNameLength)
+                        error = $"The short name is over {MenuItem.MaxShortNameLength} characters. Suggested: \"{MenuItem.DefaultShortName(shortText)}\".";
                     else w.ShortName = shortText;
                 }
             }

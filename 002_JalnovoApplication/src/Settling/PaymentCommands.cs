@@ -95,8 +95,8 @@ public sealed class PaymentCommands(
                 break;
             case PaymentType.Card:
                 string? reference = r.CardReference?.Trim();
-                if (reference is { Length: > 40 })
-                    throw new DomainException($"The card reference can be at most {40} characters.");
+                if (reference is { Length: > Payment.MaxReferenceLength })
+                    throw new DomainException($"The card reference can be at most {Payment.MaxReferenceLength} characters.");
                 // A reference that is blank after trimming is stored as null, not as an empty
                 // string.
                 payment.CardReference = string.IsNullOrEmpty(reference) ? null : reference;

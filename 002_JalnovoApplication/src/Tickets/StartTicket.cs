@@ -71,8 +71,8 @@ public sealed class StartTicket(
         var customer = request.CustomerName?.Trim();
         // The name is trimmed before the length check, so surrounding spaces don't count toward
         // the 60. A name that is blank after trimming is stored as null.
-        if (customer is { Length: > 60 })
-            throw new Domain.Common.DomainException($"The customer name can be at most {60} characters.");
+        if (customer is { Length: > Ticket.MaxCustomerNameLength })
+            throw new Domain.Common.DomainException($"The customer name can be at most {Ticket.MaxCustomerNameLength} characters.");
 
         // FirstAsync throws if the session's terminal row is missing. Its name is only needed for
         // the lock holder in the reply.

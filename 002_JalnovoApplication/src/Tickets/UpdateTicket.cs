@@ -19,8 +19,8 @@ public sealed class UpdateTicket(IJalnovoDb db, TicketEditing editing, IPermissi
         {
             var text = request.Note.Trim();
             // The limit is checked after trimming, so 1000 characters plus spaces pass.
-            if (text.Length > 1000)
-                throw new DomainException($"A ticket note can be at most {1000} characters.");
+            if (text.Length > Domain.Service.Ticket.MaxNoteLength)
+                throw new DomainException($"A ticket note can be at most {Domain.Service.Ticket.MaxNoteLength} characters.");
             edit.Ticket.Note = text;
         }
 
@@ -30,8 +30,8 @@ public sealed class UpdateTicket(IJalnovoDb db, TicketEditing editing, IPermissi
             var name = request.CustomerName.Trim();
             // A name over 60 throws before anything is set, but a note set above is still only in
             // memory until saved.
-            if (name.Length > 60)
-                throw new DomainException($"The customer name can be at most {60} characters.");
+            if (name.Length > Domain.Service.Ticket.MaxCustomerNameLength)
+                throw new DomainException($"The customer name can be at most {Domain.Service.Ticket.MaxCustomerNameLength} characters.");
             // A blank name is stored as null, not as an empty string.
             edit.Ticket.CustomerName = name.Length == 0 ? null : name;
         }
