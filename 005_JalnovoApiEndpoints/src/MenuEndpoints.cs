@@ -31,7 +31,7 @@ public static class MenuEndpoints
 
         menu.MapGet("/", (GetAdminMenu get, CancellationToken ct) => get.Execute(ct));
 
-        // Audit trail of price changes — refinement #16.
+        // Audit trail of price changes.
         menu.MapGet("/price-log", (Guid? itemId, int? take, GetPriceLog log, CancellationToken ct) =>
             log.Execute(itemId, take ?? 100, ct));
 
@@ -62,7 +62,7 @@ public static class MenuEndpoints
         menu.MapPut("/groups/{id:guid}/prices", async (Guid id, OptionPricesRequest r, SetOptionPrices set, CancellationToken ct) =>
         { var n = await set.Execute(id, r, ct); return new { prices = n }; });
 
-        // Price lists (Venue / Happy hour) — refinement #12.
+        // Price lists (Venue / Happy hour).
         menu.MapPost("/price-lists", (PriceListRequest r, SavePriceList save, CancellationToken ct) => save.Execute(null, r, ct));
         menu.MapPut("/price-lists/{id:guid}", (Guid id, PriceListRequest r, SavePriceList save, CancellationToken ct) => save.Execute(id, r, ct));
         menu.MapPost("/price-lists/{id:guid}/make-default", async (Guid id, MakeDefaultPriceList make, CancellationToken ct) =>
@@ -95,7 +95,7 @@ public static class MenuEndpoints
         { var v = await import.Test(r, ct); return new { version = v }; });
         menu.MapPost("/import/sambapos/preview", async (SambaImportRequest r, SambaPosImport import, CancellationToken ct) => await import.Preview(r, ct));
         menu.MapPost("/import/sambapos/apply", async (SambaImportRequest r, SambaPosImport import, CancellationToken ct) => await import.Apply(r, ct))
-            .RedactOnReplay("people", "pinSheetPdf");   // refinement #14
+            .RedactOnReplay("people", "pinSheetPdf");
 
         menu.MapGet("/import/template", () => Results.File(MenuImport.Template(), "text/csv; charset=utf-8", "jalnovo-menu-template.csv"));
 

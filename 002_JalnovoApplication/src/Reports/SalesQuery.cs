@@ -80,7 +80,7 @@ public static class SalesQuery
                   l => (Guid?)l.SaleLineId, m => m.ReferenceId,
                   (l, m) => new { l, m })
             .Where(x => x.m.Kind == StockMovementKind.Sale
-                        // decision #13 reversals (Reason=="refund" at-snapshot,
+                        // Reversals (Reason=="refund" at-snapshot,
                         // "void" discard), reason=="write-off" (never sold) and
                         // manual adjustments (supplier returns) are out.
                         && x.m.ReferenceType == nameof(OrderLine)

@@ -62,7 +62,7 @@ public sealed class LogoCommands
     public async Task<SettingsDto> Store(LogoUpload upload, Guid? approvedBy,
         string? actor, CancellationToken ct)
     {
-        // The declared type is checked first; line 79 later requires the decoded image to agree
+        // The declared type is checked first; a later check requires the decoded image to agree
         // with it, so a renamed file of another format is refused.
         if (!AllowedTypes.Contains(upload.ContentType))
             throw new DomainException("The logo must be a PNG or JPG image.", "logo_type");
