@@ -53,8 +53,8 @@ public static class ReportCsv
         var preamble = Encoding.UTF8.GetPreamble();
         var body = Encoding.UTF8.GetBytes(sb.ToString());
         var output = new byte[preamble.Length + body.Length];
-        int i2 = 0; preamble.CopyTo(output, i2); i2 += preamble.Length;
-        body.CopyTo(output, i2);
+        preamble.CopyTo(output, 0);
+        body.CopyTo(output, preamble.Length);
         return output;
     }
 
