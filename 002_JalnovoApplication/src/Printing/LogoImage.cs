@@ -10,6 +10,6 @@ namespace Jalnovo.Application.Printing;
 /// Once the printer needs a monochrome GS v 0 bitmap, the original bytes and content
 /// type are gone. The PNG stored beside the bitmap is what later becomes this value.
 /// </remarks>
-/// <param name="ContentType">MIME type of <paramref name="WebPng"/>.</param>
+/// <param name="ContentType">MIME type of the image as it was uploaded, JPEG or PNG.</param>
 /// <param name="WebPng">The logo as the tablet can display it.</param>
 public sealed record LogoImage(string ContentType, byte[] WebPng);

@@ -59,7 +59,7 @@ public sealed class SaleLine
 
     public bool IsGift { get; init; }
 
-    /// <summary>The price before the line became a gift; null for a line that was never a gift.</summary>
+    /// <summary>The price before the line's first price change; null for a line whose price was never changed.</summary>
     public decimal? OriginalUnitPrice { get; init; }
 
     /// <summary>What a gift is worth (quantity × unit price); 0 for any other line.</summary>

@@ -68,7 +68,7 @@ public partial class OrderLine : Entity, ITrainingData
     /// has to explain itself on the screen and on the receipt afterwards.</summary>
     public bool IsGift { get; set; }
     /// <summary>
-    /// The price before the gift, kept so the line can still show what it was worth.
+    /// The price before the line's first price change, kept so the line can still show what it was.
     /// </summary>
     public decimal? OriginalUnitPrice { get; set; }
 
