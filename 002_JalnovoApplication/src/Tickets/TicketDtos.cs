@@ -1,28 +1,60 @@
-using System;
-using System.Collections.Generic;
 
 namespace Jalnovo.Application.Tickets;
 
-/// <summary>
-/// OptionIds and Note may be null, not just empty.
-/// </summary>
-public sealed record NewLineRequest(
-    Guid MenuItemId,
-    decimal Quantity,
-    IReadOnlyList<Guid>? OptionIds = null,
-    string? Note = null);
-
-/// <summary>
-/// TableId and CustomerName are both optional here; nothing in this record requires either.
-/// </summary>
-public sealed record StartTicketRequest(
+/// <summary>Board/map tile for one ticket.
+/// <see cref="Hidden"/> returns a copy with the details blanked and marked private.</summary>
+public sealed record TicketSummaryDto(
+    Guid Id,
+    long Number,
     Guid? TableId,
     string? CustomerName,
-    IReadOnlyList<NewLineRequest> Lines,
-    string? Note = null);
+    Guid OpenedById,
+    string OpenedBy,
+    decimal Total,
+    DateTimeOffset OpenedAt,
+    DateTimeOffset LastActivityAt,
+    bool Mine,
+    LockDto? Lock = null,
+    int NewLines = 0,
+    decimal Paid = 0m,
+    decimal? Left = null,
+    bool Private = false)
+{
+    /// <summary>
+    /// Keeps Id, Number, TableId, OpenedById, the two timestamps, Mine and Lock's absence, so a
+    /// hidden ticket still occupies its table tile; only money, names, lock and new-line count are
+    /// cleared, and Left becomes null rather than zero.
+    /// </summary>
+    public TicketSummaryDto Hidden() => this with
+    {
+        CustomerName = null,
+        OpenedBy = "",
+        Total = 0m,
+        Lock = null,
+        NewLines = 0,
+        Paid = 0m,
+        Left = null,
+        Private = true,
+    };
+}
 
-public sealed record MoveTicketRequest(Guid ToTableId);
+public sealed record AreaDto(Guid Id, string Name, int SortOrder);
 
-public sealed record MergeTicketsRequest(
-    IReadOnlyList<Guid> TicketIds,
-    Guid IntoTicketId);
+public sealed record TableTileDto(
+    Guid Id,
+    string Name,
+    Guid AreaId,
+    int SortOrder,
+    IReadOnlyList<TicketSummaryDto> Tickets,
+    int? IdleMinutes);
+
+/// <summary>
+/// Snapshot of the whole floor plan; Tables reference Areas by AreaId.
+/// </summary>
+public sealed record TableMapDto(
+    long Version,
+    DateTimeOffset ServerTime,
+    bool DayOpen,
+    int TableIdleMinutes,
+    IReadOnlyList<AreaDto> Areas,
+    IReadOnlyList<TableTileDto> Tables);
