@@ -9,7 +9,7 @@ namespace Jalnovo.Tests.Installer;
 /// state file says what it was asked to do.</summary>
 public sealed class InstallerTests : IDisposable
 {
-    internal static readonly string QuavaRen = Repo.Built("006_QuavaRen", "QuavaRen.exe");
+    internal static readonly string QuavaRen = Repo.Built("QuavaRen", "QuavaRen.exe");
     private readonly string _dir = Directory.CreateTempSubdirectory("quavaren").FullName;
     private string StateFile => Path.Combine(_dir, "state.txt");
 

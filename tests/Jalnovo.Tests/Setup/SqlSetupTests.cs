@@ -3,7 +3,7 @@ namespace Jalnovo.Tests.Setup;
 /// <summary>The SQL Server Express helper, run through Mono against the stand-in setup program.</summary>
 public class SqlSetupTests
 {
-    private static readonly string Helper = Repo.Built("007_JalnovoSqlSetup", "Jalnovo.SqlSetup.exe");
+    private static readonly string Helper = Repo.Built("Jalnovo.SqlSetup", "Jalnovo.SqlSetup.exe");
     private static readonly string Media = Repo.Built(Path.Combine("stubs", "SqlExpressSetup"), "SQLEXPR_x64_ENU.exe");
 
     [Fact]
