@@ -56,7 +56,7 @@ public sealed class LedgerPostingService : ILedgerPostingService
         var date =
             draft.BusinessDate
             ?? (draft.WorkPeriodId is { } hint ? await BusinessDates.OfPeriod(_db, hint, ct) : null)
-            ?? await _db.WorkPeriods.AsNoTracking().Where(p => p.IsOpen).Select(p => (DateOnly?)p.BusinessDate).FirstOrDefaultAsync(ct)
+            ?? await _db.WorkPeriods.AsNoTracking().Where(p => p.IsOpen).Select(p => p.BusinessDate).FirstOrDefaultAsync(ct)
             ?? await BusinessDates.Today(_db, _clock, ct);
 
         // Lateness depends only on whether the resolved business date is already closed.

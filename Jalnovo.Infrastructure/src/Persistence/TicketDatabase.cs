@@ -20,7 +20,7 @@ public sealed class TicketDatabase(JalnovoDbContext db) : ITicketDatabase
 
         // Training mode (or an unrecognised provider): take the max across saved tickets and any not-yet-saved entity in this context so numbering
         // stays monotonic even without a sequence.
-        var fromDb = await db.Tickets.MaxAsync(t => (long?)t.ReceiptNumber, ct) ?? 0;
+        var fromDb = await db.Tickets.MaxAsync(t => t.ReceiptNumber, ct) ?? 0;
         // A new ticket with no receipt number counts as 0, so it never raises the result.
         var fromMemory = db
             .ChangeTracker.Entries<Ticket>()
