@@ -7,7 +7,6 @@ using Jalnovo.Domain.Common;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
-using HttpFile = Microsoft.AspNetCore.Http.IFormFile;
 using JsonDefaults = Jalnovo.Application.Common.Json;
 
 namespace Jalnovo.Api.Endpoints;
@@ -46,7 +45,7 @@ public static class MenuEndpoints
 
         menu.MapPost("/items", (ItemRequest r, SaveItem save, CancellationToken ct) => save.Execute(null, r, ct));
         menu.MapPut("/items/{id:guid}", (Guid id, ItemRequest r, SaveItem save, CancellationToken ct) => save.Execute(id, r, ct));
-        menu.MapPost("/items/{id:guid}/image", async (Guid id, HttpFile file, ItemImages images, CancellationToken ct) =>
+        menu.MapPost("/items/{id:guid}/image", async (Guid id, IFormFile file, ItemImages images, CancellationToken ct) =>
         {
             // The stream is disposed once the upload call completes, so ItemImages must finish
             // reading it before returning.
@@ -78,13 +77,13 @@ public static class MenuEndpoints
             return Results.File(buffer, "text/csv; charset=utf-8", "menu.csv");
         });
 
-        menu.MapPost("/import/preview", async (HttpFile file, [FromForm] string? options, MenuImport import, CancellationToken ct) =>
+        menu.MapPost("/import/preview", async (IFormFile file, [FromForm] string? options, MenuImport import, CancellationToken ct) =>
             await import.Preview(await Read(file, ct), Options(options), ct)).DisableAntiforgery();
-        menu.MapPost("/import/apply", async (HttpFile file, [FromForm] string? options, MenuImport import, CancellationToken ct) =>
+        menu.MapPost("/import/apply", async (IFormFile file, [FromForm] string? options, MenuImport import, CancellationToken ct) =>
             await import.Apply(await Read(file, ct), Options(options), ct)).DisableAntiforgery();
 
         // Skipped-row CSV for the preview-highlighted rows (refinement quick-win, P6).
-        menu.MapPost("/import/skipped", async (HttpFile file, [FromForm] string? options, MenuImport import, CancellationToken ct) =>
+        menu.MapPost("/import/skipped", async (IFormFile file, [FromForm] string? options, MenuImport import, CancellationToken ct) =>
         {
             var csv = await import.SkippedRows(await Read(file, ct), Options(options), ct);
             return Results.File(csv, "text/csv; charset=utf-8", "skipped-rows.csv");
@@ -110,7 +109,7 @@ public static class MenuEndpoints
     /// preview and apply endpoints use the same helper so the server parses identical
     /// bytes; it throws a <see cref="DomainException"/> if the upload is too large or
     /// empty.</summary>
-    private static async Task<byte[]> Read(HttpFile file, CancellationToken ct)
+    private static async Task<byte[]> Read(IFormFile file, CancellationToken ct)
     {
         // Rejects both an empty upload and one over 5 MB before any bytes are copied. For example,
         // a 5,242,881-byte file fails, and a 5,242,880-byte file is accepted.
