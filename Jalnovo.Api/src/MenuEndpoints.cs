@@ -13,7 +13,7 @@ namespace Jalnovo.Api.Endpoints;
 
 /// <summary>
 /// The menu — management CRUD, optional prices, and import (preview + apply). Manage is
-/// gated `RequiresLicence(Menu)` (B19); the POS read model is mapped outside that gate.
+/// gated `RequiresLicence(Menu)`; the POS read model is mapped outside that gate.
 /// </summary>
 public static class MenuEndpoints
 {
@@ -39,7 +39,7 @@ public static class MenuEndpoints
         // Reorder returns 204 with no body, and deactivate returns the number of rows it touched.
         menu.MapPost("/categories/reorder", async (ReorderRequest r, ReorderCategories reorder, CancellationToken ct) =>
         { await reorder.Execute(r, ct); return Results.NoContent(); });
-        // Soft deactivation that cascades to categories + items. B-backlog.
+        // Soft deactivation that cascades to categories + items.
         menu.MapPost("/categories/{id:guid}/deactivate", async (Guid id, DeactivateCategoryRequest r, DeactivateCategory deactivate, CancellationToken ct) =>
         { var n = await deactivate.Execute(id, r, ct); return new { affected = n }; });
 
@@ -82,7 +82,7 @@ public static class MenuEndpoints
         menu.MapPost("/import/apply", async (IFormFile file, [FromForm] string? options, MenuImport import, CancellationToken ct) =>
             await import.Apply(await Read(file, ct), Options(options), ct)).DisableAntiforgery();
 
-        // Skipped-row CSV for the preview-highlighted rows (refinement quick-win, P6).
+        // Skipped-row CSV for the preview-highlighted rows.
         menu.MapPost("/import/skipped", async (IFormFile file, [FromForm] string? options, MenuImport import, CancellationToken ct) =>
         {
             var csv = await import.SkippedRows(await Read(file, ct), Options(options), ct);
@@ -99,7 +99,7 @@ public static class MenuEndpoints
         menu.MapGet("/import/template", () => Results.File(MenuImport.Template(), "text/csv; charset=utf-8", "jalnovo-menu-template.csv"));
 
         // POS read model has no Licence filter (kiosk browsing should not require it), so
-        // mapped separately from the licence-gated admin group (B19).
+        // mapped separately from the licence-gated admin group.
         app.MapGet("/api/pos/menu", (GetPosMenu get, CancellationToken ct) => get.Execute(ct))
            .WithTags("Menu");
 

@@ -5,7 +5,7 @@ namespace Jalnovo.Infrastructure.Legacy;
 
 /// <summary>
 /// Keeps settings written under the project's old name (Nexagen) working. Reading only: data already
-/// on disk is never rewritten (AC-OFF-07). One-time warnings are collected for later reporting.
+/// on disk is never rewritten. One-time warnings are collected for later reporting.
 /// </summary>
 public static class LegacyNames
 {
