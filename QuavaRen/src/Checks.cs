@@ -173,10 +173,10 @@ namespace QuavaRen
 
         public static string SetupToken()
         {
-            var token = Path.Combine(Home, "setup-token.txt");
+            var tokenFile = Path.Combine(Home, "setup-token.txt");
             // A missing or unreadable file gives an empty string, never an exception. Trim drops
             // the trailing newline a text editor leaves.
-            try { return File.Exists(token) ? File.ReadAllText(token).Trim() : ""; }
+            try { return File.Exists(tokenFile) ? File.ReadAllText(tokenFile).Trim() : ""; }
             catch (IOException) { return ""; }
             catch (UnauthorizedAccessException) { return ""; }
         }
