@@ -21,9 +21,9 @@ public sealed class AdminApprovals(IPermissionService permissions)
     public async Task<bool> PostsNow(SessionUser user, string key, CancellationToken ct)
     {
         // Only Allowed and NeedsApproval let the action proceed. Every other value is refused below.
-        var debt = await permissions.Check(user, key, ct);
+        var permission = await permissions.Check(user, key, ct);
         // NeedsApproval returns false: the document is allowed but waits for an approver.
-        if (debt is PermissionValue.Allowed or PermissionValue.NeedsApproval) return debt == PermissionValue.Allowed;
+        if (permission is PermissionValue.Allowed or PermissionValue.NeedsApproval) return permission == PermissionValue.Allowed;
 
         throw new PermissionDeniedException(key);
     }

@@ -152,7 +152,6 @@ public sealed class CreateApprovalRequest(
         // The result is loaded through the list query, so it has the same shape and permission
         // view as the listed requests.
         var created = await ApprovalList.Load(db, [entity.Id], user, permissions, ct);
-        var dtoResult = created.Single();
-        return dtoResult;
+        return created.Single();
     }
 }

@@ -132,7 +132,7 @@ public sealed class PinAuthenticator(
         }
         catch (DbUpdateException e) when (e is not DbUpdateConcurrencyException)
         {
-            ((DbContext)db).Entry(day).State = EntityState.Detached;
+            db.Entry(day).State = EntityState.Detached;
         }
     }
 

@@ -94,7 +94,7 @@ public sealed class BackupAdmin(
         var saved = engine.Settings();
         // The audit keeps before and after settings, which carry only whether a password exists.
         audit.Write(new AuditRecord("backup.settings_changed", "Setting", "backups",
-            before, saved with { HasPassword = saved.HasPassword }));
+            before, saved));
         await db.SaveChangesAsync(ct);
         return saved;
     }

@@ -125,7 +125,7 @@ public sealed class CloseShift
 
         // The Status filter makes the close happen only once. Of two closes racing on the same
         // shift, only one finds it still open, and the other updates no rows.
-        var now_was = await _db.CashierShifts
+        var closedRows = await _db.CashierShifts
             .Where(s => s.Id == id && s.Status == ShiftStatus.Open)
             .ExecuteUpdateAsync(u => u
                 .SetProperty(s => s.Status, ShiftStatus.Closed)
@@ -137,7 +137,7 @@ public sealed class CloseShift
 
         // Any count other than one means the shift stopped being open after it was read above, so
         // nothing is posted or printed for this call.
-        if (now_was != 1)
+        if (closedRows != 1)
             throw new ConflictException("This shift was closed by someone else just now.", "shift_closed");
 
         // The shift was read without tracking, so these assignments do not go to the database.

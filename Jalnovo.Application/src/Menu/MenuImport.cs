@@ -313,10 +313,10 @@ public sealed class MenuImport(IJalnovoDb db, MenuAccess access, IAuditLog audit
                 diff.Add(new ImportChange("ERPNext item code", item.ErpItemCode, code));
             if (w.GroupIds is { } wantedGroups)
             {
-                var now = assignments.Where(a => a.MenuItemId == item.Id).Select(a => a.GroupId).ToHashSet();
-                if (!now.SetEquals(wantedGroups))
+                var currentGroups = assignments.Where(a => a.MenuItemId == item.Id).Select(a => a.GroupId).ToHashSet();
+                if (!currentGroups.SetEquals(wantedGroups))
                     diff.Add(new ImportChange("Option groups",
-                        string.Join("; ", now.Select(g => groupNames[g]).Order()),
+                        string.Join("; ", currentGroups.Select(g => groupNames[g]).Order()),
                         string.Join("; ", wantedGroups.Select(g => groupNames[g]).Order())));
             }
             foreach (var (listId, price) in w.Prices)

@@ -61,10 +61,10 @@ public sealed class SaveGroup(IJalnovoDb db, MenuAccess access, IAuditLog audit)
 
         for (var index = 0; index < options.Count; index++)
         {
-            var request2 = options[index];
+            var optionRequest = options[index];
             // An option id must belong to this group. A foreign or stale id fails the whole save
             // rather than creating a new option.
-            var option = request2.Id is { } oid
+            var option = optionRequest.Id is { } oid
                 ? group.Options.FirstOrDefault(x => x.Id == oid)
                   ?? throw new DomainException("Unknown option.", "group_invalid")
                 : null;
@@ -75,12 +75,12 @@ public sealed class SaveGroup(IJalnovoDb db, MenuAccess access, IAuditLog audit)
                 db.ModifierOptions.Add(option);
             }
             option.Name = optionNames[index];
-            option.SortOrder = request2.SortOrder;
-            option.Active = request2.Active;
+            option.SortOrder = optionRequest.SortOrder;
+            option.Active = optionRequest.Active;
         }
         // Options left off the list are switched off rather than deleted.
         foreach (var gone in group.Options.Where(x => options.All(o => o.Id != x.Id)).ToList())
-            if (((DbContext)db).Entry(gone).State != Microsoft.EntityFrameworkCore.EntityState.Added)
+            if (db.Entry(gone).State != Microsoft.EntityFrameworkCore.EntityState.Added)
                 gone.Active = false;
 
         await SetAssignments(group.Id, request.CategoryIds ?? Array.Empty<Guid>(),

@@ -70,7 +70,7 @@ public sealed class SetItemPrices(IJalnovoDb db, MenuAccess access, IAuditLog au
         // With nothing changed, there is no save, no audit and no change notice.
         if (changes.Count == 0) return 0;
 
-        ((DbContext)db).Entry(item).State = EntityState.Modified;           // bump the item's row version
+        db.Entry(item).State = EntityState.Modified;           // bump the item's row version
         audit.Write(new AuditRecord("menu.prices_changed", "MenuItem", item.Id.ToString(),
             null, new { item = item.Name, changes }, grant.ApprovedByUserId));
         await MenuAccess.Save(db, ct);

@@ -46,7 +46,7 @@ public sealed class SetOptionPrices(IJalnovoDb db, MenuAccess access, IAuditLog 
         // With nothing changed, nothing is saved or audited and the version stays the same.
         if (changes.Count == 0) return 0;
 
-        ((DbContext)db).Entry(group).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+        db.Entry(group).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
         audit.Write(new AuditRecord("menu.prices_changed", "ModifierGroup", group.Id.ToString(),
             null, new { group.Name, Changes = changes }, grant.ApprovedByUserId));
         await MenuAccess.Save(db, ct);

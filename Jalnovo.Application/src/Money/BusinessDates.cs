@@ -90,12 +90,12 @@ public static class BusinessDates
             throw new DomainException("The date can't be in the future.", "date_future");
 
         var settings = await Settings.SettingsRegistry.Load(db, ct);
-        var backOffice = settings.Int("books.backdateDays");
+        var backdateDays = settings.Int("books.backdateDays");
         // With backdateDays at 7 and today the 10th, the limit is the 3rd, and the 3rd itself is
         // still allowed. A value of zero allows only today.
-        var limit = today.AddDays(-backOffice);
+        var limit = today.AddDays(-backdateDays);
         if (chosen < limit)
-            throw new DomainException($"The date can be at most {backOffice} days back.", "date_too_old");
+            throw new DomainException($"The date can be at most {backdateDays} days back.", "date_too_old");
 
         return chosen;
     }

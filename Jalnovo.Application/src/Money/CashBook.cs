@@ -92,7 +92,7 @@ public sealed class CashBook(
             .ToDictionaryAsync(d => d.Id, ct);
         var categories = await db.ExpenseCategories.AsNoTracking()
             .ToDictionaryAsync(c => c.Id, c => c.Name, ct);
-        var buyers = await db.Suppliers.AsNoTracking().ToDictionaryAsync(s => s.Id, s => s.Name, ct);
+        var suppliers = await db.Suppliers.AsNoTracking().ToDictionaryAsync(s => s.Id, s => s.Name, ct);
 
         var rows = new List<CashBookRow>();
 
@@ -125,19 +125,19 @@ public sealed class CashBook(
             foreach (var (source, text) in new[] { ("StockSale", "Cost of sales"),
                     ("StockVoid", "Voids (cost)") })
             {
-                var days = entries.Where(e => e.SourceType == source).ToList();
-                if (days.Count == 0) continue;
+                var sourceEntries = entries.Where(e => e.SourceType == source).ToList();
+                if (sourceEntries.Count == 0) continue;
 
                 // Only debit lines are shown, grouped by account name, so a cost entry produces
                 // one Out row per debited account across all entries of that source.
-                foreach (var account in days.SelectMany(e => e.Lines)
+                foreach (var account in sourceEntries.SelectMany(e => e.Lines)
                     .Where(l => l.Debit > 0).GroupBy(l => l.Account.Name))
                 {
-                    rows.Add(new CashBookRow(days.Last().Id, days.Max(e => e.CreatedAt),
+                    rows.Add(new CashBookRow(sourceEntries.Last().Id, sourceEntries.Max(e => e.CreatedAt),
                         account.Key == "Stock" ? "Voids returned to stock"
                             : account.Key == "Stock loss" ? "Voided pours" : text,
                         account.Key, In: null, Out: account.Sum(l => l.Debit),
-                        days.Any(e => e.IsLate), false, false, null, days.Count));
+                        sourceEntries.Any(e => e.IsLate), false, false, null, sourceEntries.Count));
                 }
             }
         }
@@ -148,7 +148,7 @@ public sealed class CashBook(
             var documentId = e.SourceType == "Money"
                 && Guid.TryParse(e.SourceId?.Split(':')[0], out var id) ? id : (Guid?)null;
             var document = documentId is not null && documents.TryGetValue(documentId.Value, out var found)
-                ? MoneyActions.Title(found, categories, buyers) : null;
+                ? MoneyActions.Title(found, categories, suppliers) : null;
             var text = Text(e, document, Cashier(e.ShiftId));
             rows.AddRange(EntryRows(e, text, all, documentId));
         }
@@ -199,9 +199,9 @@ public sealed class CashBook(
             // Debit minus credit on the over/short account: positive means money missing, so it
             // becomes an Out and the text says "Cash short"; negative becomes an In labelled "Cash
             // over".
-            var over = shortOrOver.Sum(l => l.Debit - l.Credit);
-            yield return Row(over > 0 ? text.Replace("Cash-up", "Cash short") : text.Replace("Cash-up", "Cash over"),
-                "Cash over/short", over < 0 ? -over : null, over > 0 ? over : null);
+            var shortfall = shortOrOver.Sum(l => l.Debit - l.Credit);
+            yield return Row(shortfall > 0 ? text.Replace("Cash-up", "Cash short") : text.Replace("Cash-up", "Cash over"),
+                "Cash over/short", shortfall < 0 ? -shortfall : null, shortfall > 0 ? shortfall : null);
 
             // Then the drawer's own movement, less the cash line that only balanced the difference.
             others = others.Except(shortOrOver).ToList();
@@ -289,7 +289,7 @@ public sealed class CashBook(
         var sb = new System.Text.StringBuilder("Date,Time,Entry,Account,In,Out,Late,Reversed\r\n");
         foreach (var row in book.Rows)
             sb.Append(CultureInfo.InvariantCulture, $"{date:yyyy-MM-dd},{TimeZoneInfo.ConvertTime(row.At, zone):HH:mm},"
-                + $"{Csvalue(row.Text)},{Csvalue(row.Account)},{Amount(row.In)},{Amount(row.Out)},"
+                + $"{CsvField(row.Text)},{CsvField(row.Account)},{Amount(row.In)},{Amount(row.Out)},"
                 + $"{(row.Late ? "yes" : "")},{(row.Reversed ? "yes" : "")}\r\n");
 
         return sb.ToString();
@@ -303,7 +303,7 @@ public sealed class CashBook(
     /// Quotes a field only when it holds a comma or quote, doubling inner quotes; a line break
     /// inside a field is left as is.
     /// </summary>
-    internal static string Csvalue(string s)
+    internal static string CsvField(string s)
         => s.Contains(',') || s.Contains('"') ? '"' + s.Replace("\"", "\"\"") + '"' : s;
 
     /// <summary>

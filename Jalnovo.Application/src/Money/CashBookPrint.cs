@@ -41,7 +41,7 @@ public sealed class CashBookPrint(
         {
             ("Net sales", s.NetSales, true),
             ("Cost of sales", s.CostOfSales, false),
-            ("Gross profit" + (s.GrossMarginPercent is { } m1 ? $" ({m1:0.#}%)" : ""), s.GrossProfit, true),
+            ("Gross profit" + (s.GrossMarginPercent is { } margin ? $" ({margin:0.#}%)" : ""), s.GrossProfit, true),
             ("Expenses", s.Expenses, false),
         }).Concat(s.ExpensesByCategory.Select(c => ("  " + c.Name, c.Amount, false)))
         .Concat(new[] { ("Stock loss and cash differences", s.StockLossAndCash, false) })

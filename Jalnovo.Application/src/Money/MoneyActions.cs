@@ -360,7 +360,7 @@ public sealed class MoneyActions(
                 d.Amount, d.Fee,
                 d.From?.ToString(), d.To?.ToString(),
                 d.CategoryId is { } category ? categories.GetValueOrDefault(category) : null,
-                d.SupplierId, d.SupplierId is { } s2 ? suppliers.GetValueOrDefault(s2) : null,
+                d.SupplierId, d.SupplierId is { } supplierId ? suppliers.GetValueOrDefault(supplierId) : null,
                 d.Payee, d.Reference, d.Note,
                 d.AttachmentFileId is not null,
                 users.GetValueOrDefault(d.CreatedByUserId, "?"), d.CreatedAt,

@@ -64,7 +64,7 @@ public static class Summaries
         var categories = await db.ExpenseCategories.AsNoTracking()
             .ToDictionaryAsync(c => c.Id, c => c.Name, ct);
 
-        decimal Abs(string code) => -Net(code); // sign-flip for credit-normal accounts
+        decimal CreditNet(string code) => -Net(code); // sign-flip for credit-normal accounts
 
         // Groups by category name, so two categories with the same name share one row. An id
         // missing from the dictionary falls back to the line's memo. Groups that net to zero, such
@@ -107,7 +107,7 @@ public static class Summaries
 
         decimal bankCharges = Net("BANK_CHARGES");
         // Flipped so income credits read positive and are added to profit.
-        decimal otherIncome = Abs("OTHER_INCOME");
+        decimal otherIncome = CreditNet("OTHER_INCOME");
 
         // Gross takings take rounding back out and add VAT. With SALES 100.00, ROUNDING 0.02 and
         // VAT 20.00, this gives 120.00. Margin is null on zero sales rather than dividing by zero.

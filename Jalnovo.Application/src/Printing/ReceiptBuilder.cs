@@ -264,37 +264,37 @@ public sealed class ReceiptBuilder
         banner.Add(0x61);
         banner.Add(0);
 
-        var banned = banner.ToArray();
+        var bannerBytes = banner.ToArray();
 
         var bytes = document.EscPos;
 
         // The printer reset stays first, so the banner prints after it rather than
         // being followed by a reset.
-        var logoStart = bytes.AsSpan().StartsWith(Init) ? Init.Length : 0;
+        var afterReset = bytes.AsSpan().StartsWith(Init) ? Init.Length : 0;
         // Only the last cut counts, so a receipt with several cuts gets its closing banner before
         // the final one only.
         var lastCut = bytes.AsSpan().LastIndexOf(CutPaper);
         // With no cut (or one found only inside the reset prefix), the closing banner goes at the
         // very end. Example: 100 bytes with a cut at 90 give reset, banner, bytes 2-89, banner,
         // cut.
-        var after = lastCut >= logoStart ? lastCut : bytes.Length;
+        var closingAt = lastCut >= afterReset ? lastCut : bytes.Length;
 
         var buffer = new List<byte>();
-        foreach (var b in bytes.AsSpan(0, logoStart))
+        foreach (var b in bytes.AsSpan(0, afterReset))
         {
             buffer.Add(b);
         }
 
-        buffer.AddRange(banned);
+        buffer.AddRange(bannerBytes);
 
-        foreach (var b in bytes.AsSpan(logoStart, after - logoStart))
+        foreach (var b in bytes.AsSpan(afterReset, closingAt - afterReset))
         {
             buffer.Add(b);
         }
 
-        buffer.AddRange(banned);
+        buffer.AddRange(bannerBytes);
 
-        foreach (var b in bytes.AsSpan(after))
+        foreach (var b in bytes.AsSpan(closingAt))
         {
             buffer.Add(b);
         }

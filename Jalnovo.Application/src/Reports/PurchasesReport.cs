@@ -79,15 +79,15 @@ public sealed class PurchasesReport : ReportBase
             // Payments are stored as negative moves; negating them lets the explanation show a
             // positive amount being subtracted.
             var paid = -MovesIn(s, "payment");
-            var ownedAtEnd = OwedAt(s, to);
-            endTotal += ownedAtEnd;
+            var owedAtEnd = OwedAt(s, to);
+            endTotal += owedAtEnd;
             var path = new List<string>
             {
                 "Owed at the start KSh " + ReportFormat.Money(owedAtStart)
                 + " + deliveries on credit KSh " + ReportFormat.Money(delivered)
                 + (opening != 0 ? " + opening balance KSh " + ReportFormat.Money(opening) : "")
                 + " − payments KSh " + ReportFormat.Money(paid)
-                + " = owed at the end KSh " + ReportFormat.Money(ownedAtEnd),
+                + " = owed at the end KSh " + ReportFormat.Money(owedAtEnd),
             };
             var lines = deliveries.Where(d => d.SupplierId == s).ToList();
             return new ReportGroup(suppliers.GetValueOrDefault(s, "?"),
@@ -164,20 +164,20 @@ public sealed class PurchasesReport : ReportBase
             // The source id may carry a suffix after a colon; only the part before it is parsed as
             // the document id, and rows without a parsable id are dropped.
             if (group.Key.SourceId is not { } text
-                || !Guid.TryParse(text.Split(':')[0], out var entryId)) { continue; }
+                || !Guid.TryParse(text.Split(':')[0], out var documentId)) { continue; }
             var sum = group.Sum(l => l.Credit - l.Debit);
             var reversal = text.EndsWith(":reversal", StringComparison.Ordinal);
             var at = group.Min(l => l.CreatedAt);
 
             // Lines whose source document is not found in these lookups are skipped, so their
             // amounts are left out of every balance.
-            if (group.Key.SourceType == "Delivery" && deliveries.TryGetValue(entryId, out var delivery))
+            if (group.Key.SourceType == "Delivery" && deliveries.TryGetValue(documentId, out var delivery))
             {
                 moves.Add(new(delivery.SupplierId, day, "delivery", sum,
                     string.IsNullOrWhiteSpace(delivery.InvoiceNumber) ? "" : "Invoice " + delivery.InvoiceNumber,
                     reversal, at));
             }
-            else if (group.Key.SourceType == "Money" && payments.TryGetValue(entryId, out var paymentDoc))
+            else if (group.Key.SourceType == "Money" && payments.TryGetValue(documentId, out var paymentDoc))
             {
                 // A supplier payment without a supplier is treated like an opening balance
                 // document and adds only its opening lines.

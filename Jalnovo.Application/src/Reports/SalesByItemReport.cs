@@ -127,10 +127,10 @@ public sealed class SalesByItemReport : ReportBase
         // The grand total applies the same rule as the group totals: only costed rows feed cost,
         // profit and the margin's net, while quantity, gross, net and VAT include every row.
         var costed = rows.Where(r => r.Cost is not null).Sum(r => r.Cost!.Value);
-        var profitWhere = rows.Where(r => r.Cost is not null).Sum(r => r.Profit!.Value);
+        var costedProfit = rows.Where(r => r.Cost is not null).Sum(r => r.Profit!.Value);
         var total = ReportRow.Of("Total", rows.Sum(r => r.Qty), rows.Sum(r => r.Gross), rows.Sum(r => r.Discount),
-            rows.Sum(r => r.Net), rows.Sum(r => r.Vat), costed, profitWhere,
-            Margin(profitWhere, rows.Where(r => r.Cost is not null).Sum(r => r.Net)),
+            rows.Sum(r => r.Net), rows.Sum(r => r.Vat), costed, costedProfit,
+            Margin(costedProfit, rows.Where(r => r.Cost is not null).Sum(r => r.Net)),
             rows.Sum(r => r.Gifts), rows.Sum(r => r.Voids));
 
         // Counts rows, not lines, so an item sold many times without a recipe is reported once in

@@ -120,7 +120,7 @@ public sealed class StockOnHandReport : ReportBase
         var average = new Dictionary<System.Guid, decimal>();
         foreach (var m in moves)
         {
-            var at = onHand.GetValueOrDefault(m.StockItemId);
+            var heldBefore = onHand.GetValueOrDefault(m.StockItemId);
             var cost = average.GetValueOrDefault(m.StockItemId);
             // Replay order matters: each movement sees the on-hand and average left by the ones
             // before it, so moves are sorted by time then id to make ties repeatable.
@@ -128,14 +128,14 @@ public sealed class StockOnHandReport : ReportBase
             {
                 StockMovementKind.Opening when m.Quantity > 0 => m.UnitCost,
                 StockMovementKind.Delivery
-                    => StockBook.AverageAfterDelivery(at, cost, m.Quantity, m.UnitCost),
+                    => StockBook.AverageAfterDelivery(heldBefore, cost, m.Quantity, m.UnitCost),
                 StockMovementKind.DeliveryReversal
-                    => StockBook.AverageAfterReversal(at, cost, -m.Quantity, m.UnitCost),
+                    => StockBook.AverageAfterReversal(heldBefore, cost, -m.Quantity, m.UnitCost),
                 _ => cost,
             };
             // On-hand is updated after the average so a delivery blends against the stock held
             // before it arrived; swapping these lines would count the delivery twice.
-            onHand[m.StockItemId] = at + m.Quantity;
+            onHand[m.StockItemId] = heldBefore + m.Quantity;
         }
         return average;
     }

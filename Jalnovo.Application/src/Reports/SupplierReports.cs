@@ -26,7 +26,7 @@ public sealed class SupplierStatementReport : ReportBase
 
         // A supplier with nothing to say in the period is left out; one that has traded, or
         // owes anything earlier, is shown in full.
-        var names = moves.GroupBy(m => m.Supplier)
+        var supplierIds = moves.GroupBy(m => m.Supplier)
             .Where(g => g.Any(m => m.Date >= from) || g.Where(m => m.Date < from).Sum(m => m.Amount) != 0m)
             .Select(g => g.Key)
             .Concat(c.Filters.SupplierId is { } one ? new[] { one } : Array.Empty<Guid>())
@@ -36,7 +36,7 @@ public sealed class SupplierStatementReport : ReportBase
             .ToList();
 
         decimal more = 0, less = 0, owed = 0;
-        var groups = names.Select(s =>
+        var groups = supplierIds.Select(s =>
         {
             // The opening balance is everything dated before the period, so the first running
             // balance carries on from it.

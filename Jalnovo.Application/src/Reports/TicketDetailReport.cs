@@ -147,7 +147,7 @@ public sealed class TicketDetailReport(IJalnovoDb db, ICurrentSession session, I
                 e.Lines.Select(l => new TicketJournalLineDto(l.Account.Code, l.Account.Name, l.Debit, l.Credit)).ToList()))
             .ToList();
 
-        var au = await db.AuditEntries.AsNoTracking()
+        var auditEntries = await db.AuditEntries.AsNoTracking()
             .Where(a => a.EntityId == id.ToString() && (a.Action == "ticket.moved" || a.Action == "ticket.merged")).ToListAsync(ct);
 
         var timeline = new List<TimelineEventDto>();
@@ -173,7 +173,7 @@ public sealed class TicketDetailReport(IJalnovoDb db, ICurrentSession session, I
         timeline.AddRange(payments.Where(p => p.RemovedAt is not null).Select(p => new TimelineEventDto(p.RemovedAt!.Value, "Payment", "Removed " + (p.Type == PaymentType.Mpesa ? "M-Pesa" : p.Type.ToString()) + " KSh " + ReportFormat.Money(p.Amount), UserOrNull(p.RemovedByUserId), p.Id.ToString())));
         // A merge audit entry lists every ticket currently merged into this one, not only the
         // tickets from that single merge.
-        timeline.AddRange(au.Select(a => new TimelineEventDto(a.At, a.Action == "ticket.moved" ? "Moved" : "Merged", a.Action == "ticket.moved" ? "Moved to another table" : "Tickets merged in: " + string.Join(", ", mergedIn.Select(k => "#" + k.Number)), User(a.UserId), null)));
+        timeline.AddRange(auditEntries.Select(a => new TimelineEventDto(a.At, a.Action == "ticket.moved" ? "Moved" : "Merged", a.Action == "ticket.moved" ? "Moved to another table" : "Tickets merged in: " + string.Join(", ", mergedIn.Select(k => "#" + k.Number)), User(a.UserId), null)));
 
         // A settled event is added only when a settle time is set.
         if (ticket.SettledAt is { } settled)

@@ -37,8 +37,8 @@ public sealed class ReceiptPreview(IJalnovoDb db, ICurrentSession session, IPerm
         SettingValues values = SettingsRegistry.Read(row).With(SettingsView.Check(request.Values));
         // The 32-column slip is laid out for 58 mm paper and the 42-column slip for 80 mm, and the
         // logo is fetched at the width that paper allows.
-        int seats = request.Width == 32 ? 58 : 80;
-        MonoBitmap? logo = PrintSettings.From(values).LogoOnBill ? await _logos.GetLogo(ReceiptBuilder.LogoWidthFor(seats), ct) : null;
+        int paperWidthMm = request.Width == 32 ? 58 : 80;
+        MonoBitmap? logo = PrintSettings.From(values).LogoOnBill ? await _logos.GetLogo(ReceiptBuilder.LogoWidthFor(paperWidthMm), ct) : null;
         // Time is shown in the zone from the merged values, so a zone changed on screen is
         // previewed too.
         DateTimeOffset local = BusinessClock.ToLocal(_clock.GetUtcNow(), BusinessTimeZone.Find(values.String("business.timeZone")));

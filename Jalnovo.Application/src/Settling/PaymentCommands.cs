@@ -178,9 +178,9 @@ public sealed class PaymentCommands(
 
         // The lowest-Id settings row supplies the time zone, so the result is the same whenever
         // more than one row exists.
-        string? business = await db.BusinessSettings.AsNoTracking()
+        string? timeZone = await db.BusinessSettings.AsNoTracking()
             .OrderBy(s => s.Id).Select(s => s.TimeZone).FirstOrDefaultAsync(ct);
-        DateTimeOffset when = BusinessClock.ToLocal(used.TakenAt, BusinessTimeZone.Find(business));
+        DateTimeOffset when = BusinessClock.ToLocal(used.TakenAt, BusinessTimeZone.Find(timeZone));
 
         throw new ConflictException(
             $"Code {code} was already used on #{ticket.Number} ({TicketPrints.Where(ticket)}, {when:HH:mm}).",

@@ -100,7 +100,7 @@ public sealed class SettleTicket(
                     code: "not_paid");
             }
 
-            var today = await WorkPeriods.Current(db, ct)
+            var period = await WorkPeriods.Current(db, ct)
                 ?? throw new DomainException("The day isn't open.");
 
             // The shift is looked up before any field changes, so a cashier with no shift is
@@ -131,7 +131,7 @@ public sealed class SettleTicket(
             // still produce one journal entry — otherwise the report at the end of the day shows
             // three sales when there was one.
             var sale = SalePosting.Draft(
-                ticket, payments, today.Id, now, ticket.SettledShiftId);
+                ticket, payments, period.Id, now, ticket.SettledShiftId);
             if (sale is not null)
             {
                 await ledger.Post(sale, ct);

@@ -58,7 +58,7 @@ public sealed class SetupBusiness
         var entity = await db.BusinessSettings.OrderBy(s => s.Id).FirstOrDefaultAsync(ct);
         if (entity is null) { entity = new BusinessSettings(); db.BusinessSettings.Add(entity); }
         var current  = SettingsRegistry.Read(entity);
-        var savedAs  = new List<string>();
+        var changedKeys  = new List<string>();
 
         foreach (var (key, value) in clean)
         {
@@ -67,7 +67,7 @@ public sealed class SetupBusiness
             if (SettingValues.Same(current[key], value)) continue;              // saving what is already there changes nothing, by anyone's count
             SettingsRegistry.Write(entity, key, value);
             audit.Write(new AuditRecord("settings.changed", "Setting", key, new { value = current[key] }, new { value }, null, null, null, "setup"));
-            savedAs.Add(key);
+            changedKeys.Add(key);
         }
 
         var state = await flow.State(ct);
@@ -82,7 +82,7 @@ public sealed class SetupBusiness
 
         // The event goes out only after the save, once, listing every changed key; when nothing
         // changed no event is sent.
-        if (savedAs.Count > 0) await events.Publish("settings.changed", new { keys = savedAs }, ct);
+        if (changedKeys.Count > 0) await events.Publish("settings.changed", new { keys = changedKeys }, ct);
     }
 
     /// <summary>The kind as anyone would say it - never the bare token in front of a bartender.</summary>

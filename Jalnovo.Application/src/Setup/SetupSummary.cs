@@ -30,7 +30,7 @@ public sealed class SetupSummary(IJalnovoDb db, LicenceService licences)
             .Select(r => r.Id)
             .FirstOrDefaultAsync(ct);
 
-        int staff = await db.Users.CountAsync(u => u.Active && u.RoleId == adminRole, ct);
+        int admins = await db.Users.CountAsync(u => u.Active && u.RoleId == adminRole, ct);
         // Together with the admin count, this covers every active user exactly once.
         int others = await db.Users.CountAsync(u => u.Active && u.RoleId != adminRole, ct);
         int printers = await db.Printers.CountAsync(ct);
@@ -40,7 +40,7 @@ public sealed class SetupSummary(IJalnovoDb db, LicenceService licences)
         // exceeds the terminal count.
         int paired = await db.Terminals.CountAsync(
             t => t.DeviceTokenHash != null && t.RevokedAt == null, ct);
-        int active = await db.MenuItems.CountAsync(ct);
+        int menuItems = await db.MenuItems.CountAsync(ct);
         int cats = await db.Categories.CountAsync(ct);
         int lists = await db.PriceLists.CountAsync(ct);
         int mods = await db.ModifierGroups.CountAsync(ct);
@@ -61,11 +61,11 @@ public sealed class SetupSummary(IJalnovoDb db, LicenceService licences)
         [
             Line("business", $"{settings.String("business.name")} · VAT {settings.Decimal("business.vatRate"):0.##}% · " +
                 $"{settings.String("business.currency")} · {settings.String("business.timeZone")}"),
-            Line("admin", $"{Count(staff, "admin")} and {Count(others, "other person", "other people")}",
+            Line("admin", $"{Count(admins, "admin")} and {Count(others, "other person", "other people")}",
                 later: "/admin/staff"),
             Line("devices", $"{Count(printers, "printer")}, {Count(terminals, "terminal")} ({paired} paired)",
                 later: "/admin/terminals"),
-            Line("menu", $"{Count(active, "item")} in {Count(cats, "category", "categories")}, " +
+            Line("menu", $"{Count(menuItems, "item")} in {Count(cats, "category", "categories")}, " +
                 $"{Count(lists, "price list")}, {Count(mods, "modifier group")}, {Count(tables, "table")}",
                 later: "/admin/menu"),
             Line("stock", $"{Count(items, "stock item")}, {Count(counts, "opening count")}" +

@@ -83,7 +83,7 @@ public sealed class StaffAccess
         if (user.RowVersion != rowVersion)
             throw new ConflictException(
                 "This person was changed by someone else. Reload and try again.", "stale");
-        ((DbContext)_db).Entry(user).Property(u => u.RowVersion).OriginalValue = rowVersion;
+        _db.Entry(user).Property(u => u.RowVersion).OriginalValue = rowVersion;
         return user;
     }
 

@@ -75,8 +75,7 @@ public sealed class AwaitingApproval(
         // Deliveries come in two forms: the queued sheet (`Pending`) and the
         // void of a posted one (`ReversalStatus = Pending`). Each document
         // yields one row.
-        var due = db.Deliveries.AsNoTracking();
-        foreach (var d in await due
+        foreach (var d in await db.Deliveries.AsNoTracking()
             .Where(d => d.Status == StockDocumentStatus.Pending
                      || d.ReversalStatus == StockDocumentStatus.Pending)
             .ToListAsync(ct))

@@ -72,23 +72,23 @@ public sealed class DeliveryCommands(
             CreatedByUserId = user.UserId,
             CreatedAt = clock.GetUtcNow(),
         };
-        foreach (var kv in lines)
+        foreach (var requested in lines)
         {
-            if (!items.TryGetValue(kv.StockItemId, out var item)) throw new DomainException("That stock item no longer exists.");
-            if (kv.Quantity <= 0m) throw new DomainException("Enter how many " + item.Name + " came.");
-            if (kv.UnitCost < 0m) throw new DomainException("The cost of " + item.Name + " can't be below 0.");
+            if (!items.TryGetValue(requested.StockItemId, out var item)) throw new DomainException("That stock item no longer exists.");
+            if (requested.Quantity <= 0m) throw new DomainException("Enter how many " + item.Name + " came.");
+            if (requested.UnitCost < 0m) throw new DomainException("The cost of " + item.Name + " can't be below 0.");
             // A blank unit falls back to the item's largest unit; the factor from that unit
             // converts the line into base quantity and cost when posted.
-            var unit = string.IsNullOrWhiteSpace(kv.Unit) ? item.LargestUnit : kv.Unit.Trim();
+            var unit = string.IsNullOrWhiteSpace(requested.Unit) ? item.LargestUnit : requested.Unit.Trim();
             delivery.Lines.Add(new DeliveryLine
             {
                 DeliveryId = delivery.Id,
                 StockItemId = item.Id,
                 Unit = unit,
                 Factor = item.FactorOf(unit),
-                Quantity = kv.Quantity,
-                UnitCost = kv.UnitCost,
-                LineTotal = MoneyMath.Round(kv.Quantity * kv.UnitCost),
+                Quantity = requested.Quantity,
+                UnitCost = requested.UnitCost,
+                LineTotal = MoneyMath.Round(requested.Quantity * requested.UnitCost),
             });
         }
         delivery.Total = delivery.Lines.Sum(l => l.LineTotal);

@@ -450,7 +450,7 @@ public sealed class StockCountCommands(
 
         // Packs are listed largest first and the base unit comes last, giving one blank box per
         // unit.
-        var rows = items.Select(i => ((string)i.Name,
+        var rows = items.Select(i => (i.Name,
             (IReadOnlyList<string>)i.Packs.OrderByDescending(p => p.Factor).Select(p => p.Name)
                 .Append(i.BaseUnitName).ToList())).ToList();
         // The count time is shown in the business's time zone, while AsAt itself is stored in UTC.

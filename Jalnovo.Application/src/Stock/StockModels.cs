@@ -39,12 +39,11 @@ public sealed class StockLocations
 
         // Collects every location id that appears on any stock movement, so each row can show
         // whether the location already holds movements.
-        List<Guid> list = await _db.StockMovements.AsNoTracking()
+        List<Guid> used = await _db.StockMovements.AsNoTracking()
             .Select(m => m.LocationId)
             .Distinct()
             .ToListAsync(ct);
 
-        List<Guid> used = list;
         List<StockLocation> rows = await _db.StockLocations.AsNoTracking()
             .OrderBy(l => l.SortOrder)
             .ThenBy(l => l.Name)
@@ -60,8 +59,8 @@ public sealed class StockLocations
     {
         Guid existing;
         StockLocation location;
-        SessionUser c = _session.RequireUser();
-        await _permissions.Require(c, "stock.adjust", null, ct);
+        SessionUser user = _session.RequireUser();
+        await _permissions.Require(user, "stock.adjust", null, ct);
         string name = MenuAccess.ValidName(r.Name, 2, 60, "location");
         // The name must be unique across locations; the id check excludes the location being
         // renamed, and for a new location (null id) every existing name counts.
@@ -83,21 +82,20 @@ public sealed class StockLocations
             // save goes ahead regardless of concurrent edits.
             if (r.RowVersion is { } v)
             {
-                long v2 = v;
-                MenuAccess.CheckVersion(location, v2, (DbContext)_db);
+                MenuAccess.CheckVersion(location, v, (DbContext)_db);
             }
 
             old = new { location.Name, location.Active };
             // Terminals are only queried when an active location is being switched off, and
             // revoked terminals do not block it.
-            bool flag = !r.Active && location.Active;
-            if (flag)
+            bool usedByTerminal = !r.Active && location.Active;
+            if (usedByTerminal)
             {
-                flag = await _db.Terminals.AnyAsync(
+                usedByTerminal = await _db.Terminals.AnyAsync(
                     t => t.SellsFromLocationId == location.Id && t.RevokedAt == null, ct);
             }
 
-            if (flag)
+            if (usedByTerminal)
             {
                 throw new DomainException(
                     "A terminal sells from this location. Choose another for it first (Terminals and printers).", "location_in_use");
@@ -106,11 +104,10 @@ public sealed class StockLocations
         else
         {
             StockLocation stockLocation = new StockLocation();
-            StockLocation stockLocation2 = stockLocation;
             // A new location sorts after all others: with highest SortOrder 30 it gets 40, and
             // with no locations yet MaxAsync gives null, so it gets 10.
-            int? num = await _db.StockLocations.MaxAsync(l => (int?)l.SortOrder, ct);
-            stockLocation2.SortOrder = num.GetValueOrDefault() + 10;
+            int? maxSort = await _db.StockLocations.MaxAsync(l => (int?)l.SortOrder, ct);
+            stockLocation.SortOrder = maxSort.GetValueOrDefault() + 10;
             location = stockLocation;
             _db.StockLocations.Add(location);
         }

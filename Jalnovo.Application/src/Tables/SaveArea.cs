@@ -61,12 +61,10 @@ public sealed class SaveArea(IJalnovoDb db, TableAdmin admin, IAuditLog audit, T
         // Listeners are told only after the save succeeds, so they never see unsaved changes.
         await events.TablesChanged(ct);
 
-        var id1 = area.Id;
-        var name1 = area.Name;
         var sort = area.SortOrder;
         var active = area.Active;
         var tables = await db.Tables.CountAsync(t => t.AreaId == area.Id, ct);
         // RowVersion is read after the save, so the client gets the value for its next edit.
-        return new AdminAreaDto(id1, name1, sort, active, tables, area.RowVersion);
+        return new AdminAreaDto(area.Id, area.Name, sort, active, tables, area.RowVersion);
     }
 }

@@ -114,7 +114,7 @@ public sealed class PrintTicket(
 
         // The printer is resolved before any state changes, so an unusable printer fails the
         // request without stamping a round or deducting stock.
-        var receipt = bill ? TicketPrints.Usable(terminal.ReceiptPrinter, terminal.Name, "receipt") : null;
+        var receiptPrinter = bill ? TicketPrints.Usable(terminal.ReceiptPrinter, terminal.Name, "receipt") : null;
         var dispensePrinter = dispense ? TicketPrints.Usable(terminal.DispensePrinter, terminal.Name, "dispense") : null;
 
         var now = clock.GetUtcNow();
@@ -139,7 +139,7 @@ public sealed class PrintTicket(
 
         var jobs = new List<Jalnovo.Domain.Printing.PrintJob>();
 
-        if (receipt is not null)
+        if (receiptPrinter is not null)
         {
             // Every fresh bill takes the next number, so a bill printed after new rounds is
             // distinguishable from the earlier one; BilledRound is what PrintBill compares against
@@ -148,7 +148,7 @@ public sealed class PrintTicket(
             ticket.BilledRound = ticket.PrintRound;
             ticket.BillPrintedAt = now;
 
-            jobs.Add(await prints.Bill(ticket, terminal, receipt, reprint: false, corrected: false, now, ct));
+            jobs.Add(await prints.Bill(ticket, terminal, receiptPrinter, reprint: false, corrected: false, now, ct));
         }
 
         if (dispensePrinter is not null)
@@ -163,7 +163,7 @@ public sealed class PrintTicket(
             NewValue: new
             {
                 ticket.Number,
-                receipt = receipt is null ? null : (int?)ticket.BillNumber,
+                receipt = receiptPrinter is null ? null : (int?)ticket.BillNumber,
                 round = dispense ? (int?)ticket.PrintRound : null,
                 lines = fresh.Count,
                 ticket.Total,

@@ -80,7 +80,7 @@ public sealed class StartTicket(
         var pricer = await _pricing.For(terminalId, ct);
         var now = _clock.GetUtcNow();
 
-        var dto = new Ticket
+        var ticket = new Ticket
         {
             // Drawn last, below.
             Number = 0,
@@ -99,20 +99,20 @@ public sealed class StartTicket(
             // Each line is priced with the pricer resolved for this terminal. Every line gets the
             // same timestamp as the ticket.
             var item = await pricer.Price(line.MenuItemId, line.OptionIds, ct);
-            TicketLines.Add(dto, item, line.Quantity, TicketLines.CleanNote(line.Note), user.UserId, terminalId, now);
+            TicketLines.Add(ticket, item, line.Quantity, TicketLines.CleanNote(line.Note), user.UserId, terminalId, now);
         }
 
         // The lock goes to the opening terminal and session, and the ticket is numbered last. A
         // number is only drawn once every check and every line price has succeeded.
-        dto.TakeLock(terminalId, user.UserId, sessionId, now);
-        dto.Number = await _tickets.NextNumber(ct);
+        ticket.TakeLock(terminalId, user.UserId, sessionId, now);
+        ticket.Number = await _tickets.NextNumber(ct);
 
-        _db.Tickets.Add(dto);
+        _db.Tickets.Add(ticket);
         await _db.SaveChangesAsync(ct);
 
         // The event is sent only after the save succeeds, so listeners never hear about a ticket
         // that isn't stored. A counter ticket passes a null table.
-        await _events.Changed(dto, dto.TableId, ct);
-        return await TicketDetails.Build(_db, dto, new LockHolder(terminalId, terminal.Name, user.UserId, user.Name), ct, user.UserId);
+        await _events.Changed(ticket, ticket.TableId, ct);
+        return await TicketDetails.Build(_db, ticket, new LockHolder(terminalId, terminal.Name, user.UserId, user.Name), ct, user.UserId);
     }
 }

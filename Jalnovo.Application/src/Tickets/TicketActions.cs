@@ -119,11 +119,11 @@ public sealed class TicketActions(IJalnovoDb db, TicketPrints prints, StockSelli
         });
 
         // The open work period, if there is one, goes with the stock movement.
-        var session = await WorkPeriods.Current(db, ct);
+        var period = await WorkPeriods.Current(db, ct);
 
         // The poured flag goes to stock, which decides whether the units return to stock. A
-        // missing work period passes a null session id.
-        await stock.Void(ticket, part, poured, actor.UserId, session?.Id, now, ct);
+        // missing work period passes a null period id.
+        await stock.Void(ticket, part, poured, actor.UserId, period?.Id, now, ct);
         // The slip and the corrected bill may both be null. Their ids are recorded as null in the
         // audit.
         var slip = await prints.VoidSlip(ticket, part, actor.TerminalId, summary.Reason, actor.UserName, actor.ApproverName, ct);

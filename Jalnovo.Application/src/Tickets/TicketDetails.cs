@@ -121,7 +121,7 @@ public static class TicketDetails
         // What the tab actually totals. A settled bill is recorded already rounded,
         // and rounding again is not idempotent, so a TAKEN tab reports the figure it
         // was settled on. An open tab rounds on the spot, for display.
-        var settledAmount = ticket.Status == TicketStatus.Settled
+        var rounding = ticket.Status == TicketStatus.Settled
             ? ticket.RoundingAmount
             : CashRounding.Apply(ticket.Total, await MoneySettings.Rounding(db, ct)).Difference;
 
@@ -158,7 +158,7 @@ public static class TicketDetails
             .ToList();
 
         // Balance due is the rounded bill minus every non-voided payment. Example: Total 1,247
-        // rounding to 1,250 gives settledAmount 3, grand 1,250; after 1,000 is paid, 250 is due.
+        // rounding to 1,250 gives rounding 3, grand 1,250; after 1,000 is paid, 250 is due.
         // Overpayment makes it negative.
         return new TicketDetailDto(
             ticket.Id,
@@ -183,9 +183,9 @@ public static class TicketDetails
             TicketPrints.DiscountLabel(ticket),
             pendingDtos.Where(p => p.OrderLineId is null).Select(p => p.Dto).ToList(),
             payments,
-            ticket.Total + settledAmount,
-            settledAmount,
-            (ticket.Total + settledAmount) - payments.Sum(p => p.Amount),
+            ticket.Total + rounding,
+            rounding,
+            (ticket.Total + rounding) - payments.Sum(p => p.Amount),
             ticket.ReceiptNumber,
             ticket.OpenedByUserId,
             VatLines(ticket));
