@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Jalnovo.Application.Abstractions;
 using Jalnovo.Application.Security;
+using Jalnovo.Domain.People;
 
 namespace Jalnovo.Application.Auth;
 
@@ -27,6 +28,6 @@ public sealed class GetMaxPinLength
         // Six digits if there is no active user, and never below four or
         // above six.
         return Math.Clamp(
-            await _db.Users.Where(u => u.Active).MaxAsync(u => (int?)u.PinLength, ct) ?? 6, 4, 6);
+            await _db.Users.Where(u => u.Active).MaxAsync(u => (int?)u.PinLength, ct) ?? Pin.MaxLength, Pin.MinLength, Pin.MaxLength);
     }
 }

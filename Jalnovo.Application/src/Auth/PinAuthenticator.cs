@@ -97,7 +97,7 @@ public sealed class PinAuthenticator(
 
         throw new LoginRejectedException(
             "That PIN is not right.",
-            attemptsLeft: 5 - recent.Count);
+            attemptsLeft: LoginLockout.MaxFailures - recent.Count);
     }
 
     private async Task OpenTrainingDay(
@@ -140,7 +140,7 @@ public sealed class PinAuthenticator(
     {
         // A cheap shape check before the hashing. Four to six digits;
         // anything else is not a PIN we issued.
-        if (pin.Length is < 4 or > 6 || !pin.All(char.IsAsciiDigit))
+        if (pin.Length is < Pin.MinLength or > Pin.MaxLength || !pin.All(char.IsAsciiDigit))
         {
             return null;
         }

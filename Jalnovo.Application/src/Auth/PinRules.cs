@@ -34,7 +34,7 @@ public sealed class PinRules(IJalnovoDb db, IPinHasher hasher)
     /// <summary>A fresh, unclaimed digit string. 10000 combinations and a small shop make
     /// a collision likely, so this retries until the PIN is actually unclaimed rather
     /// than hoping.</summary>
-    public async Task<string> Generate(Guid? forUserId, CancellationToken ct, int length = 4)
+    public async Task<string> Generate(Guid? forUserId, CancellationToken ct, int length = Pin.MinLength)
     {
         // With 10000 four-digit codes this many draws will almost always find a free one unless
         // the shop holds most of them.
@@ -50,7 +50,7 @@ public sealed class PinRules(IJalnovoDb db, IPinHasher hasher)
                 return pin;
         }
         // Longer is the answer when a length keeps colliding, up to the cap.
-        return await Generate(forUserId, ct, Math.Min(length + 1, 6));
+        return await Generate(forUserId, ct, Math.Min(length + 1, Pin.MaxLength));
     }
 
     /// <summary>Store a PIN: its hash, its lookup value and its length.</summary>

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Jalnovo.Application.Abstractions;
 using Jalnovo.Application.Tickets;
+using Jalnovo.Domain.Cash;
 using Jalnovo.Domain.Service;
 
 namespace Jalnovo.Application.Day;
@@ -20,7 +21,7 @@ public static class DayClosing
         var users = await db.Users.AsNoTracking().Where(u => userIds.Contains(u.Id)).ToDictionaryAsync(u => u.Id, u => u.Name, ct);
         // Only payments with status 0 count toward the amount paid so far. Sums are grouped per
         // ticket, and a ticket with no such payment gets 0 from GetValueOrDefault.
-        var paid = (await db.Payments.AsNoTracking().Where(p => ids.Contains(p.TicketId) && (int)p.Status == 0).Select(p => new { p.TicketId, p.Amount }).ToListAsync(ct))
+        var paid = (await db.Payments.AsNoTracking().Where(p => ids.Contains(p.TicketId) && p.Status == PaymentStatus.Pending).Select(p => new { p.TicketId, p.Amount }).ToListAsync(ct))
             .GroupBy(p => p.TicketId).ToDictionary(g => g.Key, g => g.Sum(p => p.Amount));
         // Tickets are ordered by Number so the list reads in ticket order.
         return tickets.OrderBy(k => k.Number)
@@ -28,7 +29,7 @@ public static class DayClosing
             .ToList();
     }
     public static async Task<IReadOnlyList<OpenShiftDto>> OpenShifts(IJalnovoDb db, CancellationToken ct)
-        => (await db.CashierShifts.AsNoTracking().Where(s => (int)s.Status == 0)
+        => (await db.CashierShifts.AsNoTracking().Where(s => s.Status == ShiftStatus.Open)
             .Select(s => new
             {
                 s.Id,
@@ -42,7 +43,7 @@ public static class DayClosing
 
     public static async Task<DayBlockersDto> Blockers(IJalnovoDb db, CancellationToken ct)
     {
-        var pending = await db.ApprovalRequests.AsNoTracking().Where(r => (int)r.Status == 0)
+        var pending = await db.ApprovalRequests.AsNoTracking().Where(r => r.Status == ApprovalStatus.Pending)
             .Select(r => new PendingRequestSummary(r.Id, r.Summary,
                 db.Users.Where(u => u.Id == r.RequestedByUserId).Select(u => u.Name).FirstOrDefault() ?? "?"))
             .ToListAsync(ct);

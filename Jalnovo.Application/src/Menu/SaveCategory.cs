@@ -43,7 +43,7 @@ public sealed class SaveCategory(IJalnovoDb db, MenuAccess access, IAuditLog aud
         }
 
         // Null is allowed and means one scrolling page. Any given value must be 4 to 60 inclusive.
-        if (request.ItemsPerPage is { } pages and not (>= 4 and <= 60))
+        if (request.ItemsPerPage is { } pages and not (>= Category.MinItemsPerPage and <= Category.MaxItemsPerPage))
             throw new DomainException("Items per page must be from 4 to 60, or empty for one scrolling page.",
                 "items_per_page");
 

@@ -15,7 +15,7 @@ public sealed class SaveItem(IJalnovoDb db, MenuAccess access, IAuditLog audit)
     public async Task<SavedRef> Execute(Guid? id, ItemRequest request, CancellationToken ct)
     {
         var grant = await access.RequireEdit(ct);
-        var name = MenuAccess.ValidName(request.Name, 2, 60, "item");
+        var name = MenuAccess.ValidName(request.Name, MenuItem.MinNameLength, MenuItem.MaxNameLength, "item");
         var upper = name.ToUpperInvariant();
 
         // Uniqueness ignores case and excludes the item being edited.
@@ -28,9 +28,9 @@ public sealed class SaveItem(IJalnovoDb db, MenuAccess access, IAuditLog audit)
             : request.ShortName.Trim();
         // The limit also applies to the generated default, so a long full name can still fail
         // here.
-        if (shortName.Length > 18)
+        if (shortName.Length > MenuItem.MaxShortNameLength)
             throw new DomainException(
-                "The short name can be at most 18 characters.",
+                $"The short name can be at most {MenuItem.MaxShortNameLength} characters.",
                 "short_name_too_long");
         MenuAccess.CheckVat(request.VatRate);
 

@@ -47,7 +47,7 @@ public sealed class ExpenseCategories(
         // null.
         var name = (r.Name ?? "").Trim();
         // Length is checked after trimming, so "  a  " counts as one character and is rejected.
-        if (name is { Length: < 2 or > 60 })
+        if (name is { Length: < 2 or > ExpenseCategory.MaxNameLength })
             throw new DomainException("Give the category a name.", "name_invalid");
 
         // The comparison ignores case, so "Gas" and "gas" clash. On a new category id is null, so

@@ -643,7 +643,7 @@ public sealed class MoneyActions(
         var trimmed = text?.Trim();
         // Text is trimmed before the length check. Text that is only whitespace becomes null, as
         // does an empty string.
-        if (trimmed is not null && trimmed.Length > 120) throw new DomainException($"Keep it under {120} characters.");
+        if (trimmed is not null && trimmed.Length > MoneyDocument.MaxTextLength) throw new DomainException($"Keep it under {MoneyDocument.MaxTextLength} characters.");
         return string.IsNullOrEmpty(trimmed) ? null : trimmed;
     }
 
@@ -652,7 +652,7 @@ public sealed class MoneyActions(
         var trimmed = text?.Trim();
         // Notes follow the same trimming and the same null-for-blank rule, with a limit of 300
         // characters.
-        if (trimmed is not null && trimmed.Length > 300) throw new DomainException($"Keep the note under {300} characters.");
+        if (trimmed is not null && trimmed.Length > MoneyDocument.MaxNoteLength) throw new DomainException($"Keep the note under {MoneyDocument.MaxNoteLength} characters.");
         return string.IsNullOrEmpty(trimmed) ? null : trimmed;
     }
 

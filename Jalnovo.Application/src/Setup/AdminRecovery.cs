@@ -103,10 +103,10 @@ public sealed class AdminRecovery(IJalnovoDb db, ISetupTokenFile tokenFile,
                 "setup_token_wrong");
         }
 
-        if ((r.Password ?? "").Length < 10)
+        if ((r.Password ?? "").Length < Staff.StaffAccess.MinPasswordLength)
         {
             throw new FieldErrorsException(
-                new Dictionary<string, string> { ["password"] = $"At least {10} characters." },
+                new Dictionary<string, string> { ["password"] = $"At least {Staff.StaffAccess.MinPasswordLength} characters." },
                 "Some values need fixing.");
         }
 

@@ -37,8 +37,8 @@ public sealed class SetupPeople(IJalnovoDb db, SetupFlow flow, StaffAccess staff
         else if (await db.Users.AnyAsync(u => u.UserName == userName && u.Id != (existing == null ? Guid.Empty : existing.Id), ct))
             errors["userName"] = "That name is taken.";
 
-        if ((r.Password ?? "").Length < 10)
-            errors["password"] = $"At least {10} characters.";
+        if ((r.Password ?? "").Length < StaffAccess.MinPasswordLength)
+            errors["password"] = $"At least {StaffAccess.MinPasswordLength} characters.";
 
         if (!System.Text.RegularExpressions.Regex.IsMatch(r.Pin ?? "", "^[0-9]{4}$"))
             errors["pin"] = "Enter 4 digits.";

@@ -15,7 +15,7 @@ public sealed class SaveArea(IJalnovoDb db, TableAdmin admin, IAuditLog audit, T
     public async Task<AdminAreaDto> Execute(Guid? id, AreaRequest request, CancellationToken ct)
     {
         var grant = await admin.Require(ct);
-        var name = TableAdmin.CleanName(request.Name, 40, "area");
+        var name = TableAdmin.CleanName(request.Name, Area.MaxNameLength, "area");
 
         // A null id creates a new area. Stale-version and duplicate checks then compare against
         // the fresh entity's own Id.

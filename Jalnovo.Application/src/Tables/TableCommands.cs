@@ -28,7 +28,7 @@ public sealed class SaveTable(
     public async Task Execute(Guid? id, TableRequest request, CancellationToken ct)
     {
         var grant = await admin.Require(ct);
-        var name = TableAdmin.CleanName(request.Name, 40, "table");
+        var name = TableAdmin.CleanName(request.Name, DiningTable.MaxNameLength, "table");
 
         if (!await db.Areas.AnyAsync(a => a.Id == request.AreaId, ct))
         {
@@ -115,7 +115,7 @@ public sealed class QuickAddTables(
 
         // The count is inclusive: from 1 to 200 is 200 tables and passes, from 0 to 200 is 201 and
         // fails.
-        if (request.To - request.From + 1 > 200)
+        if (request.To - request.From + 1 > TableAdmin.MaxQuickAdd)
         {
             throw new DomainException("Add at most 200 tables at a time.");
         }

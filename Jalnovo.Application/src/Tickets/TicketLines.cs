@@ -69,8 +69,8 @@ public static class TicketLines
         var text = note?.Trim();
         // The limit is taken after trimming, so padding around a 200-character note is not
         // counted.
-        if (text is { Length: > 200 })
-            throw new DomainException($"A line note can be at most {200} characters.");
+        if (text is { Length: > OrderLine.MaxNoteLength })
+            throw new DomainException($"A line note can be at most {OrderLine.MaxNoteLength} characters.");
         // A note of only spaces trims to empty and is stored as no note, which lets that line
         // merge again.
         return string.IsNullOrEmpty(text) ? null : text;
