@@ -5,7 +5,7 @@ using Jalnovo.Application.Printing;
 namespace Jalnovo.Application.Cash;
 
 /// <summary>
-/// Cash-up, pay-out, cash-drop, waiter's own sales and the day report (P28).
+/// Cash-up, pay-out, cash-drop, waiter's own sales and the day report.
 /// </summary>
 public static class CashSlips
 {
@@ -143,7 +143,7 @@ public static class CashSlips
 
     /// <summary>
     /// The day report: the totals for the day and the profit under them.
-    /// Printed when the proprietor closes the day (NG-041b).
+    /// Printed when the proprietor closes the day.
     /// </summary>
     public static PrintDocument DayReport(
         Day.DaySummaryDto d, string business, DateTimeOffset openedAt, DateTimeOffset closedAt,

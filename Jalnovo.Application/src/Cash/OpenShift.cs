@@ -12,7 +12,7 @@ using Jalnovo.Domain.Common;
 namespace Jalnovo.Application.Cash;
 
 /// <summary>
-/// Start the shift (FOH-15) — sit at a drawer and take ownership of the tills.
+/// Start the shift — sit at a drawer and take ownership of the tills.
 ///
 /// A shift places an order and accepts a customer's money, so it can only
 /// start on a day that is open — and that is enforced at the door, server-side.

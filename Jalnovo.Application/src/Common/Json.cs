@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace Jalnovo.Application.Common;
 
 /// <summary>
-/// Serializes to a JSON text column (FP-060) — barcodes, modifiers, servings,
+/// Serializes to a JSON text column — barcodes, modifiers, servings,
 /// extra tax lines, print payloads. One shared option set so nothing disagrees.
 /// </summary>
 public static class Json

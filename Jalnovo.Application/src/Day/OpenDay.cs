@@ -14,7 +14,7 @@ public sealed record WorkPeriodDto(
     DateTimeOffset OpenedAt,
     Guid OpenedByUserId);
 
-/// <summary>Open the day (NG-041a) — the one place a work period is made.</summary>
+/// <summary>Open the day — the one place a work period is made.</summary>
 public sealed class OpenDay
 {
     private readonly IJalnovoDb _db;

@@ -8,7 +8,7 @@ using Jalnovo.Domain.Service;
 
 namespace Jalnovo.Application.Support;
 
-/// <summary>The read-only diagnostics report (diag-008) — "can it save, is the
+/// <summary>The read-only diagnostics report — "can it save, is the
 /// back-up fresh, why did that till job fail". Secrets never appear: counts and
 /// last-seen times, no tokens, no manager PINs. The download is itself audited.
 /// settings.manage.</summary>

@@ -4,7 +4,7 @@ using Jalnovo.Application.Auth;
 namespace Jalnovo.Application.Terminals;
 
 /// <summary>
-/// P6 — per-user wrong-code rate limit for terminal pairing. Same rule as login: 5 wrong
+/// Per-user wrong-code rate limit for terminal pairing. Same rule as login: 5 wrong
 /// within 5 minutes → the user's pairing is blocked for 5 minutes (then it auto-clears).
 /// In-memory like LoginGuard (single-process).
 /// </summary>
