@@ -104,21 +104,21 @@ public sealed class CreateApprovalRequest(
             await access.EnsureTableFree(user, destination.Id, destination.Name, dto.TicketId, ct);
         }
 
-        var ctx = await actions.Check(dto.Kind, dto.TicketId, dto.LineId, payloadJson, terminalId, ct);
+        var summary = await actions.Check(dto.Kind, dto.TicketId, dto.LineId, payloadJson, terminalId, ct);
         // Uses the line id that Check resolved, not the raw one from the request, so duplicates
         // are matched on the same line.
-        await PendingRequests.EnsureNone(db, dto.TicketId, ctx.LineId, dto.Kind, null, ct);
+        await PendingRequests.EnsureNone(db, dto.TicketId, summary.LineId, dto.Kind, null, ct);
         var now = clock.GetUtcNow();
 
         var entity = new ApprovalRequest
         {
             Kind = dto.Kind,
             TicketId = dto.TicketId,
-            OrderLineId = ctx.LineId,
+            OrderLineId = summary.LineId,
             PayloadJson = payloadJson,
-            Summary = ctx.Text,
-            Amount = ctx.Amount,
-            Reason = ctx.Reason,
+            Summary = summary.Text,
+            Amount = summary.Amount,
+            Reason = summary.Reason,
             RequestedByUserId = user.UserId,
             TerminalId = terminalId,
             RequestedAt = now,

@@ -49,8 +49,8 @@ public static class StaffQueries
             }
             // Terminals missing from the lookup show as "?", and several missing ones collapse to
             // a single "?" after Distinct.
-            var seenAt = usage.Where(x => x.UserId == u.Id).Select(x => terminalNames.GetValueOrDefault(x.TerminalId, "?")).Distinct().Order(StringComparer.OrdinalIgnoreCase).ToList();
-            rows.Add(new StaffMemberDto(u.Id, u.Name, u.RoleId, u.Role?.Name ?? "", u.Active, u.MustChangePin, u.UserName, u.PasswordHash is not null, lastDto, seenAt, u.RowVersion));
+            var terminalsUsed = usage.Where(x => x.UserId == u.Id).Select(x => terminalNames.GetValueOrDefault(x.TerminalId, "?")).Distinct().Order(StringComparer.OrdinalIgnoreCase).ToList();
+            rows.Add(new StaffMemberDto(u.Id, u.Name, u.RoleId, u.Role?.Name ?? "", u.Active, u.MustChangePin, u.UserName, u.PasswordHash is not null, lastDto, terminalsUsed, u.RowVersion));
         }
         return rows;
     }

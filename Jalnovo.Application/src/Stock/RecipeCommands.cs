@@ -117,8 +117,8 @@ public sealed class RecipeCommands
         // of the rounded line costs shown.
         var cost = MoneyMath.Round(views.Sum(l => l.Cost));
         var price = menu.Prices.FirstOrDefault(p => p.PriceList?.IsDefault == true)?.Price;
-        var vat = await SettingsRegistry.Load(db, ct);
-        var vatRate = vat.Decimal("business.vatRate");
+        var settings = await SettingsRegistry.Load(db, ct);
+        var vatRate = settings.Decimal("business.vatRate");
 
         decimal? margin = null, net = null;
         if (price is > 0)

@@ -54,8 +54,8 @@ public sealed class TerminalAdmin(
         var lists = await db.PriceLists.AsNoTracking().ToDictionaryAsync(l => l.Id, l => l.Name, ct);
         // Each row carries the location's name without a second lookup per row.
         var locations = await db.StockLocations.AsNoTracking().ToDictionaryAsync(l => l.Id, l => l.Name, ct);
-        var time = await PosSettings.Load(db, ct);
-        var idle = time.IdleLimit;
+        var posSettings = await PosSettings.Load(db, ct);
+        var idle = posSettings.IdleLimit;
         var now = clock.GetUtcNow();
 
         var ids = terminals.Select(t => t.Id).ToList();
