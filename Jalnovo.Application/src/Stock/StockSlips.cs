@@ -29,19 +29,19 @@ public static class StockSlips
         return b.Cut().Build();
     }
 
-    public static PrintDocument CountSheet(string location, DateTimeOffset asAt, IReadOnlyList<(string Bucket, IReadOnlyList<string> Items)> items, SlipStyle style)
+    public static PrintDocument CountSheet(string location, DateTimeOffset asAt, IReadOnlyList<(string Item, IReadOnlyList<string> Units)> items, SlipStyle style)
     {
         var b = new ReceiptBuilder(style.Columns, style.Cut)
             .Text("STOCK COUNT", TextStyle.Bold | TextStyle.DoubleHeight | TextStyle.Center)
             .Text(location, TextStyle.Bold | TextStyle.Center)
             .Text($"As at {Time(asAt)}", TextStyle.Center)
             .Separator('-');
-        foreach (var (bucket, rows) in items)
+        foreach (var (item, units) in items)
         {
-            b.Text(bucket, TextStyle.Bold);
-            // All items in a bucket go on one line, each followed by a blank to write its count
-            // in; long buckets are wrapped by ReceiptBuilder.
-            b.Text("  " + string.Join("  ", rows.Select(u => $"{u} ____")));
+            b.Text(item, TextStyle.Bold);
+            // All units of an item go on one line, each followed by a blank to write its count
+            // in; long lines are wrapped by ReceiptBuilder.
+            b.Text("  " + string.Join("  ", units.Select(u => $"{u} ____")));
         }
         b.Separator('-').Text("Counted by ____________");
         return b.Cut().Build();
