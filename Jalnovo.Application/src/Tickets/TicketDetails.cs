@@ -158,7 +158,7 @@ public static class TicketDetails
             .ToList();
 
         // Balance due is the rounded bill minus every non-voided payment. Example: Total 1,247
-        // rounding to 1,250 gives rounding 3, grand 1,250; after 1,000 is paid, 250 is due.
+        // rounding to 1,250 gives a rounding of 3, grand 1,250; after 1,000 is paid, 250 is due.
         // Overpayment makes it negative.
         return new TicketDetailDto(
             ticket.Id,
