@@ -49,9 +49,11 @@ public sealed class VoidsReport : ReportBase
     {
         var f = c.Filters;
 
-        // The tickets of the period, with the numbers the rows show.
+        // The tickets closed in the period, with the numbers the rows show. A ticket closed without
+        // settling (closed as voided, or merged away) is placed by its last activity.
         var inPeriod = c.Db.Tickets
-            .Where(t => t.SettledAt >= c.Period.Start && t.SettledAt < c.Period.End)
+            .Where(t => t.Status != TicketStatus.Open
+                && (t.SettledAt ?? t.LastActivityAt) >= c.Period.Start && (t.SettledAt ?? t.LastActivityAt) < c.Period.End)
             .Select(t => t.Id);
         // Two steps: the period's closed tickets become a number lookup, and their ids bound every
         // log query below; an event on a ticket still open, or closed outside the period, never
@@ -115,9 +117,29 @@ public sealed class VoidsReport : ReportBase
                 p.ChangedByUserId, p.ApprovedByUserId, p.TerminalId, null))
             .ToList();
 
+        // Reprints, moves and merges are kept only in the audit trail, against the ticket's id; they
+        // carry no amount.
+        var idTexts = ids.Select(i => i.ToString()).ToList();
+        var audited = (await c.Db.AuditEntries.AsNoTracking()
+                .Where(a => (a.Action == "ticket.bill_reprinted" || a.Action == "ticket.receipt_reprinted"
+                    || a.Action == "ticket.moved" || a.Action == "ticket.merged") && idTexts.Contains(a.EntityId!))
+                .ToListAsync(ct))
+            .Select(a => new Event(a.At,
+                a.Action switch { "ticket.moved" => "Move", "ticket.merged" => "Merge", _ => "Reprint" },
+                Guid.Parse(a.EntityId!),
+                a.Action switch
+                {
+                    "ticket.moved" => $"{Read(a.OldValueJson, "table")} to {Read(a.NewValueJson, "table")}",
+                    "ticket.merged" => "Merged in " + Read(a.NewValueJson, "absorbed"),
+                    "ticket.bill_reprinted" => "Bill " + Read(a.NewValueJson, "billNumber"),
+                    _ => "Receipt " + Read(a.NewValueJson, "receipt"),
+                },
+                null, null, null, a.UserId ?? Guid.Empty, a.ApprovedByUserId, a.TerminalId, null))
+            .ToList();
+
         // Sorted by time before filtering, so every filter keeps the chronological order the table
         // shows.
-        var events = voids.Concat(gifts).Concat(discounts).Concat(changed)
+        var events = voids.Concat(gifts).Concat(discounts).Concat(changed).Concat(audited)
             .OrderBy(e => e.At)
             .ToList();
         // Kind must match one of Kinds exactly, spelling and case included; an empty kind means

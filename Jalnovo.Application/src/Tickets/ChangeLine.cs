@@ -33,6 +33,9 @@ public sealed class ChangeLine(
             await Cancel(edit, line, ct);
         else
         {
+            // A gift keeps its quantity: only cancelling it (0) is left to the buttons.
+            if (!line.IsChangeable)
+                throw new DomainException($"{line.Name} is a gift. Its quantity can't be changed.");
             // Setting another quantity, higher or lower, counts as taking an order.
             await permissions.Require(edit.User, "order.add", approval.ApprovalToken, ct);
             // The check runs again here for the top end, as a quantity over 999 passes the check

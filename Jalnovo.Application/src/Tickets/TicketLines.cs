@@ -18,10 +18,10 @@ public static class TicketLines
         // touched.
         CheckQuantity(quantity);
 
-        // Only an active line counts, so a printed or cancelled line is never topped up. OptionIds
+        // Only an active line counts, so a printed, cancelled or gifted line is never topped up. OptionIds
         // is compared as a string, so the same options in another order make a new line.
         var existing = note == null
-            ? ticket.Lines.FirstOrDefault(l => l.Status == OrderLineStatus.New
+            ? ticket.Lines.FirstOrDefault(l => l.Status == OrderLineStatus.New && l.IsChangeable
                 && l.MenuItemId == item.MenuItemId
                 && l.OptionIds == item.OptionIds
                 && l.UnitPrice == item.UnitPrice

@@ -290,6 +290,14 @@ public sealed class ServiceDayJobTests
         var lines = priced.GetProperty("lines").EnumerateArray().ToList();
         Assert.Equal(1, lines.Count(l => l.GetProperty("isGift").GetBoolean()));
         Assert.Equal(350m, lines.Single(l => l.GetProperty("unitPrice").GetDecimal() == 300).GetProperty("originalUnitPrice").GetDecimal());
+
+        JsonElement[] Unsent(JsonElement detail) => detail.GetProperty("lines").EnumerateArray().Where(l => l.GetProperty("status").GetString() == "New").ToArray();
+        var beer = new { menuItemId = f.Items["Tusker"], optionIds = Array.Empty<Guid>(), quantity = 1 };
+        var gifted = Unsent(await Server.Json(boss.PostAsJsonAsync(t + "/lines", beer)))[0].GetProperty("id");
+        await Call(boss, HttpMethod.Post, $"{t}/lines/{gifted}/gift", new { quantity = 1, reason = "House" }, await Token(f.Till2, Floor.SupervisorPin, "order.gift"));
+        var added = Unsent(await Server.Json(boss.PostAsJsonAsync(t + "/lines", beer with { quantity = 2 })));
+        Assert.Equal([(1m, true), (2m, false)], added.Select(l => (l.GetProperty("quantity").GetDecimal(), l.GetProperty("isGift").GetBoolean())).Order());
+        Assert.Equal(HttpStatusCode.BadRequest, (await Problem(boss.PatchAsJsonAsync($"{t}/lines/{gifted}", new { quantity = 5 }))).Status);
     }
 
     [Fact]
@@ -416,6 +424,9 @@ public sealed class ServiceDayJobTests
         await Call(cashier, HttpMethod.Post, $"{next}/lines/{line}/void", new { quantity = 1, reason = "Wrong item" }, await Token(f.Till1, Floor.SupervisorPin, "order.void"));
         await Server.Ok(cashier.PostAsync(next + "/close-voided", null));
         Assert.Equal("Cancelled", (await Server.Json(cashier.GetAsync(next))).GetProperty("status").GetString());
+        var voids = Calls.Lines(await Server.Json(f.Admin.PostAsJsonAsync("/api/admin/reports/voids/run", new { })));
+        Assert.Contains(voids, l => l.Contains("|Void|1002|Chips|1|200|Wrong item|Achieng|Baraka|Counter|"));
+        Assert.Contains(voids, l => l.Contains("|Reprint|1001|Receipt 1||||Achieng||Counter|"));
     }
 
     private static async Task<JsonElement> Table(HttpClient admin, string name) =>
