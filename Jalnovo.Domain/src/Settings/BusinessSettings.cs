@@ -16,7 +16,7 @@ public class BusinessSettings : VersionedEntity
     public string ReceiptFooter { get; set; } = "";
     /// <summary>The standard VAT rate in percent; prices include it.</summary>
     public decimal VatRate { get; set; } = 16m;
-    public RoundingRule Rounding { get; set; }
+    public RoundingRule Rounding { get; set; } = RoundingRule.NearestOne;
     public PrintMode PrintMode { get; set; }
     /// <summary>The logo as uploaded, and its copy sized for the web.</summary>
     public Guid? LogoFileId { get; set; }

@@ -358,6 +358,7 @@ public sealed class SettingsJobTests(SetUpServer s) : IClassFixture<SetUpServer>
     {
         var before = await Json(s.Admin.GetAsync("/api/admin/settings"));
         var version = before.GetProperty("version").GetInt64();
+        Assert.Equal("NearestOne", Values(before)["money.rounding"]);
 
         var saved = await Send(s.Admin, "/api/admin/settings", new
         {
