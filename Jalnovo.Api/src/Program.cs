@@ -54,7 +54,7 @@ public partial class Program
         var builder = WebApplication.CreateBuilder(args);
         LegacyNames.ApplyToConfiguration(builder.Configuration);
         var root = builder.Environment.ContentRootPath;
-        LegacyNames.CopyOldDataDirectory(Path.GetFullPath(builder.Configuration["Jalnovo:DataDirectory"] ?? "data", root), root);
+        LegacyNames.CopyOldDataDirectory(builder.Configuration["Jalnovo:DataDirectory"] ?? "data", root);
 
         builder.Logging.AddProvider(new DailyFileLoggerProvider(
             Path.GetFullPath(builder.Configuration["Jalnovo:LogDirectory"] ?? "logs", root), TimeProvider.System));

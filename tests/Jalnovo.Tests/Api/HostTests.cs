@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
 
 namespace Jalnovo.Tests.Api;
 
@@ -21,6 +22,13 @@ public sealed class HostTests
         Assert.Matches("^[A-Z0-9]{4}-[A-Z0-9]{4}$", File.ReadAllText(server.TokenFile).Trim());
         Assert.Equal(HttpStatusCode.Forbidden, gated.StatusCode);
         Assert.Equal("setup_required", (await gated.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetString());
+
+        // Under its old name the server kept its data in Nexagen.Api/data: the renamed server's default folder copies it.
+        var root = Directory.CreateDirectory(Path.Combine(server.Folder, "Jalnovo.Api")).FullName;
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(server.Folder, "Nexagen.Api", "data")).FullName, "kept.txt"), "old");
+        await using var renamed = server.WithWebHostBuilder(b => b.UseContentRoot(root).UseSetting("Jalnovo:DataDirectory", "data"));
+        await renamed.CreateClient().GetAsync("/api/health");
+        Assert.Equal("old", File.ReadAllText(Path.Combine(root, "data", "kept.txt")));
     }
 
     [Fact]
