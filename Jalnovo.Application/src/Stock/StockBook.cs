@@ -121,10 +121,14 @@ public sealed class StockBook(IJalnovoDb db, IStockDatabase stockDb, TimeProvide
     }
 
     /// <summary>
-    /// Sums across locations; an item with no rows gives 0.
+    /// Sums across locations, with the rows added in this context and not saved yet (as
+    /// <see cref="AddToOnHand"/> finds them); an item with no rows gives 0.
     /// </summary>
-    public Task<decimal> TotalOnHand(Guid itemId, CancellationToken ct) =>
-        _db.StockLevels.Where(l => l.StockItemId == itemId).SumAsync(l => l.OnHand, ct);
+    public async Task<decimal> TotalOnHand(Guid itemId, CancellationToken ct) =>
+        await _db.StockLevels.Where(l => l.StockItemId == itemId).SumAsync(l => l.OnHand, ct)
+        + (_db is DbContext source
+            ? source.ChangeTracker.Entries<StockLevel>().Where(e => e.State == EntityState.Added && e.Entity.StockItemId == itemId).Sum(e => e.Entity.OnHand)
+            : 0m);
 
     /// <summary>
     /// Takes a row lock on each item for the rest of the transaction, so the

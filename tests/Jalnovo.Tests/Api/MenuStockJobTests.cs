@@ -383,6 +383,9 @@ public sealed class MenuStockJobTests
         Assert.Equal(48m, Dec(row.GetProperty("levels").EnumerateArray().First(l => Id(l, "locationId") == bar), "reorderLevel"));
         Assert.Equal(["Bar", "Back store"], locations.EnumerateArray().Select(l => l.GetProperty("name").GetString()));
         Assert.Empty((await Server.Json(admin.GetAsync($"/api/admin/stock/items/{tusker}/movements"))).EnumerateArray());
+        var pilsner = Id(Named(overview.GetProperty("items"), "Pilsner 500ml"));
+        await Deliver(admin, await Supplier(admin), "INV-1", bar, "OnCredit", (pilsner, "crate", 2, 2400m), (pilsner, "bottle", 6, 110m));
+        Assert.Equal(97.5m, Dec(Named((await Server.Json(admin.GetAsync("/api/admin/stock"))).GetProperty("items"), "Pilsner 500ml"), "averageCost"));  // (50 × 96 + 6 × 110) / 56
     }
 
     [Fact]
