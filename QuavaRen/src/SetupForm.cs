@@ -285,6 +285,9 @@ namespace QuavaRen
                 var c = radio as CheckBox;
                 if (c != null) c.CheckedChanged += (s, e) => refresh();
             }
+            // Editing the server, the user or the password invalidates an earlier successful test too.
+            foreach (var box in new[] { _instance, _sqlUser, _sqlPassword, _pgHost, _pgPort, _pgUser, _pgPassword })
+                box.TextChanged += (s, e) => _tested = false;
             test.Click += (s, e) => TestConnection();
             choose.Click += (s, e) =>
             {

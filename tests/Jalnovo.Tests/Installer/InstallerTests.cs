@@ -87,7 +87,7 @@ public sealed class InstallerCheckTests : IDisposable
     private string[] Checks(string script)
     {
         File.WriteAllText(Path.Combine(_dir, "checks.cs"), "using QuavaRen;\n" + script);
-        return InstallerTests.Run(_dir, [], "csharp", "-r:" + InstallerTests.QuavaRen, "checks.cs").Out.TrimEnd().Split('\n');
+        return InstallerTests.Run(_dir, [], "xvfb-run", "-a", "-s", "-noreset", "csharp", "-r:" + InstallerTests.QuavaRen, "-r:System.Windows.Forms", "checks.cs").Out.TrimEnd().Split('\n');
     }
 
     [Fact]
@@ -110,6 +110,14 @@ public sealed class InstallerCheckTests : IDisposable
             bool ok; print(Checks.TestPostgres("127.0.0.1", {{taken}}, out ok) + " " + ok);
             print(Checks.TestPostgres("127.0.0.1", {{unused}}, out ok) + " " + ok);
             print(Checks.SetupToken()); print(string.Join(" ", Checks.Addresses()));
+            var ba = new JalnovoBootstrapper(); var F = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var engine = typeof(JalnovoBootstrapper).BaseType.Assembly.GetType("WixToolset.BootstrapperApplicationApi.Engine");
+            typeof(JalnovoBootstrapper).GetField("_engine", F).SetValue(ba, System.Activator.CreateInstance(engine, F, null, new object[] { ba }, null));
+            var form = new SetupForm(ba); System.Func<string, object> field = n => typeof(SetupForm).GetField(n, F).GetValue(form);
+            typeof(SetupForm).GetMethod("ShowDatabase", F).Invoke(form, null); ((System.Windows.Forms.RadioButton)field("_postgres")).Checked = true;
+            ((System.Windows.Forms.TextBox)field("_pgHost")).Text = "127.0.0.1"; ((System.Windows.Forms.TextBox)field("_pgPort")).Text = "{{taken}}";
+            typeof(SetupForm).GetMethod("TestConnection", F).Invoke(form, null); ((System.Windows.Forms.TextBox)field("_pgPort")).Text = "{{unused}}";
+            ((System.Action)field("_onNext"))(); print(ba.Get("PGPORT") == "" && ((System.Windows.Forms.Label)field("_testResult")).Text.StartsWith("Nothing answers"));
             """);
 
         Assert.Equal([@"NT SERVICE\MSSQL$SQLEXPRESS", @"NT SERVICE\MSSQLSERVER", "False", "True",
@@ -119,6 +127,7 @@ public sealed class InstallerCheckTests : IDisposable
             .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
             .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).Select(a => a.ToString());
         Assert.Equal(up.ToHashSet(), lines[7].Split(' ', StringSplitOptions.RemoveEmptyEntries).ToHashSet());
+        Assert.Equal("True", lines[^1]);     // the port edited after a passed test: Next tests again and stays on the page
     }
 
     [Fact]
