@@ -95,6 +95,10 @@ public sealed class SqlServerDump : IDatabaseDump
             else
             {
                 await CopyOut(conn, sqlPath, file, ct);
+                // The server's own file is out of this process's reach, so SQL Server deletes it;
+                // a refusal leaves it there, as TryDelete below does.
+                try { await Execute(conn, "EXECUTE master.dbo.xp_delete_file 0, @path", sqlPath, ct); }
+                catch (SqlException) { }
             }
         }
         finally
